@@ -1,0 +1,15 @@
+using System;
+
+namespace TorleTor
+{
+    /// <summary>
+    /// Thrown with no message, so the type alone carries the meaning.
+    /// </summary>
+    public class HardwareIsEmptyException : Exception
+    {
+        public HardwareIsEmptyException() : base()
+        {
+            
+        }
+    }
+}
