@@ -29,7 +29,7 @@ namespace TorleTor
                 Index = Convert.ToByte(Hdlc.BytesToInt16(data, 0, 1))
             };
             var index = 1;
-            foreach (AccessControlMonthType monthValue in Enum.GetValues(typeof(AccessControlMonthType)))
+            foreach (AccessControlMonthType monthValue in System.Enum.GetValues(typeof(AccessControlMonthType)))
             {
                 for (int i = 0; i < 32; i += 4)
                 {

@@ -390,9 +390,9 @@ namespace TorleTor
             command[0] = 0x20;
             command[1] = Hdlc.Int16ToBytes(timeZone.Index)[0];
             var counter = 2;
-            foreach (AccessControlDayType time in Enum.GetValues(typeof(AccessControlDayType)))
+            foreach (AccessControlDayType time in System.Enum.GetValues(typeof(AccessControlDayType)))
             {
-                foreach (AccessControlDaySection section in Enum.GetValues(typeof(AccessControlDaySection)))
+                foreach (AccessControlDaySection section in System.Enum.GetValues(typeof(AccessControlDaySection)))
                 {
                     // Each time takes one byte, hour then minute, from the first byte of the
                     // Int32ToBytes output.
@@ -465,7 +465,7 @@ namespace TorleTor
             command[0] = 0x30;
             command[1] = Hdlc.Int16ToBytes(accessControlHolidayTable.Index)[0];
             var counter = 2;
-            foreach (AccessControlMonthType time in Enum.GetValues(typeof(AccessControlMonthType)))
+            foreach (AccessControlMonthType time in System.Enum.GetValues(typeof(AccessControlMonthType)))
             {
                 // Each byte packs four days at 2 bits each, with the first day in the top bits.
                 // Eight bytes cover day slots 0–31.

@@ -38,9 +38,9 @@ namespace TorleTor
             };
             int index = 1;
 			var now = System.DateTime.Now;
-			foreach (AccessControlDayType dayValue in Enum.GetValues(typeof(AccessControlDayType)))
+			foreach (AccessControlDayType dayValue in System.Enum.GetValues(typeof(AccessControlDayType)))
 			{
-				foreach (AccessControlDaySection section in Enum.GetValues(typeof(AccessControlDaySection)))
+				foreach (AccessControlDaySection section in System.Enum.GetValues(typeof(AccessControlDaySection)))
 				{
 					result[dayValue][section].Start = new DateTime(now.Year, now.Month, now.Day,
 					                                               Convert.ToByte(Hdlc.BytesToInt16(data, index, 1)),

@@ -259,7 +259,8 @@ namespace TorleTor
         public enum UpdateType
         {
             STVision,
-            SensorFirmware
+            SensorFirmware,
+            ProgramDevice
         }
 
         public delegate void IdentifyFingerprintCompletedEventHandler(object sender,

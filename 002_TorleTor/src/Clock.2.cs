@@ -478,7 +478,7 @@ namespace TorleTor
             return Hdlc.BytesToInt32(ReadHdlcParameter(parameter, index));
         }
 
-        private bool SetClockNumberParameter(HdlcParameters parameter, int value, int len)
+        private bool SetClockNumberParameter(HdlcParameters parameter, int value, int len = 1)
         {
             var source = Hdlc.Int32ToBytes(value);
             var dest = new byte[len];

@@ -127,6 +127,11 @@ namespace TorleTor
             return Parse(data, DateTime.Now, DateType.Christian, false);
         }
 
+        public static ClockRecord Parse(string data, DateTime clockDateTime, DateType clockDateType)
+        {
+            return Parse(data, clockDateTime, clockDateType, false);
+        }
+
         public static ClockRecord Parse(string data, DateTime clockDateTime, DateType clockDateType, bool useClockDateTime)
         {
             return Parse(data, clockDateTime, clockDateType, useClockDateTime, false, 0);

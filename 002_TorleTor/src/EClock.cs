@@ -1534,7 +1534,7 @@ namespace TorleTor
             bool result = false;
             // The socket is disposed when the using block ends, whether or not the connect
             // finished.
-            using (socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp))
+            using (socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, System.Net.Sockets.ProtocolType.Tcp))
             {
                 try
                 {
@@ -2615,6 +2615,30 @@ namespace TorleTor
                 System.Diagnostics.StackTrace stackTrace = new System.Diagnostics.StackTrace(false);
                 var methodName = stackTrace.GetFrame(1).GetMethod().Name;
             }
+        }
+
+        /// <summary>
+        /// The SDK calls behind the daily and weekly schedules are not known here, so these are
+        /// not supported, as Device leaves its unsupported members.
+        /// </summary>
+        public List<DailySchedule> GetDailySchedule(int dayIndex)
+        {
+            throw new NotImplementedException();
+        }
+
+        public bool SetDailySchedule(int dayIndex, List<DailySchedule> dailySchedule)
+        {
+            throw new NotImplementedException();
+        }
+
+        public WeeklySchedule? GetWeeklySchedule(int weekIndex)
+        {
+            throw new NotImplementedException();
+        }
+
+        public bool SetWeeklySchedule(int weekIndex, WeeklySchedule weeklySchedule)
+        {
+            throw new NotImplementedException();
         }
 
         public struct WeeklySchedule

@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Security.Authentication;
 using FP_CLOCKLib;
@@ -6,7 +7,7 @@ using StFace;
 namespace TorleTor
 {
     /// <summary>
-    /// Clock device that only runs with serial numbers accepted by IsValidAlbeTorSerialNumber.
+    /// Clock device that only runs with serial numbers accepted by IsValidBrirariaZkSerialNumber.
     /// </summary>
     public class EClocks_E512 : EClock
     {
@@ -43,7 +44,7 @@ namespace TorleTor
             {
                 var serialNumber = string.Empty;
                 GetSerialNumber(out serialNumber);
-                if (!IsValidAlbeTorSerialNumber(serialNumber))
+                if (!IsValidBrirariaZkSerialNumber(serialNumber))
                 {
                     // An invalid serial disconnects; an exception is thrown only when a serial was
                     // read, so an empty serial disconnects silently.
@@ -85,7 +86,7 @@ namespace TorleTor
             // Checked again on every call, so a rejected device is disconnected even after Connect
             // passed.
             var result = base.GetSerialNumber(out serialNumber);
-            if (!IsValidAlbeTorSerialNumber(serialNumber))
+            if (!IsValidBrirariaZkSerialNumber(serialNumber))
             {
                 base.Disconnect();
 
@@ -112,7 +113,7 @@ namespace TorleTor
 
             var serial = base.GetSerial();
 
-            if (!IsValidAlbeTorSerialNumber(serial))
+            if (!IsValidBrirariaZkSerialNumber(serial))
             {
 
                 base.Disconnect();
@@ -132,5 +133,86 @@ namespace TorleTor
         {
             return StFaceType.EClock_E512;
         }
+
+        #region Not supported by this device
+
+        public override bool BeginBatchUpdate()
+        {
+            throw new NotImplementedException();
+        }
+
+        public override bool CancelBatchUpdate()
+        {
+            throw new NotImplementedException();
+        }
+
+        public override bool DeleteUserPalmTemplate(long perno, int fingerIndex)
+        {
+            throw new NotImplementedException();
+        }
+
+        public override bool EndBatchUpdate()
+        {
+            throw new NotImplementedException();
+        }
+
+        public override bool EnrollFinger(int personNo, int fingerNo)
+        {
+            throw new NotImplementedException();
+        }
+
+        public override int EnrolledFingerPrintCount { set { throw new NotImplementedException(); } }
+
+        public override void GetImageFromDevice(string personId, string path)
+        {
+            throw new NotImplementedException();
+        }
+
+        public override bool GetIsItOldOrNot()
+        {
+            throw new NotImplementedException();
+        }
+
+        public override List<AccessControlDayZk> GetTimeZoneInfo(int timeZoneIndex)
+        {
+            throw new NotImplementedException();
+        }
+
+        public override int GetUserGroupIndex(long userId)
+        {
+            throw new NotImplementedException();
+        }
+
+        public override bool RefreshData()
+        {
+            throw new NotImplementedException();
+        }
+
+        public override void SendImageToDevice(string personId, string path)
+        {
+            throw new NotImplementedException();
+        }
+
+        public override bool SetUserGroupIndex(long userId, int userGroup)
+        {
+            throw new NotImplementedException();
+        }
+
+        public override bool SetUserInfo(StFaceFingerUserInfo userInfo)
+        {
+            throw new NotImplementedException();
+        }
+
+        public override bool UpdateFirmware(string filePath)
+        {
+            throw new NotImplementedException();
+        }
+
+        public override bool VerifyFinger(int personNo, int fingerNo)
+        {
+            throw new NotImplementedException();
+        }
+
+        #endregion
     }
 }

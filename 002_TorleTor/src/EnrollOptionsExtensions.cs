@@ -8,7 +8,7 @@ namespace TorleTor
         /// Maps each enrollment option to its Zk counterpart; any option not listed falls back to
         /// Add_New.
         /// </summary>
-        public static EnrollOptionsZk ToEnrollOptionsZk(EnrollOptions value)
+        public static EnrollOptionsZk ToEnrollOptionsZk(this EnrollOptions value)
         {
             switch (value)
             {

@@ -1,4 +1,5 @@
 using System;
+using System.Drawing;
 using System.Collections.Generic;
 using System.Text;
 using System.Threading;
@@ -279,5 +280,299 @@ namespace TorleTor
 
             return null;
         }
+
+        #region Not supported by this device
+
+        public override SensorRecord CancelCommand()
+        {
+            throw new NotImplementedException();
+        }
+
+        public override SensorRecord DeleteByScan()
+        {
+            throw new NotImplementedException();
+        }
+
+        public override SensorRecord DeleteTemplate(int id, byte[] template)
+        {
+            throw new NotImplementedException();
+        }
+
+        public override SensorRecord Disable()
+        {
+            throw new NotImplementedException();
+        }
+
+        public override SensorRecord EnrollByImage(int id, EnrollOptions enrollOption, Bitmap bitmap, ImageFormat imageFormat)
+        {
+            throw new NotImplementedException();
+        }
+
+        public override SensorRecord EnrollByImage(int id, EnrollOptions enrollOption, byte[] imageData)
+        {
+            throw new NotImplementedException();
+        }
+
+        public override SensorRecord EnrollByScan(int id, EnrollOptions enrollOption)
+        {
+            throw new NotImplementedException();
+        }
+
+        public override SensorRecord EnrollByTemplateEx(int id, byte[] template, EnrollOptions enrollOption)
+        {
+            throw new NotImplementedException();
+        }
+
+        public override int FindBaudRate()
+        {
+            throw new NotImplementedException();
+        }
+
+        public override int GetAvailableFingerprintTemplatesCount()
+        {
+            throw new NotImplementedException();
+        }
+
+        public override DateTime GetDateTime()
+        {
+            throw new NotImplementedException();
+        }
+
+        public override EnrollDisplacementMode GetEnrollDisplacementMode()
+        {
+            throw new NotImplementedException();
+        }
+
+        public override SensorEnrollMode GetEnrollMode()
+        {
+            throw new NotImplementedException();
+        }
+
+        public override int GetEnrolledFingerprintTemplatesCount()
+        {
+            throw new NotImplementedException();
+        }
+
+        public override FastMode GetFastMode()
+        {
+            throw new NotImplementedException();
+        }
+
+        public override byte[] GetFingerPrintImage()
+        {
+            throw new NotImplementedException();
+        }
+
+        public override byte[] GetFingerPrintImage(ProgressBar progressBar)
+        {
+            throw new NotImplementedException();
+        }
+
+        public override int GetFingerPrintIndex(int userId, byte[] template)
+        {
+            throw new NotImplementedException();
+        }
+
+        public override FreeScanDelayMode GetFreeScanDelayMode()
+        {
+            throw new NotImplementedException();
+        }
+
+        public override bool GetFreeScanState()
+        {
+            throw new NotImplementedException();
+        }
+
+        public override ImageFormat GetImageFormat()
+        {
+            throw new NotImplementedException();
+        }
+
+        public override LighteningCondition GetLighteningCondition()
+        {
+            throw new NotImplementedException();
+        }
+
+        public override MatchingTimeoutMode GetMatchingTimeoutMode()
+        {
+            throw new NotImplementedException();
+        }
+
+        public override byte[] GetTemplateEx(int userId, int fingerIndex)
+        {
+            throw new NotImplementedException();
+        }
+
+        public override List<SensorUser> GetUserIDList()
+        {
+            throw new NotImplementedException();
+        }
+
+        public override List<SensorUser> GetUserIDList(ProgressBar progressBar)
+        {
+            throw new NotImplementedException();
+        }
+
+        public override bool GetUserIdListAsync(out List<SensorUser> users)
+        {
+            throw new NotImplementedException();
+        }
+
+        public override byte[] GetUserTemplate(int id, int templateIndex, ProgressBar progressBar)
+        {
+            throw new NotImplementedException();
+        }
+
+        public override byte[] GetUserTemplate(int id, int templateIndex, int maxPacketSize)
+        {
+            throw new NotImplementedException();
+        }
+
+        public override byte[] GetUserTemplate(int id, int templateIndex, int maxPacketSize, ProgressBar progressBar)
+        {
+            throw new NotImplementedException();
+        }
+
+        public override List<byte[]> GetUserTemplates(int id, ProgressBar progressBar)
+        {
+            throw new NotImplementedException();
+        }
+
+        public override int GetUserTemplatesCount(int id)
+        {
+            throw new NotImplementedException();
+        }
+
+        public override SensorRecord Identify()
+        {
+            throw new NotImplementedException();
+        }
+
+        public override bool IsBusy()
+        {
+            throw new NotImplementedException();
+        }
+
+        public override void Prepare()
+        {
+            throw new NotImplementedException();
+        }
+
+        public override SensorRecord ReadAllUsers(out List<SensorUserZk> result)
+        {
+            throw new NotImplementedException();
+        }
+
+        protected override int ReadParameter(int id)
+        {
+            throw new NotImplementedException();
+        }
+
+        public override SensorRecord ResetConfigs()
+        {
+            throw new NotImplementedException();
+        }
+
+        public override void Restart()
+        {
+            throw new NotImplementedException();
+        }
+
+        public override ScanState SaveSystemParameters()
+        {
+            throw new NotImplementedException();
+        }
+
+        public override byte[] ScanImage(ProgressBar progressBar = null)
+        {
+            throw new NotImplementedException();
+        }
+
+        public override bool SetBaudRate(int baudRate)
+        {
+            throw new NotImplementedException();
+        }
+
+        public override bool SetDateTime(DateTime dateTime)
+        {
+            throw new NotImplementedException();
+        }
+
+        public override bool SetEnrollDisplacementMode(EnrollDisplacementMode enrollDisplacementMode)
+        {
+            throw new NotImplementedException();
+        }
+
+        public override bool SetEnrollMode(SensorEnrollMode enrollMode)
+        {
+            throw new NotImplementedException();
+        }
+
+        public override bool SetFastMode(FastMode fastMode)
+        {
+            throw new NotImplementedException();
+        }
+
+        public override bool SetFreeScanDelaytMode(FreeScanDelayMode freeScanDelayMode)
+        {
+            throw new NotImplementedException();
+        }
+
+        public override bool SetFreeScanState(bool enable)
+        {
+            throw new NotImplementedException();
+        }
+
+        public override bool SetImageFormat(ImageFormat format)
+        {
+            throw new NotImplementedException();
+        }
+
+        public override bool SetLighteningCondition(LighteningCondition lightMode)
+        {
+            throw new NotImplementedException();
+        }
+
+        public override bool SetMatchingTimeoutMode(MatchingTimeoutMode matchingTimeoutMode)
+        {
+            throw new NotImplementedException();
+        }
+
+        public override bool SetRotateImage(RotateImageMode rotateImageMode)
+        {
+            throw new NotImplementedException();
+        }
+
+        public override bool SetRotateImageState(bool rotateImage)
+        {
+            throw new NotImplementedException();
+        }
+
+        public override bool SetRotation(int degree)
+        {
+            throw new NotImplementedException();
+        }
+
+        public override bool SetUserInputTimeout(int timeOut)
+        {
+            throw new NotImplementedException();
+        }
+
+        public override bool UpdateFirmeWare(byte[] firmWareData, ProgressBar progressBar = null)
+        {
+            throw new NotImplementedException();
+        }
+
+        public override SensorRecord Verify(int id)
+        {
+            throw new NotImplementedException();
+        }
+
+        public override SensorRecord VerifybyTemplate(int id, byte[] template)
+        {
+            throw new NotImplementedException();
+        }
+
+        #endregion
     }
 }

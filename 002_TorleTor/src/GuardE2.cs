@@ -5552,7 +5552,7 @@ namespace TorleTor
         private HdlcGaudE3Results FindEnumValue(byte valueToFind)
         {
             // Get all the names of the Enum
-            var enumNames = Enum.GetNames(typeof(HdlcGaudE3Results)); 
+            var enumNames = System.Enum.GetNames(typeof(HdlcGaudE3Results)); 
 
             // Find the enum name that matches the provided value
             bool validValue = enumNames.Any(enumName => enumName.Equals(((HdlcGaudE3Results)valueToFind).ToString(), StringComparison.OrdinalIgnoreCase));

@@ -18,6 +18,7 @@ namespace TorleTor
         /// </summary>
         private short _key;
         public const int IPD = 0x14;//20
+        public const byte HdlcTerminator = 0x7E;
 
 
         public Hdlc(byte sourceAddress, byte destinationAddress, EncryptionMode encryptionMode)

@@ -11,6 +11,8 @@ namespace TorleTor
     /// </summary>
     public class HdlcPacket
     {
+        public const int Int40ByteLength = 5;
+
         private readonly List<byte> _data = new List<byte>();
         private byte[] _rawBytes;
         private byte _sourceAddress;

@@ -122,7 +122,7 @@ namespace TorleTor
         public MifareEncoder(SerialConnection connection)
         {
             SetConnection(connection);
-            SetProtocol(ProtocolType.GNetPlusMifare);
+            SetProtocol(ProtocolType.GNetPlusMifare, 1);
         }
 
         #endregion

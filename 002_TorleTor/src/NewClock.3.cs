@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
-using System.Sql;
 using System.Data.SqlTypes;
 using System.Threading;
 namespace TorleTor
@@ -1180,11 +1179,11 @@ namespace TorleTor
 
         public bool GetPCCheckState()
         {
-            int length = this.Protocol is Protocols.RS232 ? 1 : 6;
+            int length = this.Protocol is RS232 ? 1 : 6;
             string result = ce.SendCommandAndGetResult("S", length);
             if (string.IsNullOrEmpty(result))
                 return false;
-            if (this.Protocol is Protocols.RS232)
+            if (this.Protocol is RS232)
                 return result == "Y";
             else
                 return result[3] == 'Y';
@@ -1193,11 +1192,11 @@ namespace TorleTor
         public bool SetPCCheckState(bool enable)
         {
             string command = enable ? "P" : "Q";
-            int length = this.Protocol is Protocols.RS232 ? 1 : 6;
+            int length = this.Protocol is RS232 ? 1 : 6;
             string result = ce.SendCommandAndGetResult(command, length);
             if (string.IsNullOrEmpty(result))
                 return false;
-            if (this.Protocol is Protocols.RS232)
+            if (this.Protocol is RS232)
                 return result == "G";
             else
                 return result[3] == 'G';

@@ -32,7 +32,7 @@ namespace TorleTor
             byte[] eid_bytes = Hdlc.Int64ToBytes(employeeId);
             byte[] templateId_bytes = Hdlc.Int32ToBytes(templateId);
             // The buffer is filled in two halves, one from each of the two reply packets.
-            templateData = new byte[Sensor.TemplateSize];
+            templateData = new byte[TorleTor.Sensor.TemplateSize];
             bool isError = true;
             fingerprintId = -1;
             quality = 0;
@@ -73,20 +73,20 @@ namespace TorleTor
                         data1 = packet != null ? packet.GetData() : null;
                         // The first packet is one quality byte, then the fingerprint id byte, then
                         // the first half of the template, so its length is TemplateSize / 2 + 2.
-                        if (data1 != null && data1.Length == (Sensor.TemplateSize / 2 + 2))
+                        if (data1 != null && data1.Length == (TorleTor.Sensor.TemplateSize / 2 + 2))
                         {
                             fingerprintId = data1[1];
                             quality = data1[0];
-                            Array.Copy(data1, 2, templateData, 0, Sensor.TemplateSize / 2);
+                            Array.Copy(data1, 2, templateData, 0, TorleTor.Sensor.TemplateSize / 2);
                             
                             // reading of second part of the fingerprint template
                             packet = ce.GetHdlcPacket(out data1);
                             data1 = packet != null ? packet.GetData() : null;
                             // The second packet has one leading byte that is skipped, then the
                             // second half of the template, so its length is TemplateSize / 2 + 1.
-                            if (data1 != null && data1.Length == (Sensor.TemplateSize / 2 + 1))
+                            if (data1 != null && data1.Length == (TorleTor.Sensor.TemplateSize / 2 + 1))
                             {
-                                Array.Copy(data1, 1, templateData, Sensor.TemplateSize / 2, Sensor.TemplateSize / 2);
+                                Array.Copy(data1, 1, templateData, TorleTor.Sensor.TemplateSize / 2, TorleTor.Sensor.TemplateSize / 2);
                             }
                             else
                             {
@@ -180,18 +180,18 @@ namespace TorleTor
                         data1 = packet != null ? packet.GetData() : null;
                         // Layout is [quality, template, quality, template], so the length is 2 *
                         // (TemplateSize + 1). For example, a 384-byte template gives 770 bytes.
-                        if (data1 != null && data1.Length == (2 * ((Sensor.TemplateSize) + 1)))
+                        if (data1 != null && data1.Length == (2 * ((TorleTor.Sensor.TemplateSize) + 1)))
                         {
                             quality.Add(data1[0]);
-                            var buff = new byte[Sensor.TemplateSize];
-                            Array.Copy(data1, 1, buff, 0, Sensor.TemplateSize);
+                            var buff = new byte[TorleTor.Sensor.TemplateSize];
+                            Array.Copy(data1, 1, buff, 0, TorleTor.Sensor.TemplateSize);
                             templateList.Add(buff);
 
                             // The second quality byte comes straight after the first template, at
                             // offset TemplateSize + 1.
-                            quality.Add(data1[Sensor.TemplateSize + 1]);
-                            buff = new byte[Sensor.TemplateSize];
-                            Array.Copy(data1, Sensor.TemplateSize + 2, buff, 0, Sensor.TemplateSize);
+                            quality.Add(data1[TorleTor.Sensor.TemplateSize + 1]);
+                            buff = new byte[TorleTor.Sensor.TemplateSize];
+                            Array.Copy(data1, TorleTor.Sensor.TemplateSize + 2, buff, 0, TorleTor.Sensor.TemplateSize);
                             templateList.Add(buff);
                         }
                         else

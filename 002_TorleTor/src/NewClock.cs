@@ -239,8 +239,6 @@ namespace TorleTor
         #region FingerPrint Operations
 
         #region Identify Fingerprint
-        public delegate void IdentifyFingerprintCompletedEventHandler(Exception errorResult, bool canceled, object userState,
-                                                           string userId, int index);
 
         /// <summary>
         /// This operations done alone and clock, unconnected.
@@ -260,15 +258,12 @@ namespace TorleTor
 
         #region Enroll Fingerprint
 
-        public delegate void EnrollFingerprintCompletedEventHandler(Exception errorResult, bool canceled, object userState);
-        public delegate void EnrollFingerprintChangedProgressEventHandler(object data, int percentProgress);
         public event EnrollFingerprintCompletedEventHandler EnrollFingerprintCompleted;
         public event EnrollFingerprintChangedProgressEventHandler EnrollFingerprintChangedProgress;
         #endregion
 
         #region Verify Fingerprint
 
-        public delegate void VerifyFingerprintCompletedEventHandler(Exception errorResult, bool canceled, object userState, int index, int result);
         public event VerifyFingerprintCompletedEventHandler VerifyFingerprintCompleted;
         #endregion
 
@@ -283,7 +278,7 @@ namespace TorleTor
         /// format: 
         /// 255.255.255.255</param>
         /// <returns></returns>
-        static byte[] ConvertIpToHdlcNumber(string ipAddress)
+        byte[] ConvertIpToHdlcNumber(string ipAddress)
         {
             if (String.IsNullOrEmpty(ipAddress))
             {
@@ -323,7 +318,7 @@ namespace TorleTor
         /// format: 
         /// 55:55:55:55:55</param>
         /// <returns></returns>
-        static byte[] ConvertMacAddressToHdlcNumber(string macAddress)
+        byte[] ConvertMacAddressToHdlcNumber(string macAddress)
         {
             if (String.IsNullOrEmpty(macAddress))
             {
@@ -357,7 +352,7 @@ namespace TorleTor
             }
         }
 
-        static string ConvertHdlcNumberToIp(string number)
+        string ConvertHdlcNumberToIp(string number)
         {
             if (String.IsNullOrEmpty(number))
             {

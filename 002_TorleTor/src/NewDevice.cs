@@ -1,3 +1,4 @@
+using System;
 using System.Net.Sockets;
 
 namespace TorleTor
@@ -7,5 +8,24 @@ namespace TorleTor
     /// </summary>
     public class NewDevice : NewHardware
     {
+        public virtual DateTime GetDateTime()
+        {
+            throw new NotImplementedException();
+        }
+
+        public virtual void SetDateTime(DateTime dateTime)
+        {
+            throw new NotImplementedException();
+        }
+
+        public virtual string GetModel()
+        {
+            throw new NotImplementedException();
+        }
+
+        public virtual string GetFirmwareVersion()
+        {
+            throw new NotImplementedException();
+        }
     }
 }

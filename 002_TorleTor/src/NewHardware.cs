@@ -70,6 +70,11 @@ namespace TorleTor
             get { return ce; }
         }
 
+        protected NewConnection CommunicationEngine
+        {
+            get { return ce; }
+        }
+
         public DateType DateType
         {
             get { return _dateType; }
@@ -163,6 +168,26 @@ namespace TorleTor
         public bool TestConnection()
         {
             return TestConnection(false, false);
+        }
+
+        public virtual bool IsEmpty()
+        {
+            throw new NotImplementedException();
+        }
+
+        public virtual string GetSerial()
+        {
+            throw new NotImplementedException();
+        }
+
+        public virtual void NextRecord()
+        {
+            throw new NotImplementedException();
+        }
+
+        public virtual Record GetRecord()
+        {
+            throw new NotImplementedException();
         }
 
         public virtual void Connect()

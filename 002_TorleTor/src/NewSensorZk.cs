@@ -35,7 +35,7 @@ namespace TorleTor
 
         #region Public Event
 
-        public event ProgressChangedEventHandler ProgressChanged;
+        public override event ProgressChangedEventHandler ProgressChanged;
 
         #endregion
 

@@ -146,8 +146,8 @@ namespace TorleTor
                         BaudRate = this.BaudRate,
                         Parity = Parity.None,
                         WriteTimeout = this.WriteTimeout,
-                        ReadBufferSize = this.ReadBufferSize,
-                        WriteBufferSize = this.WriteBufferSize
+                        ReadBufferSize = ReadBufferSize,
+                        WriteBufferSize = WriteBufferSize
                     };
 
                     activeSerialPortsListData = new NewPortData(new object(), new object(), new object(), new object(), _serialPort, portName, false);
@@ -975,5 +975,18 @@ namespace TorleTor
         }
         #endregion
 
+        #region Not supported by this device
+
+        public override HdlcPacket GetResult(int test, out byte[] buffer, bool packetRecieveMode, int retryCountForHdlcPacket = 5, int sleepBetweenGetResult = 100, int searchStartIndex = 0, byte[] compareArray = null)
+        {
+            throw new NotImplementedException();
+        }
+
+        public override HdlcPacket SendCommandAndGetHdlcResult(byte[] command, out byte[] data, bool clearRecieveDataList, int retryCountForSend = 1, int retryCountForGetHdlcPacket = 5, int sleepBetweenGetResult = 100)
+        {
+            throw new NotImplementedException();
+        }
+
+        #endregion
     }//end of class
 }//end of namespace

@@ -149,7 +149,7 @@ namespace TorleTor
         /// </summary>
         private Socket ConnectSocket()
         {
-            Socket s = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+            Socket s = new Socket(AddressFamily.InterNetwork, SocketType.Stream, System.Net.Sockets.ProtocolType.Tcp);
             string host = this._host.Trim();
             try
             {
@@ -172,7 +172,7 @@ namespace TorleTor
                 foreach (System.Net.IPAddress address in hostEntry.AddressList)
                 {
                     System.Net.IPEndPoint ipe = new System.Net.IPEndPoint(address, this._port);
-                    Socket tempSocket = new Socket(ipe.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
+                    Socket tempSocket = new Socket(ipe.AddressFamily, SocketType.Stream, System.Net.Sockets.ProtocolType.Tcp);
 
                     tempSocket.Connect(ipe);
 

@@ -294,7 +294,7 @@ namespace TorleTor
         /// <summary> high low</summary>
         /// <param name="text">متن گزینشی</param>
         /// <param name="isMsg">پیام</param>
-        public static string HighLow(string text, bool isMsg)
+        public static string HighLow(this string text, bool isMsg = true)
         {
             var temp = string.Empty;
             if (text == string.Empty)
@@ -330,7 +330,7 @@ namespace TorleTor
         /// <summary> Wins to iran.</summary>
         /// <param name="sentence"> The sentence. </param>
         /// <returns> => نمايش متن . </returns>
-        public static string WinToIran(string sentence)
+        public static string WinToIran(this string sentence)
         {
             Initialize();
 

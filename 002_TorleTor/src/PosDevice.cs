@@ -72,7 +72,7 @@ namespace TorleTor
             Encoding iranEncoding = System.Text.Encoding.GetEncoding(1252);
             var packet = _connection.SendCommandAndGetHdlcResult(iranEncoding.GetBytes(string.Format("{0}{1:yyyyMMddHHmmss}", (char)PosDeviceCommand.SetDateTime, dateTime)));
 
-            if (Hdlc.GetResultType(packet) != PosDeviceResult.Successful)
+            if (GetResultType(packet) != PosDeviceResult.Successful)
                 throw new HardwareException("Set DateTime Error");
         }
         
@@ -163,7 +163,7 @@ namespace TorleTor
         public override void NextRecord()
         {
             var packet = _connection.SendCommandAndGetHdlcResult(new[] { (byte)PosDeviceCommand.NextRecord });
-            if (Hdlc.GetResultType(packet) != PosDeviceResult.Successful)
+            if (GetResultType(packet) != PosDeviceResult.Successful)
             {
                 if (packet.Length != 0 && packet[0] == (char) PosDeviceResult.Dump)
                     throw new HardwareException("Not In Dump Mode Error");
@@ -199,7 +199,7 @@ namespace TorleTor
                                                                                                   (keyType == MifareKeyType.KeyA) ? 'A' : 'B',
                                                                                                   key)));
 
-            if (Hdlc.GetResultType(packet) != PosDeviceResult.Successful)
+            if (GetResultType(packet) != PosDeviceResult.Successful)
                 throw new HardwareException("Set Sector Key Error");
             
             return true;
@@ -213,7 +213,7 @@ namespace TorleTor
         {
             var packet = _connection.SendCommandAndGetHdlcResult(new[] { (byte)PosDeviceCommand.ResetDeviceSaleLimit });
 
-            if (Hdlc.GetResultType(packet) != PosDeviceResult.Successful)
+            if (GetResultType(packet) != PosDeviceResult.Successful)
                 throw new HardwareException("Reset Device Sale Limit Error");
 
             return true;

@@ -9,7 +9,7 @@ namespace TorleTor
         /// Any unlisted state becomes Data_Error, so adding a new ScanState without a case here
         /// reports it to Zk callers as a data error.
         /// </summary>
-        public static ScanStateZk ToScanStateZk(ScanState value)
+        public static ScanStateZk ToScanStateZk(this ScanState value)
         {
             switch (value)
             {
@@ -63,6 +63,18 @@ namespace TorleTor
                     return ScanStateZk.Data_Error;
             }
 
+        }
+
+        /// <summary>
+        /// The inverse of ToScanStateZk: each Zk state maps to the state of the same name, except
+        /// Fail, which becomes Scan_Fail.
+        /// </summary>
+        public static ScanState ToScanState(this ScanStateZk value)
+        {
+            ScanState result;
+            if (value == ScanStateZk.Fail)
+                return ScanState.Scan_Fail;
+            return System.Enum.TryParse(value.ToString(), out result) ? result : ScanState.Data_Error;
         }
     }
 }

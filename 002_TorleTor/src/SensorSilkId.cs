@@ -2909,5 +2909,39 @@ namespace TorleTor
                 return false;
             }
         }
+
+        #region Not supported by this device
+
+        public override SensorRecord EnrollByTemplateEx(int id, byte[] template, EnrollOptions enrollOption)
+        {
+            throw new NotImplementedException();
+        }
+
+        public override byte[] GetFingerPrintImage(ProgressBar progressBar)
+        {
+            throw new NotImplementedException();
+        }
+
+        public override int GetFingerPrintIndex(int userId, byte[] template)
+        {
+            throw new NotImplementedException();
+        }
+
+        public override bool GetUserIdListAsync(out List<SensorUser> users)
+        {
+            throw new NotImplementedException();
+        }
+
+        public override SensorRecord ResetConfigs()
+        {
+            throw new NotImplementedException();
+        }
+
+        public override bool SetDateTime(DateTime dateTime)
+        {
+            throw new NotImplementedException();
+        }
+
+        #endregion
     }
 }

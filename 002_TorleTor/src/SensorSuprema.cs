@@ -62,7 +62,7 @@ namespace TorleTor
                         // On a user cancel the module may still be waiting for a finger, so a
                         // cancel command is sent first. The original exception is always rethrown;
                         // this only resyncs the link.
-                        byte[] cancelResult = _connection.SendCommandAndGetResult("60000000000000000000", SensorPacketSize);
+                        string cancelResult = _connection.SendCommandAndGetResult("60000000000000000000", SensorPacketSize);
                         SensorRecord rec = SensorRecord.Parse(cancelResult);
                         if (rec.ScanState == ScanState.Canceled)
                         {
@@ -110,7 +110,7 @@ namespace TorleTor
                     _connection.ReadTimeout = temp;
                     if (ex is OperationCanceledException)
                     {
-                        byte[] cancelResult = _connection.SendCommandAndGetResult("60000000000000000000", SensorPacketSize);
+                        string cancelResult = _connection.SendCommandAndGetResult("60000000000000000000", SensorPacketSize);
                         SensorRecord rec = SensorRecord.Parse(cancelResult);
                         if (rec.ScanState == ScanState.Canceled)
                         {
@@ -157,7 +157,7 @@ namespace TorleTor
             {
                 try
                 {
-                    byte[] command_result = _connection.SendCommandAndGetResult(format1, SensorPacketSize);
+                    string command_result = _connection.SendCommandAndGetResult(format1, SensorPacketSize);
                     SensorRecord record = SensorRecord.Parse(command_result);
                     if (record.ScanState == ScanState.Success)
                     {
@@ -320,7 +320,7 @@ namespace TorleTor
         private List<int> GetUserIDs()
         {
             string command = "18000000000000000000";
-            byte[] record = _connection.SendCommandAndGetResult(command, SensorPacketSize);
+            string record = _connection.SendCommandAndGetResult(command, SensorPacketSize);
             SensorRecord rec = SensorRecord.Parse(record);
             byte[] result;
             // Each user ID is 4 bytes and the reply ends with a single 10 byte. Param is the user
@@ -446,7 +446,7 @@ namespace TorleTor
         private List<byte[]> GetTemplates(int id)
         {
             string command = "14" + FormatID(id) + "0000000000";
-            byte[] record = _connection.SendCommandAndGetResult(command, SensorPacketSize);
+            string record = _connection.SendCommandAndGetResult(command, SensorPacketSize);
             SensorRecord rec = SensorRecord.Parse(record);
             // Any state other than Not_Found means at least one template follows. Each is framed
             // by its own header, and the last one carries Success.
@@ -522,7 +522,7 @@ namespace TorleTor
             string command = "20000000000000000000";
             try
             {
-                byte[] record = _connection.SendCommandAndGetResult(command, SensorPacketSize);
+                string record = _connection.SendCommandAndGetResult(command, SensorPacketSize);
                 SensorRecord rec = SensorRecord.Parse(record);
                 if (rec.ScanState == ScanState.Success)
                 {
@@ -718,7 +718,7 @@ namespace TorleTor
         {
             string command;
             command = "0100000000" + Format(value) + FormatFlag(id);
-            byte[] record = _connection.SendCommandAndGetResult(command, SensorPacketSize);
+            string record = _connection.SendCommandAndGetResult(command, SensorPacketSize);
             SensorRecord rec = SensorRecord.Parse(record);
             return rec.ScanState;
         }
@@ -733,7 +733,7 @@ namespace TorleTor
             // The parameter ID is carried in the flag byte. The value comes back in the Size field
             // of the reply.
             command = "030000000000000000" + FormatFlag(id);
-            byte[] record = _connection.SendCommandAndGetResult(command, SensorPacketSize);
+            string record = _connection.SendCommandAndGetResult(command, SensorPacketSize);
             SensorRecord rec = SensorRecord.Parse(record);
             return rec.Size;
         }
@@ -742,7 +742,7 @@ namespace TorleTor
             string command = "D000000000000000000000";
             if (checkResult)
             {
-                byte[] record = _connection.SendCommandAndGetResult(command, SensorPacketSize);
+                string record = _connection.SendCommandAndGetResult(command, SensorPacketSize);
                 SensorRecord rec = SensorRecord.Parse(record);
                 // Reset success is reported as Scan_Success, not Success.
                 return rec.ScanState == ScanState.Scan_Success;
@@ -859,7 +859,7 @@ namespace TorleTor
         public override SensorRecord CancelCommand()
         {
             string command = "6000000000000000000000";
-            byte[] record = _connection.SendCommandAndGetResult(command, SensorPacketSize);
+            string record = _connection.SendCommandAndGetResult(command, SensorPacketSize);
             SensorRecord rec = SensorRecord.Parse(record);
             return rec;
         }
@@ -871,7 +871,7 @@ namespace TorleTor
         {
             string command;
             command = "0400000000000000000000";
-            byte[] record = _connection.SendCommandAndGetResult(command, SensorPacketSize);
+            string record = _connection.SendCommandAndGetResult(command, SensorPacketSize);
             SensorRecord rec = SensorRecord.Parse(record);
             // A first reply that is not Success is treated as leftover data. The buffer is cleared
             // and the status is asked once more.
@@ -1071,7 +1071,7 @@ namespace TorleTor
         public override SensorRecord DeleteByScan()
         {
             string command = "1E000000000000000000";
-            byte[] record = _connection.SendCommandAndGetResult(command, SensorPacketSize);
+            string record = _connection.SendCommandAndGetResult(command, SensorPacketSize);
             return SensorRecord.Parse(record);
         }
         public override SensorRecord DeleteByID(int id)
@@ -1079,7 +1079,7 @@ namespace TorleTor
             // Unlike the other ID commands, this one formats the ID with Format, not FormatID.
             string strID = Format(id);
             string command = "16" + strID + "0000000000";
-            byte[] record = _connection.SendCommandAndGetResult(command, SensorPacketSize);
+            string record = _connection.SendCommandAndGetResult(command, SensorPacketSize);
             return SensorRecord.Parse(record);
         }
         public override SensorRecord DeleteTemplate(int id, int index)
@@ -1087,7 +1087,7 @@ namespace TorleTor
             string strID = FormatID(id);
             string strIndex = Format(index);
             string command = "16" + strID + strIndex + "70";
-            byte[] record = _connection.SendCommandAndGetResult(command, SensorPacketSize);
+            string record = _connection.SendCommandAndGetResult(command, SensorPacketSize);
             return SensorRecord.Parse(record);
         }
         public override SensorRecord DeleteTemplate(int id, byte[] template)
@@ -1108,7 +1108,7 @@ namespace TorleTor
         public override SensorRecord DeleteAllTemplates()
         {
             string command = "17000000000000000000";
-            byte[] record = _connection.SendCommandAndGetResult(command, SensorPacketSize);
+            string record = _connection.SendCommandAndGetResult(command, SensorPacketSize);
             return SensorRecord.Parse(record);
         }
 
@@ -1116,7 +1116,7 @@ namespace TorleTor
         {
             // This sends the same command as DeleteAllTemplates.
             string command = "17000000000000000000";
-            byte[] record = _connection.SendCommandAndGetResult(command, SensorPacketSize);
+            string record = _connection.SendCommandAndGetResult(command, SensorPacketSize);
             return SensorRecord.Parse(record);
         }
         public override List<SensorUser> GetUserIDList(ProgressBar progressBar)
@@ -1168,7 +1168,7 @@ namespace TorleTor
         {
             string strID = FormatID(id);
             string command = "19" + strID + "0000000000";
-            byte[] record = _connection.SendCommandAndGetResult(command, SensorPacketSize);
+            string record = _connection.SendCommandAndGetResult(command, SensorPacketSize);
             var rec = SensorRecord.Parse(record);
             // 0 means an unknown ID. -1 means any other state, so callers can tell a failure apart
             // from an empty user.
@@ -1214,7 +1214,7 @@ namespace TorleTor
             template[template.Length - 1] = 10;
             _connection.SendCommand(command);
             _connection.SendData(template);
-            byte[] result = _connection.GetResult(SensorPacketSize);
+            string result = _connection.GetResult(SensorPacketSize);
             return SensorRecord.Parse(result);
         }
         public override byte[] GetFingerPrintImage(ProgressBar progressBar)
@@ -1373,7 +1373,7 @@ namespace TorleTor
             string command = "10" + strID + strTempLen + "00";
             _connection.SendCommand(command);
             _connection.SendData(template);
-            byte[] record = _connection.GetResult(SensorPacketSize);
+            string record = _connection.GetResult(SensorPacketSize);
             return SensorRecord.Parse(record);
         }
         public override bool SetRotation(int degree)
@@ -1514,7 +1514,7 @@ namespace TorleTor
         {
             string command;
             command = "0200000000000000000000";
-            byte[] record = _connection.SendCommandAndGetResult(command, SensorPacketSize);
+            string record = _connection.SendCommandAndGetResult(command, SensorPacketSize);
             SensorRecord rec = SensorRecord.Parse(record);
             return rec.ScanState;
         }
@@ -1530,5 +1530,54 @@ namespace TorleTor
         {
             return new SensorRecord() { DateTime = DateTime.Now, ScanState = ScanState.Success };
         }
+
+        #region Not supported by this device
+
+        public override SensorRecord EnrollByTemplateEx(int id, byte[] template, EnrollOptions enrollOption)
+        {
+            throw new NotImplementedException();
+        }
+
+        public override DateTime GetDateTime()
+        {
+            throw new NotImplementedException();
+        }
+
+        public override int GetFingerPrintIndex(int userId, byte[] template)
+        {
+            throw new NotImplementedException();
+        }
+
+        public override byte[] GetTemplateEx(int userId, int fingerIndex)
+        {
+            throw new NotImplementedException();
+        }
+
+        public override SensorRecord ReadAllUsers(out List<SensorUserZk> result)
+        {
+            throw new NotImplementedException();
+        }
+
+        public override SensorRecord ResetConfigs()
+        {
+            throw new NotImplementedException();
+        }
+
+        public override byte[] ScanImage(ProgressBar progressBar = null)
+        {
+            throw new NotImplementedException();
+        }
+
+        public override bool SetDateTime(DateTime dateTime)
+        {
+            throw new NotImplementedException();
+        }
+
+        public override bool UpdateFirmeWare(byte[] firmWareData, ProgressBar progressBar = null)
+        {
+            throw new NotImplementedException();
+        }
+
+        #endregion
     }
 }

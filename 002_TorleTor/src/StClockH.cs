@@ -460,6 +460,130 @@ namespace TorleTor
             if (!Connected) Connect();
             return GetDeviceInfo(HysoonInfoParameters.Serialnumber);
         }
+
+        #region Not supported by this device
+
+        public override bool BeginBatchUpdate()
+        {
+            throw new NotImplementedException();
+        }
+
+        public override bool CancelBatchUpdate()
+        {
+            throw new NotImplementedException();
+        }
+
+        public override bool DeleteAllUsers()
+        {
+            throw new NotImplementedException();
+        }
+
+        public override bool DeleteUser(long userId)
+        {
+            throw new NotImplementedException();
+        }
+
+        public override bool DeleteUserFaceTemplate(long perno, int fingerIndex)
+        {
+            throw new NotImplementedException();
+        }
+
+        public override bool DeleteUserFingerTemplate(long perno, int fingerIndex)
+        {
+            throw new NotImplementedException();
+        }
+
+        public override bool DeleteUserPalmTemplate(long perno, int fingerIndex)
+        {
+            throw new NotImplementedException();
+        }
+
+        public override bool EndBatchUpdate()
+        {
+            throw new NotImplementedException();
+        }
+
+        public override bool EnrollFinger(int personNo, int fingerNo)
+        {
+            throw new NotImplementedException();
+        }
+
+        public override bool EnrollFinger(long personNo, int fingerNo)
+        {
+            throw new NotImplementedException();
+        }
+
+        public override int GetDeviceCapacity()
+        {
+            throw new NotImplementedException();
+        }
+
+        public override void GetImageFromDevice(string personId, string path)
+        {
+            throw new NotImplementedException();
+        }
+
+        public override bool GetIsItOldOrNot()
+        {
+            throw new NotImplementedException();
+        }
+
+        public override bool GetOnlyUserListAsync(out List<StFaceFingerUserInfo> stFaceUserInfoList)
+        {
+            throw new NotImplementedException();
+        }
+
+        public override List<AccessControlDayZk> GetTimeZoneInfo(int timeZoneIndex)
+        {
+            throw new NotImplementedException();
+        }
+
+        public override int GetUserGroupIndex(long userId)
+        {
+            throw new NotImplementedException();
+        }
+
+        public override StFaceFingerUserInfo GetUserInfo(long userId)
+        {
+            throw new NotImplementedException();
+        }
+
+        public override bool GetUserListAsync(out List<StFaceFingerUserInfo> stFaceUserInfoList)
+        {
+            throw new NotImplementedException();
+        }
+
+        public override bool RefreshData()
+        {
+            throw new NotImplementedException();
+        }
+
+        public override void SendImageToDevice(string personId, string path)
+        {
+            throw new NotImplementedException();
+        }
+
+        public override bool SetUserGroupIndex(long userId, int userGroup)
+        {
+            throw new NotImplementedException();
+        }
+
+        public override bool SetUserInfo(StFaceFingerUserInfo userInfo)
+        {
+            throw new NotImplementedException();
+        }
+
+        public override bool UpdateFirmware(string filePath)
+        {
+            throw new NotImplementedException();
+        }
+
+        public override bool VerifyFinger(int personNo, int fingerNo)
+        {
+            throw new NotImplementedException();
+        }
+
+        #endregion
     }
 
 }

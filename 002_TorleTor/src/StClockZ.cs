@@ -125,6 +125,15 @@ namespace TorleTor
             
         }
 
+        public StClockZ(TCPIPConnection connection, int deviceId)
+        {
+            IpAddress = connection.IP.Trim();
+            DeviceId = deviceId;
+            if (connection.Port > 0) NetPort = connection.Port;
+            SetConnection(connection);
+            _connector = new CZKEMClass();
+        }
+
         #endregion
 
         #region Events
@@ -2360,6 +2369,30 @@ namespace TorleTor
             _connection.CancelOperation();
         }
         #endregion
+
+        #endregion
+
+        #region Not supported by this device
+
+        public override bool DeleteAllUsers()
+        {
+            throw new NotImplementedException();
+        }
+
+        public override bool EnrollFinger(int personNo, int fingerNo)
+        {
+            throw new NotImplementedException();
+        }
+
+        public override bool EnrollFinger(long personNo, int fingerNo)
+        {
+            throw new NotImplementedException();
+        }
+
+        public override bool VerifyFinger(int personNo, int fingerNo)
+        {
+            throw new NotImplementedException();
+        }
 
         #endregion
     }

@@ -31,6 +31,15 @@ namespace TorleTor
             DoCreateFaceZLog = false;
         }
 
+        public StFaceZ(TCPIPConnection connection, int deviceId)
+        {
+            IpAddress = connection.IP.Trim();
+            DeviceId = deviceId;
+            if (connection.Port > 0) NetPort = connection.Port;
+            SetConnection(connection);
+            _connector = new CZKEMClass();
+        }
+
         public bool CheckForInvalidNetwork { get; set; }
 
         public int DeviceId { get; set; }
@@ -1270,7 +1279,7 @@ namespace TorleTor
                 Socket tcpTestSocket;
                 bool isAlive = false;
 
-                using (tcpTestSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp))
+                using (tcpTestSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, System.Net.Sockets.ProtocolType.Tcp))
                 {
                     try
                     {
@@ -2988,5 +2997,14 @@ namespace TorleTor
 
             return _connector?.RefreshData(DeviceId) ?? false;
         }
+
+        #region Not supported by this device
+
+        public override bool DeleteAllUsers()
+        {
+            throw new NotImplementedException();
+        }
+
+        #endregion
     }
 }

@@ -168,7 +168,7 @@ namespace TorleTor
         /// </summary>
         private Socket ConnectSocket()
         {
-            Socket s = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+            Socket s = new Socket(AddressFamily.InterNetwork, SocketType.Stream, System.Net.Sockets.ProtocolType.Tcp);
             string tmp = _host.Trim();
             try
             {
@@ -206,7 +206,7 @@ namespace TorleTor
                 foreach (IPAddress address in hostEntry)
                 {
                     IPEndPoint ipe = new IPEndPoint(address, _port);
-                    Socket tempSocket = new Socket(ipe.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
+                    Socket tempSocket = new Socket(ipe.AddressFamily, SocketType.Stream, System.Net.Sockets.ProtocolType.Tcp);
                     tempSocket.Connect(ipe);
 
                     if (tempSocket.Connected)

@@ -1,0 +1,56 @@
+using System;
+using System.Collections.Generic;
+using TorleTor;
+
+namespace TorleTor.Example
+{
+    /// <summary>
+    /// Makes a device from a kind and an address, runs one job on it and prints what came back:
+    ///   TorleTor.Example.exe clock 127.0.0.1:5005 serial
+    /// </summary>
+    internal static class Program
+    {
+        private static readonly Dictionary<string, Func<string, int, Hardware>> Kinds =
+            new Dictionary<string, Func<string, int, Hardware>>
+            {
+                // An HDLC clock at address 1 talking to the PC at address 2, without a sensor.
+                { "clock", (ip, port) => new Clock(new TCPIPConnection(ip, port, 5000, 5000), ProtocolType.Hdlc, 1, 2, EncryptionMode.None, ProtocolType.Hdlc) },
+            };
+
+        private static readonly Dictionary<string, Func<Hardware, object>> Jobs =
+            new Dictionary<string, Func<Hardware, object>>
+            {
+                { "test", device => device.TestConnection() },
+                { "serial", device => device.GetSerial() },
+                { "datetime", device => ((Device)device).GetDateTime() },
+                { "model", device => ((Device)device).GetModel() },
+                { "firmware", device => ((Device)device).GetFirmwareVersion() },
+            };
+
+        private static int Main(string[] args)
+        {
+            if (args.Length != 3 || !Kinds.ContainsKey(args[0]) || !Jobs.ContainsKey(args[2]))
+            {
+                Console.Error.WriteLine("usage: TorleTor.Example <{0}> <ip:port> <{1}>",
+                    string.Join("|", Kinds.Keys), string.Join("|", Jobs.Keys));
+                return 2;
+            }
+            var address = args[1].Split(':');
+            var device = Kinds[args[0]](address[0], int.Parse(address[1]));
+            try
+            {
+                Console.WriteLine(Jobs[args[2]](device));
+                return 0;
+            }
+            catch (Exception ex)
+            {
+                Console.WriteLine("error: " + ex.Message);
+                return 1;
+            }
+            finally
+            {
+                device.Disconnect();
+            }
+        }
+    }
+}
