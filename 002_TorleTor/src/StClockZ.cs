@@ -132,6 +132,7 @@ namespace TorleTor
             if (connection.Port > 0) NetPort = connection.Port;
             SetConnection(connection);
             _connector = new CZKEMClass();
+            _allRecords = new List<string>();
         }
 
         #endregion
@@ -726,6 +727,9 @@ namespace TorleTor
             {
                 if (_connector.Connect_Net(IpAddress, NetPort))
                 {
+                    // Set before the check, as StFaceZ does: CheckDeviceSecurityInfo calls Connect
+                    // again while Connected is false.
+                    Connected = true;
                     var SerialNumber = string.Empty;
                     if (CheckDeviceSecurityInfo(out SerialNumber))
                     {

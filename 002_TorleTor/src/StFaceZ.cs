@@ -38,6 +38,7 @@ namespace TorleTor
             if (connection.Port > 0) NetPort = connection.Port;
             SetConnection(connection);
             _connector = new CZKEMClass();
+            _allRecords = new List<string>();
         }
 
         public bool CheckForInvalidNetwork { get; set; }

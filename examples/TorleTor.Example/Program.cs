@@ -15,17 +15,33 @@ namespace TorleTor.Example
             {
                 // An HDLC clock at address 1 talking to the PC at address 2, without a sensor.
                 { "clock", (ip, port) => new Clock(new TCPIPConnection(ip, port, 5000, 5000), ProtocolType.Hdlc, 1, 2, EncryptionMode.None, ProtocolType.Hdlc) },
+                // ZK terminals, reached through the zkemkeeper SDK.
+                { "stfacez", (ip, port) => new StFaceZ(new TCPIPConnection(ip, port, 5000, 5000)) },
+                { "stclockz", (ip, port) => new StClockZ(new TCPIPConnection(ip, port, 5000, 5000)) },
             };
 
         private static readonly Dictionary<string, Func<Hardware, object>> Jobs =
             new Dictionary<string, Func<Hardware, object>>
             {
+                { "connect", device => { device.Connect(); return device.Connected; } },
                 { "test", device => device.TestConnection() },
                 { "serial", device => device.GetSerial() },
                 { "datetime", device => ((Device)device).GetDateTime() },
                 { "model", device => ((Device)device).GetModel() },
                 { "firmware", device => ((Device)device).GetFirmwareVersion() },
+                { "platform", device => ((dynamic)device).GetPlatform() },
+                { "capacity", device => ((dynamic)device).GetDeviceCapacity() },
+                { "users", device => ((dynamic)device).GetUserList().Count },
+                { "records", device => device.IsEmpty() ? 0 : CountRecords(device) },
             };
+
+        private static int CountRecords(Hardware device)
+        {
+            var count = 0;
+            for (; !device.IsEmpty(); device.NextRecord())
+                if (device.GetRecord() != null) count++;
+            return count;
+        }
 
         private static int Main(string[] args)
         {

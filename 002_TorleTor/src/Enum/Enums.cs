@@ -662,15 +662,15 @@ namespace TorleTor
 
     public enum ZKTDeviceInfo
     {
-        Language,
+        Language = 0,
     }
 
     public enum ZKTVFStatus
     {
-        FaceCapacity,
-        NumberOfFingerprintTemplatesInDevice,
-        NumberOfFaces,
-        NumberOfAttendanceRecords,
+        FaceCapacity = 0,
+        NumberOfFingerprintTemplatesInDevice = 1,
+        NumberOfFaces = 2,
+        NumberOfAttendanceRecords = 3,
     }
 
     public enum ZkLanguages
