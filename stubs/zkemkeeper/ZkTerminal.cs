@@ -1,6 +1,6 @@
 // The plain simulated terminal behind the zkemkeeper stand-in: what the SDK calls read and write,
 // kept in an XML settings file so that a second run sees what the first wrote. The file is named
-// by the environment variable ZKEMKEEPER_TERMINAL; without it, terminal.xml in the program's folder
+// by the environment variable ZKEMKEEPER_TERMINAL; without it, zkterminal.xml in the program's folder
 // (copied from stubs/zkemkeeper) is used.
 using System;
 using System.Collections.Generic;
@@ -92,7 +92,7 @@ namespace zkemkeeper
             {
                 var path = Environment.GetEnvironmentVariable("ZKEMKEEPER_TERMINAL");
                 return string.IsNullOrEmpty(path)
-                    ? Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "terminal.xml")
+                    ? Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "zkterminal.xml")
                     : path;
             }
         }

@@ -13,7 +13,7 @@ namespace ClockUpdater.Tests
 
         public FaceZkUpdateTests()
         {
-            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "terminal.xml"), _terminal);
+            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "zkterminal.xml"), _terminal);
             Environment.SetEnvironmentVariable("ZKEMKEEPER_TERMINAL", _terminal);
         }
 

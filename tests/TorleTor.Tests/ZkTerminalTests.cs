@@ -23,8 +23,8 @@ namespace TorleTor.Tests
         public ZkTerminalTests()
         {
             Directory.CreateDirectory(_folder);
-            var terminal = Path.Combine(_folder, "terminal.xml");
-            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "terminal.xml"), terminal);
+            var terminal = Path.Combine(_folder, "zkterminal.xml");
+            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "zkterminal.xml"), terminal);
             Environment.SetEnvironmentVariable("ZKEMKEEPER_TERMINAL", terminal);
         }
 

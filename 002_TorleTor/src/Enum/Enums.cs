@@ -565,24 +565,24 @@ namespace TorleTor
 
     public enum StESeyeBackupMode
     {
-        All,
-        FaceData,
-        CardData,
-        PasswordData,
-        AllFingerPrint,
-        DepartmentType_16,
-        UnknownData_17,
-        FingerPrintNo1,
-        FingerPrintNo2,
-        FingerPrintNo3,
-        FingerPrintNo4,
-        FingerPrintNo5,
-        FingerPrintNo6,
-        FingerPrintNo7,
-        FingerPrintNo8,
-        FingerPrintNo9,
-        FingerPrintNo10,
-        Department,
+        FingerPrintNo1 = 0,
+        FingerPrintNo2 = 1,
+        FingerPrintNo3 = 2,
+        FingerPrintNo4 = 3,
+        FingerPrintNo5 = 4,
+        FingerPrintNo6 = 5,
+        FingerPrintNo7 = 6,
+        FingerPrintNo8 = 7,
+        FingerPrintNo9 = 8,
+        FingerPrintNo10 = 9,
+        All = 10,
+        FaceData = 11,
+        CardData = 12,
+        PasswordData = 13,
+        AllFingerPrint = 14,
+        Department = 15,
+        DepartmentType_16 = 16,
+        UnknownData_17 = 17,
     }
 
     public enum StESeyeEnrollResultCode
@@ -773,9 +773,9 @@ namespace TorleTor
 
     public enum StESeyeStatusParameters
     {
-        UserSize,
-        FPSize,
-        FaceSize,
+        UserSize = 0,
+        FPSize = 1,
+        FaceSize = 2,
     }
 
     public enum StESeyeRemoteEnrollErrorCode
