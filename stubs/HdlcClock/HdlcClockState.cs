@@ -1,0 +1,155 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Xml.Serialization;
+using TorleTor;
+
+namespace HdlcClock
+{
+    /// <summary>
+    /// One attendance record: the 14 bytes the clock hands out are the 5-byte user number, the
+    /// date and time from a 2-digit year (Gregorian below 50), the in/out and absence byte, the
+    /// finger/card/camera byte and an XOR checksum.
+    /// </summary>
+    public class HdlcRecord
+    {
+        public long Id;
+        public DateTime Time;
+        public byte IoFlags;
+        public byte SourceFlags;
+
+        public byte[] ToBytes()
+        {
+            var bytes = Hdlc.Int64ToBytes(Id).Take(5)
+                .Concat(new[] { (byte)(Time.Year - 2000), (byte)Time.Month, (byte)Time.Day, (byte)Time.Hour, (byte)Time.Minute, (byte)Time.Second, IoFlags, SourceFlags })
+                .ToList();
+            bytes.Add(bytes.Aggregate((byte)0, (sum, b) => (byte)(sum ^ b)));
+            return bytes.ToArray();
+        }
+    }
+
+    public class HdlcUser
+    {
+        public long Id;
+        public string CardId = "";
+        public string FirstName = "";
+        public string LastName = "";
+        public int SectionId;
+        public int FingerprintCount;
+        public bool GetIoImage;
+        public bool Manager;
+        public bool IsIoAllowed;
+
+        /// <summary>
+        /// From an add/update command: the number at 1, card at 6, first name at 16 and last name
+        /// at 56, fingerprint count at 116, section at 117 and the three flags at 122.
+        /// </summary>
+        public static HdlcUser FromCommand(byte[] command)
+        {
+            return new HdlcUser
+            {
+                Id = Hdlc.BytesToInt64(command, 1, 5),
+                CardId = command[6] == 0 ? "" : Encoding.ASCII.GetString(command, 6, 10),
+                FirstName = Encoding.UTF8.GetString(command, 16, 40).TrimEnd('\0'),
+                LastName = Encoding.UTF8.GetString(command, 56, 60).TrimEnd('\0'),
+                FingerprintCount = command[116],
+                SectionId = Hdlc.BytesToInt32(command, 117, 4),
+                GetIoImage = command[122] != 0,
+                Manager = command[123] != 0,
+                IsIoAllowed = command[124] != 0
+            };
+        }
+
+        /// <summary>
+        /// The 134-byte answer to a user query.
+        /// </summary>
+        public byte[] ToReply()
+        {
+            var reply = new byte[134];
+            Array.Copy(Hdlc.Int64ToBytes(Id), 0, reply, 0, 5);
+            Encoding.ASCII.GetBytes(CardId).CopyTo(reply, 5);
+            var first = Encoding.UTF8.GetBytes(FirstName);
+            Array.Copy(first, 0, reply, 15, Math.Min(39, first.Length));
+            var last = Encoding.UTF8.GetBytes(LastName);
+            Array.Copy(last, 0, reply, 55, Math.Min(59, last.Length));
+            Array.Copy(Hdlc.Int32ToBytes(SectionId), 0, reply, 115, 4);
+            reply[119] = (byte)FingerprintCount;
+            reply[120] = (byte)(GetIoImage ? 1 : 0);
+            reply[121] = (byte)(Manager ? 1 : 0);
+            reply[122] = (byte)(IsIoAllowed ? 1 : 0);
+            return reply;
+        }
+    }
+
+    public class HdlcParameter
+    {
+        public int Id;
+        public byte[] Value;
+    }
+
+    /// <summary>
+    /// What the simulated clock holds, kept in an XML settings file so that a second run sees what
+    /// the first wrote.
+    /// </summary>
+    public class HdlcClockState
+    {
+        public string Model = "ST_Elite";
+        public string FirmwareVersion = "";
+        public uint SerialNumber;
+        public uint StzPassword;
+        /// <summary>Clock time less PC time, in seconds.</summary>
+        public long ClockOffsetSeconds;
+        public int ReadPointer;
+        public List<HdlcRecord> Records = new List<HdlcRecord>();
+        public List<HdlcUser> Users = new List<HdlcUser>();
+        public List<HdlcParameter> Parameters = new List<HdlcParameter>();
+        /// <summary>The last firmware image programmed, whole.</summary>
+        public byte[] Firmware;
+
+        [XmlIgnore]
+        public string FilePath;
+
+        [XmlIgnore]
+        public DateTime Now => DateTime.Now.AddSeconds(ClockOffsetSeconds);
+
+        public void SetTime(DateTime time)
+        {
+            ClockOffsetSeconds = (long)(time - DateTime.Now).TotalSeconds;
+        }
+
+        public byte[] GetParameter(int id)
+        {
+            return Parameters.Find(p => p.Id == id)?.Value;
+        }
+
+        public void SetParameter(int id, byte[] value)
+        {
+            Parameters.RemoveAll(p => p.Id == id);
+            Parameters.Add(new HdlcParameter { Id = id, Value = value });
+        }
+
+        public HdlcUser FindUser(long id)
+        {
+            return Users.Find(u => u.Id == id);
+        }
+
+        public static HdlcClockState Load(string path)
+        {
+            using (var stream = File.OpenRead(path))
+            {
+                var state = (HdlcClockState)new XmlSerializer(typeof(HdlcClockState)).Deserialize(stream);
+                state.FilePath = path;
+                return state;
+            }
+        }
+
+        public void Save()
+        {
+            if (FilePath == null) return;
+            using (var stream = File.Create(FilePath))
+                new XmlSerializer(typeof(HdlcClockState)).Serialize(stream, this);
+        }
+    }
+}
