@@ -28,6 +28,9 @@ namespace HdlcClock
         private int _lastBatch;
         private bool _stzLoggedIn;
         private readonly List<byte> _firmware = new List<byte>();
+        private HdlcTemplate _templateFirstHalf;
+        private long _templateUser;
+        private StringBuilder _validCards;
 
         public HdlcClockServer(int port, HdlcClockState state)
         {
@@ -73,7 +76,13 @@ namespace HdlcClock
                 {
                     while ((b = stream.ReadByte()) >= 0)
                     {
-                        if (frame.Count == 0 && b != 0x7E) continue;
+                        if (frame.Count == 0 && b != 0x7E)
+                        {
+                            var raw = ValidCardsText((byte)b);
+                            if (raw != null)
+                                stream.Write(raw, 0, raw.Length);
+                            continue;
+                        }
                         frame.Add((byte)b);
                         if (b != 0x7E || frame.Count < 3) continue;
                         HdlcPacket packet;
@@ -105,6 +114,35 @@ namespace HdlcClock
             }
         }
 
+        /// <summary>
+        /// After ALST the valid cards come as plain text outside frames: chunks of cards, each
+        /// ended by CR and LF, closed by a 2-digit check and ';' (answered N in a frame), until SUB (1A) ends
+        /// the list. A card may run on from one chunk into the next; the EEEE... card marks the
+        /// end of the list.
+        /// </summary>
+        private byte[] ValidCardsText(byte b)
+        {
+            if (_validCards == null)
+                return null;
+            lock (_lock)
+            {
+                if (b == 0x1A)
+                {
+                    _state.ValidCards = _validCards.ToString()
+                        .Split(new[] { '\n', '\r' }, StringSplitOptions.RemoveEmptyEntries)
+                        .Where(card => card.Trim('E').Length > 0).ToList();
+                    _validCards = null;
+                    _state.Save();
+                    return null;
+                }
+                _validCards.Append((char)b);
+                if (b != ';')
+                    return null;
+                _validCards.Length -= 3;
+                return new HdlcPacket(new[] { (byte)'N' }, ClockAddress, PcAddress).GetHdlcBytes();
+            }
+        }
+
         private static byte[] Result(HdlcResults result)
         {
             return new[] { (byte)result };
@@ -117,6 +155,12 @@ namespace HdlcClock
         {
             var code = command[0];
             var answer = new List<byte[]>();
+            if (Encoding.ASCII.GetString(command) == "ALST")
+            {
+                _validCards = new StringBuilder();
+                answer.Add(Encoding.ASCII.GetBytes("OK"));
+                return answer;
+            }
             switch (code)
             {
                 case 0x01:
@@ -164,6 +208,18 @@ namespace HdlcClock
                 case (byte)HdlcCommandTypes.DeleteEmployee:
                     var removed = _state.Users.RemoveAll(u => u.Id == Hdlc.BytesToInt64(command, 1, 5));
                     answer.Add(Result(removed > 0 ? HdlcResults.Success : HdlcResults.NoData));
+                    break;
+                case (byte)HdlcCommands.FingerImage2:
+                    answer.Add(AddTemplate(command));
+                    break;
+                case (byte)HdlcCommands.GetFingerTemplate:
+                    answer.AddRange(GetTemplate(command));
+                    break;
+                case (byte)HdlcCommands.DeleteFinger:
+                case (byte)HdlcCommands.DeleteAllFinger:
+                    var owner = _state.FindUser(Hdlc.BytesToInt64(command, 1, 5));
+                    var deleted = owner?.Templates.RemoveAll(t => code == (byte)HdlcCommands.DeleteAllFinger || t.FingerprintId == command[6]) ?? 0;
+                    answer.Add(Result(deleted > 0 ? HdlcResults.Success : HdlcResults.NoData));
                     break;
                 case 0xF0:
                     answer.Add(Program(command));
@@ -249,6 +305,48 @@ namespace HdlcClock
                 return Result(HdlcResults.NoData);
             // An indexed read names its index after the parameter, as the write did.
             return command.Length > 2 && value.Length > 0 && value[0] == command[2] ? value.Skip(1).ToArray() : value;
+        }
+
+        /// <summary>
+        /// 46 00, the user, fingerprint number, index and the template's first 192 bytes; then
+        /// 46 01 and the other 192, which complete the template.
+        /// </summary>
+        private byte[] AddTemplate(byte[] command)
+        {
+            if (command[1] == 0)
+            {
+                var user = _state.FindUser(Hdlc.BytesToInt64(command, 2, 5));
+                if (user == null)
+                    return Result(HdlcResults.NoData);
+                _templateUser = user.Id;
+                _templateFirstHalf = new HdlcTemplate { FingerprintId = command[7], Index = command[8], Data = command.Skip(9).Take(192).ToArray() };
+                return Result(HdlcResults.Success);
+            }
+            var template = _templateFirstHalf;
+            var owner = _state.FindUser(_templateUser);
+            if (template == null || owner == null)
+                return Result(HdlcResults.Error);
+            template.Data = template.Data.Concat(command.Skip(2).Take(192)).ToArray();
+            owner.Templates.RemoveAll(t => t.Index == template.Index);
+            owner.Templates.Add(template);
+            _templateFirstHalf = null;
+            return Result(HdlcResults.Success);
+        }
+
+        /// <summary>
+        /// 45, the user and a template index: two packets, the quality, fingerprint number and
+        /// first half, then a byte and the second half.
+        /// </summary>
+        private IEnumerable<byte[]> GetTemplate(byte[] command)
+        {
+            var template = _state.FindUser(Hdlc.BytesToInt64(command, 1, 5))?.Templates.Find(t => t.Index == command[6]);
+            if (template == null)
+            {
+                yield return Result(HdlcResults.NoData);
+                yield break;
+            }
+            yield return new byte[] { 100, (byte)template.FingerprintId }.Concat(template.Data.Take(192)).ToArray();
+            yield return new byte[] { 0 }.Concat(template.Data.Skip(192)).ToArray();
         }
 
         /// <summary>

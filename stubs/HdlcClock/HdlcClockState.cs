@@ -41,6 +41,7 @@ namespace HdlcClock
         public bool GetIoImage;
         public bool Manager;
         public bool IsIoAllowed;
+        public List<HdlcTemplate> Templates = new List<HdlcTemplate>();
 
         /// <summary>
         /// From an add/update command: the number at 1, card at 6, first name at 16 and last name
@@ -79,8 +80,21 @@ namespace HdlcClock
             reply[120] = (byte)(GetIoImage ? 1 : 0);
             reply[121] = (byte)(Manager ? 1 : 0);
             reply[122] = (byte)(IsIoAllowed ? 1 : 0);
+            // Bit n of the mask marks fingerprint n as enrolled.
+            var mask = Templates.Aggregate(0, (bits, t) => bits | (1 << t.FingerprintId));
+            Array.Copy(Hdlc.Int32ToBytes(mask), 0, reply, 127, 2);
             return reply;
         }
+    }
+
+    /// <summary>
+    /// One 384-byte fingerprint template of a user, under its fingerprint number and index.
+    /// </summary>
+    public class HdlcTemplate
+    {
+        public int FingerprintId;
+        public int Index;
+        public byte[] Data;
     }
 
     public class HdlcParameter
@@ -105,6 +119,7 @@ namespace HdlcClock
         public List<HdlcRecord> Records = new List<HdlcRecord>();
         public List<HdlcUser> Users = new List<HdlcUser>();
         public List<HdlcParameter> Parameters = new List<HdlcParameter>();
+        public List<string> ValidCards = new List<string>();
         /// <summary>The last firmware image programmed, whole.</summary>
         public byte[] Firmware;
 

@@ -107,6 +107,40 @@ namespace TorleTor.Tests
         }
 
         [Fact]
+        public void AddsGetsListsAndDeletesTemplates()
+        {
+            _state.Users.Add(new HdlcUser { Id = 600, FirstName = "Sina" });
+            var clock = NewClock();
+            var template = Enumerable.Range(0, 384).Select(i => (byte)(i % 251)).ToArray();
+            ScanState scan;
+            Assert.Equal(HdlcResults.Success, clock.AddTemplateStVision(600, 3, 0, template, out scan));
+
+            int fingerprintId, quality;
+            byte[] data;
+            Assert.Equal(HdlcResults.Success, clock.GetTemplate(600, 0, out fingerprintId, out data, out quality));
+            Assert.Equal(3, fingerprintId);
+            Assert.Equal(template, data);
+            EmployeeRecord user;
+            Assert.True(clock.GetUserInfo(600, out user));
+            Assert.True(user.Fingerprints[3]);
+
+            Assert.Equal(HdlcResults.Success, clock.DeleteTemplate(600, 3, out scan));
+            Assert.Equal(HdlcResults.NoData, clock.DeleteAllTemplates(600, out scan));
+            Assert.Empty(_state.Users.Single().Templates);
+        }
+
+        [Fact]
+        public void TakesTheValidCards()
+        {
+            var cards = Enumerable.Range(1, 40).Select(i => (12345600 + i).ToString()).ToList();
+            Assert.True(NewClock().SendValidCards(cards.ToList()));
+            // The list ends with a SUB byte that no answer follows.
+            for (var wait = 0; wait < 50 && _state.ValidCards.Count == 0; wait++)
+                System.Threading.Thread.Sleep(100);
+            Assert.Equal(cards, _state.ValidCards);
+        }
+
+        [Fact]
         public void KeepsTheSettingsItIsGiven()
         {
             var clock = NewClock();
