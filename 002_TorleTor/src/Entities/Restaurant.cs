@@ -30,34 +30,14 @@ namespace TorleTor
     }
 
     /// <summary>
-    /// A person's card, the meals the card is allowed, and a reservation for each day of the week.
+    /// A card and the meals it is allowed.
     /// </summary>
-    public class RestaurantPersonWeekReserveData
-    {
-        private readonly RestaurantDayReserveData[] _days = new RestaurantDayReserveData[7];
-
-        public RestaurantPersonWeekReserveData()
-        {
-            for (int i = 0; i < _days.Length; i++)
-                _days[i] = new RestaurantDayReserveData();
-        }
-
-        public string CardNo { get; set; }
-        public bool HasMeal1Access { get; set; }
-        public bool HasMeal2Access { get; set; }
-        public bool HasMeal3Access { get; set; }
-        public bool HasMeal4Access { get; set; }
-        public bool HasMeal5Access { get; set; }
-        public int MaxRepeatCount { get; set; }
-
-        public RestaurantDayReserveData this[DayOfWeek day]
-        {
-            get { return _days[(int)day]; }
-        }
-    }
-
     public class RestaurantValidList
     {
+        protected RestaurantValidList()
+        {
+        }
+
         /// <summary>
         /// A card from a plain valid-card list may eat every meal.
         /// </summary>
@@ -73,6 +53,27 @@ namespace TorleTor
         public bool HasMeal3Access { get; set; }
         public bool HasMeal4Access { get; set; }
         public bool HasMeal5Access { get; set; }
+    }
+
+    /// <summary>
+    /// A person's card, the meals the card is allowed, and a reservation for each day of the week.
+    /// </summary>
+    public class RestaurantPersonWeekReserveData : RestaurantValidList
+    {
+        private readonly RestaurantDayReserveData[] _days = new RestaurantDayReserveData[7];
+
+        public RestaurantPersonWeekReserveData()
+        {
+            for (int i = 0; i < _days.Length; i++)
+                _days[i] = new RestaurantDayReserveData();
+        }
+
+        public int MaxRepeatCount { get; set; }
+
+        public RestaurantDayReserveData this[DayOfWeek day]
+        {
+            get { return _days[(int)day]; }
+        }
     }
 
     public class RestaurantMealData
