@@ -19,7 +19,7 @@ namespace TorleTor.Example
                 { "stfacez", (ip, port) => new StFaceZ(new TCPIPConnection(ip, port, 5000, 5000)) },
                 { "stclockz", (ip, port) => new StClockZ(new TCPIPConnection(ip, port, 5000, 5000)) },
                 // The Face122 terminal, reached through StESeyeDLL.
-                { "steseye", (ip, port) => new StESeye(new TCPIPConnection(ip, port, 5000, 5000)) { NetPort = port } },
+                { "steseye", (ip, port) => new StESeye(new TCPIPConnection(ip, port, 5000, 5000)) },
             };
 
         private static readonly Dictionary<string, Func<Hardware, object>> Jobs =

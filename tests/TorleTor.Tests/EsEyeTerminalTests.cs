@@ -51,7 +51,7 @@ namespace TorleTor.Tests
             Assert.Throws<InvalidCredentialException>(() => device.Connect());
             Assert.False(device.Connected);
 
-            var elsewhere = new StESeye(new TCPIPConnection("127.0.0.1", 5006, 3000, 3000)) { IsClientMode = true, NetPort = 5006 };
+            var elsewhere = new StESeye(new TCPIPConnection("127.0.0.1", 5006, 3000, 3000)) { IsClientMode = true };
             Assert.Throws<HardwareException>(() => elsewhere.Connect());
         }
 
