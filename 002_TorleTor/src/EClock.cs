@@ -117,6 +117,7 @@ namespace TorleTor
                 Clock.GetDeviceStatus(DeviceId, 3, ref count);
                 return count;
             }
+            set { throw new NotImplementedException(); }
         }
 
         /// <summary>
@@ -2616,6 +2617,85 @@ namespace TorleTor
                 var methodName = stackTrace.GetFrame(1).GetMethod().Name;
             }
         }
+
+        #region Not supported by this device
+
+        public override bool BeginBatchUpdate()
+        {
+            throw new NotImplementedException();
+        }
+
+        public override bool CancelBatchUpdate()
+        {
+            throw new NotImplementedException();
+        }
+
+        public override bool DeleteUserPalmTemplate(long perno, int fingerIndex)
+        {
+            throw new NotImplementedException();
+        }
+
+        public override bool EndBatchUpdate()
+        {
+            throw new NotImplementedException();
+        }
+
+        public override bool EnrollFinger(int personNo, int fingerNo)
+        {
+            throw new NotImplementedException();
+        }
+
+        public override void GetImageFromDevice(string personId, string path)
+        {
+            throw new NotImplementedException();
+        }
+
+        public override bool GetIsItOldOrNot()
+        {
+            throw new NotImplementedException();
+        }
+
+        public override List<AccessControlDayZk> GetTimeZoneInfo(int timeZoneIndex)
+        {
+            throw new NotImplementedException();
+        }
+
+        public override int GetUserGroupIndex(long userId)
+        {
+            throw new NotImplementedException();
+        }
+
+        public override bool RefreshData()
+        {
+            throw new NotImplementedException();
+        }
+
+        public override void SendImageToDevice(string personId, string path)
+        {
+            throw new NotImplementedException();
+        }
+
+        public override bool SetUserGroupIndex(long userId, int userGroup)
+        {
+            throw new NotImplementedException();
+        }
+
+        public override bool SetUserInfo(StFaceFingerUserInfo userInfo)
+        {
+            throw new NotImplementedException();
+        }
+
+        public override bool UpdateFirmware(string filePath)
+        {
+            throw new NotImplementedException();
+        }
+
+        public override bool VerifyFinger(int personNo, int fingerNo)
+        {
+            throw new NotImplementedException();
+        }
+
+        #endregion
 
         /// <summary>
         /// The SDK calls behind the daily and weekly schedules are not known here, so these are

@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using System.Security.Authentication;
 using FP_CLOCKLib;
@@ -133,86 +132,5 @@ namespace TorleTor
         {
             return StFaceType.EClock_E512;
         }
-
-        #region Not supported by this device
-
-        public override bool BeginBatchUpdate()
-        {
-            throw new NotImplementedException();
-        }
-
-        public override bool CancelBatchUpdate()
-        {
-            throw new NotImplementedException();
-        }
-
-        public override bool DeleteUserPalmTemplate(long perno, int fingerIndex)
-        {
-            throw new NotImplementedException();
-        }
-
-        public override bool EndBatchUpdate()
-        {
-            throw new NotImplementedException();
-        }
-
-        public override bool EnrollFinger(int personNo, int fingerNo)
-        {
-            throw new NotImplementedException();
-        }
-
-        public override int EnrolledFingerPrintCount { set { throw new NotImplementedException(); } }
-
-        public override void GetImageFromDevice(string personId, string path)
-        {
-            throw new NotImplementedException();
-        }
-
-        public override bool GetIsItOldOrNot()
-        {
-            throw new NotImplementedException();
-        }
-
-        public override List<AccessControlDayZk> GetTimeZoneInfo(int timeZoneIndex)
-        {
-            throw new NotImplementedException();
-        }
-
-        public override int GetUserGroupIndex(long userId)
-        {
-            throw new NotImplementedException();
-        }
-
-        public override bool RefreshData()
-        {
-            throw new NotImplementedException();
-        }
-
-        public override void SendImageToDevice(string personId, string path)
-        {
-            throw new NotImplementedException();
-        }
-
-        public override bool SetUserGroupIndex(long userId, int userGroup)
-        {
-            throw new NotImplementedException();
-        }
-
-        public override bool SetUserInfo(StFaceFingerUserInfo userInfo)
-        {
-            throw new NotImplementedException();
-        }
-
-        public override bool UpdateFirmware(string filePath)
-        {
-            throw new NotImplementedException();
-        }
-
-        public override bool VerifyFinger(int personNo, int fingerNo)
-        {
-            throw new NotImplementedException();
-        }
-
-        #endregion
     }
 }
