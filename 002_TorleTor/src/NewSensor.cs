@@ -22,20 +22,7 @@ namespace TorleTor
 
         protected string MakeLittleEndian(string s)
         {
-            return MakeLittleEndian(s, 4);
-        }
-
-        private string MakeLittleEndian(string s, int length)
-        {
-            s = s.PadLeft(length * 2, '0');
-            var result = string.Empty;
-
-            for (var i = s.Length - 1; i > 0; i = i - 2)
-            {
-                result += s.Substring(i - 1, 2);
-            }
-
-            return result;
+            return Sensor.MakeLittleEndian(s, 4);
         }
 
         protected string Format(int input)
@@ -45,7 +32,7 @@ namespace TorleTor
 
         protected string FormatFlag(int input)
         {
-            return MakeLittleEndian(Convert.ToString(input, 16), 1);
+            return Sensor.MakeLittleEndian(Convert.ToString(input, 16), 1);
         }
 
         public virtual void ApplySettings()

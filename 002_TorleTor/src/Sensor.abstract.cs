@@ -215,7 +215,7 @@ namespace TorleTor
             return MakeLittleEndian(s, 4);
         }
 
-        private string MakeLittleEndian(string s, int length)
+        internal static string MakeLittleEndian(string s, int length)
         {
             s = s.PadLeft(length * 2, '0');
             var result = string.Empty;
