@@ -224,6 +224,7 @@ namespace ClockUpdater
         {
             OnCheckedClocks(clock =>
             {
+                clock.Connect();
                 var serial = clock.GetSerial();
                 if (!string.IsNullOrEmpty(serial) && !_serials.Contains(serial))
                     _serials.Add(serial);
@@ -271,8 +272,8 @@ namespace ClockUpdater
                 string message;
                 if (SelectedSoftware == Software.DumpService)
                 {
-                    var from = DateTime.Parse(_fromDate.Text + " " + _fromTime.Text, CultureInfo.InvariantCulture);
-                    var to = DateTime.Parse(_toDate.Text + " " + _toTime.Text, CultureInfo.InvariantCulture);
+                    var from = PersianToDateTime(_fromDate.Text, _fromTime.Text);
+                    var to = PersianToDateTime(_toDate.Text, _toTime.Text);
                     message = NewDataAccess().UpdateRecords(from, to, ChosenClockIp(), _startIndex.Text);
                 }
                 else
@@ -282,6 +283,16 @@ namespace ClockUpdater
                 }
                 return string.IsNullOrEmpty(message) ? "done" : message;
             });
+        }
+
+        /// <summary>
+        /// The Records tab's boxes hold Persian dates (yyyy/MM/dd) and times (HH:mm).
+        /// </summary>
+        private static DateTime PersianToDateTime(string date, string time)
+        {
+            var d = date.Split('/').Select(int.Parse).ToArray();
+            var t = time.Split(':').Select(int.Parse).ToArray();
+            return new PersianCalendar().ToDateTime(d[0], d[1], d[2], t[0], t[1], 0, 0);
         }
 
         private void Analyse()

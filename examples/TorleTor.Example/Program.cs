@@ -53,10 +53,13 @@ namespace TorleTor.Example
                     string.Join("|", Kinds.Keys), string.Join("|", Jobs.Keys));
                 return 2;
             }
-            var address = args[1].Split(':');
-            var device = Kinds[args[0]](address[0], int.Parse(address[1]));
+            Hardware device = null;
             try
             {
+                var address = args[1].Split(':');
+                if (address.Length != 2)
+                    throw new FormatException("the address is ip:port");
+                device = Kinds[args[0]](address[0], int.Parse(address[1]));
                 Console.WriteLine(Jobs[args[2]](device));
                 return 0;
             }
@@ -67,7 +70,7 @@ namespace TorleTor.Example
             }
             finally
             {
-                device.Disconnect();
+                device?.Disconnect();
             }
         }
     }

@@ -1,3 +1,5 @@
+// State of the HDLC clock stand-in (stubs/HdlcClock), which stands for a clock that can't be had
+// here: its records, users, templates, valid cards and parameters, kept in an XML file.
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -2,6 +2,9 @@ using System;
 using System.Data;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
+using ClockUpdater.Utills;
 using Microsoft.Win32;
 using MySql.Data.MySqlClient;
 using SqlServerStandIn;
@@ -185,6 +188,29 @@ namespace ClockUpdater.Tests
             dump.RestoreDumpServiceRecords();
             Assert.Contains("-- @ip0 = 127.0.0.1", SqlLog);
             Assert.False(File.Exists("DumpServiceRestorePoint.dll"));
+        }
+
+        [Fact]
+        public void DumpServiceFixFromTheWindowTakesTheRecordsTabsPersianDates()
+        {
+            Data("Hardware", "name,ip,port,active,type,DeviceId,password", "Gate,127.0.0.1,5005,true,elite,1,12");
+            var log = new System.Collections.Generic.List<string>();
+            Utils.MessageLogged += log.Add;
+            using (var form = new MainForm())
+            {
+                T Field<T>(string name) => (T)typeof(MainForm).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form);
+                void Press(string name) => typeof(MainForm).GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(form, null);
+                form.Show();
+                Field<ComboBox>("_software").SelectedItem = Software.DumpService;
+                Field<TextBox>("_connectionString").Text = $"Server=127.0.0.1,{_sqlServer.Port};Database=Dump;User Id=site;Password=site;Connect Timeout=5";
+                Press("ListClocks");
+                Field<CheckedListBox>("_clocks").SetItemChecked(0, true);
+                Press("UpdateRecords");
+            }
+            Utils.MessageLogged -= log.Add;
+            Assert.Contains(log, line => line.EndsWith("Fix record dates: done"));
+            Assert.Contains("set @beginDateTime = '2025-03-20 00:00'", SqlLog);
+            Assert.Contains("set @endDateTime = '2025-04-20 23:59'", SqlLog);
         }
 
         [Fact]
