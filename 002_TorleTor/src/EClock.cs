@@ -1230,6 +1230,12 @@ namespace TorleTor
             }
             return false;
         }
+        public override bool SetUserInfo(StFaceFingerUserInfo userInfo)
+        {
+            if (!Connected) Connect();
+            return DeviceName.Contains("_E512") ? SetUserInfo_E512(userInfo) : SetUserInfo1(userInfo);
+        }
+
         public bool SetUserInfo1(StFaceFingerUserInfo userInfo)
         {
             int enrollNumber = (int)userInfo.Id;
@@ -2676,11 +2682,6 @@ namespace TorleTor
         }
 
         public override bool SetUserGroupIndex(long userId, int userGroup)
-        {
-            throw new NotImplementedException();
-        }
-
-        public override bool SetUserInfo(StFaceFingerUserInfo userInfo)
         {
             throw new NotImplementedException();
         }

@@ -20,12 +20,15 @@ namespace TorleTor.Example
                 { "stclockz", (ip, port) => new StClockZ(new TCPIPConnection(ip, port, 5000, 5000)) },
                 // The Face122 terminal, reached through StESeyeDLL.
                 { "steseye", (ip, port) => new StESeye(new TCPIPConnection(ip, port, 5000, 5000)) },
+                // E500 and E512 clocks, reached through FP_CLOCKLib, with password 0.
+                { "eclock500", (ip, port) => new EClock_E500(new TCPIPConnection(ip, port, 5000, 5000), 0) },
+                { "eclock512", (ip, port) => new EClock_E512(new TCPIPConnection(ip, port, 5000, 5000), 0) },
             };
 
         private static readonly Dictionary<string, Func<Hardware, object>> Jobs =
             new Dictionary<string, Func<Hardware, object>>
             {
-                { "connect", device => { device.Connect(); return device.Connected; } },
+                { "connect", device => { device.Connect(); return ((dynamic)device).Connected; } },
                 { "test", device => device.TestConnection() },
                 { "serial", device => device.GetSerial() },
                 { "datetime", device => ((Device)device).GetDateTime() },
