@@ -129,9 +129,15 @@ namespace TorleTor
                     }
                     strUID = strUID.Trim();
 
-                    // In the string-ID branch the enrollment data is read but no user is added to
-                    // the list, so the result is empty on such devices.
                     iRet = FKAttendDLL.FK_GetEnrollData_StringID(FKAttendDLL.nCommHandleIndex, strUID, BackupNumber, ref Pri, mbytCurEnrollData, ref Pwd);
+
+                    long userId;
+                    // A string ID that is not numeric leaves the user's Id as 0, as in the records.
+                    long.TryParse(strUID, out userId);
+                    userList.Add(new StFaceFingerUserInfo
+                    {
+                        Id = userId, FaceDataBytes = mbytCurEnrollData.ToArray(), Privilege = Pri, Password = Pwd.ToString()
+                    });
                 }
             }
             else

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using TorleTor;
 
 namespace TorleTor.Example
@@ -23,6 +24,8 @@ namespace TorleTor.Example
                 // E500 and E512 clocks, reached through FP_CLOCKLib, with password 0.
                 { "eclock500", (ip, port) => new EClock_E500(new TCPIPConnection(ip, port, 5000, 5000), 0) },
                 { "eclock512", (ip, port) => new EClock_E512(new TCPIPConnection(ip, port, 5000, 5000), 0) },
+                // The Hysoon terminal, reached through FKAttendDLL; this constructor takes port 5005.
+                { "stclockh", (ip, port) => new StClockH(new TCPIPConnection(ip, port, 5000, 5000)) },
             };
 
         private static readonly Dictionary<string, Func<Hardware, object>> Jobs =
@@ -32,6 +35,8 @@ namespace TorleTor.Example
                 { "test", device => device.TestConnection() },
                 { "serial", device => device.GetSerial() },
                 { "datetime", device => ((Device)device).GetDateTime() },
+                { "setdatetime", device => { ((Device)device).SetDateTime(DateTime.Now); return ((Device)device).GetDateTime(); } },
+                { "enable", device => { ((dynamic)device).ChangeDeviceAbility(true); return "enabled"; } },
                 { "model", device => ((Device)device).GetModel() },
                 { "firmware", device => ((Device)device).GetFirmwareVersion() },
                 { "platform", device => ((dynamic)device).GetPlatform() },
@@ -48,12 +53,50 @@ namespace TorleTor.Example
             return count;
         }
 
+        /// <summary>
+        /// Classes that are not a Hardware, each with its own branch: (ip, port, job) to what came back.
+        /// </summary>
+        private static readonly Dictionary<string, Func<string, int, string, object>> OwnBranches =
+            new Dictionary<string, Func<string, int, string, object>>
+            {
+                { "uhf", Uhf },
+            };
+
+        /// <summary>
+        /// The UHF reader is not a Hardware: connect, its firmware, or the tags it reports for a
+        /// few seconds after Start, each the first time it is seen.
+        /// </summary>
+        private static object Uhf(string ip, int port, string job)
+        {
+            using (var reader = new UHFControler(ip, port))
+            {
+                if (!reader.Connect())
+                    throw new Exception(reader.ErrorMessage);
+                if (job == "connect")
+                    return true;
+                if (job == "firmware")
+                    return reader.GetDeviceInfo();
+                var seen = new HashSet<string>();
+                reader.GetRecordRaised += (sender, e) =>
+                {
+                    lock (seen)
+                        if (seen.Add(e.RecordData.Data))
+                            Console.WriteLine(e.RecordData.Data + " " + e.RecordData.DateTime);
+                };
+                reader.Start();
+                System.Threading.Thread.Sleep(3000);
+                reader.Disconnect();
+                lock (seen)
+                    return seen.Count + " tags";
+            }
+        }
+
         private static int Main(string[] args)
         {
-            if (args.Length != 3 || !Kinds.ContainsKey(args[0]) || !Jobs.ContainsKey(args[2]))
+            if (args.Length != 3 || !OwnBranches.ContainsKey(args[0]) && (!Kinds.ContainsKey(args[0]) || !Jobs.ContainsKey(args[2])))
             {
                 Console.Error.WriteLine("usage: TorleTor.Example <{0}> <ip:port> <{1}>",
-                    string.Join("|", Kinds.Keys), string.Join("|", Jobs.Keys));
+                    string.Join("|", Kinds.Keys.Concat(OwnBranches.Keys)), string.Join("|", Jobs.Keys));
                 return 2;
             }
             Hardware device = null;
@@ -62,6 +105,11 @@ namespace TorleTor.Example
                 var address = args[1].Split(':');
                 if (address.Length != 2)
                     throw new FormatException("the address is ip:port");
+                if (OwnBranches.ContainsKey(args[0]))
+                {
+                    Console.WriteLine(OwnBranches[args[0]](address[0], int.Parse(address[1]), args[2]));
+                    return 0;
+                }
                 device = Kinds[args[0]](address[0], int.Parse(address[1]));
                 Console.WriteLine(Jobs[args[2]](device));
                 return 0;
