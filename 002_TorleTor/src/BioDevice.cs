@@ -650,7 +650,7 @@ namespace TorleTor
 
                     ret = 0;
                     // The upper product is a pointer
-                    var logRecordsPtr = new IntPtr(logRecords.ToInt32() + totalLogRecordsRetreived * Marshal.SizeOf(typeof(BSSDK.BSLogRecord)));
+                    var logRecordsPtr = IntPtr.Add(logRecords, totalLogRecordsRetreived * Marshal.SizeOf(typeof(BSSDK.BSLogRecord)));
 
                     // Read data
                     ret = (totalLogRecordsRetreived == 0) ? BSSDK.BS_ReadLog(_handle, from, to, ref logReadCount, logRecordsPtr) :  BSSDK.BS_ReadNextLog(_handle, from, to, ref logReadCount, logRecordsPtr);
@@ -671,7 +671,7 @@ namespace TorleTor
                     try
                     {
                         var bufferTemp = (BSSDK.BSLogRecord)Marshal.PtrToStructure
-                                                            (new IntPtr(logRecords.ToInt32() + i *
+                                                            (IntPtr.Add(logRecords, i *
                                                             Marshal.SizeOf(typeof(BSSDK.BSLogRecord))), typeof(BSSDK.BSLogRecord));
 
                         //ye = 55 ==> tnaevent-in=0,tnaevent-out=1

@@ -26,6 +26,8 @@ namespace TorleTor.Example
                 { "eclock512", (ip, port) => new EClock_E512(new TCPIPConnection(ip, port, 5000, 5000), 0) },
                 // The Hysoon terminal, reached through FKAttendDLL; this constructor takes port 5005.
                 { "stclockh", (ip, port) => new StClockH(new TCPIPConnection(ip, port, 5000, 5000)) },
+                // A BioStation, reached through BSSDK.
+                { "bio", (ip, port) => new BioDevice(new TCPIPConnection(ip, port, 5000, 5000)) },
             };
 
         private static readonly Dictionary<string, Func<Hardware, object>> Jobs =
@@ -35,7 +37,7 @@ namespace TorleTor.Example
                 { "test", device => device.TestConnection() },
                 { "serial", device => device.GetSerial() },
                 { "datetime", device => ((Device)device).GetDateTime() },
-                { "setdatetime", device => { ((Device)device).SetDateTime(DateTime.Now); return ((Device)device).GetDateTime(); } },
+                { "setdatetime", device => { device.Connect(); ((Device)device).SetDateTime(DateTime.Now); return ((Device)device).GetDateTime(); } },
                 { "enable", device => { ((dynamic)device).ChangeDeviceAbility(true); return "enabled"; } },
                 { "model", device => ((Device)device).GetModel() },
                 { "firmware", device => ((Device)device).GetFirmwareVersion() },
@@ -43,6 +45,10 @@ namespace TorleTor.Example
                 { "capacity", device => ((dynamic)device).GetDeviceCapacity() },
                 { "users", device => ((dynamic)device).GetUserList().Count },
                 { "records", device => device.IsEmpty() ? 0 : CountRecords(device) },
+                { "deleterecords", device => { device.Connect(); return ((dynamic)device).DeleteAllRecords(); } },
+                // Reads the device's IP configuration and writes it back in server mode, server port
+                // 5100; the model read first gives the device id the configuration is addressed to.
+                { "config", device => { ((Device)device).GetModel(); return ((dynamic)device).WriteConfig(true, 5100); } },
             };
 
         private static int CountRecords(Hardware device)
