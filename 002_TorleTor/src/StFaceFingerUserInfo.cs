@@ -209,9 +209,56 @@ namespace TorleTor
             return true;
         }
 
+        /// <summary>
+        /// F110, F710 and F710N write the user as the face terminal's SetEmployee takes it: the
+        /// fields that Parse reads back from its replies. Any other format is the plain ToString.
+        /// </summary>
         public string ToString(string format, IFormatProvider formatProvider)
         {
-            return string.Empty;
+            if (format != "F110" && format != "F710" && format != "F710N")
+                return ToString();
+            var faceUser = this as StFaceUserInfo;
+            var text = new System.Text.StringBuilder()
+                .AppendFormat(DataFieldFormat, FaceIdUtilities.IdToken, Id)
+                .AppendFormat(DataFieldFormat, FaceIdUtilities.NameToken, UserName)
+                .AppendFormat(DataFieldFormat, FaceIdUtilities.CardNumberToken, CardNumber)
+                .AppendFormat(DataFieldFormat, FaceIdUtilities.AuthorityToken, AuthorityText(Authority))
+                .AppendFormat(DataFieldFormat, FaceIdUtilities.CheckTypeToken, CheckTypeText(faceUser?.CheckmethodType ?? FaceIdCheckmethodType.None))
+                .AppendFormat(DataFieldFormat, FaceIdUtilities.OpenDoorTypeToken, CheckTypeText(faceUser?.OpenDoorType ?? FaceIdCheckmethodType.None))
+                .AppendFormat(DataFieldFormat, FaceIdUtilities.PasswordToken, Password);
+            foreach (var face in FaceData)
+                text.AppendFormat(DataFieldFormat, FaceIdUtilities.FaceDataToken, face);
+            return text.ToString();
+        }
+
+        /// <summary>The authority codes that Parse reads.</summary>
+        private static string AuthorityText(FaceIdAuthority authority)
+        {
+            switch (authority)
+            {
+                case FaceIdAuthority.AttendanceOnly:
+                    return "0X55";
+                case FaceIdAuthority.AccessControlOnly:
+                    return "0XAA";
+                case FaceIdAuthority.Others:
+                    return "0XFF";
+                default:
+                    return "0X0";
+            }
+        }
+
+        /// <summary>The check and door-opening types as the tokens that Parse looks for.</summary>
+        private static string CheckTypeText(FaceIdCheckmethodType type)
+        {
+            if (type.HasFlag(FaceIdCheckmethodType.BothFaceAndCard))
+                return FaceIdUtilities.FaceToken + "&" + FaceIdUtilities.CardToken;
+            var tokens = new List<string>();
+            if (type.HasFlag(FaceIdCheckmethodType.Card)) tokens.Add(FaceIdUtilities.CardToken);
+            if (type.HasFlag(FaceIdCheckmethodType.Face)) tokens.Add(FaceIdUtilities.FaceToken);
+            if (type.HasFlag(FaceIdCheckmethodType.Photo)) tokens.Add(FaceIdUtilities.PhotoToken);
+            if (type.HasFlag(FaceIdCheckmethodType.Number)) tokens.Add(FaceIdUtilities.NumberToken);
+            if (type.HasFlag(FaceIdCheckmethodType.Password)) tokens.Add(FaceIdUtilities.PasswordToken);
+            return string.Join("|", tokens);
         }
 
         public static int[] bytesToInt(byte[] src, int offset)

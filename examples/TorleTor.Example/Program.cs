@@ -28,6 +28,8 @@ namespace TorleTor.Example
                 { "stclockh", (ip, port) => new StClockH(new TCPIPConnection(ip, port, 5000, 5000)) },
                 // A BioStation, reached through BSSDK.
                 { "bio", (ip, port) => new BioDevice(new TCPIPConnection(ip, port, 5000, 5000)) },
+                // The ST-Face 110/710 terminal, reached through HwDevComm.
+                { "stface", (ip, port) => new StFace(new TCPIPConnection(ip, port, 5000, 5000), port) },
             };
 
         private static readonly Dictionary<string, Func<Hardware, object>> Jobs =
@@ -44,6 +46,19 @@ namespace TorleTor.Example
                 { "platform", device => ((dynamic)device).GetPlatform() },
                 { "capacity", device => ((dynamic)device).GetDeviceCapacity() },
                 { "users", device => ((dynamic)device).GetUserList().Count },
+                // Writes a made-up user 9 and reads it back.
+                { "setuser", device =>
+                    {
+                        ((dynamic)device).SetUserInfo(new StFaceUserInfo { Id = 9, UserName = "Example", CardNumber = "909", CheckmethodType = FaceIdCheckmethodType.Card });
+                        var user = ((dynamic)device).GetUserInfo(9L);
+                        return user.Id + " " + user.UserName + " " + user.CardNumber + " " + user.CheckmethodType;
+                    } },
+                { "deleteuser", device => ((dynamic)device).DeleteUser(9L) },
+                { "devicetype", device => ((dynamic)device).GetDeviceType() },
+                { "daylight", device => ((dynamic)device).SetDayLightSaving(true) && ((dynamic)device).GetDayLightSaving() },
+                { "workcodes", device => ((dynamic)device).SetWorkCode(new Dictionary<int, string> { { 1, "Office" }, { 2, "Mission" } })
+                                         && ((dynamic)device).SetWorkStatus(new Dictionary<int, string> { { 1, "In" }, { 2, "Out" } }) },
+                { "pictures", device => ((dynamic)device).GetSecurityPictures(DateTime.Today, FaceIdSecurityPictureType.Success).Count },
                 { "records", device => device.IsEmpty() ? 0 : CountRecords(device) },
                 { "deleterecords", device => { device.Connect(); return ((dynamic)device).DeleteAllRecords(); } },
                 // Reads the device's IP configuration and writes it back in server mode, server port
@@ -60,13 +75,52 @@ namespace TorleTor.Example
         }
 
         /// <summary>
-        /// Classes that are not a Hardware, each with its own branch: (ip, port, job) to what came back.
+        /// Classes that are not a Hardware, each with its own branch: (address, job) to what came back.
         /// </summary>
-        private static readonly Dictionary<string, Func<string, int, string, object>> OwnBranches =
-            new Dictionary<string, Func<string, int, string, object>>
+        private static readonly Dictionary<string, Func<string, string, object>> OwnBranches =
+            new Dictionary<string, Func<string, string, object>>
             {
-                { "uhf", Uhf },
+                { "uhf", (address, job) => Uhf(Ip(address), Port(address), job) },
+                { "file", File },
             };
+
+        private static string Ip(string address)
+        {
+            var parts = address.Split(':');
+            if (parts.Length != 2)
+                throw new FormatException("the address is ip:port");
+            return parts[0];
+        }
+
+        private static int Port(string address)
+        {
+            Ip(address);
+            return int.Parse(address.Split(':')[1]);
+        }
+
+        /// <summary>
+        /// A record file: "records" reads it through FileClock, a FileRecordType name through StFile.
+        /// </summary>
+        private static object File(string path, string job)
+        {
+            if (job != "records")
+            {
+                List<ClockRecord> records;
+                new StFile().GetRecordsFromFile(path, (TorleTor.Enum.FileRecordType)System.Enum.Parse(typeof(TorleTor.Enum.FileRecordType), job), out records);
+                return string.Join(Environment.NewLine, records.Select(r => r.ID + " " + r.DateTime.ToString("yyyy-MM-dd HH:mm:ss") + " " + r.IOType));
+            }
+            using (var clock = new FileClock(path))
+            {
+                clock.Connect();
+                var lines = new List<string>();
+                for (; !clock.IsEmpty(); clock.NextRecord())
+                {
+                    var record = (ClockRecord)clock.GetRecord();
+                    lines.Add(record.ID + " " + record.DateTime.ToString("yyyy-MM-dd HH:mm:ss") + " " + record.IOType);
+                }
+                return string.Join(Environment.NewLine, lines);
+            }
+        }
 
         /// <summary>
         /// The UHF reader is not a Hardware: connect, its firmware, or the tags it reports for a
@@ -101,22 +155,19 @@ namespace TorleTor.Example
         {
             if (args.Length != 3 || !OwnBranches.ContainsKey(args[0]) && (!Kinds.ContainsKey(args[0]) || !Jobs.ContainsKey(args[2])))
             {
-                Console.Error.WriteLine("usage: TorleTor.Example <{0}> <ip:port> <{1}>",
+                Console.Error.WriteLine("usage: TorleTor.Example <{0}> <ip:port, or a file path for file> <{1}, or a FileRecordType for file>",
                     string.Join("|", Kinds.Keys.Concat(OwnBranches.Keys)), string.Join("|", Jobs.Keys));
                 return 2;
             }
             Hardware device = null;
             try
             {
-                var address = args[1].Split(':');
-                if (address.Length != 2)
-                    throw new FormatException("the address is ip:port");
                 if (OwnBranches.ContainsKey(args[0]))
                 {
-                    Console.WriteLine(OwnBranches[args[0]](address[0], int.Parse(address[1]), args[2]));
+                    Console.WriteLine(OwnBranches[args[0]](args[1], args[2]));
                     return 0;
                 }
-                device = Kinds[args[0]](address[0], int.Parse(address[1]));
+                device = Kinds[args[0]](Ip(args[1]), Port(args[1]));
                 Console.WriteLine(Jobs[args[2]](device));
                 return 0;
             }
