@@ -177,12 +177,11 @@ namespace TorleTor
         }
 
         /// <summary>
-        /// Passes the template index, not the id, as the user id, and returns only the first
-        /// template.
+        /// Returns only the user's first template; the module keeps one a user.
         /// </summary>
         public override byte[] GetUserTemplate(int id, int templateIndex)
         {
-            return GetUserTemplates(templateIndex)?[0];
+            return GetUserTemplates(id)?[0];
         }
 
         public override List<byte[]> GetUserTemplates(int id)

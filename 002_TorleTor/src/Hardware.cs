@@ -114,6 +114,7 @@ public class Hardware : IDisposable, IHardware
                 _protocol = new SilkProtocol();
                 break;
             case ProtocolType.Fuge:
+            case ProtocolType.FugeF:
                 _protocol = new FugeProtocol();
                 break;
             default:

@@ -1076,8 +1076,7 @@ namespace TorleTor
         }
         public override SensorRecord DeleteByID(int id)
         {
-            // Unlike the other ID commands, this one formats the ID with Format, not FormatID.
-            string strID = Format(id);
+            string strID = FormatID(id);
             string command = "16" + strID + "0000000000";
             string record = _connection.SendCommandAndGetResult(command, SensorPacketSize);
             return SensorRecord.Parse(record);

@@ -34,8 +34,7 @@ namespace TorleTor
 
             outPacket[0] = (byte)0x70;
             outPacket[1] = Convert.ToByte(command.Substring(0, 2), 16);
-            // For these command codes, fields 2 to 5 are parsed as hex; for other commands they
-            // are decimal, so "12" becomes 12, not 0x12.
+            // Fields 2 to 5 are hex, as Format and FormatID write them.
             if (outPacket[1] == (byte)0x24 ||
                 outPacket[1] == (byte)0x89 ||
                 outPacket[1] == (byte)0x15 ||
@@ -64,10 +63,10 @@ namespace TorleTor
             }
             else
             {
-                outPacket[2] = Convert.ToByte(command.Substring(2, 2), 10);
-                outPacket[3] = Convert.ToByte(command.Substring(4, 2), 10);
-                outPacket[4] = Convert.ToByte(command.Substring(6, 2), 10);
-                outPacket[5] = Convert.ToByte(command.Substring(8, 2), 10);
+                outPacket[2] = Convert.ToByte(command.Substring(2, 2), 16);
+                outPacket[3] = Convert.ToByte(command.Substring(4, 2), 16);
+                outPacket[4] = Convert.ToByte(command.Substring(6, 2), 16);
+                outPacket[5] = Convert.ToByte(command.Substring(8, 2), 16);
             }
 
             outPacket[6] = Convert.ToByte(command.Substring(10, 2), 16);

@@ -56,10 +56,10 @@ namespace TorleTor
             }
 			else
 			{
-                bPackArray[2] = Convert.ToByte(command.Substring(2, 2), 10);
-                bPackArray[3] = Convert.ToByte(command.Substring(4, 2), 10);
-                bPackArray[4] = Convert.ToByte(command.Substring(6, 2), 10);
-                bPackArray[5] = Convert.ToByte(command.Substring(8, 2), 10);
+                bPackArray[2] = Convert.ToByte(command.Substring(2, 2), 16);
+                bPackArray[3] = Convert.ToByte(command.Substring(4, 2), 16);
+                bPackArray[4] = Convert.ToByte(command.Substring(6, 2), 16);
+                bPackArray[5] = Convert.ToByte(command.Substring(8, 2), 16);
 			}
             bPackArray[6] = Convert.ToByte(command.Substring(10, 2), 16);
             bPackArray[7] = Convert.ToByte(command.Substring(12, 2), 16);

@@ -1896,7 +1896,7 @@ namespace TorleTor
 
         public override List<SensorUser> GetUserIDList(ProgressBar progressBar)
         {
-            throw new NotImplementedException();
+            return GetUserIDsEx(progressBar);
         }
 
         public override List<SensorUser> GetUserIDList()
@@ -2393,7 +2393,6 @@ namespace TorleTor
 
         public override void ApplySettings()
         {
-            throw new NotImplementedException();
         }
 
         #endregion

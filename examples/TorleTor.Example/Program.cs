@@ -16,6 +16,11 @@ namespace TorleTor.Example
             {
                 // An HDLC clock at address 1 talking to the PC at address 2, without a sensor.
                 { "clock", (ip, port) => new Clock(new TCPIPConnection(ip, port, 5000, 5000), ProtocolType.Hdlc, 1, 2, EncryptionMode.None, ProtocolType.Hdlc) },
+                // HDLC clocks with their fingerprint module; the Elite one carries a Fuge module.
+                { "clock-suprema", (ip, port) => new Clock(new TCPIPConnection(ip, port, 5000, 5000), ProtocolType.Hdlc, 1, 2, EncryptionMode.None, ProtocolType.Suprema) },
+                { "clock-zk", (ip, port) => new Clock(new TCPIPConnection(ip, port, 5000, 5000), ProtocolType.Hdlc, 1, 2, EncryptionMode.None, ProtocolType.Zk) },
+                { "clock-silkid", (ip, port) => new Clock(new TCPIPConnection(ip, port, 5000, 5000), ProtocolType.Hdlc, 1, 2, EncryptionMode.None, ProtocolType.SilkId) },
+                { "elite-fuge", (ip, port) => new StEliteClock(new TCPIPConnection(ip, port, 5000, 5000), ProtocolType.Hdlc, 2, ProtocolType.Fuge, string.Empty) },
                 // ZK terminals, reached through the zkemkeeper SDK.
                 { "stfacez", (ip, port) => new StFaceZ(new TCPIPConnection(ip, port, 5000, 5000)) },
                 { "stclockz", (ip, port) => new StClockZ(new TCPIPConnection(ip, port, 5000, 5000)) },
@@ -60,11 +65,50 @@ namespace TorleTor.Example
                                          && ((dynamic)device).SetWorkStatus(new Dictionary<int, string> { { 1, "In" }, { 2, "Out" } }) },
                 { "pictures", device => ((dynamic)device).GetSecurityPictures(DateTime.Today, FaceIdSecurityPictureType.Success).Count },
                 { "records", device => device.IsEmpty() ? 0 : CountRecords(device) },
+                // The fingerprint module: each job connects to it, runs and hands it back to the clock.
+                { "sensor-connect", device => OnSensor(device, sensor => sensor.GetType().Name) },
+                { "sensor-users", device => OnSensor(device, sensor => string.Join(" ", sensor.GetUserIDList().Select(u => u.UserId + ":" + sensor.GetUserTemplatesCount(u.UserId)))) },
+                { "sensor-enroll", device => OnSensor(device, sensor => sensor.EnrollByTemplate(21, MadeUpTemplate(21), EnrollOptions.Add_New).ScanState) },
+                { "sensor-scan", device => OnSensor(device, sensor => sensor.EnrollByScan(22, EnrollOptions.Add_New).ScanState) },
+                { "sensor-template", device => OnSensor(device, sensor => BitConverter.ToString(sensor.GetUserTemplate(21, 0).Take(8).ToArray())) },
+                { "sensor-identify", device => OnSensor(device, sensor => { var result = sensor.Identify(); return result.ScanState + " " + result.ID + " " + result.Param; }) },
+                { "sensor-verify", device => OnSensor(device, sensor => sensor.Verify(21).ScanState) },
+                { "sensor-delete", device => OnSensor(device, sensor => sensor.DeleteByID(21).ScanState) },
+                { "sensor-deleteall", device => OnSensor(device, sensor => sensor.DeleteAllTemplates().ScanState) },
+                { "sensor-baudrate", device => OnSensor(device, sensor => sensor.SetBaudRate(115200) + " " + (sensor is SensorSuprema ? sensor.FindBaudRate() : ((dynamic)sensor).GetBaudRate())) },
                 { "deleterecords", device => { device.Connect(); return ((dynamic)device).DeleteAllRecords(); } },
                 // Reads the device's IP configuration and writes it back in server mode, server port
                 // 5100; the model read first gives the device id the configuration is addressed to.
                 { "config", device => { ((Device)device).GetModel(); return ((dynamic)device).WriteConfig(true, 5100); } },
             };
+
+        /// <summary>
+        /// Connects to the clock's fingerprint module, runs the job on it and hands it back. A Fuge
+        /// module has no Restart or Prepare, so it is switched over directly.
+        /// </summary>
+        private static object OnSensor(Hardware device, Func<Sensor, object> job)
+        {
+            var clock = (Clock)device;
+            var fuge = clock.Sensor is FugeSensor;
+            if (!(fuge ? clock.SwitchFPMBetweenMainboardAndPC(true) : clock.ConnectToSensor()))
+                throw new Exception("the fingerprint module did not connect");
+            try
+            {
+                return job(clock.Sensor);
+            }
+            finally
+            {
+                if (fuge)
+                    clock.SwitchFPMBetweenMainboardAndPC(false);
+                else
+                    clock.DisconnectFromSensor();
+            }
+        }
+
+        private static byte[] MadeUpTemplate(int user)
+        {
+            return Enumerable.Range(0, Sensor.TemplateSize).Select(i => (byte)(i * 7 + user)).ToArray();
+        }
 
         private static int CountRecords(Hardware device)
         {

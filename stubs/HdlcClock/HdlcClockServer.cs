@@ -31,6 +31,7 @@ namespace HdlcClock
         private HdlcTemplate _templateFirstHalf;
         private long _templateUser;
         private StringBuilder _validCards;
+        private bool _fingerToPc;
 
         public HdlcClockServer(int port, HdlcClockState state)
         {
@@ -78,6 +79,16 @@ namespace HdlcClock
                     {
                         if (frame.Count == 0 && b != 0x7E)
                         {
+                            if (_validCards == null && _fingerToPc)
+                            {
+                                // While the fingerprint module is switched to the PC, its packets come outside frames.
+                                lock (_lock)
+                                {
+                                    FingerModule.For(_state.FingerModule).Serve(stream, (byte)b);
+                                    _state.Save();
+                                }
+                                continue;
+                            }
                             var raw = ValidCardsText((byte)b);
                             if (raw != null)
                                 stream.Write(raw, 0, raw.Length);
@@ -223,6 +234,11 @@ namespace HdlcClock
                     break;
                 case 0xF0:
                     answer.Add(Program(command));
+                    break;
+                case 0x52:
+                    // 52 01 switches the fingerprint module to the PC, 52 00 back to the clock.
+                    _fingerToPc = command.Length > 1 && command[1] == 0x01;
+                    answer.Add(Result(HdlcResults.Ok));
                     break;
                 default:
                     answer.Add(Result(HdlcResults.Error));

@@ -124,6 +124,8 @@ namespace HdlcClock
         public List<string> ValidCards = new List<string>();
         /// <summary>The last firmware image programmed, whole.</summary>
         public byte[] Firmware;
+        /// <summary>The fingerprint module that command 0x52 switches to the PC.</summary>
+        public FingerModuleState FingerModule = new FingerModuleState();
 
         [XmlIgnore]
         public string FilePath;
