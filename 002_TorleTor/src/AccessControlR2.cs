@@ -783,8 +783,8 @@ namespace TorleTor
                 {
                     result.Add(response[i]);
                 }
-                // The next request starts from the last index received.
-                sFrom = result[result.Count - 1];
+                // The next request starts one past the last index received.
+                sFrom = (byte)(result[result.Count - 1] + 1);
             }
             return result;
         }

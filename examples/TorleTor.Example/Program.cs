@@ -21,6 +21,12 @@ namespace TorleTor.Example
                 { "clock-zk", (ip, port) => new Clock(new TCPIPConnection(ip, port, 5000, 5000), ProtocolType.Hdlc, 1, 2, EncryptionMode.None, ProtocolType.Zk) },
                 { "clock-silkid", (ip, port) => new Clock(new TCPIPConnection(ip, port, 5000, 5000), ProtocolType.Hdlc, 1, 2, EncryptionMode.None, ProtocolType.SilkId) },
                 { "elite-fuge", (ip, port) => new StEliteClock(new TCPIPConnection(ip, port, 5000, 5000), ProtocolType.Hdlc, 2, ProtocolType.Fuge, string.Empty) },
+                // Devices that speak HDLC with their own commands, and clocks with their own records.
+                { "accesscontrol", (ip, port) => new AccessControlR2(new TCPIPConnection(ip, port, 5000, 5000)) },
+                { "pos", (ip, port) => new PosDevice(new TCPIPConnection(ip, port, 5000, 5000)) },
+                { "gps", (ip, port) => new GpsCollectorClock(new TCPIPConnection(ip, port, 5000, 5000), ProtocolType.Hdlc, 1, 2, EncryptionMode.None, ProtocolType.Hdlc) },
+                { "restaurant", (ip, port) => new RestaurantClock(new TCPIPConnection(ip, port, 5000, 5000), ProtocolType.Hdlc, 2, ProtocolType.Hdlc) },
+                { "tehran", (ip, port) => new TehranCardCollectorClock(new TCPIPConnection(ip, port, 5000, 5000), ProtocolType.Hdlc, 1, 2, EncryptionMode.None, ProtocolType.Hdlc) },
                 // ZK terminals, reached through the zkemkeeper SDK.
                 { "stfacez", (ip, port) => new StFaceZ(new TCPIPConnection(ip, port, 5000, 5000)) },
                 { "stclockz", (ip, port) => new StClockZ(new TCPIPConnection(ip, port, 5000, 5000)) },
@@ -65,6 +71,62 @@ namespace TorleTor.Example
                                          && ((dynamic)device).SetWorkStatus(new Dictionary<int, string> { { 1, "In" }, { 2, "Out" } }) },
                 { "pictures", device => ((dynamic)device).GetSecurityPictures(DateTime.Today, FaceIdSecurityPictureType.Success).Count },
                 { "records", device => device.IsEmpty() ? 0 : CountRecords(device) },
+                // Access control: made-up users 101 and 102, time zones and holiday tables 1 and 2.
+                { "ac-dump", device => { List<byte[]> bad; return string.Join(" ", ((AccessControlR2)device).Dump(0, 100, out bad).Select(r => r.ID + "@" + r.DateTime.ToString("HH:mm"))); } },
+                { "ac-users", device =>
+                    {
+                        var ac = (AccessControlR2)device;
+                        ac.CreateUser(new AccessControlUser(0, 101, 1111, new DateTime(2025, 1, 1), new DateTime(2025, 12, 30), 1));
+                        ac.CreateUser(new AccessControlUser(0, 102, 2222, new DateTime(2025, 1, 1), new DateTime(2026, 6, 30), 2));
+                        return string.Join(" ", ac.GetUsersList().Select(u => u.Index + ":" + u.Code));
+                    } },
+                { "ac-user", device => { var user = ((AccessControlR2)device).GetUserDataByCode(101); return user == null ? "no user 101" : user.Code + " " + user.Password + " " + user.ValidUntil.ToString("yyyy-MM-dd") + " tz" + user.TimeZoneId; } },
+                { "ac-deleteuser", device => ((AccessControlR2)device).DeleteUserByCode(101) },
+                { "ac-timezones", device =>
+                    {
+                        var ac = (AccessControlR2)device;
+                        ac.CreateTimeZone(new AccessControlTimeZone(1, 1));
+                        ac.CreateTimeZone(new AccessControlTimeZone(2, 2));
+                        return string.Join(" ", ac.GetTimeZonesList()) + " / holiday table of 2: " + ac.GetTimeZone(2).HolidayTableIndex;
+                    } },
+                { "ac-holidays", device =>
+                    {
+                        var ac = (AccessControlR2)device;
+                        ac.CreateHolidayTable(new AccessControlHolidayTable { Index = 1 });
+                        ac.CreateHolidayTable(new AccessControlHolidayTable { Index = 2 });
+                        return string.Join(" ", ac.GetHolidayTablesList());
+                    } },
+                { "ac-events", device => { int capacity, used, read, write; ((AccessControlR2)device).GetEventsMemoryStatus(out capacity, out used, out read, out write); return capacity + " " + used + " " + read + " " + write; } },
+                { "ac-deleteevents", device => ((AccessControlR2)device).DeleteAllEvents() },
+                { "ac-parameters", device =>
+                    {
+                        var ac = (AccessControlR2)device;
+                        ac.SetDayLightSaving(true);
+                        ac.SetAddress(5);
+                        ac.SetBaudRate(19200);
+                        ac.SetCalendarType(DateType.Solar);
+                        return ac.GetDayLightSaving() + " " + ac.GetAddress() + " " + ac.GetBaudRate() + " " + ac.GetCalendarType();
+                    } },
+                // POS terminal.
+                { "pos-terminal", device => { int group, terminal; ((PosDevice)device).GetTerminalInfo(out group, out terminal); return group + " " + terminal; } },
+                { "pos-card", device => { long uid, credit; var pos = (PosDevice)device; return pos.GetCardUId(out uid) + " " + uid + " " + pos.GetCardCredit(out credit) + " " + credit; } },
+                { "pos-decrement", device => ((PosDevice)device).DecrementCredit(150) },
+                { "pos-sale", device => { long total; int count; return ((PosDevice)device).GetSaleInfo(out total, out count) + " " + total + " " + count; } },
+                { "pos-sectorkey", device => ((PosDevice)device).SetSectorKey(3, MifareKeyType.KeyA, "A0A1A2A3A4A5") },
+                { "pos-resetlimit", device => ((PosDevice)device).ResetDeviceSaleLimit() },
+                // GPS collector and restaurant clocks.
+                { "gps-config", device => { int address; return ((GpsCollectorClock)device).GetConfiguration(out address); } },
+                { "restaurant-menu", device => ((RestaurantClock)device).SendDayMealsData(new RestaurantDayMealsData
+                    {
+                        CompanyName = "Example Co",
+                        DayOfWeek = DayOfWeek.Saturday,
+                        MealsData = new[]
+                        {
+                            new RestaurantMealData { MealName = "Lunch", Food1Name = "Rice", Food2Name = "Kebab", Food3Name = "Soup", Dessert1Name = "Salad", Dessert2Name = "Yogurt", StartTime = "12:00", EndTime = "14:00" },
+                            new RestaurantMealData { MealName = "Dinner", Food1Name = "Pasta", Food2Name = "Fish", Food3Name = "Stew", Dessert1Name = "Fruit", Dessert2Name = "Tea", StartTime = "19:00", EndTime = "21:00" }
+                        }
+                    }) },
+                { "restaurant-cards", device => ((RestaurantClock)device).SendValidCards(new List<RestaurantValidList> { new RestaurantValidList("1234"), new RestaurantValidList("5678") { HasMeal2Access = false } }) },
                 // The fingerprint module: each job connects to it, runs and hands it back to the clock.
                 { "sensor-connect", device => OnSensor(device, sensor => sensor.GetType().Name) },
                 { "sensor-users", device => OnSensor(device, sensor => string.Join(" ", sensor.GetUserIDList().Select(u => u.UserId + ":" + sensor.GetUserTemplatesCount(u.UserId)))) },

@@ -15,7 +15,7 @@ using TorleTor;
 
 namespace HdlcClock
 {
-    public class HdlcClockServer
+    public partial class HdlcClockServer
     {
         private const byte ClockAddress = 2;
         private const byte PcAddress = 1;
@@ -32,6 +32,9 @@ namespace HdlcClock
         private long _templateUser;
         private StringBuilder _validCards;
         private bool _fingerToPc;
+        private int _menuDay;
+        private int _menuMeal;
+        private int _menuStep;
 
         public HdlcClockServer(int port, HdlcClockState state)
         {
@@ -107,7 +110,17 @@ namespace HdlcClock
                         }
                         List<byte[]> answers;
                         lock (_lock)
-                            answers = packet.Session ? new List<byte[]> { null } : Answer(packet.GetData());
+                        {
+                            try
+                            {
+                                answers = packet.Session ? new List<byte[]> { null } : Answer(packet.GetData());
+                            }
+                            catch (Exception e) when (!(e is IOException))
+                            {
+                                // A malformed command, such as one too short for its code, gets an error.
+                                answers = new List<byte[]> { Result(HdlcResults.Error) };
+                            }
+                        }
                         foreach (var answer in answers)
                         {
                             var reply = answer == null
@@ -164,12 +177,23 @@ namespace HdlcClock
         /// </summary>
         private List<byte[]> Answer(byte[] command)
         {
+            if (_state.Kind == "AccessControl")
+                return new List<byte[]> { AnswerAccessControl(command) };
+            if (_state.Kind == "Pos")
+                return new List<byte[]> { AnswerPos(command) };
             var code = command[0];
             var answer = new List<byte[]>();
             if (Encoding.ASCII.GetString(command) == "ALST")
             {
                 _validCards = new StringBuilder();
                 answer.Add(Encoding.ASCII.GetBytes("OK"));
+                return answer;
+            }
+            var menu = RestaurantMenu(Encoding.GetEncoding(1252).GetString(command));
+            if (menu != null)
+            {
+                answer.Add(Encoding.ASCII.GetBytes(menu));
+                _state.Save();
                 return answer;
             }
             switch (code)
@@ -235,6 +259,10 @@ namespace HdlcClock
                 case 0xF0:
                     answer.Add(Program(command));
                     break;
+                case (byte)'1':
+                    // A GPS collector's configuration: its Mifare reader's address.
+                    answer.Add(new[] { _state.GpsMifareAddress });
+                    break;
                 case 0x52:
                     // 52 01 switches the fingerprint module to the PC, 52 00 back to the clock.
                     _fingerToPc = command.Length > 1 && command[1] == 0x01;
@@ -266,6 +294,42 @@ namespace HdlcClock
             return new byte[] { 0x00, (byte)(_stzLoggedIn ? 0x01 : 0x00) };
         }
 
+        /// <summary>A GPS collector (a model with GPS in its name) hands out 23-byte records, the other clocks 14-byte ones.</summary>
+        private byte[] RecordBytes(HdlcRecord record)
+        {
+            return _state.Model.ToUpper().Contains("GPS") ? record.ToGpsBytes() : record.ToBytes();
+        }
+
+        /// <summary>
+        /// A restaurant clock's day menu, as text: RSTW (OK) opens it, RF: names the company, RD:
+        /// the day, and each R{meal}; line a field of that meal, answered S{n} OK for its n-th
+        /// field. Null for any other command.
+        /// </summary>
+        private string RestaurantMenu(string text)
+        {
+            if (text == "RSTW")
+                return "OK";
+            if (text.StartsWith("RF:"))
+            {
+                _state.RestaurantCompany = text.Substring(3);
+                return "OK";
+            }
+            if (text.StartsWith("RD:"))
+            {
+                _menuDay = int.Parse(text.Substring(3));
+                _menuMeal = 0;
+                _state.RestaurantMenu.RemoveAll(line => line.Day == _menuDay);
+                return "OK";
+            }
+            if (text.Length < 3 || text[0] != 'R' || text[2] != ';' || !char.IsDigit(text[1]))
+                return null;
+            var meal = text[1] - '0';
+            _menuStep = meal == _menuMeal ? _menuStep + 1 : 1;
+            _menuMeal = meal;
+            _state.RestaurantMenu.Add(new RestaurantMenuLine { Day = _menuDay, Meal = meal, Step = _menuStep, Text = text.Substring(3) });
+            return "S" + _menuStep + " OK";
+        }
+
         /// <summary>
         /// 20 hands out the records from the read pointer on; 21 first moves the pointer past those
         /// handed out last. With none left the answer is NoData.
@@ -276,7 +340,7 @@ namespace HdlcClock
                 _state.ReadPointer = Math.Min(_state.Records.Count, _state.ReadPointer + _lastBatch);
             var batch = _state.Records.Skip(_state.ReadPointer).Take(RecordsPerPacket).ToList();
             _lastBatch = batch.Count;
-            return batch.Count == 0 ? Result(HdlcResults.NoData) : batch.SelectMany(r => r.ToBytes()).ToArray();
+            return batch.Count == 0 ? Result(HdlcResults.NoData) : batch.SelectMany(RecordBytes).ToArray();
         }
 
         /// <summary>
@@ -289,7 +353,7 @@ namespace HdlcClock
             var count = command[4] | (command[5] << 8) | (command[6] << 16);
             var records = _state.Records.Skip(start).Take(count).ToList();
             for (var i = 0; i < records.Count; i += RecordsPerPacket)
-                yield return records.Skip(i).Take(RecordsPerPacket).SelectMany(r => r.ToBytes()).ToArray();
+                yield return records.Skip(i).Take(RecordsPerPacket).SelectMany(RecordBytes).ToArray();
             if (records.Count < count)
                 yield return new byte[0];
         }

@@ -30,6 +30,34 @@ namespace HdlcClock
             bytes.Add(bytes.Aggregate((byte)0, (sum, b) => (byte)(sum ^ b)));
             return bytes.ToArray();
         }
+
+        /// <summary>Text of the GPS fix that a GPS collector's record carries.</summary>
+        public string GpsData = "";
+
+        /// <summary>
+        /// A GPS collector's 23 bytes: DB, 1, the 24-bit record number (the Id, high byte first),
+        /// six bytes of distance (0) and twelve of GPS data.
+        /// </summary>
+        public byte[] ToGpsBytes()
+        {
+            var bytes = new byte[23];
+            bytes[0] = 0xDB;
+            bytes[1] = 1;
+            bytes[2] = (byte)(Id >> 16);
+            bytes[3] = (byte)(Id >> 8);
+            bytes[4] = (byte)Id;
+            Encoding.ASCII.GetBytes(GpsData.PadRight(12).Substring(0, 12)).CopyTo(bytes, 11);
+            return bytes;
+        }
+    }
+
+    /// <summary>One field of a restaurant clock's day menu: the meal's name, foods, desserts or times.</summary>
+    public class RestaurantMenuLine
+    {
+        public int Day;
+        public int Meal;
+        public int Step;
+        public string Text;
     }
 
     public class HdlcUser
@@ -124,6 +152,13 @@ namespace HdlcClock
         public List<string> ValidCards = new List<string>();
         /// <summary>The last firmware image programmed, whole.</summary>
         public byte[] Firmware;
+        /// <summary>Clock (the default), AccessControl or Pos: which device the stand-in is.</summary>
+        public string Kind = "Clock";
+        public byte GpsMifareAddress;
+        public string RestaurantCompany = "";
+        public List<RestaurantMenuLine> RestaurantMenu = new List<RestaurantMenuLine>();
+        public AccessControlState AccessControl = new AccessControlState();
+        public PosState Pos = new PosState();
         /// <summary>The fingerprint module that command 0x52 switches to the PC.</summary>
         public FingerModuleState FingerModule = new FingerModuleState();
 
