@@ -957,7 +957,7 @@ namespace TorleTor
         /// </summary>
         public int GetReadPointer()
         {
-            Logger.LogSpecific(TraceEventType.Information, "Ip : " + ((TCPIPConnection)_connection).IP + " - Enter Reading Pointer");
+            Logger.LogSpecific(TraceEventType.Information, "Ip : " + (_connection as TCPIPConnection)?.IP + " - Enter Reading Pointer");
             int readPointer = -1;
 
             if (IsHdlcProtocol())
@@ -996,7 +996,7 @@ namespace TorleTor
                         {
                             var bytes = buffer.Select(b => b.ToString("X2")).ToArray();
                             var _strPacket1 = String.Join(" ", bytes);
-                            Logger.LogSpecific(TraceEventType.Information, $"GetReadPointer()-> Ip : {((TCPIPConnection)_connection).IP} - ReadHdlcParameter bytes : {_strPacket1} - Nth : {retry}");
+                            Logger.LogSpecific(TraceEventType.Information, $"GetReadPointer()-> Ip : {(_connection as TCPIPConnection)?.IP} - ReadHdlcParameter bytes : {_strPacket1} - Nth : {retry}");
                             readPointer = Hdlc.BytesToInt32(buffer);
                             if (readPointer < 0 || readPointer > 500000)
                                 throw new Exception();
@@ -1005,7 +1005,7 @@ namespace TorleTor
                                 if (readPointer > _currentPointer)
                                     _currentPointer = readPointer;
                             }
-                            Logger.LogSpecific(TraceEventType.Information, $"GetReadPointer()-> Ip : {((TCPIPConnection)_connection).IP} - ReadHdlcParameter Pointer : {readPointer} - Nth : {retry}");
+                            Logger.LogSpecific(TraceEventType.Information, $"GetReadPointer()-> Ip : {(_connection as TCPIPConnection)?.IP} - ReadHdlcParameter Pointer : {readPointer} - Nth : {retry}");
                         }
                         else
                         {
@@ -1017,12 +1017,12 @@ namespace TorleTor
                     }
                     catch (Exception ex)
                     {
-                        Logger.LogSpecific(TraceEventType.Error, $"Ip : {((TCPIPConnection)_connection).IP} - GetReadPointer error : {ex.Message} - Nth : {retry}");
+                        Logger.LogSpecific(TraceEventType.Error, $"Ip : {(_connection as TCPIPConnection)?.IP} - GetReadPointer error : {ex.Message} - Nth : {retry}");
                         Thread.Sleep(200);
                         continue;
                     }
                 }
-                Logger.LogSpecific(TraceEventType.Information, $"GetReadPointer()-> Ip : {((TCPIPConnection)_connection).IP} - GetReadPointer Old Pointer : {_currentPointer}");
+                Logger.LogSpecific(TraceEventType.Information, $"GetReadPointer()-> Ip : {(_connection as TCPIPConnection)?.IP} - GetReadPointer Old Pointer : {_currentPointer}");
                 return (_currentPointer > readPointer) ? _currentPointer : readPointer;
             }
             else
@@ -1037,11 +1037,11 @@ namespace TorleTor
                     try
                     {
                         readPointer = Convert.ToInt32(Protocol.GetPacketData(resp));
-                        Logger.LogSpecific(TraceEventType.Verbose, "Ip : " + ((TCPIPConnection)_connection).IP + " - Clock Read Pointer=" + readPointer);
+                        Logger.LogSpecific(TraceEventType.Verbose, "Ip : " + (_connection as TCPIPConnection)?.IP + " - Clock Read Pointer=" + readPointer);
                     }
                     catch (Exception)
                     {
-                        Logger.LogSpecific(TraceEventType.Error, "Ip : " + ((TCPIPConnection)_connection).IP + " - Error Getting Clock Read Pointer:" + resp);
+                        Logger.LogSpecific(TraceEventType.Error, "Ip : " + (_connection as TCPIPConnection)?.IP + " - Error Getting Clock Read Pointer:" + resp);
                         readPointer = -1;
                         continue;
                     }
@@ -1073,7 +1073,7 @@ namespace TorleTor
                     {
                         var bs = d.Select(b => b.ToString("X2")).ToArray();
                         var s = string.Join(" ", bs);
-                        Logger.LogSpecific(TraceEventType.Information, "SetReadPointer()-> Ip : " + ((TCPIPConnection)_connection).IP + " - SetReadPointer bytes : " + s);
+                        Logger.LogSpecific(TraceEventType.Information, "SetReadPointer()-> Ip : " + (_connection as TCPIPConnection)?.IP + " - SetReadPointer bytes : " + s);
                     }
                     if (WriteHdlcParameter(HdlcParameters.ReadPointer, d))
                     {

@@ -1012,7 +1012,7 @@ namespace TorleTor
                             nReadPointer = GetReadPointer();
                             if (SetReadPointer(nReadPointer - (_lastRecordOffsetForSetPointer > 0 ? _lastRecordOffsetForSetPointer : 1)))
                             {
-                                Logger.LogSpecific(TraceEventType.Verbose, $"Ip : {((TCPIPConnection)_connection).IP} - Clock::SetReadPointer to : {(nReadPointer - 1)} - Nth : {cpt}\n ");
+                                Logger.LogSpecific(TraceEventType.Verbose, $"Ip : {(_connection as TCPIPConnection)?.IP} - Clock::SetReadPointer to : {(nReadPointer - 1)} - Nth : {cpt}\n ");
                                 _lastRecordOffsetForSetPointer = 0;
                                 _nextRecordIsError = false;
                                 break;
@@ -1026,10 +1026,10 @@ namespace TorleTor
                     catch (Exception ex)
                     {
                         _nextRecordIsError = true;
-                        Logger.LogSpecific(TraceEventType.Error, "Ip : " + ((TCPIPConnection)_connection).IP + " - Clock::SetReadPointer Error. " + ex.ToString());
+                        Logger.LogSpecific(TraceEventType.Error, "Ip : " + (_connection as TCPIPConnection)?.IP + " - Clock::SetReadPointer Error. " + ex.ToString());
                     }
 
-                    Logger.LogSpecific(TraceEventType.Verbose, "Ip : " + ((TCPIPConnection)_connection).IP + " - Clock::HdlcGetRecord(true) return null. ");
+                    Logger.LogSpecific(TraceEventType.Verbose, "Ip : " + (_connection as TCPIPConnection)?.IP + " - Clock::HdlcGetRecord(true) return null. ");
                     return record;
                 }
                 else
@@ -1037,7 +1037,7 @@ namespace TorleTor
                     var bytes = resultRaw.Select(b => b.ToString("X2")).ToArray();
                     var hex = string.Join(" ", bytes);
 
-                    Logger.LogSpecific(TraceEventType.Information, "HdlcGetRecord(" + (useCtrlIAndC ? "0x23" : "0x20") + ")-> Ip : " + ((TCPIPConnection)_connection).IP + " - ReadHdlcParameter bytes : " + hex);
+                    Logger.LogSpecific(TraceEventType.Information, "HdlcGetRecord(" + (useCtrlIAndC ? "0x23" : "0x20") + ")-> Ip : " + (_connection as TCPIPConnection)?.IP + " - ReadHdlcParameter bytes : " + hex);
                 }
 
                 // Any reply longer than one byte is sliced into whole records; trailing bytes

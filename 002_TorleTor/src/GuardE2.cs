@@ -749,6 +749,7 @@ namespace TorleTor
                     WriteBufferSize = WriteBufferSize
                 };
 
+                SerialPortEvents.Watch(_serialPort);
                 _serialPort.ErrorReceived += SerialPortOnErrorReceived;
                 _serialPort.DataReceived += SerialPortOnDataReceived;
                 _serialPort.Open();
@@ -987,6 +988,7 @@ namespace TorleTor
                 WriteBufferSize = WriteBufferSize
             };
 
+            SerialPortEvents.Watch(_serialPort);
             _serialPort.ErrorReceived += SerialPortOnErrorReceived;
             _serialPort.DataReceived += SerialPortOnDataReceived;
             _serialPort.Open();

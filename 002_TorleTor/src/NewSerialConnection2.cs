@@ -7,6 +7,7 @@ using System.IO.Ports;
 using System.Text;
 using System.Threading;
 using System.Windows.Forms;
+using TorleTor.Utilities;
 
 namespace TorleTor
 {
@@ -150,6 +151,7 @@ namespace TorleTor
                         WriteBufferSize = WriteBufferSize
                     };
 
+                    SerialPortEvents.Watch(_serialPort);
                     activeSerialPortsListData = new NewPortData(new object(), new object(), new object(), new object(), _serialPort, portName, false);
                     // The lookup and the add use separate lock sections, so two instances creating
                     // the same port at once can both add an entry.

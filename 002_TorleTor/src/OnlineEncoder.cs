@@ -6,6 +6,7 @@ using System.Text;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
+using TorleTor.Utilities;
 
 namespace TorleTor
 {
@@ -296,6 +297,7 @@ namespace TorleTor
                         WriteBufferSize = WriteBufferSize
                     };
 
+                    SerialPortEvents.Watch(_serialPort);
                     _serialPort.ErrorReceived += SerialPortOnErrorReceived;
                     _serialPort.DataReceived += SerialPortOnDataReceived;
 

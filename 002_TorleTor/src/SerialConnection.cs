@@ -5,6 +5,8 @@ using System.IO;
 using System.IO.Ports;
 using System.Threading;
 using FP_CLOCKLib;
+using TorleTor.Utilities;
+
 namespace TorleTor
 {
     /// <summary>
@@ -252,7 +254,7 @@ namespace TorleTor
 
             if (portData == null)
             {
-                _serialPort = new SerialPort();
+                _serialPort = SerialPortEvents.Watch(new SerialPort());
                 _serialPort.PortName = portName;
                 _serialPort.StopBits = StopBits.One;
                 _serialPort.Handshake = Handshake.None;
@@ -453,9 +455,9 @@ namespace TorleTor
         /// </summary>
         public override int Read(byte[] buffer, int offset, int count)
         {
+            int totalRead = 0;
             try
             {
-                int totalRead = 0;
                 // When data is already waiting, the read is capped to what is there, so this
                 // returns only that amount and does not wait for the rest.
                 if (_serialPort.BytesToRead > 0)
@@ -480,9 +482,9 @@ namespace TorleTor
                 Logger.Log(TraceEventType.Error,
                     "Exception Generated in SerialConnection class, Read method: " + Environment.NewLine +
                     ex.Message);
-                // Timeouts and all other errors come back as zero bytes read rather than as an
-                // exception.
-                return 0;
+                // A timeout ends the read with what came before it; other errors come back as
+                // zero bytes read rather than as an exception.
+                return totalRead;
             }
             catch (Exception ex)
             {

@@ -11,36 +11,37 @@ namespace TorleTor.Example
     /// </summary>
     internal static class Program
     {
-        private static readonly Dictionary<string, Func<string, int, Hardware>> Kinds =
-            new Dictionary<string, Func<string, int, Hardware>>
+        private static readonly Dictionary<string, Func<string, Hardware>> Kinds =
+            new Dictionary<string, Func<string, Hardware>>
             {
-                // An HDLC clock at address 1 talking to the PC at address 2, without a sensor.
-                { "clock", (ip, port) => new Clock(new TCPIPConnection(ip, port, 5000, 5000), ProtocolType.Hdlc, 1, 2, EncryptionMode.None, ProtocolType.Hdlc) },
+                // An HDLC clock at address 1 talking to the PC at address 2, without a sensor; this and
+                // the next kinds take any line: ip:port, a serial port COM<n>, or modem:COM<n>:<number>.
+                { "clock", a => new Clock(Line(a), ProtocolType.Hdlc, 1, 2, EncryptionMode.None, ProtocolType.Hdlc) },
                 // HDLC clocks with their fingerprint module; the Elite one carries a Fuge module.
-                { "clock-suprema", (ip, port) => new Clock(new TCPIPConnection(ip, port, 5000, 5000), ProtocolType.Hdlc, 1, 2, EncryptionMode.None, ProtocolType.Suprema) },
-                { "clock-zk", (ip, port) => new Clock(new TCPIPConnection(ip, port, 5000, 5000), ProtocolType.Hdlc, 1, 2, EncryptionMode.None, ProtocolType.Zk) },
-                { "clock-silkid", (ip, port) => new Clock(new TCPIPConnection(ip, port, 5000, 5000), ProtocolType.Hdlc, 1, 2, EncryptionMode.None, ProtocolType.SilkId) },
-                { "elite-fuge", (ip, port) => new StEliteClock(new TCPIPConnection(ip, port, 5000, 5000), ProtocolType.Hdlc, 2, ProtocolType.Fuge, string.Empty) },
+                { "clock-suprema", a => new Clock(Line(a), ProtocolType.Hdlc, 1, 2, EncryptionMode.None, ProtocolType.Suprema) },
+                { "clock-zk", a => new Clock(Line(a), ProtocolType.Hdlc, 1, 2, EncryptionMode.None, ProtocolType.Zk) },
+                { "clock-silkid", a => new Clock(Line(a), ProtocolType.Hdlc, 1, 2, EncryptionMode.None, ProtocolType.SilkId) },
+                { "elite-fuge", a => new StEliteClock(Line(a), ProtocolType.Hdlc, 2, ProtocolType.Fuge, string.Empty) },
                 // Devices that speak HDLC with their own commands, and clocks with their own records.
-                { "accesscontrol", (ip, port) => new AccessControlR2(new TCPIPConnection(ip, port, 5000, 5000)) },
-                { "pos", (ip, port) => new PosDevice(new TCPIPConnection(ip, port, 5000, 5000)) },
-                { "gps", (ip, port) => new GpsCollectorClock(new TCPIPConnection(ip, port, 5000, 5000), ProtocolType.Hdlc, 1, 2, EncryptionMode.None, ProtocolType.Hdlc) },
-                { "restaurant", (ip, port) => new RestaurantClock(new TCPIPConnection(ip, port, 5000, 5000), ProtocolType.Hdlc, 2, ProtocolType.Hdlc) },
-                { "tehran", (ip, port) => new TehranCardCollectorClock(new TCPIPConnection(ip, port, 5000, 5000), ProtocolType.Hdlc, 1, 2, EncryptionMode.None, ProtocolType.Hdlc) },
+                { "accesscontrol", a => new AccessControlR2(Line(a)) },
+                { "pos", a => new PosDevice(Line(a)) },
+                { "gps", a => new GpsCollectorClock(Line(a), ProtocolType.Hdlc, 1, 2, EncryptionMode.None, ProtocolType.Hdlc) },
+                { "restaurant", a => new RestaurantClock(Line(a), ProtocolType.Hdlc, 2, ProtocolType.Hdlc) },
+                { "tehran", a => new TehranCardCollectorClock(Line(a), ProtocolType.Hdlc, 1, 2, EncryptionMode.None, ProtocolType.Hdlc) },
                 // ZK terminals, reached through the zkemkeeper SDK.
-                { "stfacez", (ip, port) => new StFaceZ(new TCPIPConnection(ip, port, 5000, 5000)) },
-                { "stclockz", (ip, port) => new StClockZ(new TCPIPConnection(ip, port, 5000, 5000)) },
+                { "stfacez", a => new StFaceZ(Tcp(a)) },
+                { "stclockz", a => new StClockZ(Tcp(a)) },
                 // The Face122 terminal, reached through StESeyeDLL.
-                { "steseye", (ip, port) => new StESeye(new TCPIPConnection(ip, port, 5000, 5000)) },
+                { "steseye", a => new StESeye(Tcp(a)) },
                 // E500 and E512 clocks, reached through FP_CLOCKLib, with password 0.
-                { "eclock500", (ip, port) => new EClock_E500(new TCPIPConnection(ip, port, 5000, 5000), 0) },
-                { "eclock512", (ip, port) => new EClock_E512(new TCPIPConnection(ip, port, 5000, 5000), 0) },
+                { "eclock500", a => new EClock_E500(Tcp(a), 0) },
+                { "eclock512", a => new EClock_E512(Tcp(a), 0) },
                 // The Hysoon terminal, reached through FKAttendDLL; this constructor takes port 5005.
-                { "stclockh", (ip, port) => new StClockH(new TCPIPConnection(ip, port, 5000, 5000)) },
+                { "stclockh", a => new StClockH(Tcp(a)) },
                 // A BioStation, reached through BSSDK.
-                { "bio", (ip, port) => new BioDevice(new TCPIPConnection(ip, port, 5000, 5000)) },
+                { "bio", a => new BioDevice(Tcp(a)) },
                 // The ST-Face 110/710 terminal, reached through HwDevComm.
-                { "stface", (ip, port) => new StFace(new TCPIPConnection(ip, port, 5000, 5000), port) },
+                { "stface", a => new StFace(Tcp(a), Port(a)) },
             };
 
         private static readonly Dictionary<string, Func<Hardware, object>> Jobs =
@@ -190,6 +191,22 @@ namespace TorleTor.Example
                 { "file", File },
             };
 
+        private static TCPIPConnection Tcp(string address)
+        {
+            return new TCPIPConnection(Ip(address), Port(address), 5000, 5000);
+        }
+
+        /// <summary>The line to a device: TCP/IP for ip:port, the serial port COM<n>, or a modem on COM<n> dialling a number.</summary>
+        private static Connection Line(string address)
+        {
+            var parts = address.Split(':');
+            if (parts[0] == "modem" && parts.Length == 3 && parts[1].StartsWith("COM"))
+                return new ModemConnection(int.Parse(parts[1].Substring(3)), 9600, System.IO.Ports.Parity.None, 10000, 5000) { TelephoneNumber = parts[2] };
+            if (parts.Length == 1 && address.StartsWith("COM"))
+                return new SerialConnection(int.Parse(address.Substring(3)), 57600, System.IO.Ports.Parity.None, 5000, 5000);
+            return Tcp(address);
+        }
+
         private static string Ip(string address)
         {
             var parts = address.Split(':');
@@ -273,7 +290,7 @@ namespace TorleTor.Example
                     Console.WriteLine(OwnBranches[args[0]](args[1], args[2]));
                     return 0;
                 }
-                device = Kinds[args[0]](Ip(args[1]), Port(args[1]));
+                device = Kinds[args[0]](args[1]);
                 Console.WriteLine(Jobs[args[2]](device));
                 return 0;
             }
