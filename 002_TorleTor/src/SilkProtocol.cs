@@ -35,40 +35,10 @@ namespace TorleTor
             outPacket[0] = (byte)0x70;
             outPacket[1] = Convert.ToByte(command.Substring(0, 2), 16);
             // Fields 2 to 5 are hex, as Format and FormatID write them.
-            if (outPacket[1] == (byte)0x24 ||
-                outPacket[1] == (byte)0x89 ||
-                outPacket[1] == (byte)0x15 ||
-                outPacket[1] == (byte)0x80 ||
-                outPacket[1] == (byte)0x18 ||
-                outPacket[1] == (byte)0xF3 ||
-                outPacket[1] == (byte)0x26 ||
-                outPacket[1] == (byte)0x19 ||
-                outPacket[1] == (byte)0x17 ||
-                outPacket[1] == (byte)0x87 ||
-                outPacket[1] == (byte)0xF2 ||
-                outPacket[1] == (byte)0x83 ||
-                outPacket[1] == (byte)0x84 ||
-                outPacket[1] == (byte)0xAA ||
-                outPacket[1] == (byte)0x20 ||
-                outPacket[1] == (byte)0xA0 ||
-                outPacket[1] == (byte)0x4A ||
-                outPacket[1] == (byte)0x72
-
-                )
-            {
-                outPacket[2] = Convert.ToByte(command.Substring(2, 2), 16);
-                outPacket[3] = Convert.ToByte(command.Substring(4, 2), 16);
-                outPacket[4] = Convert.ToByte(command.Substring(6, 2), 16);
-                outPacket[5] = Convert.ToByte(command.Substring(8, 2), 16);
-            }
-            else
-            {
-                outPacket[2] = Convert.ToByte(command.Substring(2, 2), 16);
-                outPacket[3] = Convert.ToByte(command.Substring(4, 2), 16);
-                outPacket[4] = Convert.ToByte(command.Substring(6, 2), 16);
-                outPacket[5] = Convert.ToByte(command.Substring(8, 2), 16);
-            }
-
+            outPacket[2] = Convert.ToByte(command.Substring(2, 2), 16);
+            outPacket[3] = Convert.ToByte(command.Substring(4, 2), 16);
+            outPacket[4] = Convert.ToByte(command.Substring(6, 2), 16);
+            outPacket[5] = Convert.ToByte(command.Substring(8, 2), 16);
             outPacket[6] = Convert.ToByte(command.Substring(10, 2), 16);
             outPacket[7] = Convert.ToByte(command.Substring(12, 2), 16);
             outPacket[8] = Convert.ToByte(command.Substring(14, 2), 16);

@@ -30,37 +30,11 @@ namespace TorleTor
             bPackArray[0] = 112;
             bPackArray[1] = Convert.ToByte(command.Substring(0, 2), 16);
 
-            if (bPackArray[1] == 0x24 || //$
-                bPackArray[1] == 0x89 || //HEX-89
-                bPackArray[1] == 0x15 ||
-                bPackArray[1] == 0x80 ||
-                bPackArray[1] == 0x18 ||
-                bPackArray[1] == 0xF3 || //HEX
-                bPackArray[1] == 0x26 ||
-                bPackArray[1] == 0x19 ||
-                bPackArray[1] == 0x17 ||
-                bPackArray[1] == 0x87 ||
-                bPackArray[1] == 0xF2 ||
-                bPackArray[1] == 0x83 ||
-                bPackArray[1] == 0x84 ||
-                bPackArray[1] == 0xAA ||
-                bPackArray[1] == 0x20 ||
-                bPackArray[1] == 0xA0 ||
-                bPackArray[1] == 0x4A //END HEX
-                )
-            {
-                bPackArray[2] = Convert.ToByte(command.Substring(2, 2), 16);
-                bPackArray[3] = Convert.ToByte(command.Substring(4, 2), 16);
-                bPackArray[4] = Convert.ToByte(command.Substring(6, 2), 16);
-                bPackArray[5] = Convert.ToByte(command.Substring(8, 2), 16);
-            }
-			else
-			{
-                bPackArray[2] = Convert.ToByte(command.Substring(2, 2), 16);
-                bPackArray[3] = Convert.ToByte(command.Substring(4, 2), 16);
-                bPackArray[4] = Convert.ToByte(command.Substring(6, 2), 16);
-                bPackArray[5] = Convert.ToByte(command.Substring(8, 2), 16);
-			}
+            // Fields 2 to 5 are hex, as Format and FormatID write them.
+            bPackArray[2] = Convert.ToByte(command.Substring(2, 2), 16);
+            bPackArray[3] = Convert.ToByte(command.Substring(4, 2), 16);
+            bPackArray[4] = Convert.ToByte(command.Substring(6, 2), 16);
+            bPackArray[5] = Convert.ToByte(command.Substring(8, 2), 16);
             bPackArray[6] = Convert.ToByte(command.Substring(10, 2), 16);
             bPackArray[7] = Convert.ToByte(command.Substring(12, 2), 16);
             bPackArray[8] = Convert.ToByte(command.Substring(14, 2), 16);
