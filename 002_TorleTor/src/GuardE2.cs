@@ -249,6 +249,7 @@ namespace TorleTor
         public GuardE2(string portName, bool enableLog = false, string logFilePath = null)
         {
             _sourceAddress = 20;
+            _originalSourceAddress = _sourceAddress;
             _destinationAddress = 0;
             _recieveDataList = new List<byte[]>();
             _events = new List<byte[]>();

@@ -77,7 +77,7 @@ namespace TorleTor
             /// <summary>
             /// Reset Device
             /// </summary>
-            Reset = 0x1EF,
+            Reset = 0xEF,
 
             /// <summary>
             /// Write Factory 

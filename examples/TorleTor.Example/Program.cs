@@ -42,6 +42,8 @@ namespace TorleTor.Example
                 { "bio", a => new BioDevice(Tcp(a)) },
                 // The ST-Face 110/710 terminal, reached through HwDevComm.
                 { "stface", a => new StFace(Tcp(a), Port(a)) },
+                // A Mifare card reader on a serial port, COM<n>.
+                { "mifare", a => new MifareEncoder((SerialConnection)Line(a)) },
             };
 
         private static readonly Dictionary<string, Func<Hardware, object>> Jobs =
@@ -139,6 +141,54 @@ namespace TorleTor.Example
                 { "sensor-delete", device => OnSensor(device, sensor => sensor.DeleteByID(21).ScanState) },
                 { "sensor-deleteall", device => OnSensor(device, sensor => sensor.DeleteAllTemplates().ScanState) },
                 { "sensor-baudrate", device => OnSensor(device, sensor => sensor.SetBaudRate(115200) + " " + (sensor is SensorSuprema ? sensor.FindBaudRate() : ((dynamic)sensor).GetBaudRate())) },
+                // The Mifare reader: the cards in its field, each selected, then halted, then the
+                // reader reset; a block written and read on each card, with the key saved in the
+                // reader; a value block on the first card, with its key given; a wrong key and a
+                // block past the card's 64; the factory key.
+                { "mifare-version", device => ((MifareEncoder)device).Version },
+                { "mifare-cards", device =>
+                    {
+                        var reader = (MifareEncoder)device;
+                        var cards = new List<string>();
+                        for (long uid; (uid = SelectCard(reader)) != 0; reader.Halt())
+                            cards.Add(uid.ToString("X8"));
+                        return string.Join(" ", cards) + ", reset " + reader.Reset();
+                    } },
+                { "mifare-blocks", device =>
+                    {
+                        var reader = (MifareEncoder)device;
+                        var lines = new List<string>();
+                        for (long uid; (uid = SelectCard(reader)) != 0; reader.Halt())
+                        {
+                            var written = BitConverter.GetBytes(uid).Concat(Enumerable.Range(1, 12).Select(i => (byte)i)).ToArray();
+                            lines.Add(uid.ToString("X8") + " " + (reader.SaveKey(MifareDeviceKeyType.KeyA, 1, "FFFFFFFFFFFF") && reader.Authenticate(MifareDeviceKeyType.KeyA, 1)
+                                && reader.WriteBlock(4, written) ? BitConverter.ToString(reader.ReadBlock(4)) : "not written"));
+                        }
+                        reader.Reset();
+                        return string.Join(Environment.NewLine, lines);
+                    } },
+                { "mifare-value", device =>
+                    {
+                        var reader = (MifareEncoder)device;
+                        var value = 0;
+                        var done = SelectCard(reader) != 0 && reader.AuthenticatePlusKey(MifareDeviceKeyType.KeyA, 2, "A0A1A2A3A4A5") && reader.CreateValueBlock(8)
+                                   && reader.SetValue(8, MifareOperation.Increment, 300) && reader.SetValue(8, MifareOperation.Decrement, 120) && reader.ReadValue(8, out value);
+                        return done ? "value " + value : "failed";
+                    } },
+                { "mifare-mistakes", device =>
+                    {
+                        var reader = (MifareEncoder)device;
+                        SelectCard(reader);
+                        return "wrong key " + reader.AuthenticatePlusKey(MifareDeviceKeyType.KeyA, 2, "FFFFFFFFFFFF") + ", block 8 " + (reader.ReadBlock(8) == null ? "unread" : "read")
+                               + ", right key " + reader.AuthenticatePlusKey(MifareDeviceKeyType.KeyB, 2, "B0B1B2B3B4B5") + ", block 64 " + (reader.ReadBlock(64) == null ? "unread" : "read");
+                    } },
+                { "mifare-factory", device =>
+                    {
+                        var reader = (MifareEncoder)device;
+                        byte[] key;
+                        var written = reader.WriteFactory(new byte[] { 0x11, 0x22, 0x33, 0x44 });
+                        return written + " " + reader.ReadFactory(out key) + " " + BitConverter.ToString(key);
+                    } },
                 { "deleterecords", device => { device.Connect(); return ((dynamic)device).DeleteAllRecords(); } },
                 // Reads the device's IP configuration and writes it back in server mode, server port
                 // 5100; the model read first gives the device id the configuration is addressed to.
@@ -168,6 +218,17 @@ namespace TorleTor.Example
             }
         }
 
+        /// <summary>Requests a card in the reader's field and selects it: its serial, or 0 when none answers.</summary>
+        private static long SelectCard(MifareEncoder reader)
+        {
+            MifareClass type;
+            short size;
+            if (!reader.Request(out type))
+                return 0;
+            var uid = reader.AntiColision();
+            return uid != 0 && reader.Select(uid, out size) ? uid : 0;
+        }
+
         private static byte[] MadeUpTemplate(int user)
         {
             return Enumerable.Range(0, Sensor.TemplateSize).Select(i => (byte)(i * 7 + user)).ToArray();
@@ -189,6 +250,8 @@ namespace TorleTor.Example
             {
                 { "uhf", (address, job) => Uhf(Ip(address), Port(address), job) },
                 { "file", File },
+                { "guard", (address, job) => Guard(address, job, false) },
+                { "guarde3", (address, job) => Guard(address, job, true) },
             };
 
         private static TCPIPConnection Tcp(string address)
@@ -271,6 +334,63 @@ namespace TorleTor.Example
                 reader.Disconnect();
                 lock (seen)
                     return seen.Count + " tags";
+            }
+        }
+
+        /// <summary>
+        /// A guard on a serial port (COM<n> or a port name), through GuardE2's own Connect, Connected
+        /// and Disconnect, which hide Hardware's; guarde3 is the same class set for an E3 guard. Each
+        /// job connects first, except program:<image file>, which connects and disconnects by itself.
+        /// </summary>
+        private static object Guard(string address, string job, bool e3)
+        {
+            int number;
+            var guard = address.StartsWith("COM") && int.TryParse(address.Substring(3), out number) ? new GuardE2(number) : new GuardE2(address);
+            guard.IsGuardE3 = e3;
+            if (job.StartsWith("program:"))
+                return guard.InstallApplication(job.Substring(8));
+            if (!guard.Connect())
+                throw new Exception("the guard did not answer");
+            try
+            {
+                int id;
+                List<byte[]> bad;
+                List<Record> records;
+                var day = new DateTime(2025, 3, 21);
+                switch (job)
+                {
+                    case "connect": return guard.Connected;
+                    case "datetime": return guard.GetDateTime();
+                    case "setdatetime": guard.SetDateTime(DateTime.Now); return guard.GetDateTime();
+                    case "serial": return guard.GetSerialNumber();
+                    case "address": return guard.GetDeviceAddress();
+                    case "model": return guard.GetModel() + ", " + guard.GetFirmwareVersion();
+                    case "records":
+                        var lines = new List<string>();
+                        for (Record record; (record = guard.GetRecord()) != null; guard.NextRecord())
+                            lines.Add(record.ID + " " + record.DateTime.ToString("yyyy-MM-dd HH:mm:ss"));
+                        return lines.Count + " records" + string.Concat(lines.Select(l => Environment.NewLine + l));
+                    case "log": return "unread " + guard.GetUnReadEventCount() + ", read " + guard.ReadIndex + ", write " + guard.WriteIndex + ", connected " + guard.ConnectToPcCount + " times";
+                    case "count": return guard.GetEventCount(day.AddHours(9), day.AddDays(1)) + " events from 09:00, the first at index " + guard.SearchEvent(day.AddHours(9));
+                    case "dump": return guard.Dump(day, day.AddHours(10), out bad, out records) + " " + string.Join(" ", records.Select(r => r.ID + "@" + r.DateTime.ToString("HH:mm"))) + ", other events " + bad.Count;
+                    case "resetlogs": return guard.ResetLogs();
+                    case "erase": return guard.EraseEventsAndReset();
+                    case "battery": return guard.GetBatteryPercentage();
+                    case "guardid": return guard.SetGuardID(2) + " " + guard.GetGuardID();
+                    case "status": return guard.SetRecordTagStatus(0) + " tag " + guard.GetRecordTagStatus() + ", " + guard.SetLongRangeStatus(true) + " long range " + guard.GetLongRangeStatus()
+                                          + ", " + guard.SetSensorType(2) + " sensor " + guard.GetSensorType();
+                    case "enroll": return guard.EnrollByScan(false, out id) + " " + id;
+                    case "enroll-duress": return guard.EnrollByScan(true, out id) + " " + id + ", duress map " + BitConverter.ToString(guard.GetUnderDuressFingerMap().Take(4).ToArray());
+                    case "identify": return guard.GetFingerPrintId(out id) + " " + id;
+                    case "delete-scan": return guard.DeleteFingerPrintByScan(out id) + " " + id;
+                    case "delete": return guard.DeleteFingerPrintById(1);
+                    case "deleteall": return guard.DeleteAllFingerPrints();
+                    default: throw new ArgumentException("no guard job " + job);
+                }
+            }
+            finally
+            {
+                guard.Disconnect();
             }
         }
 

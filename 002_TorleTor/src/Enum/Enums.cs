@@ -254,7 +254,8 @@ namespace TorleTor
 
     public enum HdlcGaudE3Results
     {
-        Success,
+        // GuardE2.EnrollByScan takes the enrolled id only from a reply whose result byte is 1.
+        Success = 1,
         FingerIsInUnderDuress,
         DuressFingerIDNotFound,
         Timeout,
@@ -426,6 +427,9 @@ namespace TorleTor
 
     public enum MifareDeviceKeyType
     {
+        // MifareEncoder.SaveKey: 0x00 is key A, 0x01 key B.
+        KeyA = 0x00,
+        KeyB = 0x01,
     }
 
     public enum MifareKeyType
@@ -439,6 +443,8 @@ namespace TorleTor
 
     public enum MifareOperation
     {
+        Increment,
+        Decrement,
     }
 
     public enum MifareStatus
