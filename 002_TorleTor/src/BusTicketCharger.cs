@@ -18,6 +18,7 @@ namespace TorleTor
         public BusTicketCharger(Connection connection)
         {
             SetConnection(connection);
+            SetProtocol(ProtocolType.RS232, 1);
         }
 
         /// <summary>

@@ -99,7 +99,7 @@ public class Hardware : IDisposable, IHardware
                 _protocol = new ProtocolSuprema();
                 break;
             case ProtocolType.RS485_GPS:
-                _protocol = new RS485_GPS();
+                _protocol = new RS485_GPS { Owner = this };
                 break;
             case ProtocolType.Hdlc:
                 _protocol = new Hdlc(Convert.ToByte(sourceAddress), Convert.ToByte(destinationAddress), encryptionMode);

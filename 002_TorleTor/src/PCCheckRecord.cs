@@ -44,7 +44,9 @@ namespace TorleTor
             {
                 byte[] recBytes = asciiEncoding.GetBytes(recLines[i]);
                 var recSize = recBytes.Length;
-                rs485Filter.FilterNoises(recBytes, ref recSize);
+                // The reply filter cuts or empties any line that starts with ESC P, so those lines are left as they came.
+                if (!recLines[i].StartsWith("\x1bP"))
+                    rs485Filter.FilterNoises(recBytes, ref recSize);
                 recLines[i] = asciiEncoding.GetString(recBytes, 0, recSize);
 
                 if (recLines[i].StartsWith("\x1bP") && IsValidRec(recLines[i].Substring(3, recLines[i].Length - 3)))

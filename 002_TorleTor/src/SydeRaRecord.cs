@@ -38,7 +38,7 @@ namespace TorleTor
                 short hour = Convert.ToInt16(data.Substring(34, 2));
                 short minute = Convert.ToInt16(data.Substring(36, 2));
                 int Year = new PersianCalendar().GetYear(DateTime.Now);
-                result.HitDate = new DateTime(Year, month, day, hour, minute, 0);
+                result.HitDate = new PersianCalendar().ToDateTime(Year, month, day, hour, minute, 0, 0);
                 return result;
             }
             catch

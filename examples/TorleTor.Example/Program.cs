@@ -42,6 +42,15 @@ namespace TorleTor.Example
                 { "bio", a => new BioDevice(Tcp(a)) },
                 // The ST-Face 110/710 terminal, reached through HwDevComm.
                 { "stface", a => new StFace(Tcp(a), Port(a)) },
+                // Clocks on the text protocol at bus address 1 (the GPS one at 16-bit address 1), a
+                // bus ticket charger and a SydeRa parking clock on RS232, on any line.
+                { "clock232", a => new Clock(Line(a), ProtocolType.RS232, 1, ProtocolType.Hdlc) },
+                { "clock485", a => new Clock(Line(a), ProtocolType.RS485, 1, ProtocolType.Hdlc) },
+                { "clock485ac", a => new Clock(Line(a), ProtocolType.RS485_AccessControl, 1, ProtocolType.Hdlc) },
+                { "gps485", a => new Clock(Line(a), ProtocolType.RS485_GPS, 1, ProtocolType.Hdlc) { Adress16 = 1 } },
+                { "restaurant485", a => new RestaurantClock(Line(a), ProtocolType.RS485, 1, ProtocolType.Hdlc) },
+                { "busticket", a => new BusTicketCharger(Line(a)) },
+                { "sydera", a => new SydeRaParkingClock(Line(a), ProtocolType.RS232, 1, 1, EncryptionMode.None) },
                 // A Mifare card reader on a serial port, COM<n>.
                 { "mifare", a => new MifareEncoder((SerialConnection)Line(a)) },
             };
@@ -188,6 +197,48 @@ namespace TorleTor.Example
                         byte[] key;
                         var written = reader.WriteFactory(new byte[] { 0x11, 0x22, 0x33, 0x44 });
                         return written + " " + reader.ReadFactory(out key) + " " + BitConverter.ToString(key);
+                    } },
+                // Text-protocol clocks: valid cards, and the PC check (turned on, the punches
+                // waiting read, the first answered OK and the second denied, or on a restaurant
+                // clock the first given food 2 and dessert 1).
+                { "validcards", device => ((Clock)device).SendValidCards(new List<string> { "00001234", "00005678" }) },
+                { "pccheck", device =>
+                    {
+                        var clock = (Clock)device;
+                        var restaurant = clock as RestaurantClock;
+                        if (!clock.SetPCCheckState(true))
+                            return "the PC check did not turn on";
+                        System.Threading.Thread.Sleep(500);
+                        var punches = clock.GetPCCheck();
+                        var answers = punches.Select((p, i) => p.ID + "@" + p.DateTime.ToString("HH:mm") + " " + (restaurant != null
+                            ? restaurant.SetReservePcCheck(i == 0, i == 0 ? "Enjoy" : "No reserve", "Lunch", new ReserveData { ReservedFood = ReservedFood.Food2, Dessert1Reserved = true })
+                            : clock.SetPCCheck(i == 0, i == 0 ? "Welcome" : "Denied", "Have a nice day")));
+                        return punches.Length + " waiting" + string.Concat(answers.Select(a => ", " + a));
+                    } },
+                { "charges", device =>
+                    {
+                        var lines = new List<string>();
+                        for (; !device.IsEmpty(); device.NextRecord())
+                            lines.Add(((BusChargeRecord)device.GetRecord()).ToString());
+                        return lines.Count + " charges" + string.Concat(lines.Select(l => Environment.NewLine + l));
+                    } },
+                // A SydeRa clock: 150 taken off the card on its reader, and then 1000, more than is left.
+                { "decrement", device =>
+                    {
+                        SydeRaRecord first, second;
+                        var clock = (SydeRaParkingClock)device;
+                        return clock.SetCreditDecrement(150, out first) + " " + first?.ID.ToString("X16") + ", " + clock.SetCreditDecrement(1000, out second);
+                    } },
+                // A SydeRa clock: the cards it reports hit in 4 seconds.
+                { "hits", device =>
+                    {
+                        var hits = new List<string>();
+                        var clock = (SydeRaParkingClock)device;
+                        clock.CardHited += (sender, e) => { lock (hits) hits.Add(e.CardSpecification.ID.ToString("X16") + " " + e.CardSpecification.CardType + " " + e.CardSpecification.Credit + " " + e.CardSpecification.HitDate.ToString("yyyy-MM-dd HH:mm")); };
+                        clock.Connect();
+                        System.Threading.Thread.Sleep(4000);
+                        lock (hits)
+                            return hits.Count + " hits" + string.Concat(hits.Select(h => Environment.NewLine + h));
                     } },
                 { "deleterecords", device => { device.Connect(); return ((dynamic)device).DeleteAllRecords(); } },
                 // Reads the device's IP configuration and writes it back in server mode, server port

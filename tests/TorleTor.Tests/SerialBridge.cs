@@ -22,11 +22,14 @@ namespace TorleTor.Tests
             Environment.CurrentDirectory = _folder;
         }
 
-        /// <summary>Joins COM{number} to a TCP port on this machine, or to nothing that answers.</summary>
-        public void Join(int number, int? port)
+        /// <summary>
+        /// Joins COM{number} to a TCP port on this machine, or to nothing that answers; with
+        /// waitForPort the TCP connection is made only once the port is opened.
+        /// </summary>
+        public void Join(int number, int? port, bool waitForPort = false)
         {
             var target = port == null ? "\"exec:sleep 600\"" : "tcp:127.0.0.1:" + port;
-            _bridges.Add(Process.Start(new ProcessStartInfo("socat", $"pty,raw,echo=0,link=COM{number} {target}") { WorkingDirectory = _folder, UseShellExecute = false }));
+            _bridges.Add(Process.Start(new ProcessStartInfo("socat", $"pty,raw,echo=0,link=COM{number}{(waitForPort ? ",wait-slave" : "")} {target}") { WorkingDirectory = _folder, UseShellExecute = false }));
             for (var wait = 0; wait < 50 && !File.Exists(Path.Combine(_folder, "COM" + number)); wait++)
                 Thread.Sleep(100);
             // socat links the name before it has set up the pty and its other end: what is written

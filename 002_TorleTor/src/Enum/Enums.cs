@@ -166,7 +166,8 @@ namespace TorleTor
     {
         Christian,
         Solar,
-        Persian,
+        // The same solar calendar: Clock.GetDateTime sets Solar where ClockRecord.Parse reads Persian.
+        Persian = Solar,
     }
 
     public enum DayOfWeekPersian
