@@ -215,6 +215,15 @@ namespace TorleTor.Example
                             : clock.SetPCCheck(i == 0, i == 0 ? "Welcome" : "Denied", "Have a nice day")));
                         return punches.Length + " waiting" + string.Concat(answers.Select(a => ", " + a));
                     } },
+                // An HDLC clock in PC check mode: the punch it hands out on a keep-alive, refused with a message.
+                { "pcrecord", device =>
+                    {
+                        var clock = (Clock)device;
+                        clock.InPcCheckMode = true;
+                        clock.PcCheckRecordWaitForRefresh = 3;
+                        var punch = clock.GetPcCheckRecord();
+                        return punch == null ? "no punch waiting" : punch.ID + "@" + punch.DateTime.ToString("HH:mm") + " " + clock.SendPcCheckAnswer(TorleTor.Enum.PcCheckResopnse.NotAuthorized, "No entry");
+                    } },
                 { "charges", device =>
                     {
                         var lines = new List<string>();

@@ -32,6 +32,7 @@ namespace HdlcClock
         private long _templateUser;
         private StringBuilder _validCards;
         private bool _fingerToPc;
+        private bool _pcCheckPushed;
         private int _menuDay;
         private int _menuMeal;
         private int _menuStep;
@@ -267,6 +268,25 @@ namespace HdlcClock
                     // 52 01 switches the fingerprint module to the PC, 52 00 back to the clock.
                     _fingerToPc = command.Length > 1 && command[1] == 0x01;
                     answer.Add(Result(HdlcResults.Ok));
+                    break;
+                case 0x3B when command.Length == 2 && command[1] == 0xEE:
+                    // A keep-alive in PC check mode gets no reply; the first punch waiting is handed out once.
+                    if (_state.PcCheckPunches.Count > 0 && !_pcCheckPushed)
+                        answer.Add(_state.PcCheckPunches[0].ToBytes());
+                    _pcCheckPushed = answer.Count > 0;
+                    break;
+                case 0x3B:
+                case 0x3C:
+                    if (_state.PcCheckPunches.Count == 0)
+                    {
+                        answer.Add(Result(HdlcResults.NoData));
+                        break;
+                    }
+                    _state.PcCheckAnswers.Add(_state.PcCheckPunches[0].Id + (code == 0x3C ? " id " + BitConverter.ToUInt32(command, 1)
+                        : " " + command[1] + " " + Encoding.GetEncoding(1252).GetString(command, 2, command.Length - 3)));
+                    _state.PcCheckPunches.RemoveAt(0);
+                    _pcCheckPushed = false;
+                    answer.Add(Result(HdlcResults.Success));
                     break;
                 default:
                     answer.Add(Result(HdlcResults.Error));

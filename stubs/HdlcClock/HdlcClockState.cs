@@ -161,6 +161,10 @@ namespace HdlcClock
         public PosState Pos = new PosState();
         /// <summary>The fingerprint module that command 0x52 switches to the PC.</summary>
         public FingerModuleState FingerModule = new FingerModuleState();
+        /// <summary>Punches waiting for the PC's answer in PC check mode, one handed out per keep-alive.</summary>
+        public List<HdlcRecord> PcCheckPunches = new List<HdlcRecord>();
+        /// <summary>Each PC check answer: the punch's user, then the answer code and message, or the id it names.</summary>
+        public List<string> PcCheckAnswers = new List<string>();
 
         [XmlIgnore]
         public string FilePath;

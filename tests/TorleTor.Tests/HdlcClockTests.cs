@@ -184,5 +184,21 @@ namespace TorleTor.Tests
             }
             Assert.Equal(content, _state.Firmware);
         }
+
+        [Fact]
+        public void InPcCheckModeAKeepAliveBringsTheWaitingPunchAndItsAnswerReachesTheClock()
+        {
+            _state.PcCheckPunches.Add(Record(3001, 10, 3));
+            var clock = NewClock();
+            Assert.Throws<PcCheckModeException>(() => clock.GetPcCheckRecord());
+            clock.InPcCheckMode = true;
+            clock.PcCheckRecordWaitForRefresh = 2;
+            var punch = clock.GetPcCheckRecord();
+            Assert.Equal(3001, punch.ID);
+            Assert.Equal(new DateTime(2025, 3, 21, 8, 10, 0), punch.DateTime);
+            Assert.True(clock.SendPcCheckAnswer(TorleTor.Enum.PcCheckResopnse.NotAuthorized, "No entry"));
+            Assert.Equal(new[] { "3001 0 No entry" }, _state.PcCheckAnswers);
+            Assert.Null(clock.GetPcCheckRecord());
+        }
     }
 }
