@@ -643,7 +643,7 @@ namespace TorleTor
             var oneRecord = new byte[14];
 
             int result = 0;
-            string cmd = Encoding.Default.GetString(cmdBytes);
+            string cmd = Encoding.GetEncoding(1252).GetString(cmdBytes);
 
             ce.SendCommand(cmd, true, true, true);
 

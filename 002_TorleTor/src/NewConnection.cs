@@ -467,15 +467,22 @@ namespace TorleTor
             _abortRead = false;
         }
 
+        /// <summary>The first HDLC packet the connection has received, its data in buffer; null when none came.</summary>
         public HdlcPacket GetHdlcPacket(out byte[] buffer)
         {
-            buffer = new byte[] { };
-            return null;
+            return GetResult(0, out buffer, true);
         }
 
+        /// <summary>
+        /// What the connection has received: under HDLC the first packet's data, otherwise the
+        /// bytes as they came; decoded by the protocol when asked. Empty when nothing came.
+        /// </summary>
         private string GetResult(out byte[] buffer, int resultLength, string expectedResult, bool decodePacket)
         {
-            buffer = new byte[] { };
+            if (Owner.Protocol is Hdlc ? GetHdlcPacket(out buffer) == null : GetResult(out buffer, false) == null)
+                return string.Empty;
+            if (decodePacket && !Owner.Protocol.DecodePacket(ref buffer))
+                return string.Empty;
             return Encoding.GetEncoding(1252).GetString(buffer);
         }
 

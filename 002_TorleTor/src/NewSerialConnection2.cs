@@ -553,7 +553,7 @@ namespace TorleTor
                                 if (data == null)
                                     continue;
                                 else
-                                    return Encoding.Default.GetString(data);
+                                    return Encoding.GetEncoding(1252).GetString(data);
                             }
                             else
                             {
@@ -977,16 +977,73 @@ namespace TorleTor
         }
         #endregion
 
-        #region Not supported by this device
+        #region HDLC packets
 
+        /// <summary>
+        /// The first HDLC packet received (or the one matching compareArray at searchStartIndex),
+        /// its data in buffer; null when none came within the tries.
+        /// </summary>
         public override HdlcPacket GetResult(int test, out byte[] buffer, bool packetRecieveMode, int retryCountForHdlcPacket = 5, int sleepBetweenGetResult = 100, int searchStartIndex = 0, byte[] compareArray = null)
         {
-            throw new NotImplementedException();
+            buffer = new byte[0];
+            for (int i = 0; i < retryCountForHdlcPacket; i++)
+            {
+                if (_recieveDataList.Count > 0)
+                {
+                    byte[] data = compareArray == null ? GetFirstRecievedPacket() : GetSpecificRecievedPacket(searchStartIndex, compareArray);
+                    HdlcPacket hdlcPacket;
+                    if (data != null && TryParse(data, 0, data.Length, out hdlcPacket))
+                    {
+                        buffer = hdlcPacket.GetData();
+                        return hdlcPacket;
+                    }
+                }
+                else
+                {
+                    // The protocols' packet mode cuts packets of one fixed size; HDLC frames vary,
+                    // so they are taken as they came.
+                    lock (_recievedBytesRepositoryLock)
+                    {
+                        if (_recievedBytesRepository.Length > 0)
+                            ProcessRecievedData(packetRecieveMode && !(Owner.Protocol is Hdlc));
+                    }
+                }
+                Thread.Sleep(sleepBetweenGetResult);
+            }
+            return null;
         }
 
+        /// <summary>Sends the command as HDLC and returns the first packet that answers it, its data in data.</summary>
         public override HdlcPacket SendCommandAndGetHdlcResult(byte[] command, out byte[] data, bool clearRecieveDataList, int retryCountForSend = 1, int retryCountForGetHdlcPacket = 5, int sleepBetweenGetResult = 100)
         {
-            throw new NotImplementedException();
+            data = new byte[0];
+            lock (_sendCommandLock)
+            {
+                for (int j = 0; j < retryCountForSend; j++)
+                {
+                    try
+                    {
+                        if (j > 0)
+                        {
+                            Logger.Log(TraceEventType.Verbose, "Retry Sending");
+                            FlushSerialPort();
+                        }
+                        SendCommand(Encoding.GetEncoding(1252).GetString(command), clearRecieveDataList, true);
+                        for (int i = 0; i < retryCountForGetHdlcPacket; i++)
+                        {
+                            Thread.Sleep(sleepBetweenGetResult);
+                            var hdlcPacket = GetResult(0, out data, true, 1, 0);
+                            if (hdlcPacket != null)
+                                return hdlcPacket;
+                        }
+                    }
+                    catch (Exception exception)
+                    {
+                        Logger.Log(TraceEventType.Error, exception.Message);
+                    }
+                }
+            }
+            return null;
         }
 
         #endregion

@@ -648,6 +648,8 @@ namespace TorleTor
                     {
                         return;
                     }
+                    // Set by the last receive, so it is cleared before the next one waits on it.
+                    receiveDone.Reset();
                     Receive();
                     receiveDone.WaitOne();
 
@@ -804,9 +806,7 @@ namespace TorleTor
 
                                 if (retVal != null)
                                 {
-                                    // Encoding.Default depends on the machine's code page, while
-                                    // other paths here decode with code page 1252.
-                                    return Encoding.Default.GetString(retVal);
+                                    return Encoding.GetEncoding(1252).GetString(retVal);
                                 }
 
                             }
@@ -1180,10 +1180,7 @@ namespace TorleTor
                             Logger.Log(TraceEventType.Verbose, "Retry Sending");
                             FlushSerialPort();
                         }
-                        // The bytes go through Encoding.Default and back through the protocol
-                        // encoder. Byte values the default code page cannot map may change along
-                        // the way.
-                        string com = Encoding.Default.GetString(command);
+                        string com = Encoding.GetEncoding(1252).GetString(command);
                         SendCommand(com, clearRecieveDataList, true);
 
                         first = false;

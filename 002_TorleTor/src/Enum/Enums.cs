@@ -379,8 +379,9 @@ namespace TorleTor
     public enum HdlcResults
     {
         Success,
-        Ok,
-        NoData,
+        // The same reply: Clock reads Ok where NewClock reads Success for command 0x52.
+        Ok = Success,
+        NoData = 2,
         Error,
     }
 

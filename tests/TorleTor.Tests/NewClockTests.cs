@@ -1,0 +1,101 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using HdlcClock;
+using Xunit;
+
+namespace TorleTor.Tests
+{
+    /// <summary>
+    /// NewClock through the library's example, one process per job, against the HDLC clock
+    /// stand-in: NewTcpipConnection receives on a Windows Forms timer, and closing its socket under
+    /// the pending receive throws on an I/O thread, which would end the test run.
+    /// </summary>
+    public class NewClockTests : IDisposable
+    {
+        private static readonly string Example = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory,
+            "../../../../../examples/TorleTor.Example/bin/Debug/net48/TorleTor.Example.exe"));
+        private readonly HdlcClockState _state = new HdlcClockState { Model = "ST_Elite", FirmwareVersion = "2.80", SerialNumber = 700123 };
+        private readonly HdlcClockServer _server;
+
+        public NewClockTests()
+        {
+            _state.Records.Add(new HdlcRecord { Id = 11, Time = new DateTime(2025, 3, 21, 8, 0, 0), IoFlags = 3, SourceFlags = 1 });
+            _state.Records.Add(new HdlcRecord { Id = 12, Time = new DateTime(2025, 3, 21, 17, 0, 0), IoFlags = 2, SourceFlags = 1 });
+            _state.Users.Add(new HdlcUser { Id = 101 });
+            _server = new HdlcClockServer(0, _state);
+            _server.Start();
+        }
+
+        public void Dispose()
+        {
+            _server.Stop();
+        }
+
+        private static string Run(string address, string job)
+        {
+            var start = new ProcessStartInfo("mono", $"\"{Example}\" newclock {address} {job}")
+            {
+                UseShellExecute = false,
+                RedirectStandardOutput = true,
+                WorkingDirectory = Environment.CurrentDirectory
+            };
+            using (var process = Process.Start(start))
+            {
+                var output = process.StandardOutput.ReadToEnd().Trim();
+                Assert.True(process.WaitForExit(60000));
+                return output;
+            }
+        }
+
+        private string Clock => "127.0.0.1:" + _server.Port;
+
+        [Fact]
+        public void ANewClockReportsItselfAndHandsOutItsRecordsOnce()
+        {
+            Assert.Equal("700123", Run(Clock, "serial"));
+            Assert.Equal("ST_Elite", Run(Clock, "model"));
+            Assert.Equal("Ver 2.80", Run(Clock, "firmware"));
+            Assert.Equal("2 records", Run(Clock, "records").Split('\n')[0]);
+            Assert.Equal(2, _state.ReadPointer);
+            Assert.Equal("0 records", Run(Clock, "records"));
+            Assert.Equal("11@08:00 12@17:00, bad 0", Run(Clock, "dump"));
+        }
+
+        [Fact]
+        public void ANewClockKeepsItsTimeParametersUsersValidCardsAndFirmware()
+        {
+            var time = DateTime.Parse(Run(Clock, "setdatetime"));
+            Assert.InRange(time, DateTime.Now.AddMinutes(-1), DateTime.Now.AddMinutes(1));
+            Assert.Equal("True True, True 3", Run(Clock, "parameters"));
+            Assert.Equal("101", Run(Clock, "users"));
+            Assert.Equal("True", Run(Clock, "validcards"));
+            Assert.Equal(new[] { "00001234", "00005678" }, _state.ValidCards);
+            var image = Enumerable.Range(0, 700).Select(i => (byte)i).ToArray();
+            var file = Path.GetTempFileName();
+            File.WriteAllBytes(file, image);
+            Assert.StartsWith("True", Run(Clock, "program:" + file));
+            Assert.Equal(image, _state.Firmware);
+            File.Delete(file);
+        }
+
+        [Fact]
+        public void ANewClockOnASerialLineReadsLikeOneOnTheNetwork()
+        {
+            using (var bridge = new SerialBridge())
+            {
+                bridge.Join(23, _server.Port);
+                Assert.Equal("700123", Run("COM23", "serial"));
+                Assert.Equal("2 records", Run("COM23", "records").Split('\n')[0]);
+            }
+        }
+
+        [Fact]
+        public void NoDeviceOnThePortIsReported()
+        {
+            Assert.Equal("False", Run("127.0.0.1:1", "test"));
+            Assert.Equal("error: Connection refused", Run("127.0.0.1:1", "serial"));
+        }
+    }
+}
