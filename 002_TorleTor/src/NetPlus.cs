@@ -184,7 +184,9 @@ namespace TorleTor
             if (!SendCommand(CreateCommandPacket(0x1FE, null)))
                 throw new HardwareException("Error in Device connection");
 
-            return Convert.ToString(GetResult());
+            // The reply is a command packet whose data, from byte 4, is the module's address.
+            var result = GetResult();
+            return result == null ? string.Empty : new IPAddress(new[] { result[4], result[5], result[6], result[7] }).ToString();
 
         }
 

@@ -321,7 +321,7 @@ namespace TorleTor
                 }
                 // On this module type, a login check confirms the password, then logs out straight
                 // away; a failed login disconnects and throws.
-                if (IsProtected && NetworkModuleType == NetworkModuleType.MR6100H)
+                if (IsProtected && NetworkModuleType == NetworkModuleType.TibboDS)
                 {
                     if (!TibboDS.Login(this, Password))
                     {

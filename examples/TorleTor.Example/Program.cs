@@ -51,6 +51,10 @@ namespace TorleTor.Example
                 { "restaurant485", a => new RestaurantClock(Line(a), ProtocolType.RS485, 1, ProtocolType.Hdlc) },
                 { "busticket", a => new BusTicketCharger(Line(a)) },
                 { "sydera", a => new SydeRaParkingClock(Line(a), ProtocolType.RS232, 1, 1, EncryptionMode.None) },
+                // An RS232 text clock behind a Tibbo DS whose data port asks for a login, password 1234
+                // (over HDLC, Connection reads only HDLC packets, so the in-band reply is not heard).
+                { "clock-tibbo", a => new Clock(new TCPIPConnection(Ip(a), Port(a), 5000, 5000) { IsProtected = true, NetworkModuleType = NetworkModuleType.TibboDS, Password = "1234" },
+                    ProtocolType.RS232, 1, ProtocolType.Hdlc) },
                 // A Mifare card reader on a serial port, COM<n>.
                 { "mifare", a => new MifareEncoder((SerialConnection)Line(a)) },
             };
@@ -311,6 +315,9 @@ namespace TorleTor.Example
                 { "uhf", (address, job) => Uhf(Ip(address), Port(address), job) },
                 { "file", File },
                 { "newclock", NewClockJob },
+                { "tibbo", Tibbo },
+                { "netplus", (address, job) => { var module = new NetPlus(address); module.Connect(); try { return module.GetIpAddress(); } finally { module.Disconnect(); } } },
+                { "onlineencoder", OnlineEncoderCards },
                 { "guard", (address, job) => Guard(address, job, false) },
                 { "guarde3", (address, job) => Guard(address, job, true) },
             };
@@ -396,6 +403,68 @@ namespace TorleTor.Example
                 lock (seen)
                     return seen.Count + " tags";
             }
+        }
+
+        /// <summary>
+        /// A Tibbo DS at an address, on its UDP programming port: search (the echo sent to that
+        /// address), state, or with a password (job:password) login, settings (each written, the
+        /// baud rate read back) or reset.
+        /// </summary>
+        private static object Tibbo(string address, string job)
+        {
+            if (job == "search")
+                return string.Join(Environment.NewLine, TibboDSManager.ActiveDevices(System.Net.IPAddress.Parse(address)).Select(d => d.MACAddress + " " + d.IPAddress + ":" + d.DataPortNumber + " " + d.DataConnectionStatus + " " + d.OwnerName + "/" + d.DeviceName));
+            if (job == "state")
+            {
+                var state = TibboDSManager.GetTibboDSState(System.Net.IPAddress.Parse(address));
+                return state == null ? "no module" : state.MACAddress + " " + state.ProgrammingMode + " " + state.IPAddressStatus;
+            }
+            var parts = job.Split(':');
+            var module = new TibboDS(string.Empty);
+            if (!module.Connect(address))
+                throw new Exception("no route to " + address);
+            try
+            {
+                if (!module.Login(parts.Length > 1 ? parts[1] : string.Empty))
+                    return "login refused";
+                switch (parts[0])
+                {
+                    case "login": return module.Logout();
+                    case "reset": return module.Reset();
+                    case "settings":
+                        var written = new[]
+                        {
+                            module.SetConnectionTimeout(45), module.SetTransportProtocol((TransportProtocolMode)1), module.SetRoutingMode((RoutingMode)2), module.SetSourceIPFiltering(true),
+                            module.SetDataLogin(true), module.SetSerialInterface((SerialInterfaceMode)0), module.SetFlowControl(false), module.SetDTRMode((DTRMode)1),
+                            module.SetBaudrate(BaudrateMode.B19200), module.SetParity((ParityMode)0), module.SetBitsPerByte((BitsPerByteMode)1), module.SetMaximumPacketLength(300),
+                            module.SetMaximumIntercharacterDelay(10), module.SetIpAddress(System.Net.IPAddress.Parse("127.0.0.1")), module.SetPassword("1234")
+                        };
+                        return written.Count(w => w) + " of " + written.Length + " written, baud rate " + module.GetBaudrate() + ", logout " + module.Logout();
+                    default: throw new ArgumentException("no Tibbo DS job " + job);
+                }
+            }
+            finally
+            {
+                module.Disconnect();
+            }
+        }
+
+        /// <summary>
+        /// The online encoder at ip:port or on COM<n>: connects, starts, prints each card it reports
+        /// in 3 seconds, disconnects.
+        /// </summary>
+        private static object OnlineEncoderCards(string address, string job)
+        {
+            var encoder = address.StartsWith("COM") ? new OnlineEncoder(address, false) : new OnlineEncoder(Ip(address), Port(address));
+            if (!encoder.Connect())
+                throw new Exception("the encoder did not connect");
+            var cards = new List<string>();
+            encoder.GetRecordRaised += (sender, e) => { lock (cards) cards.Add(e.RecordData.Data); };
+            encoder.Start();
+            System.Threading.Thread.Sleep(3000);
+            encoder.Disconnect();
+            lock (cards)
+                return cards.Count + " cards" + string.Concat(cards.Select(c => Environment.NewLine + c));
         }
 
         /// <summary>
