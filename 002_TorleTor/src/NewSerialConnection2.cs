@@ -716,7 +716,9 @@ namespace TorleTor
         {
             lock (_recievedBytesRepositoryLock)
             {
-                if (packetRecieveMode)
+                // The protocols' packet mode cuts packets of one fixed size; HDLC frames vary, so
+                // they are taken as they came.
+                if (packetRecieveMode && !(Owner.Protocol is Hdlc))
                 {
                     //پردازش مجموعه بایتهای دریافتی به صورت بسته بسته
                     List<int> footers;
@@ -1000,12 +1002,10 @@ namespace TorleTor
                 }
                 else
                 {
-                    // The protocols' packet mode cuts packets of one fixed size; HDLC frames vary,
-                    // so they are taken as they came.
                     lock (_recievedBytesRepositoryLock)
                     {
                         if (_recievedBytesRepository.Length > 0)
-                            ProcessRecievedData(packetRecieveMode && !(Owner.Protocol is Hdlc));
+                            ProcessRecievedData(packetRecieveMode);
                     }
                 }
                 Thread.Sleep(sleepBetweenGetResult);

@@ -177,8 +177,11 @@ namespace TextClock
         private string Answer(string text)
         {
             var s = _state;
-            if (s.Kind == "BusTicketCharger")
-                return Charger(text);
+            // A bus ticket charger knows only A, C, I and E, and hands out charges where a clock hands out records.
+            var charger = s.Kind == "BusTicketCharger";
+            if (charger && text != "A" && text != "C" && text != "I" && text != "E")
+                return Short("?");
+            var held = charger ? s.Charges.Count : s.Records.Count;
             if (text.StartsWith("ADEC="))
                 return Decrement(ulong.Parse(text.Substring(5)));
             if (text.StartsWith("T") && text.Length == 14)
@@ -198,13 +201,19 @@ namespace TextClock
             }
             switch (text)
             {
-                case "A": return Short(s.ReadPointer < s.Records.Count ? "0" : "1");
+                case "A": return Short(s.ReadPointer < held ? "0" : "1");
                 case "C":
-                    if (s.ReadPointer >= s.Records.Count) return Framed("");
+                    if (s.ReadPointer >= held) return Framed("");
+                    if (charger)
+                    {
+                        var c = s.Charges[s.ReadPointer];
+                        return Framed(c.Id.ToString("00000000") + c.CardId.ToString("00000000") + c.SellerId.ToString("00000000") + c.Value.ToString("X8")
+                                      + Calendar(c.Time, "HHmm").Substring(2));
+                    }
                     var record = s.Records[s.ReadPointer];
                     return Framed(record.Id.ToString("00000000") + Calendar(record.Time, "HHmm").Substring(4) + record.Type1 + record.Type2 + "A");
                 case "I":
-                    if (s.ReadPointer < s.Records.Count) s.ReadPointer++;
+                    if (s.ReadPointer < held) s.ReadPointer++;
                     return Short("G");
                 case "E": return Framed(Calendar(Now, ((int)Now.DayOfWeek + 1) + "HHmm"));
                 case "G": return Short("!");
@@ -275,25 +284,6 @@ namespace TextClock
                 }));
             }
             Write(stream, lines);
-        }
-
-        private string Charger(string text)
-        {
-            var s = _state;
-            switch (text)
-            {
-                case "A": return Short(s.ReadPointer < s.Charges.Count ? "0" : "1");
-                case "C":
-                    if (s.ReadPointer >= s.Charges.Count) return Framed("");
-                    var c = s.Charges[s.ReadPointer];
-                    return Framed(c.Id.ToString("00000000") + c.CardId.ToString("00000000") + c.SellerId.ToString("00000000") + c.Value.ToString("X8")
-                                  + Calendar(c.Time, "HHmm").Substring(2));
-                case "I":
-                    if (s.ReadPointer < s.Charges.Count) s.ReadPointer++;
-                    return Short("G");
-                case "E": return Framed(Calendar(Now, ((int)Now.DayOfWeek + 1) + "HHmm"));
-                default: return Short("?");
-            }
         }
 
         /// <summary>The address character, the card's 16 hex digits and its type in 2.</summary>
