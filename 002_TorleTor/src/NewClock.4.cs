@@ -512,6 +512,7 @@ namespace TorleTor
                         }
 
                         if (sendFailed) return false;
+                        packetCount++;
 
                         Thread.Sleep(10);
                         readBytes += bytesRead.Length;

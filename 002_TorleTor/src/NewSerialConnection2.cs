@@ -717,8 +717,25 @@ namespace TorleTor
             lock (_recievedBytesRepositoryLock)
             {
                 // The protocols' packet mode cuts packets of one fixed size; HDLC frames vary, so
-                // they are taken as they came.
-                if (packetRecieveMode && !(Owner.Protocol is Hdlc))
+                // they are cut at their 0x7E flags, a pair to a frame.
+                if (Owner.Protocol is Hdlc)
+                {
+                    int start, end;
+                    while ((start = Array.IndexOf(_recievedBytesRepository, (byte)0x7e)) >= 0
+                        && (end = Array.IndexOf(_recievedBytesRepository, (byte)0x7e, start + 1)) > 0)
+                    {
+                        var frame = new byte[end - start + 1];
+                        Array.Copy(_recievedBytesRepository, start, frame, 0, frame.Length);
+                        lock (_recievedDataListLock)
+                        {
+                            _recieveDataList.Add(frame);
+                        }
+                        var rest = new byte[_recievedBytesRepository.Length - end - 1];
+                        Array.Copy(_recievedBytesRepository, end + 1, rest, 0, rest.Length);
+                        _recievedBytesRepository = rest;
+                    }
+                }
+                else if (packetRecieveMode)
                 {
                     //پردازش مجموعه بایتهای دریافتی به صورت بسته بسته
                     List<int> footers;

@@ -75,7 +75,7 @@ namespace TorleTor.Tests
             var image = Enumerable.Range(0, 700).Select(i => (byte)i).ToArray();
             var file = Path.GetTempFileName();
             File.WriteAllBytes(file, image);
-            Assert.StartsWith("True", Run(Clock, "program:" + file));
+            Assert.Equal("True 3", Run(Clock, "program:" + file));
             Assert.Equal(image, _state.Firmware);
             File.Delete(file);
         }
@@ -88,6 +88,7 @@ namespace TorleTor.Tests
                 bridge.Join(23, _server.Port);
                 Assert.Equal("700123", Run("COM23", "serial"));
                 Assert.Equal("2 records", Run("COM23", "records").Split('\n')[0]);
+                Assert.Equal("11@08:00 12@17:00, bad 0", Run("COM23", "dump"));
             }
         }
 
