@@ -1285,7 +1285,9 @@ namespace TorleTor
             }
             catch (Exception)
             {
-                throw;
+                // Disconnect closes the socket under the pending receive, which ends it here.
+                if (_socket != null && _socket.Connected)
+                    throw;
             }
             finally
             {

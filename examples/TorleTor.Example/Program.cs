@@ -469,15 +469,13 @@ namespace TorleTor.Example
 
         /// <summary>
         /// NewClock over NewTcpipConnection (ip:port) or NewSerialConnection2 (COM<n>), connected
-        /// first. NewTcpipConnection receives on a Windows Forms timer, so the connection is made on
-        /// a thread that runs a message loop and the job runs beside it.
+        /// first and disconnected after. NewTcpipConnection receives on a Windows Forms timer, so the
+        /// connection is made on a thread that runs a message loop, which ends after the job.
         /// </summary>
         private static object NewClockJob(string address, string job)
         {
             NewClock clock = null;
             var made = new System.Threading.ManualResetEvent(false);
-            // The loop thread ends with the example. The clock is not disconnected: closing
-            // NewTcpipConnection's socket under its pending receive throws in ReceiveCallback.
             new System.Threading.Thread(() =>
             {
                 var line = address.StartsWith("COM") ? (NewConnection)new NewSerialConnection2(int.Parse(address.Substring(3)), 57600, System.IO.Ports.Parity.None, 5000, 5000)
@@ -487,19 +485,14 @@ namespace TorleTor.Example
                 System.Windows.Forms.Application.Run();
             }) { IsBackground = true }.Start();
             made.WaitOne();
-            // The loop thread waits in the connection's receive, which keeps the process open, so
-            // the example ends it itself.
             try
             {
-                Console.WriteLine(NewClockJob(clock, job));
-                Environment.Exit(0);
+                return NewClockJob(clock, job);
             }
-            catch (Exception ex)
+            finally
             {
-                Console.WriteLine("error: " + ex.Message);
-                Environment.Exit(1);
+                System.Windows.Forms.Application.Exit();
             }
-            return null;
         }
 
         private static object NewClockJob(NewClock clock, string job)
@@ -507,32 +500,39 @@ namespace TorleTor.Example
             if (job == "test")
                 return clock.TestConnection(true, true);
             clock.Connect();
-            switch (job)
+            try
             {
-                case "serial": return clock.GetSerial();
-                case "datetime": return clock.GetDateTime();
-                case "setdatetime": clock.SetDateTime(DateTime.Now); return clock.GetDateTime();
-                case "model": return clock.GetModel();
-                case "firmware": return clock.GetFirmwareVersion();
-                case "records":
-                    var lines = new List<string>();
-                    for (; !clock.IsEmpty(); clock.NextRecord())
-                    {
-                        var record = clock.GetRecord();
-                        lines.Add(record.ID + " " + record.DateTime.ToString("yyyy-MM-dd HH:mm"));
-                    }
-                    return lines.Count + " records" + string.Concat(lines.Select(l => Environment.NewLine + l));
-                case "dump":
-                    List<string> bad;
-                    return string.Join(" ", clock.Dump(0, 10, out bad).Select(r => r.ID + "@" + r.DateTime.ToString("HH:mm"))) + ", bad " + bad.Count;
-                case "users": return string.Join(" ", clock.GetUserList());
-                case "validcards": return clock.SendValidCards(new List<string> { "00001234", "00005678" });
-                case "parameters": return clock.SetDayLightSaving(true) + " " + clock.GetDayLightSaving() + ", " + clock.SetTRT(3) + " " + clock.GetTRT();
-                default:
-                    if (!job.StartsWith("program:"))
-                        throw new ArgumentException("no NewClock job " + job);
-                    int packets;
-                    return clock.ProgramDevice(job.Substring(8), out packets) + " " + packets;
+                switch (job)
+                {
+                    case "serial": return clock.GetSerial();
+                    case "datetime": return clock.GetDateTime();
+                    case "setdatetime": clock.SetDateTime(DateTime.Now); return clock.GetDateTime();
+                    case "model": return clock.GetModel();
+                    case "firmware": return clock.GetFirmwareVersion();
+                    case "records":
+                        var lines = new List<string>();
+                        for (; !clock.IsEmpty(); clock.NextRecord())
+                        {
+                            var record = clock.GetRecord();
+                            lines.Add(record.ID + " " + record.DateTime.ToString("yyyy-MM-dd HH:mm"));
+                        }
+                        return lines.Count + " records" + string.Concat(lines.Select(l => Environment.NewLine + l));
+                    case "dump":
+                        List<string> bad;
+                        return string.Join(" ", clock.Dump(0, 10, out bad).Select(r => r.ID + "@" + r.DateTime.ToString("HH:mm"))) + ", bad " + bad.Count;
+                    case "users": return string.Join(" ", clock.GetUserList());
+                    case "validcards": return clock.SendValidCards(new List<string> { "00001234", "00005678" });
+                    case "parameters": return clock.SetDayLightSaving(true) + " " + clock.GetDayLightSaving() + ", " + clock.SetTRT(3) + " " + clock.GetTRT();
+                    default:
+                        if (!job.StartsWith("program:"))
+                            throw new ArgumentException("no NewClock job " + job);
+                        int packets;
+                        return clock.ProgramDevice(job.Substring(8), out packets) + " " + packets;
+                }
+            }
+            finally
+            {
+                clock.Disconnect();
             }
         }
 

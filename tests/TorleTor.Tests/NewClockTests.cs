@@ -9,8 +9,8 @@ namespace TorleTor.Tests
 {
     /// <summary>
     /// NewClock through the library's example, one process per job, against the HDLC clock
-    /// stand-in: NewTcpipConnection receives on a Windows Forms timer, and closing its socket under
-    /// the pending receive throws on an I/O thread, which would end the test run.
+    /// stand-in: NewTcpipConnection receives on a Windows Forms timer, run by the example on a
+    /// thread of its own.
     /// </summary>
     public class NewClockTests : IDisposable
     {
@@ -45,6 +45,8 @@ namespace TorleTor.Tests
             {
                 var output = process.StandardOutput.ReadToEnd().Trim();
                 Assert.True(process.WaitForExit(60000));
+                // A receive that the disconnect ends must not end the process on its own.
+                Assert.Equal(output.StartsWith("error:") ? 1 : 0, process.ExitCode);
                 return output;
             }
         }
@@ -90,6 +92,29 @@ namespace TorleTor.Tests
                 Assert.Equal("2 records", Run("COM23", "records").Split('\n')[0]);
                 Assert.Equal("11@08:00 12@17:00, bad 0", Run("COM23", "dump"));
             }
+        }
+
+        [Fact]
+        public void ANewClockDisconnectedUnderItsPendingReceiveConnectsAgain()
+        {
+            NewClock clock = null;
+            var loop = new System.Windows.Forms.ApplicationContext();
+            var made = new System.Threading.ManualResetEvent(false);
+            new System.Threading.Thread(() =>
+            {
+                clock = new NewClock(new NewTcpipConnection("127.0.0.1", _server.Port, 5000, 5000), ProtocolType.Hdlc, 1, 2, EncryptionMode.None, ProtocolType.Hdlc);
+                made.Set();
+                System.Windows.Forms.Application.Run(loop);
+            }) { IsBackground = true }.Start();
+            made.WaitOne();
+            clock.Connect();
+            Assert.Equal("700123", clock.GetSerial());
+            clock.Disconnect();
+            System.Threading.Thread.Sleep(500);
+            clock.Connect();
+            Assert.Equal("ST_Elite", clock.GetModel());
+            clock.Disconnect();
+            loop.ExitThread();
         }
 
         [Fact]
