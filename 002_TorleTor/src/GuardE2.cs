@@ -2476,17 +2476,20 @@ namespace TorleTor
                     var currRecordCount = indexIntervalList[index + 1] - indexIntervalList[index];
                     while (currRecordCount > 0)
                     {
+                        var badCount = badRecords.Count;
                         var recs = currRecordCount > MaxEventCountDump ? BulkGetEvent(pointer, MaxEventCountDump, ref badRecords) : BulkGetEvent(pointer, currRecordCount, ref badRecords);
-                        if (recs.Count == 0)
+                        // The range counts every event, the records and the other events the same call read.
+                        var readCount = recs.Count + badRecords.Count - badCount;
+                        if (readCount == 0)
                             break; //exit while
                         foreach (var t in recs)
                         {
                             records.Add(t);
                         }
 
-                        currRecordCount -= recs.Count;
-                        totalRecordCount -= recs.Count;
-                        pointer += recs.Count;
+                        currRecordCount -= readCount;
+                        totalRecordCount -= readCount;
+                        pointer += readCount;
                         Thread.Sleep(500);
                     }
                 }

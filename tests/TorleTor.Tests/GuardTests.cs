@@ -54,8 +54,9 @@ namespace TorleTor.Tests
             Assert.Equal(2, guard.GetEventCount(day.AddHours(9), day.AddDays(1)));
             List<byte[]> bad;
             List<Record> records;
-            Assert.True(guard.Dump(day, day.AddHours(10), out bad, out records));
+            Assert.True(guard.Dump(day, day.AddHours(12), out bad, out records));
             Assert.Equal(new[] { day.AddHours(8), day.AddHours(9.5) }, records.Select(r => r.DateTime));
+            Assert.Single(bad);
             Assert.True(guard.EraseEventsAndReset());
             Assert.Empty(_state.Events);
             guard.Disconnect();
