@@ -61,7 +61,8 @@ namespace TorleTor
                 throw new InvalidRecordException(string.Empty);
             }
 
-			// The reply is not parsed, so mifareAddress always stays 0.
+			// The reply's first byte is the address of the clock's Mifare reader.
+			mifareAddress = buf[0];
 			return true;
         }
     }

@@ -131,7 +131,7 @@ namespace TorleTor.Example
                 { "pos-sectorkey", device => ((PosDevice)device).SetSectorKey(3, MifareKeyType.KeyA, "A0A1A2A3A4A5") },
                 { "pos-resetlimit", device => ((PosDevice)device).ResetDeviceSaleLimit() },
                 // GPS collector and restaurant clocks.
-                { "gps-config", device => { int address; return ((GpsCollectorClock)device).GetConfiguration(out address); } },
+                { "gps-config", device => { int address; return ((GpsCollectorClock)device).GetConfiguration(out address) + " " + address; } },
                 { "restaurant-menu", device => ((RestaurantClock)device).SendDayMealsData(new RestaurantDayMealsData
                     {
                         CompanyName = "Example Co",

@@ -175,6 +175,7 @@ namespace TorleTor.Tests
             var gps = new GpsCollectorClock(Connection(), ProtocolType.Hdlc, 1, 2, EncryptionMode.None, ProtocolType.Hdlc);
             int mifareAddress;
             Assert.True(gps.GetConfiguration(out mifareAddress));
+            Assert.Equal(5, mifareAddress);
             var fixes = ReadAll<GpsClockRecord>(gps);
             Assert.Equal(new long[] { 17, 18 }, fixes.Select(r => r.ID));
             Assert.Equal("N3542E05125", fixes[1].RawData.Substring(11).Trim());
