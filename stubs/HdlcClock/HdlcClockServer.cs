@@ -232,6 +232,10 @@ namespace HdlcClock
                 case (byte)HdlcCommandTypes.GetUserList:
                     answer.AddRange(UserList());
                     break;
+                case 0x38:
+                    // An Elite clock's user map below its newer firmware: a 3-byte count, then each user's 5-byte id, low byte first.
+                    answer.Add(BitConverter.GetBytes(_state.Users.Count).Take(3).Concat(_state.Users.SelectMany(u => BitConverter.GetBytes(u.Id).Take(5))).ToArray());
+                    break;
                 case (byte)HdlcCommandTypes.GetEmployee:
                     var user = _state.FindUser(Hdlc.BytesToInt64(command, 1, 5));
                     answer.Add(user == null ? Result(HdlcResults.NoData) : user.ToReply());

@@ -74,6 +74,8 @@ namespace TorleTor.Tests
             _state.FingerModule.Type = "Fuge";
             var clock = new StEliteClock(Connection(), ProtocolType.Hdlc, 2, ProtocolType.Fuge, string.Empty);
             Assert.Equal("ST_EliteF", clock.GetModel());
+            _state.Users.AddRange(new[] { new HdlcUser { Id = 3051 }, new HdlcUser { Id = 77000123 } });
+            Assert.Equal(new long[] { 3051, 77000123 }, clock.GetUserList());
             Assert.IsType<FugeSensor>(clock.Sensor);
             Assert.True(clock.SwitchFPMBetweenMainboardAndPC(true));
             Assert.Equal(ScanState.Data_Ok, clock.Sensor.EnrollByTemplate(1, Template(1), EnrollOptions.Add_New).ScanState);
