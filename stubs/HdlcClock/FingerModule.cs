@@ -391,11 +391,11 @@ namespace HdlcClock
                     }
                     if (Parameter(EnrollModeParameter) == (int)SensorEnrollModeZk.ThreeTimes_I)
                     {
-                        // The finger is put on the sensor three times.
+                        // The finger is put on the sensor three times, lifted for a second between them.
                         for (var scan = 0; scan < 2; scan++)
                         {
                             Reply(stream, command, id, 0, Flag(ScanStateZk.Scan_Success));
-                            Thread.Sleep(200);
+                            Thread.Sleep(1000);
                         }
                     }
                     State.AddTemplate(id, scanned);
