@@ -186,9 +186,9 @@ namespace TextClock
                 return Decrement(ulong.Parse(text.Substring(5)));
             if (text.StartsWith("T") && text.Length == 14)
             {
+                // The date comes Gregorian whatever the clock's own calendar.
                 var set = DateTime.ParseExact(text.Substring(1, 8) + text.Substring(10, 4), "yyyyMMddHHmm", CultureInfo.InvariantCulture,
                     DateTimeStyles.None);
-                if (s.Solar) set = new PersianCalendar().ToDateTime(set.Year, set.Month, set.Day, set.Hour, set.Minute, 0, 0);
                 s.ClockOffsetSeconds = (set - DateTime.Now).TotalSeconds;
                 return Short("G");
             }

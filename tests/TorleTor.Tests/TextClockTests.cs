@@ -68,6 +68,12 @@ namespace TorleTor.Tests
                 clock.Disconnect();
             }
             _state.Protocol = "RS485";
+            var solar = new Clock(Line(), ProtocolType.RS485, 1, ProtocolType.Hdlc);
+            var time = new DateTime(2026, 5, 4, 10, 30, 0);
+            solar.SetDateTime(time);
+            Assert.InRange(solar.GetDateTime(), time, time.AddMinutes(1));
+            Assert.Equal(DateType.Solar, solar.DateType);
+            solar.Disconnect();
             var other = new Clock(Line(1000), ProtocolType.RS485, 2, ProtocolType.Hdlc);
             Assert.Throws<InvalidRecordException>(() => other.GetDateTime());
             other.Disconnect();
