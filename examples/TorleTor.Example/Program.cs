@@ -148,7 +148,7 @@ namespace TorleTor.Example
                 { "sensor-users", device => OnSensor(device, sensor => string.Join(" ", sensor.GetUserIDList().Select(u => u.UserId + ":" + sensor.GetUserTemplatesCount(u.UserId)))) },
                 { "sensor-enroll", device => OnSensor(device, sensor => sensor.EnrollByTemplate(21, MadeUpTemplate(21), EnrollOptions.Add_New).ScanState) },
                 { "sensor-scan", device => OnSensor(device, sensor => sensor.EnrollByScan(22, EnrollOptions.Add_New).ScanState) },
-                { "sensor-template", device => OnSensor(device, sensor => BitConverter.ToString(sensor.GetUserTemplate(21, 0).Take(8).ToArray())) },
+                { "sensor-template", device => OnSensor(device, sensor => { var template = sensor.GetUserTemplate(21, 0); return template == null ? "no template" : BitConverter.ToString(template.Take(8).ToArray()); }) },
                 { "sensor-identify", device => OnSensor(device, sensor => { var result = sensor.Identify(); return result.ScanState + " " + result.ID + " " + result.Param; }) },
                 { "sensor-verify", device => OnSensor(device, sensor => sensor.Verify(21).ScanState) },
                 { "sensor-delete", device => OnSensor(device, sensor => sensor.DeleteByID(21).ScanState) },
@@ -360,7 +360,8 @@ namespace TorleTor.Example
             if (job != "records")
             {
                 List<ClockRecord> records;
-                new StFile().GetRecordsFromFile(path, (TorleTor.Enum.FileRecordType)System.Enum.Parse(typeof(TorleTor.Enum.FileRecordType), job), out records);
+                if (!new StFile().GetRecordsFromFile(path, (TorleTor.Enum.FileRecordType)System.Enum.Parse(typeof(TorleTor.Enum.FileRecordType), job), out records))
+                    throw new System.IO.FileNotFoundException("Could not find file \"" + path + "\"");
                 return string.Join(Environment.NewLine, records.Select(r => r.ID + " " + r.DateTime.ToString("yyyy-MM-dd HH:mm:ss") + " " + r.IOType));
             }
             using (var clock = new FileClock(path))
