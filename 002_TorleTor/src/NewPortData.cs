@@ -36,6 +36,12 @@ namespace TorleTor
         public string LastReadData { get; set; }
 
         /// <summary>
+        /// The connection that wrote last on this port: the bytes read on a shared port are its
+        /// replies.
+        /// </summary>
+        public NewConnection LastWriter { get; set; }
+
+        /// <summary>
         /// Guards additions to and removals from the active connection list.
         /// </summary>
         private readonly object _activeConnectionsLock = new object();

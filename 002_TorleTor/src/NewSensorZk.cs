@@ -1367,6 +1367,19 @@ namespace TorleTor
             return GetUserIDList(null);
         }
 
+        public override List<SensorUserZk> GetUserIDList(ProgressBar progressBar)
+        {
+            int exModePacketSize;
+            var result = SendCommandAndGetResultExtended(0x86, ExCommandPacketSize, 0, progressBar, false, out exModePacketSize, 1);
+            var users = new List<SensorUserZk>();
+            if (result == null)
+                return users;
+            // Each user entry is 8 bytes: a 4-byte little-endian id, then a sub id byte at offset 4.
+            for (var i = 0; i < result.Length - 1; i = i + 8)
+                users.Add(new SensorUserZk { UserId = int.Parse(ZkSensorRecord.ReverseBytesOrderAndConvertToHexString(result, i + 3), System.Globalization.NumberStyles.HexNumber), ByteSubIds = result[i + 4] });
+            return users;
+        }
+
 
         public override List<byte[]> GetUserTemplates(int id, ProgressBar progressBar)
         {
@@ -1663,6 +1676,29 @@ namespace TorleTor
             WaitForSensorToBeReady();
             // An extra pause after the module reports ready, before further commands.
             Thread.Sleep(100);
+        }
+
+        public override void Prepare()
+        {
+            IsBusy();
+            Disable();
+            ReadParameter(101);
+            ReadParameter(133);
+            ReadParameter(118);
+            ReadParameter(122);
+        }
+
+        public override void ApplySettings()
+        {
+        }
+
+        private void Disable()
+        {
+            // After Disable a fixed 500 ms wait comes before the reply is read.
+            ce.SendCommand("fa000000000000000000");
+            Thread.Sleep(500);
+            byte[] data;
+            ce.GetHdlcPacket(out data);
         }
 
         public override bool SetUserInputTimeout(int timeOut)

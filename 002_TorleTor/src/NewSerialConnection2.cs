@@ -355,6 +355,13 @@ namespace TorleTor
 
         private void SerialPortOnDataReceived(object sender, SerialDataReceivedEventArgs serialDataReceivedEventArgs)
         {
+            // Only the port's first connection takes DataReceived; the bytes go to the one that wrote last.
+            var writer = ConnectionPortData == null ? null : ConnectionPortData.LastWriter as NewSerialConnection2;
+            if (writer != null && writer != this && writer._serialPort == _serialPort)
+            {
+                writer.SerialPortOnDataReceived(sender, serialDataReceivedEventArgs);
+                return;
+            }
             try
             {
                 // This handler runs on a SerialPort worker thread. The lock keeps its appends
@@ -473,6 +480,8 @@ namespace TorleTor
             {
                 Logger.Log(TraceEventType.Verbose, "Write on Port");
                 Logger.Log(TraceEventType.Verbose, CreatePacketLogString(buffer));
+                if (ConnectionPortData != null)
+                    ConnectionPortData.LastWriter = this;
                 // Payloads shorter than MaxPacketSize go out in one write. Longer ones are sent in
                 // MaxPacketSize chunks with a 5 ms pause after each full chunk. For example, 1100
                 // bytes with a size of 512 go out as 512, 512 and 76. A count that is an exact
@@ -579,6 +588,7 @@ namespace TorleTor
 
         public override void SendCommand(string command, bool clearRecieveDataList, bool encodePacket, bool hasHeaderAndCrc = true)
         {
+            if (!Connected) Connect();
             if (clearRecieveDataList) FlushSerialPort();
 
             lock (_sendCommandLock)

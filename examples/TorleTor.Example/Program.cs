@@ -314,7 +314,8 @@ namespace TorleTor.Example
             {
                 { "uhf", (address, job) => Uhf(Ip(address), Port(address), job) },
                 { "file", File },
-                { "newclock", NewClockJob },
+                { "newclock", (address, job) => NewClockJob(address, job, ProtocolType.Hdlc) },
+                { "newclock-zk", (address, job) => NewClockJob(address, job, ProtocolType.Zk) },
                 { "tibbo", Tibbo },
                 { "netplus", (address, job) => { var module = new NetPlus(address); module.Connect(); try { return module.GetIpAddress(); } finally { module.Disconnect(); } } },
                 { "onlineencoder", OnlineEncoderCards },
@@ -473,7 +474,7 @@ namespace TorleTor.Example
         /// first and disconnected after. NewTcpipConnection receives on a Windows Forms timer, so the
         /// connection is made on a thread that runs a message loop, which ends after the job.
         /// </summary>
-        private static object NewClockJob(string address, string job)
+        private static object NewClockJob(string address, string job, ProtocolType sensorProtocol)
         {
             NewClock clock = null;
             var made = new System.Threading.ManualResetEvent(false);
@@ -481,7 +482,7 @@ namespace TorleTor.Example
             {
                 var line = address.StartsWith("COM") ? (NewConnection)new NewSerialConnection2(int.Parse(address.Substring(3)), 57600, System.IO.Ports.Parity.None, 5000, 5000)
                     : new NewTcpipConnection(Ip(address), Port(address), 5000, 5000);
-                clock = new NewClock(line, ProtocolType.Hdlc, 1, 2, EncryptionMode.None, ProtocolType.Hdlc);
+                clock = new NewClock(line, ProtocolType.Hdlc, 1, 2, EncryptionMode.None, sensorProtocol);
                 made.Set();
                 System.Windows.Forms.Application.Run();
             }) { IsBackground = true }.Start();
@@ -525,6 +526,8 @@ namespace TorleTor.Example
                     case "validcards": return clock.SendValidCards(new List<string> { "00001234", "00005678" });
                     case "parameters": return clock.SetDayLightSaving(true) + " " + clock.GetDayLightSaving() + ", " + clock.SetTRT(3) + " " + clock.GetTRT();
                     default:
+                        if (job.StartsWith("sensor-"))
+                            return OnSensor(clock, job);
                         if (!job.StartsWith("program:"))
                             throw new ArgumentException("no NewClock job " + job);
                         int packets;
@@ -534,6 +537,36 @@ namespace TorleTor.Example
             finally
             {
                 clock.Disconnect();
+            }
+        }
+
+        /// <summary>
+        /// A NewClock's ZK module: switched to the PC through ConnectToSensor, the job run on it,
+        /// then handed back to the clock through DisconnectFromSensor.
+        /// </summary>
+        private static object OnSensor(NewClock clock, string job)
+        {
+            if (!clock.ConnectToSensor())
+                throw new Exception("the fingerprint module did not connect");
+            var sensor = (NewSensorZk)clock.Sensor;
+            try
+            {
+                switch (job)
+                {
+                    case "sensor-connect": return sensor.GetType().Name;
+                    case "sensor-enroll": return sensor.EnrollByTemplate(21, MadeUpTemplate(21), EnrollOptions.Add_New).ScanState;
+                    case "sensor-users": return string.Join(" ", sensor.GetUserIDList().Select(u => u.UserId + ":" + sensor.GetUserTemplatesCount(u.UserId)));
+                    case "sensor-template": var template = sensor.GetUserTemplate(21, 0); return template == null ? "no template" : BitConverter.ToString(template.Take(8).ToArray());
+                    case "sensor-verify": return sensor.Verify(21).ScanState;
+                    case "sensor-delete": return sensor.DeleteByID(21).ScanState;
+                    case "sensor-baudrate": return sensor.SetBaudRate(115200) + " " + sensor.GetBaudRate();
+                    default: throw new ArgumentException("no NewClock sensor job " + job);
+                }
+            }
+            finally
+            {
+                if (!clock.DisconnectFromSensor())
+                    Console.Error.WriteLine("the fingerprint module did not go back to the clock");
             }
         }
 

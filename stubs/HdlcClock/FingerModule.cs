@@ -406,6 +406,16 @@ namespace HdlcClock
                     State.AddTemplate(id, template);
                     Reply(stream, command, id, 0, Flag(ScanStateZk.Success));
                     break;
+                case 0x19:
+                    Reply(stream, command, id, (uint)(user?.Templates.Count ?? 0), Flag(user == null ? ScanStateZk.Not_Found : ScanStateZk.Exist_ID));
+                    break;
+                case 0x24:
+                    // The template whose index is in the flag, then its bytes closed by 10.
+                    var stored = user?.Templates.Find(t => t.Index == flag);
+                    Reply(stream, command, id, (uint)(stored?.Data.Length ?? 0), Flag(stored == null ? ScanStateZk.Not_Found : ScanStateZk.Success));
+                    if (stored != null)
+                        Write(stream, stored.Data, new byte[] { 10 });
+                    break;
                 case 0x86:
                     var list = State.Users.SelectMany(u => BitConverter.GetBytes(u.Id).Concat(new[] { (byte)u.Templates.Count, (byte)0, (byte)0, (byte)0 })).ToArray();
                     SendExtended(stream, command, list);

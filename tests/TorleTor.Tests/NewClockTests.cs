@@ -33,9 +33,9 @@ namespace TorleTor.Tests
             _server.Stop();
         }
 
-        private static string Run(string address, string job)
+        private static string Run(string address, string job, string kind = "newclock")
         {
-            var start = new ProcessStartInfo("mono", $"\"{Example}\" newclock {address} {job}")
+            var start = new ProcessStartInfo("mono", $"\"{Example}\" {kind} {address} {job}")
             {
                 UseShellExecute = false,
                 RedirectStandardOutput = true,
@@ -91,6 +91,21 @@ namespace TorleTor.Tests
                 Assert.Equal("700123", Run("COM23", "serial"));
                 Assert.Equal("2 records", Run("COM23", "records").Split('\n')[0]);
                 Assert.Equal("11@08:00 12@17:00, bad 0", Run("COM23", "dump"));
+            }
+        }
+
+        [Fact]
+        public void ANewClocksZkModuleOnASerialLineKeepsTemplatesAndHandsTheLineBackToTheClock()
+        {
+            _state.FingerModule.Type = "Zk";
+            using (var bridge = new SerialBridge())
+            {
+                bridge.Join(24, _server.Port);
+                Assert.Equal("Success", Run("COM24", "sensor-enroll", "newclock-zk"));
+                Assert.Equal("21:1", Run("COM24", "sensor-users", "newclock-zk"));
+                Assert.Equal("Success", Run("COM24", "sensor-delete", "newclock-zk"));
+                Assert.Empty(_state.FingerModule.Users);
+                Assert.Equal("700123", Run("COM24", "serial", "newclock-zk"));
             }
         }
 
