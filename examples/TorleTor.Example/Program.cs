@@ -472,20 +472,22 @@ namespace TorleTor.Example
         /// <summary>
         /// NewClock over NewTcpipConnection (ip:port) or NewSerialConnection2 (COM<n>), connected
         /// first and disconnected after. NewTcpipConnection receives on a Windows Forms timer, so the
-        /// connection is made on a thread that runs a message loop, which ends after the job.
+        /// connection is made on a thread that runs a message loop, which ends after the job and is
+        /// waited for.
         /// </summary>
         private static object NewClockJob(string address, string job, ProtocolType sensorProtocol)
         {
             NewClock clock = null;
             var made = new System.Threading.ManualResetEvent(false);
-            new System.Threading.Thread(() =>
+            var loop = new System.Threading.Thread(() =>
             {
                 var line = address.StartsWith("COM") ? (NewConnection)new NewSerialConnection2(int.Parse(address.Substring(3)), 57600, System.IO.Ports.Parity.None, 5000, 5000)
                     : new NewTcpipConnection(Ip(address), Port(address), 5000, 5000);
                 clock = new NewClock(line, ProtocolType.Hdlc, 1, 2, EncryptionMode.None, sensorProtocol);
                 made.Set();
                 System.Windows.Forms.Application.Run();
-            }) { IsBackground = true }.Start();
+            }) { IsBackground = true };
+            loop.Start();
             made.WaitOne();
             try
             {
@@ -494,6 +496,7 @@ namespace TorleTor.Example
             finally
             {
                 System.Windows.Forms.Application.Exit();
+                loop.Join();
             }
         }
 

@@ -2,7 +2,9 @@
  * SerialPort sets DTR and RTS when it opens a port, and a Linux pty refuses those ioctls
  * (TIOCMGET, TIOCMSET, TIOCMBIS, TIOCMBIC: "Inappropriate ioctl for device"), so a port joined by
  * socat to a TCP stand-in would not open. On a pty, and only there, these four succeed, and
- * TIOCMGET reports the lines up; everything else goes to the real ioctl. */
+ * TIOCMGET reports the lines up; everything else goes to the real ioctl. What is written to a pty
+ * counts as sent, as on a UART, where it is in the chip's FIFO: a flush of the output queue there
+ * (SerialPort.DiscardOutBuffer) is left out, so a command written just before it still goes out. */
 #define _GNU_SOURCE
 #include <dlfcn.h>
 #include <errno.h>
@@ -10,6 +12,7 @@
 #include <stdio.h>
 #include <string.h>
 #include <sys/ioctl.h>
+#include <termios.h>
 #include <unistd.h>
 
 static int is_pty(int fd)
@@ -39,4 +42,18 @@ int ioctl(int fd, unsigned long request, ...)
         return 0;
     }
     return result;
+}
+
+int tcflush(int fd, int queue)
+{
+    static int (*real_tcflush)(int, int);
+    if (!real_tcflush)
+        real_tcflush = (int (*)(int, int))dlsym(RTLD_NEXT, "tcflush");
+    if (queue != TCIFLUSH && is_pty(fd))
+    {
+        if (queue == TCOFLUSH)
+            return 0;
+        queue = TCIFLUSH;
+    }
+    return real_tcflush(fd, queue);
 }

@@ -189,7 +189,8 @@ namespace TextClock
                 // The date comes Gregorian whatever the clock's own calendar.
                 var set = DateTime.ParseExact(text.Substring(1, 8) + text.Substring(10, 4), "yyyyMMddHHmm", CultureInfo.InvariantCulture,
                     DateTimeStyles.None);
-                s.ClockOffsetSeconds = (set - DateTime.Now).TotalSeconds;
+                // The clock starts the minute set at its first second.
+                s.ClockOffsetSeconds = Math.Ceiling((set - DateTime.Now).TotalSeconds);
                 return Short("G");
             }
             if (text.StartsWith("OM") || text.StartsWith("DM") || text.StartsWith("OR") || text == "O" || text == "D")

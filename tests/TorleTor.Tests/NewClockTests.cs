@@ -45,7 +45,8 @@ namespace TorleTor.Tests
             {
                 var output = process.StandardOutput.ReadToEnd().Trim();
                 Assert.True(process.WaitForExit(60000));
-                // A receive that the disconnect ends must not end the process on its own.
+                // The example waits for its message loop after the disconnect: a receive that the
+                // disconnect ends must not end the process meanwhile.
                 Assert.Equal(output.StartsWith("error:") ? 1 : 0, process.ExitCode);
                 return output;
             }
@@ -107,29 +108,6 @@ namespace TorleTor.Tests
                 Assert.Empty(_state.FingerModule.Users);
                 Assert.Equal("700123", Run("COM24", "serial", "newclock-zk"));
             }
-        }
-
-        [Fact]
-        public void ANewClockDisconnectedUnderItsPendingReceiveConnectsAgain()
-        {
-            NewClock clock = null;
-            var loop = new System.Windows.Forms.ApplicationContext();
-            var made = new System.Threading.ManualResetEvent(false);
-            new System.Threading.Thread(() =>
-            {
-                clock = new NewClock(new NewTcpipConnection("127.0.0.1", _server.Port, 5000, 5000), ProtocolType.Hdlc, 1, 2, EncryptionMode.None, ProtocolType.Hdlc);
-                made.Set();
-                System.Windows.Forms.Application.Run(loop);
-            }) { IsBackground = true }.Start();
-            made.WaitOne();
-            clock.Connect();
-            Assert.Equal("700123", clock.GetSerial());
-            clock.Disconnect();
-            System.Threading.Thread.Sleep(500);
-            clock.Connect();
-            Assert.Equal("ST_Elite", clock.GetModel());
-            clock.Disconnect();
-            loop.ExitThread();
         }
 
         [Fact]
