@@ -277,6 +277,7 @@ namespace ClockUpdater
                             {
                                 _clock122.Disconnect();
                                 // wait for restarting clock                        
+                                var reconnectAttempts = 0;
                                 do
                                 {
                                     try
@@ -289,7 +290,9 @@ namespace ClockUpdater
                                     }
                                     // Sleep 2 Second 
                                     Thread.Sleep(2000);
-                                } while (!_clock122.Connected);
+                                } while (!_clock122.Connected && ++reconnectAttempts < 150);
+                                if (!_clock122.Connected)
+                                    throw new Exception("Clock did not reconnect after the firmware update");
                                 RestoreTemplateFromFileToDevice();
                                 return true;
                             }
