@@ -421,8 +421,8 @@ _connectionProperties.DbName,
  long.Parse(io.Substring(6, 10)),
  long.Parse(io.Substring(6, 10)));
                             }
+                            restorePoint.Add( string.Format("cardNo:{0};{1}", long.Parse(io.Substring(6, 10)), dateTime));
                         }
-                        restorePoint.Add( string.Format("cardNo:{0};{1}", long.Parse(io.Substring(6, 10)), dateTime));
                     }
                     updateStatement += " \r\nupdate ClockDmp set CLOCKDATE = '1404/02/01' where CLOCKDATE = '1404/01/32' ;\r" +
                         "\nupdate " + _connectionProperties.DbName + "_1404..IOInfo set BEGINDATE = '02/01' where BEGINDATE = '01/32' ;\r\n" +
@@ -486,15 +486,14 @@ where  concat(replace(exitDate , '/' , '')  , replace(exitTime , ':' , '') )  = 
 
 update tasdb.invalidcards
 set date = concat(substring(date , 1 , 8) , Lpad(substring(date , 9 , 2) + 1 , 2 , '0') )
-where  concat(replace(date , '/' , '')  , replace(time , ':' , '') )  >=  '{4}' 
+where  concat(replace(date , '/' , '')  , replace(time , ':' , '') )  =  '{4}' 
         and cardno = {5}; ",
     dateTime, long.Parse(io.Substring(6, 10)),
     dateTime, long.Parse(io.Substring(6, 10)),
     dateTime, long.Parse(io.Substring(6, 10)));
                             }
+                            restorePoint.Add(string.Format("cardNo:{0};{1}", long.Parse(io.Substring(6, 10)), dateTime));
                         }
-
-                       restorePoint.Add(string.Format("cardNo:{0};{1}", long.Parse(io.Substring(6, 10)), dateTime));
                     }
                     updateStatement += Environment.NewLine +
                         @"
@@ -606,9 +605,9 @@ set exitdate = '1403/12/30'
 where exitdate = '1404/01/01' and exittime = '" + data[1].Substring(8, 2) + ":" + data[1].Substring(10, 2) + @"'
 and perno  = " + (isCardNo ? "( select perno from tasdb.person where cardno = " + data[0].Split(':')[1] + ") " : data[0].Split(':')[1]) + @" ;
 
-update tasdb.invalidcards
+" + (isCardNo ? @"update tasdb.invalidcards
 set Date = '1403/12/30'
-where Date = '1404/01/01' and time = '" + data[1].Substring(8, 2) + ":" + data[1].Substring(10, 2) + "' and cardno = " + data[0].Split(':')[1] + "; ";
+where Date = '1404/01/01' and time = '" + data[1].Substring(8, 2) + ":" + data[1].Substring(10, 2) + "' and cardno = " + data[0].Split(':')[1] + "; " : "");
                     }
                     else
                     {
@@ -622,10 +621,10 @@ set exitDate = concat(substring(exitDate , 1 , 8) , Lpad(substring(exitDate , 9 
 where  concat(replace(exitDate , '/' , '')  , replace(exitTime , ':' , '') )  =  '{2}' 
        and perno  = {3} ;
 
-update tasdb.invalidcards
+", long.Parse(data[1]) + 10000, isCardNo ? "( select perno from tasdb.person where cardno = " + data[0].Split(':')[1] + ") " : data[0].Split(':')[1], long.Parse(data[1]) + 10000, isCardNo ? "( select perno from tasdb.person where cardno = " + data[0].Split(':')[1] + ") " : data[0].Split(':')[1]) + (isCardNo ? string.Format(@"update tasdb.invalidcards
 set date = concat(substring(date , 1 , 8) , Lpad(substring(date , 9 , 2) - 1 , 2 , '0') )
-where  concat(replace(date , '/' , '')  , replace(time , ':' , '') )  >=  '{4}' 
-        and cardno =  {5}; ", long.Parse(data[1]) + 10000, isCardNo ? "( select perno from tasdb.person where cardno = " + data[0].Split(':')[1] + ") " : data[0].Split(':')[1], long.Parse(data[1]) + 10000, isCardNo ? "( select perno from tasdb.person where cardno = " + data[0].Split(':')[1] + ") " : data[0].Split(':')[1], long.Parse(data[1]) + 10000, data[0].Split(':')[1]);
+where  concat(replace(date , '/' , '')  , replace(time , ':' , '') )  =  '{0}' 
+        and cardno =  {1}; ", long.Parse(data[1]) + 10000, data[0].Split(':')[1]) : "");
                     }
                     query += Environment.NewLine;
                 }
@@ -880,6 +879,7 @@ and(endTime = '" + row["time"].ToString() + "') ";
 or ltrim(rtrim(kartNo)) = (select top 1 kartno2 from " + _connectionProperties.DbName + "_1404..prjrule where ltrim(rtrim(perno)) = '" + row["perno"].ToString().Trim() + @"' ));
 ";
                                 }
+                                else
                                 query += @"update " + _connectionProperties.DbName + @"_1404..ioinfo 
 set " + (row["ioType"].ToString() == "ورود" ? "BeginDate" : "endDate") + " =  SUBSTRING(" + (row["ioType"].ToString() == "ورود" ? "BeginDate" : "endDate") + @", 0, 4) + REPLICATE('0' , 2 - len(cast(CAST(SUBSTRING(" + (row["ioType"].ToString() == "ورود" ? "BeginDate" : "endDate") + @" , 4, 2) AS INT) + 1 as varchar))) +  cast(CAST(SUBSTRING(" + (row["ioType"].ToString() == "ورود" ? "BeginDate" : "endDate") + @", 4, 2) AS INT) + 1 as varchar)
 where  " + (row["ioType"].ToString() == "ورود" ? "BeginDate" : "endDate") + " = '" + row["date"].ToString().Substring(5, 5) + @"'  and ltrim(rtrim(perno)) = '" + row["perno"].ToString().Trim() + @"'
@@ -1112,10 +1112,10 @@ order by ClockRecordid asc";
             foreach (var rp in restorePoints)
             {
                 var list = rp.Split(';');
-                var beginDateTime = DateTime.Parse(list[2]).AddDays(1);
-                var endDateTime = DateTime.Parse(list[3]).AddDays(1);
+                var beginDateTime = DateTime.Parse(list[2], System.Globalization.CultureInfo.InvariantCulture).AddDays(1);
+                var endDateTime = DateTime.Parse(list[3], System.Globalization.CultureInfo.InvariantCulture).AddDays(1);
                 query += "update ClockRecord set RecordDateTime =  DATEADD(DAY, -1, RecordDateTime) " + "\r\n" +
-                "where (RecordDateTime between cast('" + beginDateTime.ToString("yyyy-MM-dd HH:mm") + "' as datetime)  and cast('" + endDateTime.ToString("yyyy-MM-dd HH:mm") + "' as datetime) )and clockRecordId >= @index" + n + "\r\n" +
+                "where (RecordDateTime between cast('" + beginDateTime.ToString("yyyy-MM-dd HH:mm", System.Globalization.CultureInfo.InvariantCulture) + "' as datetime)  and cast('" + endDateTime.ToString("yyyy-MM-dd HH:mm", System.Globalization.CultureInfo.InvariantCulture) + "' as datetime) )and clockRecordId >= @index" + n + "\r\n" +
                 "and HardwareId in (select hardwareId from connection where ipaddress = @ip" + n + ") ;"+Environment.NewLine;
                 parameters.Add(new SqlParameter("@index" + n, list[0]));
                 parameters.Add(new SqlParameter("@ip" + n, list[1]));
