@@ -877,8 +877,8 @@ namespace TorleTor
         }
 
         /// <summary>
-        /// Returns false without deleting when automatic delete is on, so the call from IsEmpty,
-        /// which only runs with it on, never reaches the device.
+        /// Returns false without deleting when the device is stopping or not yet ready in client
+        /// mode; otherwise deletes the given number of entries from the device.
         /// </summary>
         public bool DeleteRecords(int deleteLogCount)
         {
@@ -886,7 +886,7 @@ namespace TorleTor
             {
                 return false;
             }
-            if (_isStopping || _automaticDeleteRecords == true)
+            if (_isStopping)
             {
                 return false;
             }
@@ -957,7 +957,7 @@ namespace TorleTor
 
         }
         /// <summary>
-        /// In server mode a new Connect is attempted on every call; in client mode the current
+        /// In server mode a Connect is attempted when not connected; in client mode the current
         /// Connected value is returned once the device is ready.
         /// </summary>
         public override bool TestConnection(bool connectModemConnection = false, bool disconnectModemConnection = false, bool hasCheckEmpty = true)
@@ -970,7 +970,7 @@ namespace TorleTor
                     return false;
                 }
 
-                if (!IsClientMode)
+                if (!IsClientMode && !Connected)
                 {
                     Connect();
                 }
