@@ -198,9 +198,8 @@ namespace TorleTor
         public bool SetFaceDetectionLCD_SetDetectionTimeout(int value)
         {
 
-            // Throws only when the protocol is not HDLC and the value is also outside 1..10, so an
-            // out-of-range value on HDLC is still sent.
-            if (!IsHdlcProtocol() && (value <= 0 || value > 10))
+            // Throws when the protocol is not HDLC or the value is outside 1..10.
+            if (!IsHdlcProtocol() || value <= 0 || value > 10)
             {
                 throw new HardwareException(NotSupported);
             }
@@ -218,7 +217,7 @@ namespace TorleTor
         /// </summary>
         public bool SetFaceDetectionLCD_SetLEDStatus(int timeout, bool IsGreen = true)
         {
-            if (!IsHdlcProtocol() && (timeout < 0 || timeout > 5000))
+            if (!IsHdlcProtocol() || timeout < 0 || timeout > 5000)
                 throw new HardwareException(NotSupported);
 
             var on = IsGreen ? new byte[] { 1 } : new byte[] { 0 };
