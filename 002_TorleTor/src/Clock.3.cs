@@ -480,11 +480,13 @@ namespace TorleTor
                         }
                     }
                     Application.DoEvents();
-                    // Cancel leaves only the inner loop. The outer loop then starts another block,
-                    // because _operationCanceled is cleared at the start of each block.
+                    // Cancel leaves the inner loop, and the outer loop then ends as well, so the
+                    // records read so far are returned.
                     if (_operationCanceled)
                         break;
                 }
+                if (_operationCanceled)
+                    break;
             }
             var endTime = DateTime.Now;
             Logger.Log(System.Diagnostics.TraceEventType.Verbose,
