@@ -112,6 +112,7 @@ namespace TorleTor
                             // into the 256 count. With 10-digit cards and rcvField 260, val = 10 -
                             // 4 = 6, and the last 4 characters carry over.
                             val = str.Length - (rcvField - 256);
+                            buffer.Length -= str.Length + 2;
                             buffer.Append(str.Substring(0, val));
                         }
 
@@ -127,7 +128,7 @@ namespace TorleTor
                         {
                             // The carried-over tail starts the next chunk, and rcvField starts
                             // from its length (4 in the 10-digit example), not from zero.
-                            buffer.Append(str.Substring(val));
+                            buffer.Append(str.Substring(val)).Append("\n").Append("\r");
                             rcvField = str.Length - val;
                         }
                     }
@@ -623,6 +624,7 @@ namespace TorleTor
             ByteArray picInfo = new ByteArray(0, 0, 0);
             ByteArray dataSize = new ByteArray(0, 0, 0);
             picdata.Flush();
+            picdata.SetLength(0);
 
             while (loop)
             {
@@ -755,6 +757,8 @@ namespace TorleTor
                 // The list is cleared on each try, so a retry never mixes ids with those of an
                 // earlier, failed attempt.
                 employeeIdList.Clear();
+                first = true;
+                stateOk = true;
                 if (!_connection.SendCommand(new[] { (byte)HdlcCommandTypes.GetUserList }))
                 {
                     continue;
@@ -908,13 +912,13 @@ namespace TorleTor
                 employeeRecord.FirstName = Encoding.UTF8.GetString(result, 15, 40);
 
                 // The name fields are cut at the first NUL. If a field has none, IndexOf returns
-                // -1 and Substring throws, so the method returns false with a null record.
+                // -1 and the whole decoded field is kept.
                 int index = employeeRecord.FirstName.IndexOf('\0');
-                employeeRecord.FirstName = employeeRecord.FirstName.Substring(0, index);
+                employeeRecord.FirstName = employeeRecord.FirstName.Substring(0, index < 0 ? employeeRecord.FirstName.Length : index);
 
                 employeeRecord.LastName = Encoding.UTF8.GetString(result, 55, 60);
                 index = employeeRecord.LastName.IndexOf('\0');
-                employeeRecord.LastName = employeeRecord.LastName.Substring(0, index);
+                employeeRecord.LastName = employeeRecord.LastName.Substring(0, index < 0 ? employeeRecord.LastName.Length : index);
 
                 employeeRecord.SectionId = Hdlc.BytesToInt32(result, 115, 4);
                 employeeRecord.FingerprintCount = result[119];
@@ -987,7 +991,7 @@ namespace TorleTor
 
             int recordCount = 0;
             bool first = true;
-            bool stateOk = true;
+            bool stateOk = false;
             int hdlcPkLen = 134; // length of each user hdlc packet (STVision has 5 additional byte of passcode)
 
             if (!this._connection.Connected)
@@ -1013,6 +1017,8 @@ namespace TorleTor
                     continue;
                 }
 
+                first = true;
+                stateOk = true;
                 try
                 {
                     while (rcv)
@@ -1051,16 +1057,16 @@ namespace TorleTor
                                     EmployeeRecord employeeRecord = new EmployeeRecord();
                                     employeeRecord.EmployeeId = Hdlc.BytesToInt64(recievedData, dptr + i * hdlcPkLen, 5);
 
-                                    employeeRecord.CardId = recievedData[!first ? 9 : 5] != 0x00
+                                    employeeRecord.CardId = recievedData[dptr + i * hdlcPkLen + 5] != 0x00
                                         ? Encoding.ASCII.GetString(recievedData, dptr + i * hdlcPkLen + 5, 10)
                                         : string.Empty;
                                     employeeRecord.FirstName = Encoding.UTF8.GetString(recievedData, dptr + i * hdlcPkLen + 15, 40);
                                     int index = employeeRecord.FirstName.IndexOf('\0');
-                                    employeeRecord.FirstName = employeeRecord.FirstName.Substring(0, index);
+                                    employeeRecord.FirstName = employeeRecord.FirstName.Substring(0, index < 0 ? employeeRecord.FirstName.Length : index);
 
                                     employeeRecord.LastName = Encoding.UTF8.GetString(recievedData, dptr + i * hdlcPkLen + 15 + 40, 60);
                                     index = employeeRecord.LastName.IndexOf('\0');
-                                    employeeRecord.LastName = employeeRecord.LastName.Substring(0, index);
+                                    employeeRecord.LastName = employeeRecord.LastName.Substring(0, index < 0 ? employeeRecord.LastName.Length : index);
 
                                     employeeRecord.SectionId = Hdlc.BytesToInt32(recievedData, dptr + (i * hdlcPkLen) + 15 + 100, 4);
                                     employeeRecord.FingerprintCount = recievedData[dptr + (i * hdlcPkLen) + 15 + 100 + 4];
@@ -1124,9 +1130,9 @@ namespace TorleTor
                 }
             }
 
-            // Once the model check passes, the method always returns true, even when every try
-            // failed. The list holds whatever was parsed.
-            return true;
+            // Once the model check passes, the method returns false when no try completed. The
+            // list holds whatever was parsed.
+            return stateOk;
         }
 
         /// <summary>
