@@ -409,6 +409,8 @@ namespace TorleTor
 					if (_connection.SendCommand(req))
 					{
 						Thread.Sleep(20);
+						offset = 0;
+						packetNo = 0;
 
 						while (offset < picdata.Length)
 						{
@@ -450,7 +452,11 @@ namespace TorleTor
 									// sent.
 									offset = offset + packetSize;
 								}
+								else
+									break;
 							}
+							else
+								break;
 						}
 						byte[] result;
 						// The terminal answers once, after the last chunk.
@@ -496,7 +502,7 @@ namespace TorleTor
 			try
 			{
 
-				using (var reader = new BinaryReader(File.Open(fileName, FileMode.Open)))
+				using (var reader = new BinaryReader(File.Open(fileName, FileMode.Open, FileAccess.Read, FileShare.Read)))
 				{
 					if (reader.BaseStream.Length == 0)
 						return false;
@@ -627,6 +633,8 @@ namespace TorleTor
 					if (_connection.SendCommand(req))
 					{
 						Thread.Sleep(20);
+						offset = 0;
+						packetNo = 0;
 						while (offset < picdata.Length)
 						{
 							var packetSize = 0;
@@ -658,8 +666,11 @@ namespace TorleTor
 									Thread.Sleep(20);
 									offset = offset + packetSize;
 								}
+								else
+									break;
 							}
-
+							else
+								break;
 						}
 						byte[] result;
 						var pkt = _connection.GetHdlcPacket(out result);
@@ -919,7 +930,7 @@ namespace TorleTor
 			{
 				if (secRecord.Name.Length > 199)
 					throw new InvalidRecordException("Invalid Section Name Size");
-				var req = new byte[(6 + (2 * secRecord.Name.Length))];//(sizeHeader + 2(two bytes per letter))
+				var req = new byte[(6 + Math.Max(2 * secRecord.Name.Length, System.Text.Encoding.UTF8.GetByteCount(secRecord.Name)))];//(sizeHeader + 2(two bytes per letter))
 				Array.Clear(req, 0, req.Length);
 				req[0] = (byte)HdlcCommands.AddSection;
 				Array.Copy(Hdlc.Int32ToBytes(secRecord.Id), 0, req, 1, 4);
@@ -927,8 +938,8 @@ namespace TorleTor
 				// 256.
 				Array.Copy(BitConverter.GetBytes(Convert.ToUInt16(secRecord.Name.Length)), 0, req, 5, 1);
 				var utfName = System.Text.Encoding.UTF8.GetBytes(secRecord.Name);
-				// The buffer allows two bytes per character, and the UTF-8 bytes are copied after
-				// the 6-byte header.
+				// The buffer allows two bytes per character, or more when the UTF-8 name is longer,
+				// and the UTF-8 bytes are copied after the 6-byte header.
 				Array.Copy(utfName, 0, req, 6, utfName.Length); // this also modifies UTF-16 to UTF-8
 				if (!_connection.Connected)
 					_connection.Connect();
