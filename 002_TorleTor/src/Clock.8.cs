@@ -1094,7 +1094,7 @@ namespace TorleTor
                 throw new HardwareException(NotSupported);
             }
             // The message limit is 99 bytes, which leaves room for the terminator.
-            if (pcCheckResopnse == PcCheckResopnse.NotAuthorized && Hdlc.StringToBytes(notAuthorizedMessage).Length > 99)
+            if (pcCheckResopnse == PcCheckResopnse.NotAuthorized && !string.IsNullOrEmpty(notAuthorizedMessage) && Hdlc.StringToBytes(notAuthorizedMessage).Length > 99)
                 throw new Exception("Message Lenght is big");
             if (!_connection.Connected)
                 _connection.Connect();
@@ -1102,7 +1102,7 @@ namespace TorleTor
             _connection.ClearInputBuffer(false);
             // Without a message the reply is 6 bytes: command, response code, then zeros.
             var outBuffer = new byte[6];
-            if (pcCheckResopnse == PcCheckResopnse.NotAuthorized && notAuthorizedMessage.Length > 0)
+            if (pcCheckResopnse == PcCheckResopnse.NotAuthorized && !string.IsNullOrEmpty(notAuthorizedMessage))
             {
                 byte[] messageAsByte = Hdlc.StringToBytes(notAuthorizedMessage);
                 // With a message the frame is resized to command, response code, message, then a
