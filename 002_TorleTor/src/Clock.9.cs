@@ -454,7 +454,7 @@ namespace TorleTor
                     // This turns the first zero byte into a trailing-byte count. For example, a
                     // zero at index 6 gives 4, so 6 characters are kept. With no zero, IndexOf
                     // returns -1, which gives 11, and that is reset to 0 so all 10 bytes are kept.
-                    var nullPosition = 10 - Array.IndexOf(cardIdBuffer, 0);
+                    var nullPosition = 10 - Array.IndexOf(cardIdBuffer, (byte)0);
                     if (nullPosition > 10)
                         nullPosition = 0;
                     employeeRecord.CardId = Encoding.ASCII.GetString(cardIdBuffer, 0, 10 - nullPosition);
@@ -472,13 +472,13 @@ namespace TorleTor
                 }
                 // Reading 40 bytes at offset 15 and 60 bytes at offset 55 mirrors the layout in
                 // CreatePersonCommandStShine. If a name fills its field with no zero byte, IndexOf
-                // returns -1, Substring throws, and the whole call returns false.
+                // returns -1 and the whole decoded field is kept.
                 employeeRecord.FirstName = Encoding.UTF8.GetString(receivedData, 15, 40);
                 var index = employeeRecord.FirstName.IndexOf('\0');
-                employeeRecord.FirstName = employeeRecord.FirstName.Substring(0, index);
+                employeeRecord.FirstName = employeeRecord.FirstName.Substring(0, index < 0 ? employeeRecord.FirstName.Length : index);
                 employeeRecord.LastName = Encoding.UTF8.GetString(receivedData, 55, 60);
                 index = employeeRecord.LastName.IndexOf('\0');
-                employeeRecord.LastName = employeeRecord.LastName.Substring(0, index);
+                employeeRecord.LastName = employeeRecord.LastName.Substring(0, index < 0 ? employeeRecord.LastName.Length : index);
                 employeeRecord.SectionId = 0;
                 // Offsets 121 to 124 are the four flag bytes. Offsets 115 to 120 are not read.
                 employeeRecord.GetIoImage = (receivedData[121] != 0);
@@ -711,7 +711,7 @@ namespace TorleTor
                 var command = new byte[103];
                 command[0] = (byte)Lan.FuncConst.LFC_SETFP;
                 Array.Copy(uid, 0, command, 1, 4);
-                command[5] = 0x00;
+                command[5] = Hdlc.Int32ToBytes(fingerIndex)[0];
                 var start = 0;
                 for (var i = 0; i < 4; i++)
                 {
@@ -1080,9 +1080,9 @@ namespace TorleTor
 
         public bool UpgradeDeviceByStream(UpdateType type, byte[] updateFileBytes, int maxPacketLen, out int packetCount)
         {
-            // With &&, this throws only when both conditions are true. An empty file on an HDLC
+            // This throws for any clock without HDLC. An empty file on an HDLC
             // clock instead returns false below.
-            if (!IsHdlcProtocol() && updateFileBytes.Length == 0)
+            if (!IsHdlcProtocol())
             {
                 throw new HardwareException(NotSupported);
             }
