@@ -382,6 +382,7 @@ namespace TorleTor
             Array.Copy(rp, 0, cmd, 1, 3);
 
             var buf = new byte[512];
+            var startPosition = data.Position;
             for (var i = 0; i < _connection.RetryCount; i++)
             {
                 bool firstPart = false;
@@ -391,6 +392,7 @@ namespace TorleTor
                     bool imageTransfer = true;
                     imageTransferError = false;
                     bool errorInImageTransfer = false;
+                    data.SetLength(startPosition);
                     while (imageTransfer)
                     {
                         byte[] result;
@@ -469,11 +471,12 @@ namespace TorleTor
                     }
 
                     // Retries stop only after a full transfer with no errors; data written by
-                    // failed attempts stays in the stream.
+                    // failed attempts is discarded when the next attempt starts.
                     if (!imageTransferError && !errorInImageTransfer)
                     {
                         break;
                     }
+                    imageTransferError = true;
                 }
             }
 
@@ -567,6 +570,7 @@ namespace TorleTor
                         if (result != null && result.Length >= 7 && result.Length - 7 <= tryCount &&
                             result[0] == 0x44 && result[1] == rp[0] && result[2] == rp[1] && result[3] == rp[2] && result[4] == packetNumber[0] && result[5] == packetNumber[1] && result[6] == packetNumber[2])
                         {
+                            imageTransferError = false;
                             var bytes = new byte[tryCount];
                             Array.Copy(result, 7, bytes, 0, result.Length - 7);
                             data.Write(bytes, 0, result.Length - 7);
