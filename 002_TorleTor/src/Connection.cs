@@ -345,17 +345,16 @@ namespace TorleTor {
 					if (IsForMifare) {
 						maxLengthRead = Read(_readBuffer, dataLength, 4);
 						if (maxLengthRead == 4) {
-							// Remaining length equals the payload length plus the header, minus
-							// the 4 bytes just read. A length byte of 10 gives 10 + 6 - 4 = 12
-							// more bytes.
-							resultLength = Convert.ToInt32(_readBuffer[3]) + HeaderLengthMifare - maxLengthRead;
+							// Frame length equals the payload length plus the header. A length
+							// byte of 10 gives 10 + 6 = 16 bytes in all.
+							resultLength = Convert.ToInt32(_readBuffer[3]) + HeaderLengthMifare;
 							shiftAmountAfterMifareParse = 4;
 
 						}
 					}
 					// Adds the 4 Mifare header bytes to the count so that dataLength includes the
 					// header.
-					var readCount = Read(_readBuffer, dataLength + shiftAmountAfterMifareParse, resultLength - dataLength) + maxLengthRead;
+					var readCount = Read(_readBuffer, dataLength + shiftAmountAfterMifareParse, resultLength - dataLength - maxLengthRead) + maxLengthRead;
 
 					if (readCount != 0) {
 						dataLength += readCount;
@@ -375,8 +374,8 @@ namespace TorleTor {
 								: currentTickCount - beginTickCount >= ReadInCompleteTimeOut;
 						} else if (currentTickCount < beginTickCount) {
 							isUsefulDataAreRead = dataLength == 0
-								? (Int32.MaxValue - beginTickCount + currentTickCount) >= ReadTimeout
-								: (Int32.MaxValue - beginTickCount + currentTickCount) >= ReadInCompleteTimeOut;
+								? unchecked(currentTickCount - beginTickCount) >= ReadTimeout
+								: unchecked(currentTickCount - beginTickCount) >= ReadInCompleteTimeOut;
 						}
 						if (isUsefulDataAreRead) {
 							break;
@@ -505,7 +504,7 @@ namespace TorleTor {
 						Logger.Log(TraceEventType.Error, e.ToString());
 						// A closed session is handled by reconnecting and trying again. The last
 						// allowed try rethrows instead. Any other error is rethrown at once.
-						if (i < RetryCount - 1) {
+						if (i < retryCount - 1) {
 							Disconnect();
 							Thread.Sleep(150);
 							Connect();
