@@ -673,6 +673,7 @@ namespace TorleTor
             GeneralLogInfo generalLogInfo = new GeneralLogInfo();
 
             var recordCount = 0;
+            var logReloaded = false;
             do
             {
                 bool result = Clock.GetAllGLogDataWithSecond(
@@ -711,12 +712,16 @@ namespace TorleTor
                         IOType = IOType.None
                     };
 
-                    // A row dated in a later month or year than the local clock makes the code
-                    // reload the whole log and skip that row. Rows already in _allDeviceRecords
-                    // are dropped again by the key check.
+                    // A row dated in a later month or year than the local clock is skipped, and
+                    // the first such row makes the code reload the whole log once. Rows already
+                    // in _allDeviceRecords are dropped again by the key check.
                     if (faceIdRecord.DateTime.Year > DateTime.Now.Year || (faceIdRecord.DateTime.Year == DateTime.Now.Year && faceIdRecord.DateTime.Month > DateTime.Now.Month))
                     {
-                        Clock.ReadAllGLogData(DeviceId);
+                        if (!logReloaded)
+                        {
+                            logReloaded = true;
+                            Clock.ReadAllGLogData(DeviceId);
+                        }
                         continue;
                     }
 
@@ -1109,7 +1114,7 @@ namespace TorleTor
             bool result = false;
             if (DeviceName.Contains("_E500"))
             {
-                var faceID = 0;
+                var faceID = fingerIndex;
                 object vEnrollNumber = new VariantWrapper(perno.ToString());
                 result = Clock.DeleteFPDataLongID(DeviceId, ref vEnrollNumber, faceID);
             }
@@ -1158,7 +1163,7 @@ namespace TorleTor
             stFaceUserInfo.UserName = vUserName?.ToString() ?? string.Empty;
             // nCard is an int, so ToString never returns null. A user with no card gets "0" here.
             stFaceUserInfo.CardNumber = (nCard.ToString() ?? string.Empty);
-            stFaceUserInfo.Privilege = nStartMonth;
+            stFaceUserInfo.Privilege = nPrivilageLocal;
             stFaceUserInfo.Password = (nPW.ToString() ?? string.Empty);
 
             // The outer loop runs until two passes have ended on a read with no data. The first
@@ -1264,7 +1269,9 @@ namespace TorleTor
                 // decoded face is larger.
                 IntPtr ptr = Marshal.AllocHGlobal(FaceDataUnmanagedLengthSize);
                 Marshal.Copy(bytes, 0, ptr, bytes.Length);
-                if (!Clock.SetEnrollPhotoCS(DeviceId, enrollNumber, bytes.Length, ptr))
+                bool photoSet = Clock.SetEnrollPhotoCS(DeviceId, enrollNumber, bytes.Length, ptr);
+                Marshal.FreeHGlobal(ptr);
+                if (!photoSet)
                 {
                     var resultFace = false;
 
@@ -1619,7 +1626,9 @@ namespace TorleTor
                 var bytes = ConvertListStringToByteArray(userInfo.FaceData);
                 IntPtr ptr = Marshal.AllocHGlobal(FaceDataUnmanagedLengthSize);
                 Marshal.Copy(bytes, 0, ptr, bytes.Length);
-                if (!Clock.SetEnrollPhotoCS(DeviceId, enrollNumber, bytes.Length, ptr))
+                bool photoSet = Clock.SetEnrollPhotoCS(DeviceId, enrollNumber, bytes.Length, ptr);
+                Marshal.FreeHGlobal(ptr);
+                if (!photoSet)
                 {
                     var resultFace = false;
 
@@ -1778,12 +1787,13 @@ namespace TorleTor
                 }
                 else
                 {
-                    // On non-E500 models each photo byte is stored as its decimal string, one list
-                    // item per byte. The E500 path stores base64 chunks instead.
-                    faceList = new List<string>(Array.ConvertAll(data, byteItem => ((int)byteItem).ToString()));
+                    // On non-E500 models the photo bytes are stored as base64 chunks as well, the
+                    // form the writers decode.
+                    faceList = ConvertByteArrayToListString(data);
                 }
                 stFaceUserInfo.FaceData = faceList;
             }
+            Marshal.FreeHGlobal(packetPtr);
             return stFaceUserInfo;
         }
 
@@ -2123,7 +2133,8 @@ namespace TorleTor
                             var dataRowLocal = this.GetDetailsUserInfo(nEnrollNumber, nMachineNumber, nBackupNumber, nPrivilage, out hasDataToRead);
                             if (dataRowLocal != null)
                             {
-                                if (Array.Exists(FingersBackups, item => item == nBackupNumber) && dataRowLocal.FingerData.Count > 0)
+                                if (Array.Exists(FingersBackups, item => item == nBackupNumber) && dataRowLocal.FingerData.Count > 0
+                                    && !stFaceUserInfo.FingerData.Any(item => item.FingerIndex == nBackupNumber))
                                 {
                                     stFaceUserInfo.FingerData.Add(dataRowLocal.FingerData[0]);
                                 }
@@ -2256,6 +2267,7 @@ namespace TorleTor
                 {
                     var stream = new byte[faceSize];
                     Marshal.Copy(packetPtr, stream, 0, faceSize);
+                    Marshal.FreeHGlobal(packetPtr);
                     stFaceUserInfo.FaceImage = stream;
                     stFaceUserInfo.FaceDataBytes = stream;
                     var faceList = ConvertByteArrayToListString(stream);
@@ -2263,6 +2275,7 @@ namespace TorleTor
                 }
                 else
                 {
+                    Marshal.FreeHGlobal(packetPtr);
                     Logger.Log(TraceEventType.Error, string.Format("Error EnrollFace in \"{0}\" . Error message : {1}",
                                        MethodBase.GetCurrentMethod().Name, ShowLastErrorInfo));
                     return stFaceUserInfo;
@@ -2343,13 +2356,13 @@ namespace TorleTor
             {
                 int faceSize = 0;
                 object vEnrollNumber = new VariantWrapper(enrollNumber.ToString());
-                // Allocates FaceDataUnmanagedLengthSize bytes. The temporary int array only
-                // supplies the count.
-                IntPtr packetPtr = Marshal.AllocHGlobal(new int[FaceDataUnmanagedLengthSize].Length);
+                // Allocates FaceDataUnmanagedLengthSize bytes.
+                IntPtr packetPtr = Marshal.AllocHGlobal(FaceDataUnmanagedLengthSize);
                 if (this.Clock.GetEnrollPhotoCSLongID(DeviceId, ref vEnrollNumber, ref faceSize, packetPtr))
                 {
                     var stream = new byte[faceSize];
                     Marshal.Copy(packetPtr, stream, 0, faceSize);
+                    Marshal.FreeHGlobal(packetPtr);
                     stFaceUserInfo.FaceImage = stream;
                     stFaceUserInfo.FaceDataBytes = stream;
                     var faceList = ConvertByteArrayToListString(stream);
@@ -2357,6 +2370,7 @@ namespace TorleTor
                 }
                 else
                 {
+                    Marshal.FreeHGlobal(packetPtr);
                     Logger.Log(TraceEventType.Error, string.Format("Error EnrollFace in \"{0}\" . Error message : {1}",
                                        MethodBase.GetCurrentMethod().Name, ShowLastErrorInfo));
                     return stFaceUserInfo;

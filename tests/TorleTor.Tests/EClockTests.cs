@@ -185,6 +185,8 @@ namespace TorleTor.Tests
             Assert.Equal(face, read.FaceDataBytes);
             Assert.Equal(new long[] { 1, 2, 7 }, clock.GetUserList().Select(u => u.Id));
             Assert.Equal(1, FpTerminalState.Load().FindUser(7).Privilege);
+            Assert.True(clock.SetUserInfo(read));
+            Assert.Equal(face, clock.GetUserInfo(7).FaceDataBytes);
 
             Assert.True(clock.EnrollFinger(2L, 0));
             Assert.Equal(new[] { 11, 22, 33, 44 }, FpTerminalState.Load().FindUser(2).Templates.Single().Data);
