@@ -116,7 +116,7 @@ namespace TorleTor
         {
             byte START_BYTE = 0x6c;
             // START_BYTE and END_BYTE are the same value, so a 0x6C byte counts as a start only
-            // while no packet is open; otherwise it closes the open one.
+            // while no packet is open; otherwise it closes the open one and also starts the next.
             byte END_BYTE = 0x6c;
             
             startBytes = new System.Collections.Generic.List<int>();
@@ -135,6 +135,7 @@ namespace TorleTor
                     // The end is stored one position before the marker, so a packet runs from its
                     // start marker to the byte before the next marker.
                     endBytes.Add(i - 1);
+                    startBytes.Add(i);
                 }
             }
 
