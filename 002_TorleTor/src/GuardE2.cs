@@ -2182,6 +2182,7 @@ namespace TorleTor
                     Connect();
                     if (EraseApplication(binFile) && LoadApplication(binFile))
                     {
+                        Disconnect();
                         Connect();
                         if (EraseEventsAndReset())
                         {
@@ -2640,6 +2641,7 @@ namespace TorleTor
                         if (currRetievedPackets != 0)
                         {
                             countCurrent -= currRetievedPackets;
+                            totalRecordCount -= currRetievedPackets;
                             pointer += currRetievedPackets;
                         }
 
@@ -2705,7 +2707,7 @@ namespace TorleTor
                     byte[] dataRecieved;
                     SendCommandAndGetHdlcResult(dataBuffer, out dataRecieved, true, 1, 20, 50, true);
                     if (dataRecieved == null || dataRecieved.Length == 0)
-                        return true;
+                        break;
                     if ((dataRecieved.Length - 1) % 8 != 0)
                         throw new InvalidRecordException("DumpAsync : Invalid Received Packet");
 
@@ -3675,11 +3677,14 @@ namespace TorleTor
             if (_recieveDataList.Count == 0)
                 return null;
 
-            var result = _recieveDataList[_recieveDataList.Count - 1];
+            byte[] result = null;
             if (Monitor.TryEnter(_recieveDataListLock, LockTimeout))
             {
                 try
                 {
+                    if (_recieveDataList.Count == 0)
+                        return null;
+                    result = _recieveDataList[0];
                     if (isFordump == false)
                         _recieveDataList.RemoveAt(0);
                 }
@@ -4677,7 +4682,7 @@ namespace TorleTor
                     if (!finger_id.Equals("11111111"))
                     {
                         var finger_idByte = GetBytes(finger_id.Substring(0, 7).PadLeft(8, '0'));
-                        returnValue.GuardE3_FingerPrintId = Convert.ToInt64(finger_idByte[0].ToString(), 16);
+                        returnValue.GuardE3_FingerPrintId = Convert.ToInt64(finger_idByte[0].ToString(), 10);
                     }
                 }
 
@@ -5224,6 +5229,8 @@ namespace TorleTor
                 indexIntervalList = new List<int>();
                 GetLog();
                 var tempStart = SearchEvent(fromDate);
+                if (tempStart == -1)
+                    return 0;
                 var tempEnd = SearchEvent(toDate);
                 if (tempEnd == -1)
                     tempEnd = WriteIndex;

@@ -57,6 +57,9 @@ namespace TorleTor.Tests
             Assert.True(guard.Dump(day, day.AddHours(12), out bad, out records));
             Assert.Equal(new[] { day.AddHours(8), day.AddHours(9.5) }, records.Select(r => r.DateTime));
             Assert.Single(bad);
+            int events;
+            Assert.True(guard.DumpAsync(day, day.AddHours(12), out bad, out records, out events));
+            Assert.Equal(2, records.Count);
             Assert.True(guard.EraseEventsAndReset());
             Assert.Empty(_state.Events);
             guard.Disconnect();
