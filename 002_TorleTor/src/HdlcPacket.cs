@@ -201,8 +201,8 @@ namespace TorleTor
             get
             {
                 if (_rawBytes == null) return _destAddress;
-                // The received form reads byte 0, the same byte that SourceAddress returns.
-                return _rawBytes[0];
+                // The received form reads byte 1, the byte after the source address.
+                return _rawBytes[1];
             }
             set
             {

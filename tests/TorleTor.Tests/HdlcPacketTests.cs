@@ -18,6 +18,7 @@ namespace TorleTor.Tests
             var packet = HdlcPacket.Parse(Frame, 0, Frame.Length);
             Assert.Equal(new byte[] { 0x51, 0x7E, 0x05 }, packet.GetData());
             Assert.Equal(1, packet.SourceAddress);
+            Assert.Equal(2, packet.DestinationAddress);
             Assert.False(packet.Session);
         }
 
