@@ -226,7 +226,9 @@ namespace TorleTor
             result += GetResultWithoutDecoding("\n");
             // A completed line that is not CONNECT (NO DIALTONE, BUSY, NO CARRIER) ends the wait
             // early; one more read picks up the rest of the modem reply before the result is
-            // checked. A CONNECT line keeps the loop reading until the passes run out.
+            // checked. A CONNECT line ends the wait at once, without reading further.
+            if (result.IndexOf("\r\n") >= 0 && result.Contains("CONNECT"))
+              break;
             if (result.IndexOf("\r\n") >= 0 && (!result.Contains("CONNECT")))
             {
               Logger.Log(TraceEventType.Verbose, "result A : " + result);
@@ -261,6 +263,7 @@ namespace TorleTor
         if (result.IndexOf("CONNECT") > -1)
         {
           Logger.Log(TraceEventType.Verbose, "Successfully Initialize ModemConnection class :" + Environment.NewLine + result);
+          Initialized = true;
           SetInitializedStateInActiveSerialPortsList(_serialPort.PortName, Initialized);
           return true;
         }

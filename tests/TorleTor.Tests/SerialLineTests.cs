@@ -70,6 +70,13 @@ namespace TorleTor.Tests
                 clock.Disconnect();
                 Assert.False(line.Connected);
 
+                // The newer dial sequence stops waiting at the CONNECT line.
+                var timer = Stopwatch.StartNew();
+                var dialled = new Clock(new ModemConnection(22, 9600, Parity.None, 10000, 5000) { TelephoneNumber = "5551234" }, ProtocolType.Hdlc, 1, 2, EncryptionMode.None, ProtocolType.Hdlc);
+                Assert.Equal("700123", dialled.GetSerial());
+                Assert.InRange(timer.Elapsed.TotalSeconds, 0, 30);
+                dialled.Disconnect();
+
                 var wrong = new Clock(new ModemConnection(22, 9600, Parity.None, 10000, 5000) { TelephoneNumber = "5559999" }, ProtocolType.Hdlc, 1, 2, EncryptionMode.None, ProtocolType.Hdlc);
                 Assert.Equal("No Carrier", Assert.Throws<ModemException>(() => wrong.GetSerial()).Message);
             }
