@@ -570,9 +570,17 @@ namespace TorleTor
                                 {
                                     Thread.Sleep(20);
                                     // The offset moves forward only when both halves were sent.
-                                    // Otherwise the same data is sent again on the next pass.
+                                    // Otherwise the chunk loop ends and the data is sent again on the next try.
                                     globalOfs = globalOfs + size;
                                 }
+                                else
+                                {
+                                    break;
+                                }
+                            }
+                            else
+                            {
+                                break;
                             }
                         }
 
@@ -633,7 +641,7 @@ namespace TorleTor
 
             try
             {
-                using (var binStreamReader = new BinaryReader(File.Open(fileName, FileMode.Open)))
+                using (var binStreamReader = new BinaryReader(File.Open(fileName, FileMode.Open, FileAccess.Read, FileShare.Read)))
                 {
                     // An empty file sends nothing and counts as a failure.
                     if (binStreamReader.BaseStream.Length == 0)
@@ -850,6 +858,14 @@ namespace TorleTor
                                     Thread.Sleep(20);
                                     globalOfs = globalOfs + size;
                                 }
+                                else
+                                {
+                                    break;
+                                }
+                            }
+                            else
+                            {
+                                break;
                             }
                         }
 
@@ -1196,7 +1212,7 @@ namespace TorleTor
                 }
                 // Frame: opcode, a 4-byte id, a 1-byte name length in characters, then the UTF-8
                 // name bytes.
-                var cmdBuff = new byte[6 + (2 * secRecord.Name.Length)];
+                var cmdBuff = new byte[6 + Math.Max(2 * secRecord.Name.Length, Encoding.UTF8.GetByteCount(secRecord.Name))];
                 Array.Clear(cmdBuff, 0, cmdBuff.Length);
                 cmdBuff[0] = 0x62;      // opcode of AddUpdateSection() in API
                 Array.Copy(Hdlc.Int32ToBytes(secRecord.Id), 0, cmdBuff, 1, 4);  // Id
