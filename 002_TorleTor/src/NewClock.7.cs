@@ -538,7 +538,7 @@ namespace TorleTor
                     Array.Copy(hdlcResult, 5, temp_card_id, 0, 10);
                     // The card id is cut at the first zero byte. When there is none, IndexOf gives
                     // -1, the count exceeds 10 and is reset, and all 10 bytes are kept.
-                    int Count_ZeroFromRight = 10 - Array.IndexOf(temp_card_id, 0x00);
+                    int Count_ZeroFromRight = 10 - Array.IndexOf(temp_card_id, (byte)0x00);
                     if (Count_ZeroFromRight > 10)
                         Count_ZeroFromRight = 0;
 
@@ -792,8 +792,8 @@ namespace TorleTor
 
                 data[0] = 0xE7;//231
                 Array.Copy(userIdBytes, 0, data, 1, 4);
-                // fingerIndex is not placed in the frame; byte 5 is always 0.
-                data[5] = 0;
+                // fingerIndex is placed in byte 5 of the frame.
+                data[5] = Hdlc.Int32ToBytes(fingerIndex)[0];
 
                 int j = 0;
                 for (int i = 0; i < 4; i++)
