@@ -398,9 +398,11 @@ namespace TorleTor
             var res = new byte[512];
 
 
+            var imageStart = data.Length;
             for (int i = 0; i < CommunicationEngine.RetryCount; i++)
             {
                 bool isFirstPacket = false;
+                data.SetLength(imageStart);
                 Logger.Log(TraceEventType.Verbose, @"Getting Clock Record Image Try=" + i);
                 if (CommunicationEngine.SendCommand(msg))
                 {
@@ -439,8 +441,8 @@ namespace TorleTor
                                 bool isValidPacket = IsValidImagePacket(res, packetLen.Int16Value);
 
                                 // The payload is written even when the checksum fails. A bad
-                                // packet causes a retry of the whole image, and the retry appends
-                                // to the same stream.
+                                // packet causes a retry of the whole image, and the retry starts
+                                // the stream again from where the image began.
                                 data.Write(res, 4, packetLen.Int16Value);
                                 if (!isValidPacket)
                                 {
@@ -483,7 +485,8 @@ namespace TorleTor
 
                     // All retries are only consumed while reads fail or checksums are bad. A clean
                     // pass ends the loop at once.
-                    if (!errorInRead && !badPacket)
+                    errorInRead |= badPacket;
+                    if (!errorInRead)
                     {
                         break;
                     }
@@ -872,9 +875,9 @@ namespace TorleTor
             else if (tik < _lastReadDateTimeTickCount)
             {
                 // Environment.TickCount wraps from int.MaxValue to negative after about 24.9 days,
-                // so the elapsed time is counted up to int.MaxValue and then on from the new tick.
-                // If the tick equals the stored one, mustRead stays false.
-                mustRead = (int.MaxValue - _lastReadDateTimeTickCount + tik) >= MustReadDateTimeTickCount;
+                // so the elapsed time is counted up to int.MaxValue and then on from int.MinValue
+                // to the new tick. If the tick equals the stored one, mustRead stays false.
+                mustRead = ((long)int.MaxValue - _lastReadDateTimeTickCount) + ((long)tik - int.MinValue) + 1 >= MustReadDateTimeTickCount;
             }
 
             return mustRead;
@@ -906,6 +909,7 @@ namespace TorleTor
                     CheckClockCaptureImageCapability();
                 }
 
+                if (_clockHasCaptureImageCapability)
                 {
                     clockRecord.ImageData = new MemoryStream();
                     try
@@ -1172,11 +1176,11 @@ namespace TorleTor
             }
 
             // ST_SHINE replies carry a 3-byte prefix and other models a 2-byte prefix. ST-PRO R2
-            // replies are used as received. The prefix is dropped when any one of its marker bytes
-            // matches, not only all of them.
+            // replies are used as received. The prefix is dropped only when all of its marker bytes
+            // match.
             if (_deviceModel.ToUpper().Contains("ST_SHINE"))
             {
-                if (packet[0] == 88 || packet[1] == 89 || packet[2] == 90)
+                if (packet[0] == 88 && packet[1] == 89 && packet[2] == 90)
                 {
                     var newPacket = new byte[packet.Length - 3];
                     Array.Copy(packet, 3, newPacket, 0, packet.Length - 3);
@@ -1191,7 +1195,7 @@ namespace TorleTor
             }
             else
             {
-                if (packet[0] == 88 || packet[1] == 89)
+                if (packet[0] == 88 && packet[1] == 89)
                 {
                     var newPacket = new byte[packet.Length - 2];
                     Array.Copy(packet, 2, newPacket, 0, packet.Length - 2);   
