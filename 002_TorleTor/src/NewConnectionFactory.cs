@@ -132,10 +132,10 @@ namespace TorleTor
             if (connection is NewTcpipConnection)
             {
                 var item = (NewTcpipConnection)(connection);
-                // The new connection is built through the overload without readInCompleteTimeout,
-                // so ReadInCompleteTimeOut keeps the constructor's value.
+                // The new connection is built through the overload with readInCompleteTimeout,
+                // so ReadInCompleteTimeOut is copied from the input connection.
                 return CreateTCPIPConnection(item.IP, item.Port, item.WaitBeforeRead,
-                    item.ReadTimeout, item.WriteTimeout, item.IsProtected, item.Login, item.Password, item.NetworkModuleType);
+                    item.ReadTimeout, item.WriteTimeout, item.ReadInCompleteTimeOut, item.IsProtected, item.Login, item.Password, item.NetworkModuleType);
             }
          
             
