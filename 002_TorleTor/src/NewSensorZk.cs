@@ -289,11 +289,12 @@ namespace TorleTor
                         catch (Exception)
                         {
                             counter++;
-                            // Here a failure inside the packet loop counts toward retryCount, but
-                            // the method then returns the partly filled result instead of
-                            // repeating the request.
+                            // Here a failure inside the packet loop counts toward retryCount, and
+                            // the request is repeated until the limit is reached.
                             if (counter >= retryCount)
                                 throw new InvalidDataInRecordException("");
+                            ce.ClearInputBuffer();
+                            continue;
                         }
                         return result;
                     }
@@ -420,6 +421,9 @@ namespace TorleTor
                             counter++;
                             if (counter >= retryCount)
                                 throw new InvalidDataInRecordException("");
+                            ce.ClearInputBuffer();
+                            newCommand = System.Convert.ToString(command, 16) + FormatID(0) + FormatID(maxPacketSize) + FormatFlag(0);
+                            continue;
                         }
                         return result;
                     }
@@ -903,9 +907,8 @@ namespace TorleTor
             {
                 case ImageFormat.Binary:
                     // The buffer is a 28-byte header, then the pixel body, then one terminator
-                    // byte. Binary packs 8 pixels per byte: 73728/8 + 30 = 9246 bytes, one more
-                    // than header plus body plus terminator.
-                    result = new byte[imageByteLength / 8 + 30];
+                    // byte. Binary packs 8 pixels per byte: 73728/8 + 29 = 9245 bytes.
+                    result = new byte[imageByteLength / 8 + 29];
                     break;
                 case ImageFormat.Gray:
                     result = new byte[imageByteLength + 29];
@@ -1824,7 +1827,8 @@ namespace TorleTor
 
         public override byte[] GetUserTemplate(int id, int templateIndex, int maxPacketSize, ProgressBar progressBar)
         {
-            return GetTemplates(id, templateIndex)[0];
+            var templates = GetTemplates(id, templateIndex);
+            return templates == null ? null : templates[0];
         }
 
         public override byte[] GetUserTemplate(int id, int templateIndex, int maxPacketSize)
@@ -1846,7 +1850,7 @@ namespace TorleTor
             {
                 byte[] resultArray;
                 ce.GetResult(out resultArray, true);
-                var parsedRecord = ZkSensorRecord.Parse(Encoding.Default.GetString(resultArray));
+                var parsedRecord = ZkSensorRecord.Parse(Encoding.GetEncoding(1252).GetString(resultArray));
                 byte[] allUserInformation;
                 ce.GetResult(out allUserInformation, true);
                 var numberOfAllUsers = Convert.ToInt32(parsedRecord.Param);
@@ -1887,9 +1891,9 @@ namespace TorleTor
 
         public override bool SetDateTime(DateTime dateTime)
         {
-            // The date string is padded to 20 characters so the command has the same frame length
-            // as the others.
-            var newCommand = "4a" + FormatDateTime(dateTime).PadRight(20, '0');
+            // The date string is padded to 18 characters so the command, with its opcode, has the
+            // same 20-character frame length as the others.
+            var newCommand = "4a" + FormatDateTime(dateTime).PadRight(18, '0');
             var parsed = ZkSensorRecord.Parse(ce.SendCommandAndGetResult(newCommand, true));
             if (parsed.ScanStateZk == ScanStateZk.Success)
                 return true;
