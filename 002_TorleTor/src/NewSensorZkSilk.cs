@@ -527,7 +527,7 @@ namespace TorleTor
                 _connection.GetResult(out responseData);
                 // The second record's Param gives the record count used to acknowledge packets 1
                 // to total - 1.
-                var extra = ZkSensorRecord.Parse(Encoding.Default.GetString(responseData));
+                var extra = ZkSensorRecord.Parse(Encoding.GetEncoding(1252).GetString(responseData));
 
                 _connection.GetResult(out responseData, false);
                 var totalRecord = Convert.ToInt32(extra.Param);
@@ -1126,9 +1126,9 @@ namespace TorleTor
             }
 
             const byte requestCode = 21;
-            // IDs of 65532 and up keep only their low 16 bits here. The shift pair drops the high
+            // IDs of 65532 and up keep only their low 16 bits here. The mask drops the high
             // half, so 70000 (0x11170) becomes 0x1170.
-            var idStr = FormatID(id < 65532 ? id : (id << 16) >> 16).Substring(0, 4);
+            var idStr = FormatID(id < 65532 ? id : (id & 0xFFFF)).Substring(0, 4);
             // The high half of the ID goes in the next byte. For 70000 that byte is 01, so only
             // IDs below 0x1000000 round-trip.
             var idEx = FormatID(id >> 16).Substring(0, 2);
@@ -1204,9 +1204,8 @@ namespace TorleTor
                     packetImage = CalculateCheckSumAndAttachToArray(packetImage);
                     _connection.SendData(packetImage, true);
                     sendImageIndex = imageData.Length;
-                    // The short last packet leaves the loop without reading a per-packet reply.
-                    // The returned record is the reply to the previous packet or to the length
-                    // header.
+                    // The short last packet's reply is read and returned before leaving the loop.
+                    record = ZkSensorRecord.Parse(_connection.GetResult(out responseData, true, 40, 100, 0, null)).ConvertToSensorRecord();
                     break;
                 }
                 record = ZkSensorRecord.Parse(_connection.GetResult(out responseData, true, 40, 100, 0, null)).ConvertToSensorRecord();
@@ -1484,10 +1483,9 @@ namespace TorleTor
                         {
                             if (responseData1.Length > 13)
                             {
-                                // Each stored chunk is resized to record.Param. A second chunk for
-                                // the same sub-ID throws, because Add rejects duplicate keys.
-                                Array.Resize(ref responseData1, (int) record.Param);
-                                temlateList.Add(value, responseData1);
+                                // Chunks for the same sub-ID are appended and the total is cut
+                                // back to record.Param bytes.
+                                AppendTemplateChunk(temlateList, value, responseData1, (int) record.Param);
                             }
                             tempResult = _connection.GetResult(out responseData1, false);
                             Thread.Sleep(DefaultUserInputTimeout);
@@ -1536,8 +1534,7 @@ namespace TorleTor
                         {
                             if (responseData1.Length > 13)
                             {
-                                Array.Resize(ref responseData1, (int) record.Param);
-                                temlateList.Add(i, responseData1);
+                                AppendTemplateChunk(temlateList, i, responseData1, (int) record.Param);
                             }
                             tempResult = _connection.GetResult(out responseData1, false);
                             Thread.Sleep(DefaultUserInputTimeout);
@@ -1641,7 +1638,7 @@ namespace TorleTor
             var day = new[] { (byte)dateTime.Day, (byte)dateTime.Month, (byte)(dateTime.Year - 2000), (byte)0 };
             // The time packs the same way: second, minute, hour, 0.
             var time = new[] { (byte)dateTime.Second, (byte)dateTime.Minute, (byte)dateTime.Hour, (byte)0 };
-            var timeInt32 = FormatSize(BitConverter.ToInt32(time, 0)) + FormatID(0) + FormatID(0) + FormatID(0);
+            var timeInt32 = BitConverter.ToString(time).Replace("-", "") + FormatID(0) + FormatID(0) + FormatID(0);
             // If the hex text starts with a letter, a leading "0" is added. The Substring(0, 16)
             // below then fixes the trailer at 16 characters.
             if (!int.TryParse(timeInt32[0].ToString(), out result))
@@ -1649,7 +1646,7 @@ namespace TorleTor
                 timeInt32 = "0" + timeInt32;
             }
 
-            var command = Convert.ToString(requestCode, 16) + FormatSize(BitConverter.ToInt32(day, 0)) + FormatID(8) + FormatFlag(0);
+            var command = Convert.ToString(requestCode, 16) + BitConverter.ToString(day).Replace("-", "") + FormatID(8) + FormatFlag(0);
             // The time travels as 16 extra characters after the 20-character date command. Its
             // second argument asks for two result packets.
             var response = _connection.SendCommandAndGetResult(command + timeInt32.Substring(0, 16), true, 0, null, 2);
@@ -1679,12 +1676,12 @@ namespace TorleTor
             var responseFirst = new byte[13];
             var responseSecond = new byte[13];
             Array.Copy(responseSend, 0, responseFirst, 0, 13);
-            var record = ZkSensorRecord.Parse(Encoding.Default.GetString(responseFirst));
+            var record = ZkSensorRecord.Parse(Encoding.GetEncoding(1252).GetString(responseFirst));
 
             if (record.ScanStateZk == ScanStateZk.Success)
             {
                 Array.Copy(responseSend, 13, responseSecond, 0, 13);
-                var recordSecond = ZkSensorRecord.Parse(Encoding.Default.GetString(responseSecond));
+                var recordSecond = ZkSensorRecord.Parse(Encoding.GetEncoding(1252).GetString(responseSecond));
                 var paramFirstHalf = recordSecond.ParamFirstHalf;
                 var paramSecondHalf = recordSecond.ParamSecondHalf;
                 var size = recordSecond.Size;
@@ -1948,7 +1945,7 @@ namespace TorleTor
                                 // This copy assumes each packet's payload fits in the buffer sized
                                 // from the first reply's Param. resultIndex advances by the full
                                 // payload length.
-                                Array.Copy(sendData, 0, result, resultIndex, sendData.Length - 4);
+                                Array.Copy(sendData, 0, result, resultIndex, sendData.Length);
                                 resultIndex += sendData.Length;
                                 sendData = new byte[0];
                                 // After the last packet the transfer is closed with flag "61"
@@ -2359,6 +2356,20 @@ namespace TorleTor
             Array.Resize(ref inputArray, inputArray.Length + 4);
             Array.Copy(check, 0, inputArray, inputArray.Length - 4, 4);
             return inputArray;
+        }
+
+        private static void AppendTemplateChunk(Dictionary<int, byte[]> list, int key, byte[] chunk, int length)
+        {
+            byte[] existing;
+            if (!list.TryGetValue(key, out existing))
+            {
+                existing = new byte[0];
+            }
+            var offset = existing.Length;
+            Array.Resize(ref existing, offset + chunk.Length);
+            Array.Copy(chunk, 0, existing, offset, chunk.Length);
+            if (existing.Length > length) Array.Resize(ref existing, length);
+            list[key] = existing;
         }
 
         #endregion
