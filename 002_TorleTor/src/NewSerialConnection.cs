@@ -392,12 +392,16 @@ namespace TorleTor
 				{
 					this.CreateAndOpenSerialPort();
 				}
-				// The receive handler is attached only when this call opens the port. Attaching it
-				// on every Connect would read each incoming chunk more than once.
-				if (this._serialPort != null && !this._serialPort.IsOpen)
+				// The receive handler is removed before it is attached, so repeated Connect calls
+				// never hang it on the port twice and a shared port that is already open still gets it.
+				if (this._serialPort != null)
 				{
+					this._serialPort.DataReceived -= new SerialDataReceivedEventHandler(this.SerialPortOnDataReceived);
 					this._serialPort.DataReceived += new SerialDataReceivedEventHandler(this.SerialPortOnDataReceived);
-					this._serialPort.Open();
+					if (!this._serialPort.IsOpen)
+					{
+						this._serialPort.Open();
+					}
 				}
 				// Connecting always starts from empty receive buffers, so replies from earlier
 				// commands are not taken as answers.
@@ -682,7 +686,7 @@ namespace TorleTor
 								{
 									continue;
 								}
-								return Encoding.Default.GetString(recievedBuffer);
+								return Encoding.GetEncoding(1252).GetString(recievedBuffer);
 							}
 							else
 							{
@@ -774,7 +778,8 @@ namespace TorleTor
 
 		/// <summary>
 		/// Same polling as SendCommandAndGetResult, but nothing is sent first. The packet is
-		/// returned both as code page 1252 text and through buffer.
+		/// returned as code page 1252 text; buffer gets the payload of a valid frame under the
+		/// framed protocol, otherwise the packet itself.
 		/// </summary>
 		public string GetResult(out byte[] buffer, int retryCountForHdlcPacket = 5, int sleepBetweenGetResult = 100, int searchStartIndex = 0, byte[] compareArray = null, bool packetRecieveMode = true)
 		{
@@ -792,7 +797,10 @@ namespace TorleTor
 						{
 							buffer = hdlcPacket.GetData();
 						}
-						buffer = recievedBuffer;
+						else
+						{
+							buffer = recievedBuffer;
+						}
 						return Encoding.GetEncoding(1252).GetString(recievedBuffer);
 					}
 				}
