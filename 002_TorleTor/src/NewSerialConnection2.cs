@@ -145,7 +145,7 @@ namespace TorleTor
                         RtsEnable = true,
                         DtrEnable = true,
                         BaudRate = this.BaudRate,
-                        Parity = Parity.None,
+                        Parity = this.Parity,
                         WriteTimeout = this.WriteTimeout,
                         ReadBufferSize = ReadBufferSize,
                         WriteBufferSize = WriteBufferSize
@@ -294,6 +294,7 @@ namespace TorleTor
             {
                 Logger.Log(TraceEventType.Error, "Exception during openning connection in SerialConnection class,Connect method:"
                    + Environment.NewLine + exception.Message);
+                throw;
             }
         }
 
@@ -632,9 +633,9 @@ namespace TorleTor
                         {
                             buffer = hdlc.GetData();
                         }
-                        // buffer is overwritten with the raw frame unconditionally, so the parsed
-                        // HDLC payload is never returned.
-                        buffer = data;
+                        // Otherwise buffer holds the raw frame.
+                        else
+                            buffer = data;
                         return Encoding.GetEncoding(1252).GetString(data);
                     }
                 }
@@ -795,10 +796,9 @@ namespace TorleTor
                         _recievedBytesRepository = new byte[0];
                         if (oldBuff.Length > 0)
                         {
-                            // Only the size of the repository is restored here. The bytes of
-                            // oldBuff are never copied back, so the bytes ahead of the packet come
-                            // back as zeros.
+                            // The bytes ahead of the packet are restored first.
                             Array.Resize(ref _recievedBytesRepository, oldBuff.Length);
+                            Array.Copy(oldBuff, 0, _recievedBytesRepository, 0, oldBuff.Length);
                         }
 
                         if (newBuff.Length > 0)
@@ -808,16 +808,17 @@ namespace TorleTor
                             Array.Copy(newBuff, 0, _recievedBytesRepository, lastIndex, newBuff.Length);
                         }
                         starterFooterIndex.RemoveAt(0);
-                        // The remaining indexes are shifted down by the packet length so they
+                        int removedLength = headers[ix] - footers[currentFooterIndex] + 1;
+                        // The remaining indexes are shifted down by the removed span length so they
                         // still point into the shortened repository. This assumes every remaining
                         // boundary lay after the removed packet.
                         for (int i = 0; i < footers.Count; i++)
                         {
-                            footers[i] = footers[i] - serializedPacket.Length;
+                            footers[i] = footers[i] - removedLength;
                         }
                         for (int i = 0; i < headers.Count; i++)
                         {
-                            headers[i] = headers[i] - serializedPacket.Length;
+                            headers[i] = headers[i] - removedLength;
                         }
                     }
 
