@@ -347,6 +347,7 @@ namespace TorleTor
                     // through to false.
                     Stop();
                     _continue = false;
+                    Connected = false;
                     return true;
                 }
             }
