@@ -228,7 +228,7 @@ namespace TorleTor
             {
                 lock (_chasbanLiteralsLock)
                 {
-                    if (chasbanLiterals.Contains(sentence[index + 1]))
+                    if (sentence.Length > index + 1 && chasbanLiterals.Contains(sentence[index + 1]))
                     {
                         value = (char)(inputCharacter - 2) + string.Empty;
                     }
@@ -273,7 +273,7 @@ namespace TorleTor
             {
                 lock (_chasbanLiteralsLock)
                 {
-                    if (chasbanLiterals.Contains(sentence[index + 1]))
+                    if (sentence.Length > index + 1 && chasbanLiterals.Contains(sentence[index + 1]))
                     {
                         value = (char)(inputCharacter - 2) + string.Empty;
                     }
@@ -318,9 +318,9 @@ namespace TorleTor
                 }
                 else
                 {
-                    // Lowercase hex of the low byte. This gives two digits for values 0x10 to
-                    // 0xFF, for example 0xAB gives "ab".
-                    temp += ((byte)(splitChar)).ToString("x").Substring(0, 2);
+                    // Lowercase hex of the low byte. This always gives two digits, for example
+                    // 0xAB gives "ab" and 0x09 gives "09".
+                    temp += ((byte)(splitChar)).ToString("x2").Substring(0, 2);
                 }
             }
 
