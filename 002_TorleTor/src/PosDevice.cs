@@ -246,7 +246,7 @@ namespace TorleTor
             for (var i = 0; i < count; i++)
             {
                 // The bytes are joined as big-endian hex. A count of four with the top bit set
-                // overflows int.Parse and throws.
+                // gives a negative value.
                 hex += buffer[index + i].ToString("X2");
             }
 
@@ -265,7 +265,7 @@ namespace TorleTor
 
             var result = GetResultType(packet);
             if (result == PosDeviceResult.Successful)
-                uid = HexToInt32(packet, 1, 4);
+                uid = unchecked((uint)HexToInt32(packet, 1, 4));
             
             return result;
         }
