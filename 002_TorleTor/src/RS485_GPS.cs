@@ -43,8 +43,8 @@ namespace TorleTor
             }
 
             byteGetOut = (byte)((byteGetOut & 0x3F) | 0xC0);
-            // With no end byte in the buffer, i equals Length and this index throws.
-            if (byteGetOut == (buffer[i])) return true;
+            // With no end byte in the buffer, i equals Length and the packet is rejected.
+            if (i < buffer.Length && byteGetOut == (buffer[i])) return true;
             else return false;
         }
     }
