@@ -30,7 +30,7 @@ namespace TorleTor
                 // Drops a repeat of the last record's data within the same second: data "A" at
                 // 10:00:01.2 then "A" at 10:00:01.9 gives the second a null RecordData. Different
                 // data, or a previous record with empty data, always passes.
-                if (_lastRecord == null || (!string.IsNullOrEmpty(_lastRecord.Data) && _lastRecord.Data != record.Data) ||
+                if (_lastRecord == null || (string.IsNullOrEmpty(_lastRecord.Data) || _lastRecord.Data != record.Data) ||
                     (_lastRecord.Data == record.Data &&
                      !_lastRecord.DateTime.ToString(DefaultDateTimeFormat).Equals(record.DateTime.ToString(DefaultDateTimeFormat))))
                 {
