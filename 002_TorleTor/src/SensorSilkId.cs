@@ -511,7 +511,7 @@ namespace TorleTor
                 this._connection.GetResult(out usersData);
                 // The second reply holds the user count in Param; a count of zero returns null
                 // instead of a record.
-                ZkSensorRecord countRecord = ZkSensorRecord.Parse(Encoding.Default.GetString(usersData));
+                ZkSensorRecord countRecord = ZkSensorRecord.Parse(Encoding.GetEncoding(1252).GetString(usersData));
                 byte[] extraData;
                 this._connection.GetResult(out extraData);
                 int count = Convert.ToInt32(countRecord.Param);
@@ -572,9 +572,8 @@ namespace TorleTor
         {
             byte[] temp;
             SensorUserZk user = this.ReadUser(id, out temp);
-            // Throws NullReferenceException when the user is not found, because ReadUser returns
-            // null.
-            return user.SubIds.Count;
+            // A user that is not found has no templates.
+            return user == null ? 0 : user.SubIds.Count;
         }
 
         public override byte[] GetFingerPrintImage()
@@ -1079,7 +1078,7 @@ namespace TorleTor
             // IDs below 65532 go into the low 16-bit field as they are; larger ones keep only
             // their low 16 bits there, and the next byte holds bits 16 to 23.
             string finalCmd = Convert.ToString(commandCode, 16) +
-                this.FormatID(id < 65532 ? id : (id << 16) >> 16).Substring(0, 4) +
+                this.FormatID(id < 65532 ? id : id & 0xFFFF).Substring(0, 4) +
                 this.FormatID(id >> 16).Substring(0, 2) +
                   "0000000000" + enrollOptionAscii;
             this._connection.SendCommand(finalCmd);
@@ -1153,7 +1152,7 @@ namespace TorleTor
             byte commandCode = (byte)CommandCode.CMD_ENROLL_PRE; // 0x15;
 
             string finalCmd = Convert.ToString(commandCode, 16) +
-                this.FormatID(id < 65532 ? id : (id << 16) >> 16).Substring(0, 4) +
+                this.FormatID(id < 65532 ? id : id & 0xFFFF).Substring(0, 4) +
                 this.FormatID(id >> 16).Substring(0, 2) +
                   "0000000000" + enrollOptionAscii;
             this._connection.SendCommand(finalCmd);
@@ -1265,8 +1264,8 @@ namespace TorleTor
 
                     this._connection.SendData(extraBytes);
                     nextPacketStartIndex = imageData.Length;
-                    // The final packet leaves the loop before any reply is read, so the result is
-                    // the one from the previous packet.
+                    // The reply to the final packet is read before leaving the loop.
+                    result = ZkSensorRecord.Parse(this._connection.GetResult(out temp, SensorPacketSize)).ConvertToSensorRecord();
                     break;
                 }
               
@@ -1323,7 +1322,7 @@ namespace TorleTor
                 // IDs up to 65535 go into the low field as they are; above that only the low 16
                 // bits are kept and bits 16 to 23 go into the next byte.
                 string finalCmd = Convert.ToString(commandCode, 16) +
-                    this.FormatID(id <= 65535 ? id : (id << 16) >> 16).Substring(0, 4) +
+                    this.FormatID(id <= 65535 ? id : id & 0xFFFF).Substring(0, 4) +
                     this.FormatID(id >> 16).Substring(0, 2) +
                       "00" + this.FormatID(temp.Length) + enrollOptionAscii;
 
@@ -1507,13 +1506,13 @@ namespace TorleTor
 
             // Both copies take bytes 0 to 12; temp2 parses the same status record.
             Array.Copy(mainData, 0, recordPacket, 0, SensorPacketSize);
-            ZkSensorRecord result = ZkSensorRecord.Parse(Encoding.Default.GetString(recordPacket));
+            ZkSensorRecord result = ZkSensorRecord.Parse(Encoding.GetEncoding(1252).GetString(recordPacket));
 
             if (result.ScanStateZk == ScanStateZk.Success)
             {
                 Array.Copy(mainData, 0, dataSectionPacket, 0, SensorPacketSize);
 
-                ZkSensorRecord temp2 = ZkSensorRecord.Parse(Encoding.Default.GetString(dataSectionPacket));
+                ZkSensorRecord temp2 = ZkSensorRecord.Parse(Encoding.GetEncoding(1252).GetString(dataSectionPacket));
 
                 // Throws when the reply is shorter than 26 bytes; the first 26 bytes are the two
                 // 13-byte record packets.
@@ -1531,6 +1530,7 @@ namespace TorleTor
                     Array.Copy(temDataArr, 0, tempTempList, tempTempList.Length - temDataArr.Length, temDataArr.Length);
                     cheksum = this._connection.GetResult(out temDataArr);//packet n+1/n
                 }
+                temlateList.Add(tempTempList);
                 // User Upload Completed
 
             }
@@ -1626,12 +1626,12 @@ namespace TorleTor
             byte[] dataSectionPacket = new byte[SensorPacketSize];
 
             Array.Copy(buffer, 0, recordPacket, 0, SensorPacketSize);
-            ZkSensorRecord zkResult = ZkSensorRecord.Parse(Encoding.Default.GetString(recordPacket));
+            ZkSensorRecord zkResult = ZkSensorRecord.Parse(Encoding.GetEncoding(1252).GetString(recordPacket));
 
             if (zkResult.ScanStateZk == ScanStateZk.Success)
             {
                 Array.Copy(buffer, SensorPacketSize, dataSectionPacket, 0, SensorPacketSize);
-                ZkSensorRecord dataSectionRecordPacket = ZkSensorRecord.Parse(Encoding.Default.GetString(dataSectionPacket));
+                ZkSensorRecord dataSectionRecordPacket = ZkSensorRecord.Parse(Encoding.GetEncoding(1252).GetString(dataSectionPacket));
                 long packetsCount = dataSectionRecordPacket.ParamFirstHalf;
                 long packetIndex = dataSectionRecordPacket.ParamSecondHalf;
                 long templateDatabaseSize = dataSectionRecordPacket.Size;
@@ -1656,6 +1656,7 @@ namespace TorleTor
                         cheksum = this._connection.GetResult(out temDataArr);
                     }
                 }
+                result = remainData;
             }
             return zkResult.ConvertToSensorRecord();
         }
@@ -2510,6 +2511,7 @@ namespace TorleTor
                                     Array.Copy(temDataArr, temDataArr.Length - 4, checksumValue, 0, 4);
 
                                     finalCmdState = "83";//CMD_OK
+                                    packetIndex++;
                                 }
                                 else
                                 {
@@ -2525,8 +2527,8 @@ namespace TorleTor
                                 Array.Copy(singleData, 0, exData, exDataIndex, singleData.Length);
                                 exDataIndex += (singleData.Length);
                                 singleData = new byte[0];
-                                // packetIndex is never increased, so this branch is taken on the
-                                // first pass only when the announced count is zero.
+                                // The success reply is sent once every announced packet has
+                                // arrived.
                                 if (packetIndex == cnt1)
                                 {
                                     cmd = Convert.ToString(command, 16) +
