@@ -1060,11 +1060,11 @@ namespace TorleTor
             {
                 var isFilled = _records != null && _records.Count > 0;
                 _currentRecordIndex = 0;
-                GetGeneralLogData(out _records);
+                var isRead = GetGeneralLogData(out _records);
                 // An empty fetch right after a non-empty batch means everything was handed out, so
                 // the clock's log is cleared only then, and only if DeleteRecordAfterDumping is
                 // set.
-                if (_records.Count == 0 & isFilled && DeleteRecordAfterDumping)
+                if (isRead && _records.Count == 0 & isFilled && DeleteRecordAfterDumping)
                 {
                     DeleteAllRecords();
                 }
@@ -1727,7 +1727,10 @@ namespace TorleTor
                     out enable))
                 {
                     if (_operationCanceled)
+                    {
+                        _connector.EnableDevice(DeviceId, true);
                         return false;
+                    }
                     try
                     {
                         var Finger = new List<StFaceFingerUserInfo.Finger>();
@@ -2310,7 +2313,7 @@ namespace TorleTor
                     {
                         AccessControlDay = AccessControlDayType.Sunday,
                         HourFrom = Convert.ToInt32(timeZone.Substring(sIndex, sIndex = sIndex + 2)),
-                        MinuteTo = Convert.ToInt32(timeZone.Substring(sIndex + 2, sIndex + 4)),
+                        MinuteTo = Convert.ToInt32(timeZone.Substring(sIndex + 2, 2)),
                     };
 
                     var timList = new List<AccessControlDayZk> { uZone, };
