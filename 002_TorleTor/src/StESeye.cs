@@ -1313,7 +1313,15 @@ namespace TorleTor
 				buffer = gcHdl.AddrOfPinnedObject();
 				// checked() makes ids above int.MaxValue throw OverflowException instead of
 				// wrapping to another user.
-				bool bSuccess = StESeyeDLL.GetEnrollData1(DeviceId, checked((int)userId), (int)StESeyeBackupMode.DepartmentType_16, out outData, (IntPtr)buffer, out BufferLength);
+				bool bSuccess;
+				try
+				{
+					bSuccess = StESeyeDLL.GetEnrollData1(DeviceId, checked((int)userId), (int)StESeyeBackupMode.DepartmentType_16, out outData, (IntPtr)buffer, out BufferLength);
+				}
+				finally
+				{
+					gcHdl.Free();
+				}
 				if (!bSuccess)
 				{
 					int dwErrorCode;
@@ -1362,7 +1370,16 @@ namespace TorleTor
 				GCHandle gcHdl = GCHandle.Alloc(new int[DATASIZE_FACE], GCHandleType.Pinned);
 
 				IntPtr buffer = gcHdl.AddrOfPinnedObject();
-				if (!StESeyeDLL.SetEnrollData1(DeviceId, checked((int)userId), (int)StESeyeBackupMode.DepartmentType_16, 0, (IntPtr)buffer, departmentId))
+				bool bSet;
+				try
+				{
+					bSet = StESeyeDLL.SetEnrollData1(DeviceId, checked((int)userId), (int)StESeyeBackupMode.DepartmentType_16, 0, (IntPtr)buffer, departmentId);
+				}
+				finally
+				{
+					gcHdl.Free();
+				}
+				if (!bSet)
 				{
 					int dwErrorCode;
 					StESeyeDLL.GetLastError(DeviceId, out dwErrorCode);
@@ -1836,7 +1853,7 @@ namespace TorleTor
 				// 6 digits.
 				if (isInt && !string.IsNullOrEmpty(userInfo.Password))
 				{
-					SetPassword(userInfo.Id, Password);
+					SetEnrollData(userInfo.Id, StESeyeBackupMode.PasswordData, 0, userInfo.Password, new int[DATASIZE_FACE]);
 					if (!result)
 					{
 						int dwErrorCode;
@@ -1933,7 +1950,7 @@ namespace TorleTor
 				int enrollNumber, Password, lowerBits, higherBits, privilage;
 				while (true)
 				{
-					bHasBigId = StESeyeDLL.GetAllUserID(DeviceId, out enrollNumber, out Password, out lowerBits, out privilage, out higherBits);
+					bHasBigId = StESeyeDLL.GetAllUserID(DeviceId, out enrollNumber, out Password, out lowerBits, out higherBits, out privilage);
 					if (!bHasBigId)
 						break;
 					UsersList.Add(new StFaceFingerUserInfo()
@@ -2180,9 +2197,8 @@ namespace TorleTor
 		/// <returns>Result of enroll</returns>
 		public bool Enroll(StESeyeBackupMode enrollMode, int PersonNo, out StESeyeEnrollResultCode mode)
 		{
-			// Starts as true. If a poll fails or returns an unknown status, the loop ends and
-			// success is reported.
-			bool result = true;
+			// Starts as false. Only a Success status from the progress poll reports success.
+			bool result = false;
 			mode = StESeyeEnrollResultCode.Unkown;
 			try
 			{
@@ -2407,7 +2423,16 @@ namespace TorleTor
 				}
 
 				GCHandle gcHdl = GCHandle.Alloc(binaryData, GCHandleType.Pinned);
-				if (!StESeyeDLL.SetEnrollData1(DeviceId, checked((int)userId), (int)mode, privilage, gcHdl.AddrOfPinnedObject(), outData))
+				bool bSet;
+				try
+				{
+					bSet = StESeyeDLL.SetEnrollData1(DeviceId, checked((int)userId), (int)mode, privilage, gcHdl.AddrOfPinnedObject(), outData);
+				}
+				finally
+				{
+					gcHdl.Free();
+				}
+				if (!bSet)
 				{
 					int dwErrorCode;
 					StESeyeDLL.GetLastError(DeviceId, out dwErrorCode);
@@ -2626,19 +2651,26 @@ namespace TorleTor
 				}
 
 				var GCHandleForPhotoData = GCHandle.Alloc(photoDataBuffer, GCHandleType.Pinned);
-				var ptrPhotoData = GCHandleForPhotoData.AddrOfPinnedObject();
-
-				//Start Enrolling From SetUserPhotoData
-				string xmlstr = "";
-				StESeyeUtility.MakeXMLRequestHeader(ref xmlstr, "SetUserPhotoData");
-				StESeyeDLL.XML_AddString(ref xmlstr, "UserID", personId);
-				StESeyeDLL.XML_AddBinaryLong(ref xmlstr, "PhotoData", ptrPhotoData, iPhotoSize);
-
-				if (!StESeyeDLL.GeneralOperationXML(DeviceId, ref xmlstr))
+				try
 				{
-					int dwErrorCode;
-					StESeyeDLL.GetLastError(DeviceId, out dwErrorCode);
-					throw new HardwareException(StESeyeUtility.ErrorPrint(dwErrorCode));
+					var ptrPhotoData = GCHandleForPhotoData.AddrOfPinnedObject();
+
+					//Start Enrolling From SetUserPhotoData
+					string xmlstr = "";
+					StESeyeUtility.MakeXMLRequestHeader(ref xmlstr, "SetUserPhotoData");
+					StESeyeDLL.XML_AddString(ref xmlstr, "UserID", personId);
+					StESeyeDLL.XML_AddBinaryLong(ref xmlstr, "PhotoData", ptrPhotoData, iPhotoSize);
+
+					if (!StESeyeDLL.GeneralOperationXML(DeviceId, ref xmlstr))
+					{
+						int dwErrorCode;
+						StESeyeDLL.GetLastError(DeviceId, out dwErrorCode);
+						throw new HardwareException(StESeyeUtility.ErrorPrint(dwErrorCode));
+					}
+				}
+				finally
+				{
+					GCHandleForPhotoData.Free();
 				}
 			}
 			catch (Exception ex)
