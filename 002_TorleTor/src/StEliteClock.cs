@@ -495,6 +495,7 @@ namespace TorleTor
                 if (!string.IsNullOrEmpty(Password) && !StzLogin(Password))
                     throw new DeviceLoginExeption("Device needed login  ...");
             }
+            catch (DeviceLoginExeption) { throw; }
             catch { }
         }
 
@@ -633,7 +634,7 @@ namespace TorleTor
                 bi += bts.Length - 15;
                 if (partsCount - partIndex >= partSize) partIndex += partSize;
                 else partIndex += ((ushort)(partsCount - partIndex));
-                if (partIndex >= partsCount - 1) break;
+                if (partIndex >= partsCount) break;
                 byte bb = partsCount - partIndex >= partSize ? partSize : BitConverter.GetBytes((ushort)(partsCount - partIndex))[0];
                 cmd = new byte[] { 0x36, BitConverter.GetBytes(partIndex)[0], BitConverter.GetBytes(partIndex)[1], bb, 0, 0, 0, 0, 0, 0, 0, 0, 0 };
                 Connection.SendCommand(cmd);
@@ -744,7 +745,7 @@ namespace TorleTor
                 bi += temp.Length-22;
                 if (partsCount - partIndex >= partSize) partIndex += partSize;
                 else partIndex += ((ushort)(partsCount - partIndex));
-                if (partIndex >= partsCount - 1) break;
+                if (partIndex >= partsCount) break;
                 byte bb = partsCount - partIndex >= partSize? partSize: BitConverter.GetBytes((ushort)(partsCount - partIndex))[0];
                 cmd = new byte[] { 0x36, BitConverter.GetBytes(partIndex)[0], BitConverter.GetBytes(partIndex)[1], bb, 0, 0, 0, 0, 0, 0, 0, 0, 0 };
                 Connection.SendCommand(cmd);
@@ -960,7 +961,7 @@ namespace TorleTor
                 this.Connection.GetResult(out result, 13);
             }
             Thread.Sleep(500);
-            if (result[0] == 0x00 && result[1] == 0x00)
+            if (result != null && result[0] == 0x00 && result[1] == 0x00)
             {
                 fingerIndex = BitConverter.ToInt32(result, 7);
                 if (this.EliteType == StEliteType.ST_EliteH1 && result[11] == 1)
@@ -989,12 +990,12 @@ namespace TorleTor
                 Thread.Sleep(500);
                 this.Connection.GetResult(out result, 13);
             }
-            if (result[0] == 0x00 && result[1] == 0x00)
+            if (result != null && result[0] == 0x00 && result[1] == 0x00)
             {
                 fingerIndex = BitConverter.ToInt32(result, 7);
-                if (this.EliteType == StEliteType.ST_EliteH1 && result[11] == 2)
+                if (this.EliteType == StEliteType.ST_EliteH1 && result[11] == 1)
                     fingerIndex += 1000;
-                if (this.EliteType == StEliteType.ST_EliteH2 && result[11] == 2)
+                if (this.EliteType == StEliteType.ST_EliteH2 && result[11] == 1)
                     fingerIndex += 2000;
                 return HdlcResults.Success;
             }
