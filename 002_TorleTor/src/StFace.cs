@@ -397,7 +397,11 @@ namespace TorleTor
             // The "photo" token is expected to be base64 image data. Malformed data throws here;
             // it does not return null.
             var stream = new MemoryStream(Convert.FromBase64String(FaceIdUtilities.ExtractTokenData(result, "photo")));
-            var bitmap = new Bitmap(stream);
+            Bitmap bitmap;
+            using (var image = new Bitmap(stream))
+            {
+                bitmap = new Bitmap(image);
+            }
             stream.Close();
 
             return bitmap;
@@ -676,10 +680,10 @@ namespace TorleTor
             // The offset 6 skips "time=" plus the quote, and the date runs up to the first space.
             // The date is expected as year-month-day.
             string my_Date = _records[_currentRecordIndex].Remove(0, timeIndex + 6).Substring(0, _records[_currentRecordIndex].Remove(0, timeIndex + 6).IndexOf(" "));
-            // The year, month and day are tested separately, so a date such as 1390-12-01 fails
+            // The whole date is compared against 1395-08-17, so a date such as 1390-12-01 passes
             // this test. Matching records have the first two digits of the year replaced with
             // "14".
-            if (long.Parse(my_Date.Split('-')[0]) <= 1395 && long.Parse(my_Date.Split('-')[1]) <= 8 && long.Parse(my_Date.Split('-')[2]) <= 17)
+            if (long.Parse(my_Date.Split('-')[0]) * 10000 + long.Parse(my_Date.Split('-')[1]) * 100 + long.Parse(my_Date.Split('-')[2]) <= 13950817)
             {
                 try
                 {
