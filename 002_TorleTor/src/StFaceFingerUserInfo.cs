@@ -263,8 +263,8 @@ namespace TorleTor
 
         public static int[] bytesToInt(byte[] src, int offset)
         {
-            var intValue = new int[src.Length / 4];
-            for (var i = 0; i < src.Length / 4; i++)
+            var intValue = new int[(src.Length - offset) / 4];
+            for (var i = 0; i < intValue.Length; i++)
             {
                 var value = (src[offset]
                     | ((src[offset + 1] & 0xFF) << 8)
@@ -279,7 +279,7 @@ namespace TorleTor
 
         public static byte[] intToBytes(int[] src, int offset)
         {
-            var intValue = new byte[src.Length * 4];
+            var intValue = new byte[offset + src.Length * 4];
             for (var i = 0; i < src.Length; i++)
             {
                 intValue[offset + 3] = (byte)((src[i] >> 24) & 0xFF);
