@@ -1029,14 +1029,14 @@ namespace TorleTor
         }
 
         /// <summary>
-        /// Turns a device date-time text into MMddHHmm form, e.g. "03-22 00:00" → "03220000". At
-        /// least four parts are needed, or indexing throws.
+        /// Turns a device date-time text into MMddHHmm form, e.g. "03-22 00:00" → "03220000". With
+        /// fewer than four parts an empty string is returned.
         /// </summary>
         private string SetFormat(string getBeginTime)
         {
             getBeginTime = getBeginTime.Trim().Replace("-", " ").Replace(":", " ").Replace("  ", " ");
             string[] temp = getBeginTime.Split(' ');
-            if (temp.Length > 0)
+            if (temp.Length > 3)
             {
                 return temp[0].PadLeft(2, '0') + temp[1].PadLeft(2, '0') + temp[2].PadLeft(2, '0') + temp[3].PadLeft(2, '0');
             }
@@ -2030,7 +2030,7 @@ namespace TorleTor
         }
 
         /// <summary>
-        /// This returns true even when listing fails part-way. The list holds whatever was read
+        /// This returns false when listing fails part-way. The list holds whatever was read
         /// before the failure.
         /// </summary>
         public override bool GetUserListAsync(out List<StFaceUserInfo> stFaceUserInfoes)
@@ -2075,6 +2075,7 @@ namespace TorleTor
             catch (Exception ex)
             {
                 Logger.Log(TraceEventType.Error, String.Format("Error in \"{0}\". Error message : {1}", MethodBase.GetCurrentMethod().Name, ex.Message));
+                return false;
             }
             finally
             {
