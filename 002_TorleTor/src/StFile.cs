@@ -84,9 +84,11 @@ namespace TorleTor
         {
             records = new List<ClockRecord>();
             // The reader is opened for every format, including the encrypted ones that read the
-            // file again as bytes. It is closed only when the switch finishes normally.
+            // file again as bytes. It is closed when the switch finishes, normally or not.
             StreamReader fileStream = new StreamReader(filePath);
             string recordLine;
+            try
+            {
             switch (fileRecordType)
             {
 
@@ -234,7 +236,11 @@ namespace TorleTor
                 default:
                     break;
             }
-            fileStream.Close();
+            }
+            finally
+            {
+                fileStream.Close();
+            }
             return false;
         } 
 
@@ -272,9 +278,10 @@ namespace TorleTor
             recordElement[6] = onlyDateTime[0].Trim() + " " + onlyDateTime[onlyDateTime.Length - 1].Trim();
             int year = 0;
             // This reads the first four characters as a year. For day-first dates such as
-            // "15/03/2024" the parse fails and year stays 0. Under a solar-calendar culture, such
-            // dates are therefore also read with fa-IR.
+            // "15/03/2024" that parse fails, so the last four characters are read instead.
             int.TryParse(onlyDateTime[0].Trim().Substring(0, 4), out year);
+            if (year == 0)
+                int.TryParse(onlyDateTime[0].Trim().Substring(onlyDateTime[0].Trim().Length - 4), out year);
             // Under fa-IR, ParseExact reads the year in the Persian calendar. A year below 2000,
             // such as 1403, is therefore taken as Persian. A year like 2024 is read as Gregorian
             // through en-US.
