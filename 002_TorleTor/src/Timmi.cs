@@ -374,7 +374,7 @@ namespace TorleTor
 
         public void GetGeneralLogData(out List<FaceIdRecord> records)
         {
-            if (Connected) Connect();
+            if (!Connected) Connect();
             records = new List<FaceIdRecord>();
             if (!_clock.ReadAllGLogData(DeviceId))
             {
@@ -581,7 +581,7 @@ namespace TorleTor
 
         public override bool GetOnlyUserListAsync(out List<StFaceFingerUserInfo> stFaceUserInfoList)
         {
-            if (Connected) Connect();
+            if (!Connected) Connect();
             stFaceUserInfoList = GetAllUserInfo(false);
             if (stFaceUserInfoList?.Count > 0)
             {
@@ -638,7 +638,7 @@ namespace TorleTor
             foreach (var fingerIndex in FingersBackups)
             {
                 info = null;
-                if (_clock.GetEnrollData(DeviceId, perno, fingerIndex, fingerIndex, ref privilege, ref info, ref flag))
+                if (_clock.GetEnrollData(DeviceId, perno, DeviceId, fingerIndex, ref privilege, ref info, ref flag))
                 {
                     // Finger templates come back from the device as int arrays. They are stored as
                     // comma-joined text, for example {1,2,3} becomes "1,2,3", and SetUserInfo
@@ -697,9 +697,10 @@ namespace TorleTor
 
                 fInfo.FaceImage = faceData;
                 fInfo.FaceDataBytes = faceData;
-                var data = new List<string>(Array.ConvertAll(faceData, byteItem => byteItem.ToString()));
+                var data = ConvertByteArrayToListString(faceData);
                 fInfo.FaceData = data;
             }
+            Marshal.FreeHGlobal(pFaceData);
 
             return fInfo;
         }
@@ -745,10 +746,17 @@ namespace TorleTor
                 // The buffer is at least the 400800 bytes used when reading, and larger if the
                 // face data is bigger.
                 var pFaceData = Marshal.AllocHGlobal(Math.Max(FaceDataUnmanagedLengthSize, faceData.Length));
-                Marshal.Copy(faceData, 0, pFaceData, faceData.Length);
-                if (!_clock.SetEnrollPhotoCS(DeviceId, perno, faceData.Length, pFaceData))
+                try
                 {
-                    throw new HardwareException(ShowLastErrorInfo);
+                    Marshal.Copy(faceData, 0, pFaceData, faceData.Length);
+                    if (!_clock.SetEnrollPhotoCS(DeviceId, perno, faceData.Length, pFaceData))
+                    {
+                        throw new HardwareException(ShowLastErrorInfo);
+                    }
+                }
+                finally
+                {
+                    Marshal.FreeHGlobal(pFaceData);
                 }
             }
 
@@ -1059,6 +1067,7 @@ namespace TorleTor
                 {
                     var faceData = new byte[faceDataLength];
                     Marshal.Copy(pFaceData, faceData, 0, faceDataLength);
+                    Marshal.FreeHGlobal(pFaceData);
 
                     result.FaceImage = faceData;
                     result.FaceDataBytes = faceData;
@@ -1067,6 +1076,7 @@ namespace TorleTor
                 }
                 else
                 {
+                    Marshal.FreeHGlobal(pFaceData);
                     Logger.Log(TraceEventType.Error, string.Format("Error EnrollFace in \"{0}\" . Error message : {1}", System.Reflection.MethodBase.GetCurrentMethod().Name, ShowLastErrorInfo));
                     return result;
                 }
