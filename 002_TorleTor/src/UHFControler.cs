@@ -87,9 +87,12 @@ namespace TorleTor
                 // disconnect.
                 _disConnected = true;
 
-                if (_api.TcpCloseConnect() != MR6100Api.MR6100Api.SUCCESS_RETURN)
+                lock (_uhfAccessLock)
                 {
-                    return false;
+                    if (_api.TcpCloseConnect() != MR6100Api.MR6100Api.SUCCESS_RETURN)
+                    {
+                        return false;
+                    }
                 }
 
                 return true;
@@ -139,6 +142,7 @@ namespace TorleTor
                     throw new Exception("اتصال به ریدر دستگاه ، با خطا مواجه شده است");
 
                 _connected = true;
+                _disConnected = false;
 
                 return true;
             }
@@ -152,34 +156,37 @@ namespace TorleTor
 
         public string GetDeviceInfo()
         {
-            // Connects lazily, and the result is not checked here: a failed connect shows up as a
-            // failed firmware query below.
-            if (!_connected)
+            lock (_uhfAccessLock)
             {
-                Connect(false);
+                // Connects lazily, and the result is not checked here: a failed connect shows up as a
+                // failed firmware query below.
+                if (!_connected)
+                {
+                    Connect(false);
+                }
+
+                string deviceInfo = string.Empty;
+
+                try
+                {
+                    byte versionMajor = 0;
+                    byte versionMinor = 0;
+
+                    if (_api.GetFirmwareVersion(255, ref versionMajor, ref versionMinor) != MR6100Api.MR6100Api.SUCCESS_RETURN)
+                        throw new Exception("اتصال به دستگاه، با خطا مواجه شده است");
+
+                    // With major 1 and minor 5 this gives "Ver: 01.05".
+                    FirmwareVersion = string.Format("Ver: {0:d2}.{1:d2}", versionMajor, versionMinor);
+
+                    deviceInfo = $"UHF LongRangeReader {FirmwareVersion}";
+                }
+                catch (Exception ex)
+                {
+                    ErrorMessage = ex.Message + " - Inner exception : " + (ex.InnerException?.Message ?? "-");
+                }
+
+                return deviceInfo;
             }
-
-            string deviceInfo = string.Empty;
-
-            try
-            {
-                byte versionMajor = 0;
-                byte versionMinor = 0;
-
-                if (_api.GetFirmwareVersion(255, ref versionMajor, ref versionMinor) != MR6100Api.MR6100Api.SUCCESS_RETURN)
-                    throw new Exception("اتصال به دستگاه، با خطا مواجه شده است");
-
-                // With major 1 and minor 5 this gives "Ver: 01.05".
-                FirmwareVersion = string.Format("Ver: {0:d2}.{1:d2}", versionMajor, versionMinor);
-
-                deviceInfo = $"UHF LongRangeReader {FirmwareVersion}";
-            }
-            catch (Exception ex)
-            {
-                ErrorMessage = ex.Message + " - Inner exception : " + (ex.InnerException?.Message ?? "-");
-            }
-
-            return deviceInfo;
         }
 
         public void Dispose()
