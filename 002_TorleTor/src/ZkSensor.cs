@@ -153,6 +153,7 @@ namespace TorleTor
             }
 
             string commandString = Convert.ToString(command, 16) + FormatID(0) + FormatID(maxPacketSize) + FormatFlag(0);
+            string openingCommand = commandString;
             int resendCount = 0;
             bool isFirst = true;
             _operationCanceled = false;
@@ -163,6 +164,7 @@ namespace TorleTor
                 int packetIndex;
                 byte[] result = null;
                 int receivedDataIndex;
+                commandString = openingCommand;
                 
                 try
                 {
@@ -317,6 +319,8 @@ namespace TorleTor
                             {
                                 throw new InvalidDataInRecordException("");
                             }
+                            _connection.ClearInputBuffer();
+                            continue;
                         }
 
                         return result;
@@ -669,11 +673,13 @@ namespace TorleTor
             _operationCanceled = false;
             exModePacketSize = 0;
             byte[] data = null;
+            string openingCommand = commandString;
 
             while (true)
             {
                 int resultIndex, packetIndex;
                 byte[] result = null;
+                commandString = openingCommand;
                 try
                 {
                     ZkSensorRecord record = ZkSensorRecord.Parse(_connection.SendCommandAndGetResult(commandString, SensorPacketSize));
@@ -788,6 +794,8 @@ namespace TorleTor
                             {
                                 throw new InvalidDataInRecordException("");
                             }
+                            _connection.ClearInputBuffer();
+                            continue;
                         }
 
                         data = new byte[record.Size];
@@ -1015,8 +1023,8 @@ namespace TorleTor
                         templates.Add(result);
 
                         // HelperForTwoPartFields gives the number of templates. Further ones are
-                        // fetched only when it is above 2, each with flag 1 and its index.
-                        if (record.HelperForTwoPartFields > 2)
+                        // fetched only when it is above 1, each with flag 1 and its index.
+                        if (record.HelperForTwoPartFields > 1)
                         {
                             flag = 1;
                             for (int i = 1; i < record.HelperForTwoPartFields; i++)
@@ -1298,9 +1306,9 @@ namespace TorleTor
             {
                 case ImageFormat.Binary:
                     // Binary packs 8 pixels per byte, with black as bit 1 and the leftmost pixel
-                    // in the high bit. A 256x288 image gives 9216 bytes plus 30 for the header and
+                    // in the high bit. A 256x288 image gives 9216 bytes plus 29 for the header and
                     // closing byte.
-                    imageData = new byte[totalPixels / 8 + 30];
+                    imageData = new byte[totalPixels / 8 + 29];
                     break;
                 case ImageFormat.Gray:
                     imageData = new byte[totalPixels + 29];
@@ -2435,7 +2443,7 @@ namespace TorleTor
             {
                 byte[] data;
                 _connection.GetResult(out data);
-                ZkSensorRecord recordExtra = ZkSensorRecord.Parse(Encoding.Default.GetString(data));
+                ZkSensorRecord recordExtra = ZkSensorRecord.Parse(Encoding.GetEncoding(1252).GetString(data));
                 
                 byte[] data1;
                 _connection.GetResult(out data1);
@@ -2495,7 +2503,7 @@ namespace TorleTor
             public override bool SetDateTime(DateTime dateTime)
             {
                 string commandString;
-                commandString = "4a" + FormatDateTime(dateTime).PadRight(20,'0');
+                commandString = "4a" + FormatDateTime(dateTime).PadRight(18,'0');
 
                 if (ZkSensorRecord.Parse(_connection.SendCommandAndGetResult(commandString, SensorPacketSize)).ScanStateZk == ScanStateZk.Success)
                 {
