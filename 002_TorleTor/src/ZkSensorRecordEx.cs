@@ -20,7 +20,7 @@ namespace TorleTor
 
             var bytes = Encoding.GetEncoding(1252).GetBytes(data);
 
-            if (bytes[0] != 64 && bytes[12] != 10)
+            if (bytes[0] != 64 || bytes[12] != 10)
             {
                 throw new InvalidRecordException(data);
             }
