@@ -441,6 +441,7 @@ namespace TorleTor
             ByteArray packLength = new ByteArray(0, 0, 0);
 
             picdata.Flush();
+            picdata.SetLength(0);
             while (contPost)
             {
                 byte[] recievedData;
