@@ -134,7 +134,7 @@ namespace TorleTor
             _connection.WriteTimeout = 5 * 1000;
             try
             {
-                using (BinaryReader reader = new BinaryReader(File.Open(fileName, FileMode.Open)))
+                using (BinaryReader reader = new BinaryReader(File.Open(fileName, FileMode.Open, FileAccess.Read, FileShare.Read)))
                 {
                     if (reader.BaseStream.Length == 0)
                         return false;
@@ -198,7 +198,7 @@ namespace TorleTor
             packetCount = 0;
             try
             {
-                using (BinaryReader reader = new BinaryReader(File.Open(fileName, FileMode.Open)))
+                using (BinaryReader reader = new BinaryReader(File.Open(fileName, FileMode.Open, FileAccess.Read, FileShare.Read)))
                 {
                     if (reader.BaseStream.Length == 0)
                     {
