@@ -472,7 +472,7 @@ namespace TorleTor
 
             try
             {
-                using (var file = new BinaryReader(File.Open(fileName, FileMode.Open)))
+                using (var file = new BinaryReader(File.Open(fileName, FileMode.Open, FileAccess.Read, FileShare.Read)))
                 {
                     if (file.BaseStream.Length == 0)
                         return false;
