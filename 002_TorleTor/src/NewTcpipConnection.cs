@@ -1127,10 +1127,9 @@ namespace TorleTor
                     _recievedBytesRepository = new byte[0];
                     if (beginBuffer.Length > 0)
                     {
-                        // Resize on the empty array only allocates zeros. The leading bytes in
-                        // beginBuffer are never copied back, so whatever came before the frame is
-                        // replaced by zeros of the same length.
+                        // The bytes that came before the frame are kept.
                         Array.Resize(ref _recievedBytesRepository, beginBuffer.Length);
+                        Array.Copy(beginBuffer, 0, _recievedBytesRepository, 0, beginBuffer.Length);
                     }
                     if (endBuffer.Length > 0)
                     {
