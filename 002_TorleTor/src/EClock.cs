@@ -1114,9 +1114,8 @@ namespace TorleTor
             bool result = false;
             if (DeviceName.Contains("_E500"))
             {
-                var faceID = fingerIndex;
                 object vEnrollNumber = new VariantWrapper(perno.ToString());
-                result = Clock.DeleteFPDataLongID(DeviceId, ref vEnrollNumber, faceID);
+                result = Clock.DeleteFPDataLongID(DeviceId, ref vEnrollNumber, fingerIndex);
             }
             else if (DeviceName.Contains("_E512"))
             {
