@@ -364,20 +364,20 @@ namespace TorleTor {
 						beginTickCount = Environment.TickCount;
 					} else {
 						var currentTickCount = Environment.TickCount;
-						var isUsefulDataAreRead = false;
+						var isTimedOut = false;
 
 						// Works out elapsed time when TickCount wraps to a lower value. When both
 						// readings are equal, no time has passed and the loop does not stop.
 						if (currentTickCount > beginTickCount) {
-							isUsefulDataAreRead = dataLength == 0
+							isTimedOut = dataLength == 0
 								? currentTickCount - beginTickCount >= ReadTimeout
 								: currentTickCount - beginTickCount >= ReadInCompleteTimeOut;
 						} else if (currentTickCount < beginTickCount) {
-							isUsefulDataAreRead = dataLength == 0
+							isTimedOut = dataLength == 0
 								? unchecked(currentTickCount - beginTickCount) >= ReadTimeout
 								: unchecked(currentTickCount - beginTickCount) >= ReadInCompleteTimeOut;
 						}
-						if (isUsefulDataAreRead) {
+						if (isTimedOut) {
 							break;
 						}
 						Thread.Sleep(SleepTime);
