@@ -325,12 +325,14 @@ namespace TorleTor
             if (retryCount == 0)
                 retryCount = RetryCount;
             var newCommand = System.Convert.ToString(command, 16) + FormatID(0) + FormatID(maxPacketSize) + FormatFlag(0);
+            var openingCommand = newCommand;
             var counter = 0;
             var FirstIteration = true;
             _operationCanceled = false;
             ExModePacketSize = 0;
             while (true)
             {
+                newCommand = openingCommand;
                 try
                 {
                     // The last argument is a read tick count, larger than the 20 used by the
@@ -422,7 +424,6 @@ namespace TorleTor
                             if (counter >= retryCount)
                                 throw new InvalidDataInRecordException("");
                             ce.ClearInputBuffer();
-                            newCommand = System.Convert.ToString(command, 16) + FormatID(0) + FormatID(maxPacketSize) + FormatFlag(0);
                             continue;
                         }
                         return result;
@@ -452,12 +453,14 @@ namespace TorleTor
             if (retryCount == 0)
                 retryCount = RetryCount;
             var newCommand = System.Convert.ToString(command, 16) + FormatID(0) + FormatID(maxPacketSize) + FormatFlag(0);
+            var openingCommand = newCommand;
             var counter = 0;
             var FirstIteration = true;
             _operationCanceled = false;
             ExModePacketSize = 0;
             while (true)
             {
+                newCommand = openingCommand;
                 try
                 {
                     var zkSensorRecord = ZkSensorRecord.Parse(ce.SendCommandAndGetResult(newCommand, true, 0, null, 1, 50));
@@ -538,6 +541,8 @@ namespace TorleTor
                             counter++;
                             if (counter >= retryCount)
                                 throw new InvalidDataInRecordException("");
+                            ce.ClearInputBuffer();
+                            continue;
                         }
                         return result;
                     }
@@ -567,6 +572,7 @@ namespace TorleTor
             // The request holds the user ID in 4 bytes (8 hex chars), then the finger index and
             // packet size as 2 bytes each, then the flag.
             var newCommand = Convert.ToString(command, 16) + FormatID(userId) + FormatID(fingerIndex).Substring(0, 4) + FormatID(maxPacketSize).Substring(0, 4) + FormatFlag(0);
+            var openingCommand = newCommand;
             var counter = 0;
             var FirstIteration = true;
             _operationCanceled = false;
@@ -574,6 +580,7 @@ namespace TorleTor
             var result = new byte[0];
             while (true)
             {
+                newCommand = openingCommand;
                 try
                 {
                     var zkSensorRecord = ZkSensorRecord.Parse(ce.SendCommandAndGetResult(newCommand, true, 0, null, 1, 50));
@@ -663,6 +670,8 @@ namespace TorleTor
                             counter++;
                             if (counter >= retryCount)
                                 throw new InvalidDataInRecordException("");
+                            ce.ClearInputBuffer();
+                            continue;
                         }
                         return result;
                     }
