@@ -1779,18 +1779,9 @@ namespace TorleTor
                 Marshal.Copy(packetPtr, data, 0, faceSize);
                 stFaceUserInfo.FaceImage = data;
                 stFaceUserInfo.FaceDataBytes = data;
-                List<string> faceList = null;
-                if (GetModel().Contains("E500"))
-                {
-                    faceList = ConvertByteArrayToListString(stFaceUserInfo.FaceDataBytes);
-                }
-                else
-                {
-                    // On non-E500 models the photo bytes are stored as base64 chunks as well, the
-                    // form the writers decode.
-                    faceList = ConvertByteArrayToListString(data);
-                }
-                stFaceUserInfo.FaceData = faceList;
+                // The photo bytes are stored as base64 chunks on every model, the form the writers
+                // decode.
+                stFaceUserInfo.FaceData = ConvertByteArrayToListString(data);
             }
             Marshal.FreeHGlobal(packetPtr);
             return stFaceUserInfo;
