@@ -412,7 +412,7 @@ namespace TorleTor
                     }
                     else if (current < start)
                     {
-                        timeout = ((Int32.MaxValue - start) + current >= _connection.ReadTimeout);
+                        timeout = unchecked(current - start) >= _connection.ReadTimeout;
                     }
 
                     if (timeout)

@@ -47,7 +47,7 @@ namespace TorleTor
                     }
                     else if (tc < tickCount)
                     {
-                        b = ((int.MaxValue - tickCount) + tc) >= ce.ReadTimeout;
+                        b = unchecked(tc - tickCount) >= ce.ReadTimeout;
                     }
                     if (b)
                     {

@@ -875,9 +875,9 @@ namespace TorleTor
             else if (tik < _lastReadDateTimeTickCount)
             {
                 // Environment.TickCount wraps from int.MaxValue to negative after about 24.9 days,
-                // so the elapsed time is counted up to int.MaxValue and then on from int.MinValue
-                // to the new tick. If the tick equals the stored one, mustRead stays false.
-                mustRead = ((long)int.MaxValue - _lastReadDateTimeTickCount) + ((long)tik - int.MinValue) + 1 >= MustReadDateTimeTickCount;
+                // and the unchecked difference is the time elapsed across the wrap. If the tick
+                // equals the stored one, mustRead stays false.
+                mustRead = unchecked(tik - _lastReadDateTimeTickCount) >= MustReadDateTimeTickCount;
             }
 
             return mustRead;

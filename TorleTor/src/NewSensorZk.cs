@@ -1168,7 +1168,7 @@ namespace TorleTor
                     else if (endTickCountForTimeOut < startTickCountForTimeOut)
                     {
                         //Tick count is restart 
-                        isTimeOut = (int.MaxValue - startTickCountForTimeOut + endTickCountForTimeOut) >= ce.ReadTimeout;
+                        isTimeOut = unchecked(endTickCountForTimeOut - startTickCountForTimeOut) >= ce.ReadTimeout;
                     }
                     if (isTimeOut)
                         break;

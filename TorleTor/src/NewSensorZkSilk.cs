@@ -367,7 +367,7 @@ namespace TorleTor
                     }
                     else if (currentTick < lastTick)
                     {
-                        timeExpired = (int.MaxValue - lastTick + currentTick) >= _connection.ReadTimeout;
+                        timeExpired = unchecked(currentTick - lastTick) >= _connection.ReadTimeout;
                     }
                     if (timeExpired)
                     {

@@ -782,7 +782,7 @@ namespace TorleTor
                     if (tick2 > tick)
                         IsTimedOut = tick2 - tick >= _connection.ReadTimeout;
                     else if (tick2 < tick)
-                        IsTimedOut = (Int32.MaxValue - tick) + tick2 >= _connection.ReadTimeout;
+                        IsTimedOut = unchecked(tick2 - tick) >= _connection.ReadTimeout;
                     if (IsTimedOut)
                         break;
                     Thread.Sleep(50);

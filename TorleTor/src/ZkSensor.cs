@@ -1578,7 +1578,7 @@ namespace TorleTor
                     }
                     else if (m2 < m1)
                     {
-                        timeOut = int.MaxValue - m1 + m2 >= _connection.ReadTimeout;
+                        timeOut = unchecked(m2 - m1) >= _connection.ReadTimeout;
                     }
 
                     if (timeOut)
