@@ -59,7 +59,7 @@ namespace TorleTor
                 result = null;
                 return false;
             }
-            return true;
+            return result != null;
         }
     }
 }

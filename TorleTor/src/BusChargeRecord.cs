@@ -54,6 +54,8 @@ namespace TorleTor
                 int day = Convert.ToInt16(s.Substring(39, 2));
                 int hour = Convert.ToInt16(s.Substring(41, 2));
                 int minute = Convert.ToInt16(s.Substring(43, 2));
+                // Two-digit Persian years 00 to 70 are 1400 to 1470.
+                if (year <= 70) year += 1400;
                 if (year < 1500 && year > 70)
                 {
                     if (year < 1300)

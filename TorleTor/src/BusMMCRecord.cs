@@ -40,6 +40,8 @@ namespace TorleTor
 				int day = Convert.ToInt16(Str.Substring(15, 2));
 				int hour = Convert.ToInt16(Str.Substring(17, 2));
 				int minute = Convert.ToInt16(Str.Substring(19, 2));
+                // Two-digit Persian years 00 to 70 are 1400 to 1470.
+                if (year <= 70) year += 1400;
                 if (year < 1500 && year > 70)
                 {
                     if (year < 1300)

@@ -189,6 +189,11 @@ namespace TorleTor
                 {
                     record.ID = Convert.ToInt64(data.Substring(3, 10));
                     year = Convert.ToInt16(data.Substring(13, 2));
+                    // The two-digit year is taken in the century of the clock's own year, or the
+                    // one before when that would put it after the clock's year.
+                    var clockYear = clockDateType == DateType.Christian ? clockDateTime.Year : new PersianCalendar().GetYear(clockDateTime);
+                    year += clockYear - clockYear % 100;
+                    if (year > clockYear) year -= 100;
                     read_start += 4;
                 }
                 else
@@ -493,8 +498,8 @@ namespace TorleTor
                 _record2 |= (byte)(record.IOType == IOType.Enter ? 1 << 0 : 0);
                 _record2 |= (byte)(1 << 1);
             }
-            recType1 = _record1.ToString("D").PadLeft(2, '0');
-            recType2 = _record2.ToString("D").PadLeft(2, '0');
+            recType1 = _record1.ToString("X2");
+            recType2 = _record2.ToString("X2");
         }
 
         public static List<Record> GetRecordFromStFaceDump(string dumpData)

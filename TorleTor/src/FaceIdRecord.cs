@@ -71,8 +71,8 @@ namespace TorleTor
                     {
                         MemoryStream stream = new MemoryStream(Convert.FromBase64String(photoData));
                         Bitmap photo = new Bitmap(stream);
+                        // The stream stays open, as the bitmap reads from it for as long as it lives.
                         result.Photo = photo;
-                        stream.Close();
                     }
                     catch (Exception)
                     {
@@ -151,7 +151,7 @@ namespace TorleTor
                               DateTime.Hour.ToString("00") + DateTime.Minute.ToString("00");
             if (!newMethod)
             {
-                dateText = DateTime.ToString("MMddhhmm");
+                dateText = DateTime.ToString("MMddHHmm");
             }
             Sequence = 'A';
             RawData = string.Format("\u0001\u0001\u0001{0}{1}{2}{3}A",

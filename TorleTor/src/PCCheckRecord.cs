@@ -49,7 +49,7 @@ namespace TorleTor
                     rs485Filter.FilterNoises(recBytes, ref recSize);
                 recLines[i] = asciiEncoding.GetString(recBytes, 0, recSize);
 
-                if (recLines[i].StartsWith("\x1bP") && IsValidRec(recLines[i].Substring(3, recLines[i].Length - 3)))
+                if (recLines[i].StartsWith("\x1bP") && recLines[i].Length > 3 && IsValidRec(recLines[i].Substring(3, recLines[i].Length - 3)))
                 {
                     try
                     {

@@ -78,9 +78,11 @@ namespace TorleTor
             {
                 result = Parse(data);
             }
-            catch (InvalidDataInRecordException exception)
+            catch (InvalidDataInRecordException)
             {
-                throw new InvalidDataInRecordException(exception.Data["RecordRawData"].ToString());
+                // Parse wraps every fault of a malformed record in this exception.
+                result = null;
+                return false;
             }
             catch (Exception)
             {

@@ -47,7 +47,7 @@ namespace TorleTor
                     checkSum &= 0x3F;
 
                     if (checkSum != 0)//data chech sum is false
-                        return true;
+                        return false;
                     for (int i = 0; i < data.Length; i++)
                         data[i] = (byte)(data[i] - 0x60);
 

@@ -123,12 +123,16 @@ namespace TorleTor.Tests
             _state.Kind = "BusTicketCharger";
             _state.Solar = true;
             _state.Charges.Add(new BusCharge { Id = 1, CardId = 77001234, SellerId = 501, Value = 20000, Time = new DateTime(2020, 3, 25, 9, 10, 0) });
+            // Persian 1405: the record's two-digit year is 05.
+            _state.Charges.Add(new BusCharge { Id = 2, CardId = 77001235, SellerId = 501, Value = 5000, Time = new DateTime(2026, 3, 25, 9, 10, 0) });
             var charger = new BusTicketCharger(Line(500));
             Assert.InRange(charger.GetDateTime(), DateTime.Now.AddMinutes(-2), DateTime.Now.AddMinutes(1));
             Assert.False(charger.IsEmpty());
             var charge = (BusChargeRecord)charger.GetRecord();
             Assert.Equal(new object[] { 1L, 77001234L, 501L, 20000L, new DateTime(2020, 3, 25, 9, 10, 0) },
                 new object[] { charge.ID, charge.ChargeCardId, charge.SellerId, charge.ChargeValue, charge.DateTime });
+            charger.NextRecord();
+            Assert.Equal(new DateTime(2026, 3, 25, 9, 10, 0), charger.GetRecord().DateTime);
             charger.NextRecord();
             Assert.True(charger.IsEmpty());
             charger.Disconnect();
