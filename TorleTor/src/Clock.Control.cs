@@ -62,6 +62,7 @@ namespace TorleTor
                         bool bHasNext = true;
                         bHasImageError = false;
                         bool hasChecksumError = false;
+                        data.SetLength(0);
                         while (bHasNext)
                         {
                             byte[] resData;
@@ -109,6 +110,7 @@ namespace TorleTor
                         }
                         if (!bHasImageError && !hasChecksumError)
                             break;
+                        bHasImageError = true;
                     }
                 }
                 if (bHasImageError)
@@ -317,12 +319,12 @@ namespace TorleTor
                 if ((addr - (72 + 17)) >= 0)
                 {
                     cnt = 90;
-                    addr -= cnt;
+                    addr -= cnt - 1;
                 }
                 else if (addr <= 0)
                 {
                     cnt = 90;
-                    addr = capacity - (cnt + 1);
+                    addr = capacity - cnt;
                 }
                 else
                 {
@@ -337,6 +339,8 @@ namespace TorleTor
                     if (outList.Count > 0 && cr.DateTime < fromDate)
                         isDone = true;
                 }
+                // The next block ends just below the one read.
+                addr--;
             }
             return outList;
         }
@@ -356,12 +360,12 @@ namespace TorleTor
                 if ((addr - (72 + 17)) >= 0)
                 {
                     cnt = 90;
-                    addr -= cnt;
+                    addr -= cnt - 1;
                 }
                 else if (addr <= 0)
                 {
                     cnt = 90;
-                    addr = capacity - (cnt + 1);
+                    addr = capacity - cnt;
                 }
                 else
                 {
@@ -377,6 +381,7 @@ namespace TorleTor
                         isDone = true;
                     countReadedEvents++;
                 }
+                addr--;
             }
             return true;
         }

@@ -127,12 +127,12 @@ namespace TorleTor
         private DateTime HdlcGetDateTime()
         {
             var bytes = _connection.SendCommandAndGetHdlcResult(new byte[] { 0x03, 0x00 });
-            bytes = SetRecivedPacketBasedOnDeviceModel(bytes);
 
             if (bytes == null || bytes.Length == 0)
             {
                 throw new InvalidRecordException(string.Empty);
             }
+            bytes = SetRecivedPacketBasedOnDeviceModel(bytes);
             return Hdlc.BytesToDateTime(bytes);
         }
 
@@ -206,7 +206,7 @@ namespace TorleTor
             {
                 if (packet.Length < 3)
                     return packet;
-                if (packet[0] != 0x58 && packet[1] != 0x59 && packet[2] != 0x5a)
+                if (packet[0] != 0x58 || packet[1] != 0x59 || packet[2] != 0x5a)
                     return packet;
                 byte[] buffer = new byte[packet.Length - 3];
                 Array.Copy(packet, 3, buffer, 0, packet.Length - 3);
@@ -226,7 +226,7 @@ namespace TorleTor
                 }
                 if (packet.Length < 3)
                     return packet;
-                if (packet[0] != 0x58 && packet[1] != 0x59 && packet[2] != 0x5a)
+                if (packet[0] != 0x58 || packet[1] != 0x59 || packet[2] != 0x5a)
                     return packet;
                 byte[] buffer = new byte[packet.Length - 3];
                 Array.Copy(packet, 3, buffer, 0, packet.Length - 3);

@@ -395,6 +395,7 @@ namespace TorleTor
                     bool packetRead = true;
                     hasError = false;
                     bool hasBadPacket = false;
+                    data.SetLength(0);
                     while (packetRead)
                     {
                         byte[] resData;
@@ -407,8 +408,7 @@ namespace TorleTor
                             receivedPacketLen.HighByte = resData[3];
                             bool checksumOk = IsValidImagePacket(resData, receivedPacketLen.Int16Value);
                             // The payload is written before its checksum is judged, so a bad
-                            // packet still lands in the stream. Each retry appends after earlier
-                            // data, because the position is reset only once before the loop.
+                            // packet still lands in the stream until the next try empties it.
                             data.Write(resData, 4, (int) receivedPacketLen.Int16Value);
                             if (!checksumOk)
                             {
@@ -453,10 +453,10 @@ namespace TorleTor
                             packetRead = false;
                         }
                     }
-                    // A checksum failure alone leads to another try but does not set hasError, so
-                    // the method can return true with hasBadPacket data once the retries run out.
+                    // A checksum failure leads to another try, and fails the read if it was the last.
                     if (!hasError && !hasBadPacket)
                         break;
+                    hasError = true;
                 }
             }
             if (hasError) Logger.Log(TraceEventType.Error, "Getting Clock Record Image Completed With Error");
@@ -588,14 +588,14 @@ namespace TorleTor
                 if (writePointer - 72 - 17 >= 0)
                 {
                     recordsToDump = 90;
-                    writePointer -= recordsToDump;
+                    writePointer -= recordsToDump - 1;
                 }
                 else if(writePointer <= 0)
                 {
                     recordsToDump = 90;
                     // At or below zero the read wraps to the top of the capacity-sized ring. For
-                    // example, with capacity 1000 the next block starts at 909.
-                    writePointer = capacity - recordsToDump - 1;
+                    // example, with capacity 1000 the next block starts at 910.
+                    writePointer = capacity - recordsToDump;
                 }
                 else
                 {
@@ -610,6 +610,8 @@ namespace TorleTor
                 readRecord += recordsToDump;
                 
                 List<ClockRecord> clockRecords = Dump(writePointer, recordsToDump, out badRecords, false);
+                // The next block ends just below the one read.
+                writePointer -= 1;
                 foreach (ClockRecord clockRecord in clockRecords)
                 {
                     if (clockRecord.DateTime >= fromDate && clockRecord.DateTime <= toDate)

@@ -664,7 +664,7 @@ namespace TorleTor
             
             string result = ce.SendCommandAndGetResult("E", 18);
             ce.LastReadData += result;
-            if (result.StartsWith("") && RS485.IsValidPacket(result.Substring(3, result.Length - 4)))
+            if (result.StartsWith("\u0001") && RS485.IsValidPacket(result.Substring(3, result.Length - 4)))
             {
                 result = result.Substring(3, result.Length - 5);
             }
@@ -1186,6 +1186,7 @@ namespace TorleTor
                     Application.DoEvents();
                     if (_operationCanceled) break;
                 }
+                if (_operationCanceled) break;
             }
             DateTime end = DateTime.Now;
             Logger.Log(TraceEventType.Verbose, 
