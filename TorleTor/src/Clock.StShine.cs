@@ -1116,9 +1116,10 @@ namespace TorleTor
                         endOfFile = (data.Length < maxPacketLen) || ((pos + data.Length) == updateFileBinaryReader.BaseStream.Length);
                         var pkt = endOfFile ? Hdlc.Int32ToBytes(65535) : (Hdlc.Int32ToBytes(packetId));
                         var buffer = new byte[data.Length + 3];
-                        // For any UpdateType other than these two, byte 0 stays 0.
+                        // The program goes with the firmware function, as ProgramDeviceByStream sends it.
                         switch (type)
                         {
+                            case UpdateType.ProgramDevice:
                             case UpdateType.STVision:
                                 buffer[0] = (byte)Lan.FuncConst.LFC_FIRMWARE;
                                 break;

@@ -523,6 +523,8 @@ namespace TorleTor
 						var req = new byte[data.Length + 3];
 						switch (type)
 						{
+							// The program goes with the same command byte as ProgramDevice's (F0).
+							case UpdateType.ProgramDevice:
 							case UpdateType.STVision:
 								req[0] = (byte)HdlcCommands.UpdateSTVisionALG;
 								break;
