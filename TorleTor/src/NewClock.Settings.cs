@@ -1275,7 +1275,7 @@ namespace TorleTor
                 }
             }
             string result = this.ReadParameter("RPSW");
-            if (result.StartsWith("") && RS485.IsValidPacket(result.Substring(3, result.Length - 3)))
+            if (result.StartsWith(Command.ResponseOfGetSetupPassword) && RS485.IsValidPacket(result.Substring(3, result.Length - 3)))
                 result = result.Substring(3, result.Length - 4);
             return result == "0" ? string.Empty : result;
         }

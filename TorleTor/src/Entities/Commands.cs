@@ -92,8 +92,8 @@ namespace TorleTor
     public static class Command
     {
         /// <summary>
-        /// The prefix that NewClock also checks before a setup-password reply.
+        /// The frame start (SOH) of a setup-password reply that still holds its frame.
         /// </summary>
-        public const string ResponseOfGetSetupPassword = "";
+        public const string ResponseOfGetSetupPassword = "\u0001";
     }
 }
