@@ -610,10 +610,10 @@ namespace TorleTor
                     employeeRecord.CardId = Encoding.ASCII.GetString(recievedData, 5, 10);
                 employeeRecord.FirstName = Encoding.UTF8.GetString(recievedData, 15, 40);
                 var findex = employeeRecord.FirstName.IndexOf('\0');
-                employeeRecord.FirstName = employeeRecord.FirstName.Substring(0, findex);
+                employeeRecord.FirstName = employeeRecord.FirstName.Substring(0, findex < 0 ? employeeRecord.FirstName.Length : findex);
                 employeeRecord.LastName = Encoding.UTF8.GetString(recievedData, 55, 60);
                 findex = employeeRecord.LastName.IndexOf('\0');
-                employeeRecord.LastName = employeeRecord.LastName.Substring(0, findex);
+                employeeRecord.LastName = employeeRecord.LastName.Substring(0, findex < 0 ? employeeRecord.LastName.Length : findex);
                 employeeRecord.SectionId = Hdlc.BytesToInt32(recievedData, 115, 4);
 
                 employeeRecord.FingerprintCount = recievedData[119];
@@ -654,7 +654,7 @@ namespace TorleTor
 
             int allecount = 0;
             bool first = true;
-            bool isDataCorrect = true;
+            bool isDataCorrect = false;
             const int oneRecord = 134;
             if (!ce.Connected)
                 ce.Connect();
@@ -671,6 +671,9 @@ namespace TorleTor
                 Array.Copy(lastIdArr, 0, cmd, 1, HdlcPacket.Int40ByteLength);
                 if (ce.SendCommand(cmd))
                 {
+                    // Each try asks again from the last user received, and its reply starts with a count.
+                    first = true;
+                    isDataCorrect = true;
                     try
                     {
                         while (flagit)
@@ -706,10 +709,10 @@ namespace TorleTor
                                             cardId = Encoding.ASCII.GetString(recData, ofset + (i * oneRecord) + 5, 10);
                                         string firstName = Encoding.UTF8.GetString(recData, ofset + (i * oneRecord) + 15, 40);
                                         var findex = firstName.IndexOf('\0');
-                                        firstName = firstName.Substring(0, findex);
+                                        firstName = firstName.Substring(0, findex < 0 ? firstName.Length : findex);
                                         string lastName = Encoding.UTF8.GetString(recData, ofset + (i * oneRecord) + 15 + 40, 60);
                                         findex = lastName.IndexOf('\0');
-                                        lastName = lastName.Substring(0, findex);
+                                        lastName = lastName.Substring(0, findex < 0 ? lastName.Length : findex);
                                         int sectionId = Hdlc.BytesToInt32(recData, ofset + (i * oneRecord) + 15 + 100, 4);
 
                                         int fingerPrintCount = recData[ofset + (i * oneRecord) + 15 + 100 + 4];
@@ -773,7 +776,7 @@ namespace TorleTor
                         break;
                 }
             }
-            return true;
+            return isDataCorrect;
         }
 
         public bool GetUserPicture(long employeeId, out MemoryStream picdata)
