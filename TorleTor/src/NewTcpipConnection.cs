@@ -25,13 +25,13 @@ namespace TorleTor
         private System.Windows.Forms.Timer _timer;
         private StateObject state = new StateObject();
         /// <summary>
-        /// Process-wide registry of open sockets keyed by host string (NewPortData.Data). Only one
-        /// entry per host is expected; lookups and removals stop at the first match.
+        /// Process-wide registry of open sockets keyed by host and port (NewPortData.Data). Only one
+        /// entry per host and port is expected; lookups and removals stop at the first match.
         /// </summary>
         private static readonly List<NewPortData> SocketsList = new List<NewPortData>();
         /// <summary>
-        /// Static and never reset in the code shown, so after the first Set every later WaitOne
-        /// returns at once, and the event is shared by every instance.
+        /// Reset by each timer tick before its receive and set when that receive ends; static, so
+        /// shared by every instance.
         /// </summary>
         private static ManualResetEvent receiveDone = new ManualResetEvent(false);
         private static String response = String.Empty;
@@ -199,7 +199,7 @@ namespace TorleTor
             // The four new objects become the command and result locks shared by every connection
             // that attaches to this PortData. The last argument is taken as the initial
             // Initialized value copied by CreateAndConnectSocket.
-            NewPortData portData = new NewPortData(new object(), new object(), new object(), new object(), _socket, this.IP, false);
+            NewPortData portData = new NewPortData(new object(), new object(), new object(), new object(), _socket, this.IP + ":" + Port, false);
             lock (SocketsListLock)
             {
                 SocketsList.Add(portData);
@@ -207,18 +207,18 @@ namespace TorleTor
             return portData;
         }
         /// <summary>
-        /// Any existing socket for this host is closed and dropped from the registry before a new
-        /// one is made, so connections to the same host do not keep sharing the old socket. The new
+        /// Any existing socket for this host and port is closed and dropped from the registry before
+        /// a new one is made, so connections to it do not keep sharing the old socket. The new
         /// PortData's locks become this connection's locks, which serializes commands only among
         /// connections that join the same PortData.
         /// </summary>
         private void CreateAndConnectSocket()
         {
-            NewPortData portData = GetFromActiveSocketsList(IP);
+            NewPortData portData = GetFromActiveSocketsList(IP + ":" + Port);
             //if get from the list
             if (portData != null)
             {
-                RemoveFromActiveSocketsList(IP);
+                RemoveFromActiveSocketsList(IP + ":" + Port);
             }
             portData = CreateNewSocket();
             // CreateNewSocket either returns a value or throws, so this branch is reached only
@@ -228,7 +228,7 @@ namespace TorleTor
             {
                 if (portData != null)
                 {
-                    RemoveFromActiveSocketsList(IP);
+                    RemoveFromActiveSocketsList(IP + ":" + Port);
                 }
                 portData = CreateNewSocket();
             }
@@ -240,7 +240,7 @@ namespace TorleTor
                 // sends real data on the line.
                 if (!IsSocketConnected())
                 {
-                    RemoveFromActiveSocketsList(IP);
+                    RemoveFromActiveSocketsList(IP + ":" + Port);
                     portData = CreateNewSocket();
                 }
             }

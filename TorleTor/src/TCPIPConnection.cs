@@ -239,8 +239,8 @@ namespace TorleTor
                 _socket.NoDelay = true;
             }
 
-            // Keyed by IP alone, so different ports on the same host share one entry.
-            var portData = new PortData(new object(), new object(), new object(), new object(), _socket, IP, false);
+            // Keyed by IP and port, so each port of a host has its own entry.
+            var portData = new PortData(new object(), new object(), new object(), new object(), _socket, IP + ":" + Port, false);
             lock (SocketsListLock)
             {
                 SocketsList.Add(portData);
@@ -259,17 +259,17 @@ namespace TorleTor
         }
 
         /// <summary>
-        /// Creates a new socket, closing any socket cached for the same host
+        /// Creates a new socket, closing any socket cached for the same host and port
         /// </summary>
         private void CreateAndConnectSocket()
         {
-            // Any cached entry for this IP is closed and replaced, so connections that were
-            // sharing it lose their socket.
-            PortData portData = GetFromActiveSocketsList(IP);
+            // Any cached entry for this IP and port is closed and replaced, so connections that
+            // were sharing it lose their socket.
+            PortData portData = GetFromActiveSocketsList(IP + ":" + Port);
 
             if (portData != null)
             {
-                RemoveFromActiveSocketsList(IP);
+                RemoveFromActiveSocketsList(IP + ":" + Port);
             }
             portData = CreateNewSocket();
             ConnectionPortData = portData;

@@ -57,16 +57,27 @@ namespace TorleTor.Tests
 
             var connection = new TCPIPConnection("127.0.0.1", port, 3000, 3000);
             var clock = new Clock(connection, ProtocolType.Hdlc, 1, 2, EncryptionMode.None, ProtocolType.Hdlc);
+            var other = new TcpListener(IPAddress.Loopback, 0);
+            other.Start();
+            new Thread(() => ServeOneClient(other, new List<byte[]>())) { IsBackground = true }.Start();
+            var second = new TCPIPConnection("127.0.0.1", ((IPEndPoint)other.LocalEndpoint).Port, 3000, 3000);
+            new Clock(second, ProtocolType.Hdlc, 1, 2, EncryptionMode.None, ProtocolType.Hdlc);
             try
             {
                 var answer = connection.SendCommandAndGetHdlcResult(new byte[] { 0x51, 0x20 });
                 Assert.Equal(new byte[] { 0x00, 0x20, 0x51 }, answer);
                 Assert.Equal(new byte[] { 0x51, 0x20 }, Assert.Single(commands));
+
+                // A connection to another port of the same host leaves the first one's socket open.
+                Assert.Equal(new byte[] { 0x00, 0x21 }, second.SendCommandAndGetHdlcResult(new byte[] { 0x21 }));
+                Assert.Equal(new byte[] { 0x00, 0x22 }, connection.SendCommandAndGetHdlcResult(new byte[] { 0x22 }));
             }
             finally
             {
                 connection.Disconnect();
+                second.Disconnect();
                 listener.Stop();
+                other.Stop();
             }
         }
     }
