@@ -223,7 +223,7 @@ namespace TorleTor
                 ipValue[i] = byte.Parse(tmpValues[i]);
             }
 
-            if (!SendCommand(CreateCommandPacket(0x1FE, null)))
+            if (!SendCommand(CreateCommandPacket(0x1FE, ipValue)))
                 throw new HardwareException("Error in Device connection");
             
             var result = GetResult();

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO.Ports;
 using System.Runtime.CompilerServices;
@@ -96,6 +97,10 @@ namespace TorleTor
         /// Serialises network read callbacks while a packet is decoded and the read is rearmed.
         /// </summary>
         private readonly object _getRecordLock = new Object();
+        /// <summary>
+        /// Bytes read from the network that do not yet make a whole packet.
+        /// </summary>
+        private readonly List<byte> _received = new List<byte>();
 
         /// <summary>
         /// Detect connection status
@@ -215,41 +220,45 @@ namespace TorleTor
                     // EndRead must be paired with the BeginRead that passed this buffer as its
                     // state.
                     var nBytesRead = _networkStream.EndRead(ar);
-                    // Only chunks of exactly 15 or 17 bytes are decoded; any other length,
-                    // including 0 on remote close, closes the client and stops reading.
-                    if (nBytesRead == 15 || nBytesRead == 17)
+                    // The bytes read join any left over from the last read, as a stream may
+                    // join packets or split one; 0 bytes on remote close closes the client and
+                    // stops reading.
+                    _received.AddRange(new ArraySegment<byte>(data, 0, nBytesRead));
+                    if (nBytesRead > 0)
                     {
-                        // The packet is copied out so decoding in place does not alter the shared
-                        // read buffer before it is reused.
-                        var receiveBuffer = new byte[nBytesRead];
-                        Array.Copy(data, receiveBuffer, nBytesRead);
-
-                        var gnetPlusLib = new GNetPlus(0, 1);
-                        if (gnetPlusLib.DecodePacketOnlineEnCoder(ref receiveBuffer))
+                        // A packet is SOH, address, function, data length, the data and two CRC
+                        // bytes; each whole one is copied out and decoded in turn.
+                        while (_received.Count >= 4 && _received.Count >= _received[3] + 6)
                         {
-                            string recordData =
-                                System.Text.Encoding.ASCII.GetString(receiveBuffer).TrimEnd(new char[1]);
+                            var receiveBuffer = _received.GetRange(0, _received[3] + 6).ToArray();
+                            _received.RemoveRange(0, receiveBuffer.Length);
 
-                            if (!string.IsNullOrEmpty(recordData))
+                            var gnetPlusLib = new GNetPlus(0, 1);
+                            if (gnetPlusLib.DecodePacketOnlineEnCoder(ref receiveBuffer))
                             {
-                                GetRecordRaised?.Invoke(this,
-                                    new RecordEvent.RecordEventArgs(new RecordEvent.InstantRecord
-                                    {
-                                        Data = recordData,
-                                        DateTime = DateTime.Now
-                                    }));
+                                string recordData =
+                                    System.Text.Encoding.ASCII.GetString(receiveBuffer).TrimEnd(new char[1]);
+
+                                if (!string.IsNullOrEmpty(recordData))
+                                {
+                                    GetRecordRaised?.Invoke(this,
+                                        new RecordEvent.RecordEventArgs(new RecordEvent.InstantRecord
+                                        {
+                                            Data = recordData,
+                                            DateTime = DateTime.Now
+                                        }));
+                                }
+
+                                Logger.Log(TraceEventType.Verbose, "Byte Recieved");
+                                _networkStream?.Flush();
                             }
-
-                            Logger.Log(TraceEventType.Verbose, "Byte Recieved");
-                            _networkStream?.Flush();
-                        }
-                        else
-                        {
-                            Logger.Log(TraceEventType.Verbose, "Byte Recieved CRC Error");
+                            else
+                            {
+                                Logger.Log(TraceEventType.Verbose, "Byte Recieved CRC Error");
+                            }
                         }
 
-                        // The next read is armed only after a good-length packet, CRC error or
-                        // not, so one bad length ends listening.
+                        // The next read is armed after each read of data, CRC error or not.
                         _networkStream?.BeginRead(data, 0, data.Length, ReadCallback, data);
                     }
                     else
@@ -370,8 +379,7 @@ namespace TorleTor
             {
                 _networkStream = _tcpClient?.GetStream();
 
-                // A 1024-byte buffer is reused for every read, holding the 15- or 17-byte packets
-                // accepted in ReadCallback.
+                // A 1024-byte buffer is reused for every read; ReadCallback gathers its packets.
                 var data = new byte[1024];
                 _networkStream?.BeginRead(data, 0, data.Length, ReadCallback, data);
             }

@@ -127,6 +127,12 @@ namespace TorleTor.Tests
                 Assert.Equal(new[] { "123456789", "98765432101" }, Cards(new TorleTor.OnlineEncoder("127.0.0.1", server.Port)));
                 Assert.False(new TorleTor.OnlineEncoder("127.0.0.1", 1).Connect());
 
+                // Packets pushed back to back reach the network read together, and each is reported.
+                state.Interval = 0;
+                state.Cards.AddRange(new[] { "111222333", "44455566677", "777888999" });
+                Assert.Equal(new[] { "111222333", "44455566677", "777888999" }, Cards(new TorleTor.OnlineEncoder("127.0.0.1", server.Port)));
+                state.Interval = 200;
+
                 // On a serial line it takes only the 15-byte packets.
                 state.Cards.AddRange(new[] { "555000111", "98765432101" });
                 using (var bridge = new SerialBridge())
