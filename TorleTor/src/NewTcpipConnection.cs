@@ -40,6 +40,11 @@ namespace TorleTor
             set { _port = value; }
             get { return _port; }
         }
+
+        /// <summary>
+        /// The key of this connection's entry in the socket list: its IP and port.
+        /// </summary>
+        private string SocketKey => IP + ":" + Port;
         public string IP
         {
             get
@@ -199,7 +204,7 @@ namespace TorleTor
             // The four new objects become the command and result locks shared by every connection
             // that attaches to this PortData. The last argument is taken as the initial
             // Initialized value copied by CreateAndConnectSocket.
-            NewPortData portData = new NewPortData(new object(), new object(), new object(), new object(), _socket, this.IP + ":" + Port, false);
+            NewPortData portData = new NewPortData(new object(), new object(), new object(), new object(), _socket, SocketKey, false);
             lock (SocketsListLock)
             {
                 SocketsList.Add(portData);
@@ -214,11 +219,11 @@ namespace TorleTor
         /// </summary>
         private void CreateAndConnectSocket()
         {
-            NewPortData portData = GetFromActiveSocketsList(IP + ":" + Port);
+            NewPortData portData = GetFromActiveSocketsList(SocketKey);
             //if get from the list
             if (portData != null)
             {
-                RemoveFromActiveSocketsList(IP + ":" + Port);
+                RemoveFromActiveSocketsList(SocketKey);
             }
             portData = CreateNewSocket();
             // CreateNewSocket either returns a value or throws, so this branch is reached only
@@ -228,7 +233,7 @@ namespace TorleTor
             {
                 if (portData != null)
                 {
-                    RemoveFromActiveSocketsList(IP + ":" + Port);
+                    RemoveFromActiveSocketsList(SocketKey);
                 }
                 portData = CreateNewSocket();
             }
@@ -240,7 +245,7 @@ namespace TorleTor
                 // sends real data on the line.
                 if (!IsSocketConnected())
                 {
-                    RemoveFromActiveSocketsList(IP + ":" + Port);
+                    RemoveFromActiveSocketsList(SocketKey);
                     portData = CreateNewSocket();
                 }
             }

@@ -8,8 +8,8 @@ using System.Threading;
 namespace TorleTor
 {
     /// <summary>
-    /// TCP link where connections to the same IP share an entry in a static list, together with its
-    /// locks.
+    /// TCP link where connections to the same IP and port share an entry in a static list, together
+    /// with its locks.
     /// </summary>
     public class TCPIPConnection : Connection
     {
@@ -41,6 +41,11 @@ namespace TorleTor
             get { return _port; }
             set { _port = value; }
         }
+
+        /// <summary>
+        /// The key of this connection's entry in the socket list: its IP and port.
+        /// </summary>
+        private string SocketKey => IP + ":" + Port;
 
         public string IP
         {
@@ -240,7 +245,7 @@ namespace TorleTor
             }
 
             // Keyed by IP and port, so each port of a host has its own entry.
-            var portData = new PortData(new object(), new object(), new object(), new object(), _socket, IP + ":" + Port, false);
+            var portData = new PortData(new object(), new object(), new object(), new object(), _socket, SocketKey, false);
             lock (SocketsListLock)
             {
                 SocketsList.Add(portData);
@@ -265,11 +270,11 @@ namespace TorleTor
         {
             // Any cached entry for this IP and port is closed and replaced, so connections that
             // were sharing it lose their socket.
-            PortData portData = GetFromActiveSocketsList(IP + ":" + Port);
+            PortData portData = GetFromActiveSocketsList(SocketKey);
 
             if (portData != null)
             {
-                RemoveFromActiveSocketsList(IP + ":" + Port);
+                RemoveFromActiveSocketsList(SocketKey);
             }
             portData = CreateNewSocket();
             ConnectionPortData = portData;
