@@ -185,13 +185,17 @@ namespace TorleTor
                 int read_start = 0;
                 int year;
                 bool yearIsPresian = false; ;
+                int clockYear;
+                if (clockDateType == DateType.Christian)
+                    clockYear = clockDateTime.Year;
+                else
+                    clockYear = new PersianCalendar().GetYear(clockDateTime);
                 if (recLength >= 38)
                 {
                     record.ID = Convert.ToInt64(data.Substring(3, 10));
                     year = Convert.ToInt16(data.Substring(13, 2));
                     // The two-digit year is taken in the century of the clock's own year, or the
                     // one before when that would put it after the clock's year.
-                    var clockYear = clockDateType == DateType.Christian ? clockDateTime.Year : new PersianCalendar().GetYear(clockDateTime);
                     year += clockYear - clockYear % 100;
                     if (year > clockYear) year -= 100;
                     read_start += 4;
@@ -211,10 +215,7 @@ namespace TorleTor
                     }
 
 
-                    if (clockDateType == DateType.Christian)
-                        year = clockDateTime.Year;
-                    else
-                        year = new PersianCalendar().GetYear(clockDateTime);
+                    year = clockYear;
                     yearIsPresian = true;
                 }
 
