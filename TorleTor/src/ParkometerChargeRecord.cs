@@ -78,12 +78,6 @@ namespace TorleTor
             {
                 result = Parse(data);
             }
-            catch (InvalidDataInRecordException)
-            {
-                // Parse wraps every fault of a malformed record in this exception.
-                result = null;
-                return false;
-            }
             catch (Exception)
             {
                 result = null;
