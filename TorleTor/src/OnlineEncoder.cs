@@ -379,7 +379,9 @@ namespace TorleTor
             {
                 _networkStream = _tcpClient?.GetStream();
 
-                // A 1024-byte buffer is reused for every read; ReadCallback gathers its packets.
+                // A 1024-byte buffer is reused for every read; ReadCallback gathers its packets,
+                // starting from none, so a part left by an earlier connection is not joined on.
+                _received.Clear();
                 var data = new byte[1024];
                 _networkStream?.BeginRead(data, 0, data.Length, ReadCallback, data);
             }
