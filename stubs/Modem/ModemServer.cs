@@ -66,9 +66,9 @@ namespace Modem
                         new Thread(() => Serve(client)) { IsBackground = true }.Start();
                     }
                 }
-                catch (SocketException)
+                catch (Exception e) when (e is SocketException || e is ObjectDisposedException)
                 {
-                    // The listener was stopped.
+                    // The listener was stopped, during an accept or between two.
                 }
             }) { IsBackground = true }.Start();
         }
