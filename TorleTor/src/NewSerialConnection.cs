@@ -997,19 +997,8 @@ namespace TorleTor
 							endHdlc[k] -= recievedPacket.Length;
 						}
 					}
-					// Bytes that formed no packet are not kept for the next call. They are queued
-					// as one more entry of their own, so a reply split across reads is not
-					// rejoined.
-					if (this._recievedBytesRepository.Length != 0)
-					{
-						object recievedDataListLock = this._recievedDataListLock;
-						lock (recievedDataListLock)
-						{
-							this._recieveDataList.Add(this._recievedBytesRepository);
-						}
-						this._recievedBytesRepository = new byte[0];
-						return;
-					}
+					// Bytes that formed no packet stay in the store, so a reply split across reads
+					// is joined by the next call.
 				}
 				else
 				{

@@ -307,11 +307,21 @@ namespace TorleTor
             if (_serialPort != null)
             {
                 FlushSerialPort();
-                _serialPort.DataReceived -= SerialPortOnDataReceived;
-                _serialPort.Close();
-                // Closing and disposing here also affects other instances that share this port,
-                // while the shared list keeps its reference to the disposed port.
-                _serialPort.Dispose();
+                // The port is closed, disposed and unlisted only when the last instance sharing
+                // it leaves; until then this instance's handler goes on passing the bytes to the
+                // one that wrote last.
+                ConnectionPortData?.RemoveActiveNewConnections(this);
+                lock (_serialPortsListLock)
+                {
+                    if (ConnectionPortData == null || ConnectionPortData.ActiveConnectionsCount == 0)
+                    {
+                        _serialPort.DataReceived -= SerialPortOnDataReceived;
+                        _serialPort.Close();
+                        _serialPort.Dispose();
+                        _serialPortsList.Remove(ConnectionPortData);
+                        ConnectionPortData = null;
+                    }
+                }
                 _serialPort = null;
             }
             _serialPort = null;
@@ -358,7 +368,7 @@ namespace TorleTor
         {
             // Only the port's first connection takes DataReceived; the bytes go to the one that wrote last.
             var writer = ConnectionPortData == null ? null : ConnectionPortData.LastWriter as NewSerialConnection2;
-            if (writer != null && writer != this && writer._serialPort == _serialPort)
+            if (writer != null && writer != this && writer._serialPort == sender)
             {
                 writer.SerialPortOnDataReceived(sender, serialDataReceivedEventArgs);
                 return;

@@ -912,6 +912,7 @@ namespace TorleTor
                     if (retVal != null)
                     {
                         HdlcPacket hdlcPacket;
+                        buffer = retVal;
                         if (Owner.Protocol is Hdlc)
                         {
                             if (TryParse(retVal, 0, retVal.Length, out hdlcPacket))
@@ -919,7 +920,6 @@ namespace TorleTor
                                 buffer = hdlcPacket.GetData();
                             }
                         }
-                        buffer = retVal;
                         return Encoding.GetEncoding(1252).GetString(retVal);
                     }
                 }

@@ -496,13 +496,12 @@ namespace TorleTor
         }
 
         /// <summary>
-        /// The array always has the requested length; bytes that were not read stay zero, because
-        /// the count actually read is dropped.
+        /// The array is shrunk to the bytes actually read.
         /// </summary>
         public override byte[] Read(int count)
         {
             var result = new byte[count];
-            Read(result, 0, count);
+            Array.Resize(ref result, Read(result, 0, count));
             return result;
         }
 

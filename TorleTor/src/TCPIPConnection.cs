@@ -318,9 +318,8 @@ namespace TorleTor
                 {
                     throw new ObjectDisposedException("ExpiredClientCreatedSocket");
                 }
-                // For accepted sockets, !_allowReconnect is always true here, so each Connect
-                // registers a new entry that wraps the same socket.
-                if (_socket == null || !IsSocketConnected() || !_allowReconnect)
+                // An accepted socket is registered once, by the Connect its constructor makes.
+                if (_socket == null || !IsSocketConnected() || (!_allowReconnect && ConnectionPortData == null))
                 {
                     CreateAndConnectSocket();
                 }

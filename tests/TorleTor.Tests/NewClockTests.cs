@@ -96,6 +96,25 @@ namespace TorleTor.Tests
         }
 
         [Fact]
+        public void TwoNewClocksShareASerialPortAndTheOneLeftKeepsIt()
+        {
+            using (var bridge = new SerialBridge())
+            {
+                bridge.Join(25, _server.Port);
+                var first = new NewSerialConnection2(25, 57600, System.IO.Ports.Parity.None, 5000, 5000);
+                var second = new NewSerialConnection2(25, 57600, System.IO.Ports.Parity.None, 5000, 5000);
+                var clock = new NewClock(first, ProtocolType.Hdlc, 1, 2, EncryptionMode.None, ProtocolType.Hdlc);
+                var other = new NewClock(second, ProtocolType.Hdlc, 1, 2, EncryptionMode.None, ProtocolType.Hdlc);
+                clock.Connect();
+                other.Connect();
+                clock.Disconnect();
+                Assert.True(second.Connected);
+                Assert.Equal("700123", other.GetSerial());
+                other.Disconnect();
+            }
+        }
+
+        [Fact]
         public void ANewClocksZkModuleOnASerialLineKeepsTemplatesAndHandsTheLineBackToTheClock()
         {
             _state.FingerModule.Type = "Zk";

@@ -80,5 +80,20 @@ namespace TorleTor.Tests
                 other.Stop();
             }
         }
+
+        [Fact]
+        public void AnAcceptedSocketConnectedAgainStaysOpen()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            using (var client = new TcpClient("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port))
+            {
+                var accepted = new TCPIPConnection(listener.AcceptSocket());
+                accepted.Connect();
+                Assert.True(accepted.Connected);
+                accepted.Disconnect(false);
+            }
+            listener.Stop();
+        }
     }
 }
