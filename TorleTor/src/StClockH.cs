@@ -13,6 +13,7 @@ namespace TorleTor
     {
         private List<FaceIdRecord> _records;
         private int _currentRecordIndex;
+        private int _commHandleIndex;
         #region Finger Template Sizes
 
         public override MediaSupport? TemplateFilterType { get; set; }
@@ -80,6 +81,9 @@ namespace TorleTor
         public StClockH(TCPIPConnection connection, int deviceId)
         {
             DeviceId = deviceId;
+            IpAddress = connection.IP.Trim();
+            NetPort = 5005;
+            NetTimeout = 5000;
             SetConnection(connection);
         }
         public override StFaceType GetDeviceType()
@@ -102,18 +106,18 @@ namespace TorleTor
             // The device is disabled while users are read and re-enabled on every return path
             // below.
             ChangeDeviceAbility(false);
-            int iRet = FKAttendDLL.FK_ReadAllUserID(FKAttendDLL.nCommHandleIndex);
+            int iRet = FKAttendDLL.FK_ReadAllUserID(_commHandleIndex);
             if (iRet != 1)
             {
                 ChangeDeviceAbility(true);
                 return userList;
             }
-            if (FKAttendDLL.FK_GetIsSupportStringID(FKAttendDLL.nCommHandleIndex) == 1)
+            if (FKAttendDLL.FK_GetIsSupportStringID(_commHandleIndex) == 1)
             {
                 while (true)
                 {
                     var strUID = new string(' ', 16);
-                    iRet = FKAttendDLL.FK_GetAllUserID_StringID(FKAttendDLL.nCommHandleIndex, ref strUID, ref BackupNumber, ref Pri, ref EnableFlag);
+                    iRet = FKAttendDLL.FK_GetAllUserID_StringID(_commHandleIndex, ref strUID, ref BackupNumber, ref Pri, ref EnableFlag);
                     // -7 marks the end of the user list and is treated as normal completion.
                     if (iRet != 1)
                     {
@@ -129,7 +133,7 @@ namespace TorleTor
                     }
                     strUID = strUID.Trim();
 
-                    iRet = FKAttendDLL.FK_GetEnrollData_StringID(FKAttendDLL.nCommHandleIndex, strUID, BackupNumber, ref Pri, mbytCurEnrollData, ref Pwd);
+                    iRet = FKAttendDLL.FK_GetEnrollData_StringID(_commHandleIndex, strUID, BackupNumber, ref Pri, mbytCurEnrollData, ref Pwd);
 
                     long userId;
                     // A string ID that is not numeric leaves the user's Id as 0, as in the records.
@@ -144,7 +148,7 @@ namespace TorleTor
             {
                 while (true)
                 {
-                    iRet = FKAttendDLL.FK_GetAllUserID(FKAttendDLL.nCommHandleIndex, ref UID, ref BackupNumber, ref Pri, ref EnableFlag);
+                    iRet = FKAttendDLL.FK_GetAllUserID(_commHandleIndex, ref UID, ref BackupNumber, ref Pri, ref EnableFlag);
                     if (iRet != 1)
                     {
                         if (iRet == -7)
@@ -157,7 +161,7 @@ namespace TorleTor
                             break;
                         }
                     }   
-                    iRet = FKAttendDLL.FK_GetEnrollData(FKAttendDLL.nCommHandleIndex, UID, BackupNumber, ref Pri, mbytCurEnrollData, ref Pwd);
+                    iRet = FKAttendDLL.FK_GetEnrollData(_commHandleIndex, UID, BackupNumber, ref Pri, mbytCurEnrollData, ref Pwd);
 
                     var userInfo = new StFaceFingerUserInfo
                     {
@@ -177,9 +181,9 @@ namespace TorleTor
                 Connect();
 
             // A new batch is fetched only once the cached records are used up. If the previous
-            // batch had records and the new fetch returns none, the device log is emptied; so
-            // clearing happens only after every record was read and a further read found nothing
-            // new.
+            // batch had records and the new fetch succeeds with none, the device log is emptied;
+            // so clearing happens only after every record was read and a further read found
+            // nothing new.
             if (_records == null || _currentRecordIndex >= _records.Count)
             {
 
@@ -187,8 +191,7 @@ namespace TorleTor
                 // the batch just consumed.
                 var deleteRecordsFromDevice = _records!= null && _records.Count>0;
                 _currentRecordIndex = 0;
-                GetGeneralLogData(out _records);
-                if (_records.Count == 0 && deleteRecordsFromDevice)
+                if (GetGeneralLogData(out _records) && _records.Count == 0 && deleteRecordsFromDevice)
                 {
                     DeleteAllRecords();
                 }
@@ -224,7 +227,7 @@ namespace TorleTor
                     return;
                 if (!Connected)
                     Connect();
-                FKAttendDLL.FK_SetDeviceTime(FKAttendDLL.nCommHandleIndex, dateTime);
+                FKAttendDLL.FK_SetDeviceTime(_commHandleIndex, dateTime);
             }
             catch (Exception ex)
             {
@@ -246,7 +249,7 @@ namespace TorleTor
                     return (dateTime);
                 if (!Connected)
                     Connect();
-                if (FKAttendDLL.FK_GetDeviceTime(FKAttendDLL.nCommHandleIndex, ref dateTime) == 1)
+                if (FKAttendDLL.FK_GetDeviceTime(_commHandleIndex, ref dateTime) == 1)
                     return (dateTime);
                 else throw new InvalidRecordException("Can't get device DateTime");
             }
@@ -259,9 +262,8 @@ namespace TorleTor
             }
         }
         /// <summary>
-        /// Always returns false, including on success, so callers rely on the filled list rather
-        /// than the result. On any exception the list holds whatever was read so far and the
-        /// connection is dropped.
+        /// Returns true when the whole log was read. On a driver error the list holds whatever was
+        /// read so far and false is returned; on any exception the connection is also dropped.
         /// </summary>
         public bool GetGeneralLogData(out List<FaceIdRecord> data)
         {
@@ -279,12 +281,12 @@ namespace TorleTor
                 int iPass = 1;
                 // Loads the whole general log into the driver's buffer; the loops below then pull
                 // one entry per call.
-                iRet = FKAttendDLL.FK_LoadGeneralLogData(FKAttendDLL.nCommHandleIndex, iPass);
+                iRet = FKAttendDLL.FK_LoadGeneralLogData(_commHandleIndex, iPass);
                 if (iRet != 1)
                 {
                     return false;
                 }
-                if (FKAttendDLL.FK_GetLogDataIsSupportStringID(FKAttendDLL.nCommHandleIndex) == 1)
+                if (FKAttendDLL.FK_GetLogDataIsSupportStringID(_commHandleIndex) == 1)
                 {
                     while (true)
                     {
@@ -292,7 +294,7 @@ namespace TorleTor
                         // back by the driver; trailing padding is trimmed below.
                         string strUID = new string(' ', 16);
 
-                        iRet = FKAttendDLL.FK_GetGeneralLogData_StringID(FKAttendDLL.nCommHandleIndex, ref strUID, ref iVerifyMode, ref iInOutMode, ref time);
+                        iRet = FKAttendDLL.FK_GetGeneralLogData_StringID(_commHandleIndex, ref strUID, ref iVerifyMode, ref iInOutMode, ref time);
 
                         // -7 marks the end of the data and ends the loop normally; any other non-1
                         // code also stops reading, keeping the records already collected.
@@ -323,7 +325,7 @@ namespace TorleTor
                 {
                     while (true)
                     {
-                        iRet = FKAttendDLL.FK_GetGeneralLogData(FKAttendDLL.nCommHandleIndex, ref UID, ref iVerifyMode, ref iInOutMode, ref time);
+                        iRet = FKAttendDLL.FK_GetGeneralLogData(_commHandleIndex, ref UID, ref iVerifyMode, ref iInOutMode, ref time);
                         if (iRet != 1)
                         {
                             if (iRet != -7)
@@ -346,6 +348,7 @@ namespace TorleTor
                         data.Add(rec);
                     }
                 }
+                return iRet == 1;
             }
             catch (Exception ex)
             {
@@ -360,7 +363,7 @@ namespace TorleTor
         /// </summary>
         private bool DeleteAllRecords()
         {
-            if (FKAttendDLL.FK_EmptyGeneralLogData(FKAttendDLL.nCommHandleIndex) != 1)
+            if (FKAttendDLL.FK_EmptyGeneralLogData(_commHandleIndex) != 1)
             {
                 return false;
             }
@@ -373,17 +376,16 @@ namespace TorleTor
             {
                 if (IsVirdi)
                     return;
-                // The handle is stored in a static field shared by every FKAttendDLL call, so all
-                // instances use the most recent connection. A positive handle means success;
-                // otherwise the value is an error code converted to a message.
-                FKAttendDLL.nCommHandleIndex = FKAttendDLL.FK_ConnectNet(DeviceId, IpAddress, Convert.ToInt32(NetPort), NetTimeout, 0, NetPassword, 1261);
-                if (FKAttendDLL.nCommHandleIndex > 0)
+                // Each instance keeps its own handle. A positive handle means success; otherwise
+                // the value is an error code converted to a message.
+                _commHandleIndex = FKAttendDLL.FK_ConnectNet(DeviceId, IpAddress, Convert.ToInt32(NetPort), NetTimeout, 0, NetPassword, 1261);
+                if (_commHandleIndex > 0)
                 {
                     Connected = true;
                 }
                 else
                 {
-                    int check = (FKAttendDLL.nCommHandleIndex);
+                    int check = (_commHandleIndex);
                     Connected = false;
                     throw new HardwareException(FKAttendDLL.ReturnResultPrint(check));
                 }
@@ -403,7 +405,7 @@ namespace TorleTor
             {
                 if (IsVirdi) return;
                 // Errors while disconnecting are ignored; Connected is always cleared afterwards.
-                FKAttendDLL.FK_DisConnect(FKAttendDLL.nCommHandleIndex);
+                FKAttendDLL.FK_DisConnect(_commHandleIndex);
             }
             catch (Exception)
             {
@@ -419,7 +421,7 @@ namespace TorleTor
                     Connect();
                 // A return of 0 from the driver is treated as failure for both enabling and
                 // disabling.
-                if (FKAttendDLL.FK_EnableDevice(FKAttendDLL.nCommHandleIndex, (byte)(Enable ? 1 : 0)) == 0)
+                if (FKAttendDLL.FK_EnableDevice(_commHandleIndex, (byte)(Enable ? 1 : 0)) == 0)
                     throw new HardwareException("Can not disable device");
             }
             catch (Exception)
@@ -445,7 +447,7 @@ namespace TorleTor
         private string GetDeviceInfo(HysoonInfoParameters parameterIndex)
         {
             string result = string.Empty;
-            FKAttendDLL.FK_GetProductData(FKAttendDLL.nCommHandleIndex, (int)parameterIndex, ref result);
+            FKAttendDLL.FK_GetProductData(_commHandleIndex, (int)parameterIndex, ref result);
             return result;
         }
 

@@ -98,13 +98,16 @@ namespace TorleTor.Tests
         }
 
         [Fact]
-        public void ConnectIsRefusedAtAnotherAddressOrWithAnotherPassword()
+        public void ConnectIsRefusedAtAnotherAddressOrWithAnotherPasswordAndAConnectedClockGoesOn()
         {
+            var connected = new StClockH(new TCPIPConnection("127.0.0.1", 5005, 3000, 3000), 1);
+            connected.Connect();
             Assert.Equal("No terminal answers at that address and port", Assert.Throws<HardwareException>(() => Clock("127.0.0.2").Connect()).Message);
             Arrange(state => state.Password = 7);
             var clock = Clock();
             Assert.Equal("Wrong communication password", Assert.Throws<HardwareException>(() => clock.Connect()).Message);
             Assert.False(clock.Connected);
+            Assert.Equal("SIM-HYSOON-0004", connected.GetSerial());
         }
     }
 
