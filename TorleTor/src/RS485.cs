@@ -100,7 +100,7 @@ namespace TorleTor
         {
             if (string.IsNullOrEmpty(packet))
                 return string.Empty;
-            return packet.StartsWith(((char)0x01).ToString()) && IsValidPacket(packet.Substring(3, packet.Length - 4)) ? packet.Substring(3, packet.Length - 5) : string.Empty;
+            return packet.Length > 4 && packet.StartsWith(((char)0x01).ToString()) && IsValidPacket(packet.Substring(3, packet.Length - 4)) ? packet.Substring(3, packet.Length - 5) : string.Empty;
         }
 
 

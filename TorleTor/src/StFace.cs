@@ -52,7 +52,7 @@ namespace TorleTor
 
         #region Fields
 
-        private static bool _isFirstConnection = true;
+        private bool _isFirstConnection = true;
 
         private List<string> _records;
         private int _currentRecordIndex;
@@ -62,7 +62,7 @@ namespace TorleTor
 
         private StFaceType _deviceType;
         private string _deviceInfo;
-        public static bool _isOldFaceSeries;
+        public bool _isOldFaceSeries;
 
         #endregion Fields
 
@@ -155,7 +155,7 @@ namespace TorleTor
         /// <param name="receiveBuffer">information to receive</param>
         /// <param name="totalDoneCallBack">called by the function for status report</param>
         /// <returns>an error identifier</returns>
-        private static int HwDevExecute(string devInfoBuffer, string sendBuffer, ref string receiveBuffer, CallBack totalDoneCallBack)
+        private int HwDevExecute(string devInfoBuffer, string sendBuffer, ref string receiveBuffer, CallBack totalDoneCallBack)
         {
             int res;
             IntPtr hMem = IntPtr.Zero;
@@ -221,9 +221,8 @@ namespace TorleTor
                     receiveBuffer = Encoding.UTF8.GetString(receiveBytes);
                 }
 
-                // The first reply decides the series for every instance, because both flags are
-                // static. A reply without "max" marks the device as old, and later traffic then
-                // stays on code page 1256.
+                // The device's first reply decides its series. A reply without "max" marks the
+                // device as old, and later traffic then stays on code page 1256.
                 if (_isFirstConnection && receiveBuffer != null)
                 {
                     _isFirstConnection = false;
@@ -1029,7 +1028,7 @@ namespace TorleTor
             string result;
             if (SendCommandAndGetResult(GetDeviceInfoCommand, out result))
             {
-                // This updates the static flag, so the detected series applies to every instance.
+                // This updates the device's flag, so later commands use the detected series.
                 return _isOldFaceSeries = result.IndexOf("max") < 0;
             }
             return false;

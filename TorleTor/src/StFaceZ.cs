@@ -2230,7 +2230,7 @@ namespace TorleTor
                                  {
                                      AccessControlDay = AccessControlDayType.Sunday,
                                      HourFrom = Convert.ToInt32(response.Substring(index, index += 2)),
-                                     MinuteTo = Convert.ToInt32(response.Substring(index + 2, index + 4))
+                                     MinuteTo = Convert.ToInt32(response.Substring(index + 2, 2))
                                  };
                     res.Add(sunday);
 

@@ -88,10 +88,8 @@ namespace TorleTor
             }
             catch (Exception ex)
             {
+                // Logged only: an exception would escape into the serial port's event thread.
                 Logger.Log(TraceEventType.Error, ex.ToString());
-                // Rethrown after logging, so a bad packet escapes into the serial port's event
-                // thread.
-                throw;
             }
         }     
         /// <summary>

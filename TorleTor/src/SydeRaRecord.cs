@@ -168,7 +168,7 @@ namespace TorleTor
 
 		public override int GetHashCode()
         {
-        	return (ID.GetHashCode()*397) ^ HitDate.GetHashCode();
+        	return (ID.GetHashCode()*397) ^ CardType.GetHashCode();
         }
     }
 }

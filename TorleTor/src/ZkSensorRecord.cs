@@ -220,7 +220,7 @@ namespace TorleTor
                 result.Command = sArray[1];
                 try
                 {
-                    result.ID = Convert.ToInt32(ReverseBytesOrderAndConvertToHexString(sArray, 5));
+                    result.ID = Convert.ToInt32(ReverseBytesOrderAndConvertToHexString(sArray, 5), 16);
                 }
                 catch (Exception)
                 {

@@ -42,6 +42,15 @@ namespace TorleTor.Tests
             // Data 0x61 with the frame's 0x01 does not check to zero.
             var packet = new byte[] { 0x01, 0x01, 0x01, 0x61, 0xB4 };
             Assert.False(new RS485_AccessControl().DecodePacket(ref packet));
+            Assert.Equal(string.Empty, new RS485().GetPacketData("\u0001\u0001\u0001a"));
+        }
+
+        [Fact]
+        public void SydeRaRecordsEqualButForTheirHitDateHashAlike()
+        {
+            var first = new SydeRaRecord { ID = 0xA1B2C3D4, CardType = SydeRaCardType.CityWay, Credit = 300, HitDate = new DateTime(2026, 3, 21, 9, 0, 0) };
+            var second = new SydeRaRecord { ID = 0xA1B2C3D4, CardType = SydeRaCardType.CityWay, Credit = 300, HitDate = new DateTime(2026, 3, 21, 9, 5, 0) };
+            Assert.Contains(second, new System.Collections.Generic.HashSet<SydeRaRecord> { first });
         }
     }
 }

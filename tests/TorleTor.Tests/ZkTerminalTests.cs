@@ -163,6 +163,7 @@ namespace TorleTor.Tests
             Assert.Equal(3, face.GetUserGroupIndex(5));
             Assert.Equal(new long[] { 5, 6 }, face.GetUserList().Select(u => u.Id).OrderBy(id => id));
             Assert.Equal(8, face.GetTimeZoneInfo(2)[0].HourFrom);
+            Assert.Equal(17, face.GetTimeZoneInfo(2)[0].MinuteTo);
 
             Assert.True(face.SendValidCards(new List<string> { "6" }));
             Assert.False(ZkTerminalState.Load().FindUser("5").Enabled);
