@@ -149,24 +149,24 @@ namespace TorleTor
             Array.Copy(pass, 0, bufferArray, 2, 4);
 
             var result = _connection.SendCommandAndGetHdlcResult(bufferArray);
-            result = SetRecivedPacketBasedOnDeviceModel(result);
 
             if (result == null || result.Length == 0)
             {
                 throw new InvalidRecordException(string.Empty);
             }
+            result = SetRecivedPacketBasedOnDeviceModel(result);
             return (result[0] == 00 && result[1] == 0x01);
         }
 
         public bool StzLogOut()
         {
             var result = _connection.SendCommandAndGetHdlcResult(new byte[] { 0x09, 0x00 });
-            result = SetRecivedPacketBasedOnDeviceModel(result);
 
             if (result == null || result.Length == 0)
             {
                 throw new InvalidRecordException(string.Empty);
             }
+            result = SetRecivedPacketBasedOnDeviceModel(result);
             return (result[0] == 00 && result[1] == 0x00);
 
         }
@@ -174,12 +174,12 @@ namespace TorleTor
         private bool HdlcStzLogin()
         {
             var result = _connection.SendCommandAndGetHdlcResult(new byte[] { 0x09 });
-            result = SetRecivedPacketBasedOnDeviceModel(result);
 
             if (result == null || result.Length == 0)
             {
                 throw new InvalidRecordException(string.Empty);
             }
+            result = SetRecivedPacketBasedOnDeviceModel(result);
             return (result[0] == 0x01 && result[1] == 0x09);
         }
 
@@ -239,7 +239,7 @@ namespace TorleTor
                 }
                 return packet;
             }
-            if (packet[0] != 0x58 && packet[1] != 0x59)
+            if (packet[0] != 0x58 || packet[1] != 0x59)
                 return packet;
 
             byte[] buff = new byte[packet.Length - 2];
@@ -566,7 +566,7 @@ namespace TorleTor
 
                     if (!string.IsNullOrEmpty(firmwareVersion) && (firmwareVersion.Length > 3))
                     {
-                        Single.TryParse(firmwareVersion.Substring(3, firmwareVersion.Length - 3).Trim(), out _firmwareVer);
+                        Single.TryParse(firmwareVersion.Substring(3, firmwareVersion.Length - 3).Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out _firmwareVer);
                     }
                     if (_firmwareVer < 2.7 && model.IndexOf("R2") < 0)
                     {

@@ -1,6 +1,7 @@
 using System;
 using System.Drawing;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Text;
 using System.Threading;
 using System.Windows.Forms;
@@ -267,11 +268,11 @@ namespace TorleTor
                 Array.Copy(sizeData, 0, template, 3, 2);
                 Array.Copy(data, 0, template, 5, size);
 
-                // A checksum mismatch only shows a message box, which blocks the calling thread;
-                // the data is still returned.
+                // A checksum mismatch, or data cut short, gives no template.
                 if (FugeProtocol.CalcCrc(template) != crc)
                 {
-                    MessageBox.Show("Crc Erorr : " + readIndex);
+                    Logger.Log(TraceEventType.Error, "Crc Erorr : " + readIndex);
+                    return null;
                 }
 
                 return new List<byte[]> { data };

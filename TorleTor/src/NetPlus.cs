@@ -198,7 +198,7 @@ namespace TorleTor
         /// <returns>True if Result is According to Data</returns>
         private static bool IsResultOk(byte[] data, byte[] result)
         {
-            // Only the first data.Length bytes are compared. A null or shorter result throws.
+            // Only the first data.Length bytes are compared. A shorter result throws.
             for (int i = 0; i < data.Length; i++)
             {
                 if (data[i] != result[i])
@@ -228,7 +228,7 @@ namespace TorleTor
             
             var result = GetResult();
             
-            return IsResultOk(ipValue, result);
+            return result != null && IsResultOk(ipValue, result);
         }
 
         #endregion

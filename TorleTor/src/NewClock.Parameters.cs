@@ -165,7 +165,7 @@ namespace TorleTor
                     string clockModel = GetModel();
                     if (!string.IsNullOrEmpty(firmwareVersion) && (firmwareVersion.Length > 3))
                     {
-                        float.TryParse(firmwareVersion.Substring(3, firmwareVersion.Length - 3).Trim(), out _firmwareVer);
+                        float.TryParse(firmwareVersion.Substring(3, firmwareVersion.Length - 3).Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out _firmwareVer);
                     }
 
                     if ((_firmwareVer < 2.7) && clockModel.IndexOf("R2") < 0)

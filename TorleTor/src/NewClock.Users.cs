@@ -520,6 +520,8 @@ namespace TorleTor
                 Logger.Log(TraceEventType.Verbose, "Getting Clock GetUserList Try=" + retryCount);
                 bool flagit = true;
                 employeeIdLst.Clear();
+                first = true;
+                isDataCorrect = true;
                 byte[] dataToSend = new byte[] { (byte)'@' };
                 if (!ce.SendCommand(dataToSend))
                     continue;

@@ -84,13 +84,18 @@ namespace TorleTor.Tests
             Assert.Equal(new long[] { 12, 13 }, dump.Select(r => r.ID));
             Assert.Empty(bad);
 
-            // By date, in blocks of 90 from the newest; user 88 (0x58) leads a packet of an ST_Elite.
+            // By date, in blocks of 90 from the newest; user 88 (0x58) leads a packet of an ST_Elite
+            // and of another model.
             _state.Records.Clear();
             for (var id = 88; id < 188; id++)
                 _state.Records.Add(new HdlcRecord { Id = id, Time = new DateTime(2025, 3, 21, 8, 0, 0).AddMinutes(id), IoFlags = 0xC0, SourceFlags = 0x01 });
             _state.SetParameter((byte)HdlcParameters.WritePointer, new byte[] { 100, 0, 0 });
-            var byDate = NewClock().HdlcDump(100, new DateTime(2025, 3, 21), new DateTime(2025, 3, 22), out bad);
-            Assert.Equal(Enumerable.Range(88, 100).Select(id => (long)id), byDate.Select(r => r.ID).OrderBy(id => id));
+            foreach (var model in new[] { "ST_Elite", "ST_Pro" })
+            {
+                _state.Model = model;
+                var byDate = NewClock().HdlcDump(100, new DateTime(2025, 3, 21), new DateTime(2025, 3, 22), out bad);
+                Assert.Equal(Enumerable.Range(88, 100).Select(id => (long)id), byDate.Select(r => r.ID).OrderBy(id => id));
+            }
         }
 
         [Fact]

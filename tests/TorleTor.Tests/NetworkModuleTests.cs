@@ -102,6 +102,9 @@ namespace TorleTor.Tests
             var none = new TorleTor.NetPlus("127.0.0.1");
             none.Connect();
             Assert.Equal(string.Empty, none.GetIpAddress());
+            var unanswered = new TorleTor.NetPlus("127.0.0.1");
+            unanswered.Connect();
+            Assert.False(unanswered.SetIpAddress("192.168.1.120"));
         }
 
         private static List<string> Cards(TorleTor.OnlineEncoder encoder)
