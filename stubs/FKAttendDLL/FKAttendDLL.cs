@@ -18,8 +18,6 @@ namespace ConsoleApplication1
         private const int NotCarriedOut = -6;
         private const int DataEnd = -7;
 
-        public static int nCommHandleIndex;
-
         private static int _lastHandle;
         private static int _openHandle;
         private static HysoonTerminalState _state;
