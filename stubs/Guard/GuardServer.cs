@@ -53,7 +53,7 @@ namespace Guard
                         new Thread(() => Serve(client)) { IsBackground = true }.Start();
                     }
                 }
-                catch (Exception e) when (e is SocketException || e is ObjectDisposedException)
+                catch (Exception e) when (e is SocketException || e is ObjectDisposedException || e is InvalidOperationException)
                 {
                     // The listener was stopped, during an accept or between two.
                 }

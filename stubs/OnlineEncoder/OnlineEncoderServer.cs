@@ -69,7 +69,7 @@ namespace OnlineEncoder
                         new Thread(() => Push(client)) { IsBackground = true }.Start();
                     }
                 }
-                catch (Exception e) when (e is SocketException || e is ObjectDisposedException)
+                catch (Exception e) when (e is SocketException || e is ObjectDisposedException || e is InvalidOperationException)
                 {
                     // The listener was stopped, during an accept or between two.
                 }
