@@ -63,21 +63,22 @@ namespace TorleTor
         }
         #endregion
         /// <summary>
-        /// Defaults for a network terminal: device 1, port 5005, password 0, timeout 5000 ms.
+        /// Defaults for a network terminal: device 1 and password 0, with the address, port and
+        /// timeout that the constructor it calls sets.
         /// </summary>
         public StClockH(TCPIPConnection connection) : this(connection, 1)
         {
             DeviceId = 1;
-            IpAddress = connection.IP.Trim();
-            NetPort = 5005;
             NetPassword = 0;
-            NetTimeout = 5000;
         }
 
         /// <summary>
         /// Shared buffer sized for the largest template, FACE_DATA_SIZE.
         /// </summary>
         private byte[] mbytCurEnrollData = new byte[20080];
+        /// <summary>
+        /// The terminal at the connection's address, port 5005, timeout 5000 ms.
+        /// </summary>
         public StClockH(TCPIPConnection connection, int deviceId)
         {
             DeviceId = deviceId;
