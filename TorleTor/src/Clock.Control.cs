@@ -679,8 +679,7 @@ namespace TorleTor
             bool result = true;
             byte[] data = new byte[4];
 
-            if (alarms.DayOfWeek == 7)
-                alarms.DayOfWeek = 0;
+            int dayOfWeek = alarms.DayOfWeek == 7 ? 0 : alarms.DayOfWeek;
 
             for (int i = 0; i < 8; i++)
             {
@@ -692,7 +691,7 @@ namespace TorleTor
                 else
                 {
                     data[0] = Hdlc.Int32ToBytes(alarms.Duration)[0];
-                    data[1] = Hdlc.Int32ToBytes(alarms.DayOfWeek)[0];
+                    data[1] = Hdlc.Int32ToBytes(dayOfWeek)[0];
                     try
                     {
                         data[2] = Hdlc.Int32ToBytes(int.Parse(alarms.Times[i].Substring(0, 2)))[0];
@@ -882,7 +881,7 @@ namespace TorleTor
             }
             message2 = PCCheckFunctions.HighLow(message2, true);
             sendMessage += message2;
-            sendMessage = (sendMessage + lrc.ToString("x") + ";").ToUpper();
+            sendMessage = (sendMessage + lrc.ToString("x2") + ";").ToUpper();
             if (!_connection.SendCommandWithoutEncoding(sendMessage))
             {
                 return false;

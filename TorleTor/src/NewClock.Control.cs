@@ -963,9 +963,8 @@ namespace TorleTor
             bool result = true;
             var data = new byte[4];
            
-            // Day 7 is sent as 0 on HDLC. This changes the caller's object too, so calling again
-            // would fail the 1-7 check.
-            if (alarms.DayOfWeek == 7) alarms.DayOfWeek = 0;
+            // Day 7 is sent as 0 on HDLC; the caller's object keeps its 7.
+            int dayOfWeek = alarms.DayOfWeek == 7 ? 0 : alarms.DayOfWeek;
 
             for (int i = 0; i < 8; i++)
             {
@@ -974,7 +973,7 @@ namespace TorleTor
                 if (enableAlarms && alarms.Duration > 0)
                 {
                     data[0] = Hdlc.Int32ToBytes(alarms.Duration)[0];
-                    data[1] = Hdlc.Int32ToBytes(alarms.DayOfWeek)[0];
+                    data[1] = Hdlc.Int32ToBytes(dayOfWeek)[0];
                     try
                     {
                         // Times are read as "HH?MM". A slot that is blank or malformed is written

@@ -42,7 +42,7 @@ namespace TorleTor
             }
             messageSent = messageSent.HighLow();
             cmd += messageSent;
-            cmd = (cmd + checkSum.ToString("x") + ";").ToUpper();
+            cmd = (cmd + checkSum.ToString("x2") + ";").ToUpper();
 
             if (!ce.SendCommandWithoutEncoding(cmd))
                 return false;
@@ -127,6 +127,7 @@ namespace TorleTor
                         if (len > 256)
                         {
                             beg = card.Length - (len - 256);
+                            buffer.Length -= card.Length + 2;
                             buffer.Append(card.Substring(0, beg));
                         }
                         if (!SendValidCardsBuffer(buffer))
@@ -136,7 +137,7 @@ namespace TorleTor
                         len = 0;
                         if (beg > 0)
                         {
-                            buffer.Append(card.Substring(beg));
+                            buffer.Append(card.Substring(beg)).Append("\n").Append("\r");
                             len = card.Length - beg;
                         }
                     }

@@ -167,6 +167,11 @@ namespace TorleTor.Tests
             Assert.Equal("ENGLISH", clock.GetLanguage());
             Assert.True(clock.SetSerial(800900));
             Assert.Equal("800900", clock.GetSerial());
+            // Day 7 goes out as 0, and the same alarms can be sent again.
+            var alarms = new Alarms { DayOfWeek = 7, Duration = 5 };
+            Assert.True(clock.SendAlarms(true, alarms));
+            Assert.True(clock.SendAlarms(true, alarms));
+            Assert.Equal(new byte[] { 7, 5, 0, 0, 0 }, _state.GetParameter((int)HdlcParameters.Alarm));
         }
 
         [Fact]

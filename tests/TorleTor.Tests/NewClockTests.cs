@@ -115,6 +115,24 @@ namespace TorleTor.Tests
         }
 
         [Fact]
+        public void ANewClockSendsTenDigitCardsThatRunOnFromOneChunkIntoTheNext()
+        {
+            var cards = Enumerable.Range(1, 30).Select(i => (1234567800L + i).ToString()).ToList();
+            using (var bridge = new SerialBridge())
+            {
+                bridge.Join(26, _server.Port);
+                var clock = new NewClock(new NewSerialConnection2(26, 57600, System.IO.Ports.Parity.None, 5000, 5000), ProtocolType.Hdlc, 1, 2, EncryptionMode.None, ProtocolType.Hdlc);
+                clock.Connect();
+                Assert.True(clock.SendValidCards(cards.ToList()));
+                // The list ends with a SUB byte that no answer follows.
+                for (var wait = 0; wait < 50 && _state.ValidCards.Count == 0; wait++)
+                    System.Threading.Thread.Sleep(100);
+                clock.Disconnect();
+            }
+            Assert.Equal(cards, _state.ValidCards);
+        }
+
+        [Fact]
         public void ANewClocksZkModuleOnASerialLineKeepsTemplatesAndHandsTheLineBackToTheClock()
         {
             _state.FingerModule.Type = "Zk";
