@@ -135,6 +135,9 @@ namespace TorleTor
                     strUID = strUID.Trim();
 
                     iRet = FKAttendDLL.FK_GetEnrollData_StringID(_commHandleIndex, strUID, BackupNumber, ref Pri, mbytCurEnrollData, ref Pwd);
+                    // A backup that can't be read is left out, not filled from the one before.
+                    if (iRet != 1)
+                        continue;
 
                     long userId;
                     // A string ID that is not numeric leaves the user's Id as 0, as in the records.
@@ -163,6 +166,8 @@ namespace TorleTor
                         }
                     }   
                     iRet = FKAttendDLL.FK_GetEnrollData(_commHandleIndex, UID, BackupNumber, ref Pri, mbytCurEnrollData, ref Pwd);
+                    if (iRet != 1)
+                        continue;
 
                     var userInfo = new StFaceFingerUserInfo
                     {
