@@ -3706,6 +3706,8 @@ namespace TorleTor
                 {
                     foreach (var item in _recieveDataList)
                     {
+                        if (item.Length < startIndex + compareArray.Length)
+                            continue;
                         var subItem = new byte[compareArray.Length];
                         Array.Copy(item, startIndex, subItem, 0, compareArray.Length);
                         var isEqual = true;

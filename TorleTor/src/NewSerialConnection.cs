@@ -543,8 +543,7 @@ namespace TorleTor
 
 		/// <summary>
 		/// Returns and removes the first packet whose bytes at startIndex match compareArray, or
-		/// null if none match. Every packet must hold at least startIndex + compareArray.Length
-		/// bytes; the copy throws on a shorter one.
+		/// null if none match. A packet shorter than startIndex + compareArray.Length is passed over.
 		/// </summary>
 		private byte[] GetSpecificRecievedPacket(int startIndex, byte[] compareArray)
 		{
@@ -555,6 +554,8 @@ namespace TorleTor
 				byte[] res = null;
 				foreach (byte[] packet in this._recieveDataList)
 				{
+					if (packet.Length < startIndex + compareArray.Length)
+						continue;
 					byte[] comparingArray = new byte[compareArray.Length];
 					Array.Copy(packet, startIndex, comparingArray, 0, compareArray.Length);
 					bool isPacket = true;

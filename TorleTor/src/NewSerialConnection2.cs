@@ -432,9 +432,10 @@ namespace TorleTor
             {
                 foreach (var packet in _recieveDataList)
                 {
+                    // A packet too short to hold the compared bytes is passed over.
+                    if (packet.Length < startIndex + compareArray.Length)
+                        continue;
                     byte[] tmp = new byte[compareArray.Length];
-                    // Every packet has to be at least startIndex plus compareArray.Length bytes
-                    // long, or Array.Copy throws.
                     Array.Copy(packet, startIndex, tmp, 0, compareArray.Length);
                     bool isTargetRecord = true;
                     for (int i = 0; i < compareArray.Length; i++)

@@ -557,9 +557,8 @@ namespace TorleTor
                 }
         }
         /// <summary>
-        /// Polls the adapter until Connect stops throwing, sleeping 50 ms between attempts, for up
-        /// to ReadTimeout per round and RetryCount rounds. A Connect that returns false without
-        /// throwing still counts as ready.
+        /// Polls the adapter until Connect succeeds, sleeping 50 ms between attempts, for up
+        /// to ReadTimeout per round and RetryCount rounds.
         /// </summary>
         private bool WaitForTibboDsToBeReady()
         {
@@ -575,9 +574,11 @@ namespace TorleTor
                 {
                     try
                     {
-                        tibboDs.Connect(IP);
-                        isConnected = true;
-                        break;
+                        if (tibboDs.Connect(IP))
+                        {
+                            isConnected = true;
+                            break;
+                        }
                     }
                     catch
                     {
@@ -705,6 +706,8 @@ namespace TorleTor
             {
                 foreach (byte[] data in _recieveDataList)
                 {
+                    if (data.Length < startIndex + compareArray.Length)
+                        continue;
 
                     byte[] dataToCompare = new byte[compareArray.Length];
                     Array.Copy(data, startIndex, dataToCompare, 0, compareArray.Length);

@@ -707,11 +707,12 @@ namespace TorleTor
                 {
                     try
                     {
-                        // Any call that returns counts as success; only an exception means the
-                        // adapter is not back yet.
-                        tibboDs.Connect(IP);
-                        connected = true;
-                        break;
+                        // Connect answers false, and throws nothing, while the adapter is not back yet.
+                        if (tibboDs.Connect(IP))
+                        {
+                            connected = true;
+                            break;
+                        }
                     }
                     catch
                     {
