@@ -707,7 +707,7 @@ namespace TorleTor
                 {
                     try
                     {
-                        // Connect answers false, and throws nothing, while the adapter is not back yet.
+                        // Connect reports a failure by returning false; it throws nothing.
                         if (tibboDs.Connect(IP))
                         {
                             connected = true;
